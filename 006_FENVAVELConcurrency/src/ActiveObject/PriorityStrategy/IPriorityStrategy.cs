@@ -1,0 +1,5 @@
+using FENVAVEL.Logging;
+
+namespace FENVAVEL.Concurrency.ActiveObject.PriorityStrategy
+{
+}

@@ -1,0 +1,12 @@
+namespace FENVAVEL.Meeting
+{
+    /// <summary>
+    /// A guest's answer to an invitation, including having no license.
+    /// </summary>
+    public enum InvitationResponse
+    {
+        Accepted,
+        Rejected,
+        NoLicense
+    }
+}

@@ -1,0 +1,11 @@
+namespace FENVAVEL.Meeting
+{
+    /// <summary>
+    /// The answer to a request to present.
+    /// </summary>
+    public enum PresentingRequestResponse
+    {
+        Accepted,
+        Declined
+    }
+}

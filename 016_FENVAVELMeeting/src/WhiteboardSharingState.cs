@@ -1,0 +1,11 @@
+namespace FENVAVEL.Meeting
+{
+    /// <summary>
+    /// Whether the whiteboard is currently shared.
+    /// </summary>
+    public enum WhiteboardSharingState
+    {
+        Off,
+        On
+    }
+}

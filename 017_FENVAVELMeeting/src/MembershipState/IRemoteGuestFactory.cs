@@ -1,0 +1,25 @@
+using System;
+
+namespace FENVAVEL.Meeting.MembershipState
+{
+    public interface IRemoteGuestFactory
+    {
+        /// <summary>
+        /// Async; the callback reports the result and, for Connected, the guest to release later.
+        /// </summary>
+        void Make(IMeetingMember input, Action<RemoteGuestFactoryResult, IRemoteGuest> callback);
+        void Remake(IMeetingMember input, Action<RemoteGuestFactoryResult, IRemoteGuest> result);
+        void Release(IRemoteGuest item);
+    }
+
+    /// <summary>
+    /// Outcome reported by the factory callback; a guest is only usable with Connected.
+    /// </summary>
+    public enum RemoteGuestFactoryResult
+    {
+        NotConnected,
+        Connected,
+        IncompatibleVersion,
+        GaveUp
+    }
+}

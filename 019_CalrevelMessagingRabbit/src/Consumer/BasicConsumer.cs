@@ -1,0 +1,7 @@
+namespace Calrevel.Messaging.Rabbit.Consumer
+{
+    public abstract class BasicConsumer : IConsumer
+    {
+        public RabbitMQ.Client.IBasicConsumer Consumer { get; protected set; }
+    }
+}

@@ -1,0 +1,24 @@
+using System.Net;
+
+namespace Calrevel.Net
+{
+    /// <summary>
+    /// Holds adapter data only; no values are checked, and any property may be null.
+    /// </summary>
+    public class NetworkAdapterInfo
+    {
+        public string InterfaceName { get; set; }
+        public IPAddress LocalAddress { get; set; }
+        public IPAddress Subnet { get; set; }
+        public IPAddress DefaultGateway { get; set; }
+        public IPAddress PrimaryDNS { get; set; }
+        public bool IsDHCP { get; set; }
+        /// <summary>
+        /// Raw MAC bytes, unlike the string-encoded NodeMac keys in the settings store.
+        /// </summary>
+        public byte[] LocalMacAddress { get; set; }
+        public string ID { get; set; }
+        public bool IsUp { get; set; }
+        public bool IsWireless { get; set; }
+    }
+}

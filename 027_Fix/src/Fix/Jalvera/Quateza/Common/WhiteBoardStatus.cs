@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using Calrevel.Messaging;
+
+namespace Fix.Jalvera.Quateza.Common
+{
+    /// <summary>
+    /// Undo and Redo appear as states alongside the play and pause states.
+    /// </summary>
+    public enum AnnotationState
+    {
+        Off,
+        OffSubMenu,
+        Paused,
+        Play,
+        Undo,
+        Redo
+    }
+
+    public class WhiteBoardStatus
+    {
+        /// <summary>
+        ///  Gets or sets whether whiteboard is enabled
+        /// </summary>
+        public bool IsWhiteBoardEnabled { get; set; }
+
+        /// <summary>
+        ///  Gets or sets current annotation status 
+        /// </summary>
+        public AnnotationState CurrentAnnotationState { get; set; }
+
+        /// <summary>
+        ///  Gets or sets background image byte array
+        /// </summary>
+        public byte[] BackgroundImage { get; set; }
+
+        /// <summary>
+        ///  Gets or sets board height
+        /// </summary>
+        public int Height { get; set; }
+
+        /// <summary>
+        ///  Gets or sets board width
+        /// </summary>
+        public int Width { get; set; }
+
+        /// <summary>
+        ///  Gets whether undo buttons enabled
+        /// </summary>
+        public bool UndoAvailable { get; set; }
+        
+        /// <summary>
+        /// Gets whether redo button is available
+        /// </summary>
+        public bool RedoAvailable { get; set; }
+
+        /// <summary>
+        /// Gets whether the system is in a meeting
+        /// </summary>
+        public bool InMeeting { get; set; }
+
+        /// <summary>
+        /// Gets the connection info of the remote whiteboard client
+        /// </summary>
+        public ConnectionInfo RemoteConnectionInfo { get; set; }
+
+        /// <summary>
+        /// Gets the drawing commands that make up this status
+        /// </summary>
+        public List<WhiteBoardDraw> Commands = new List<WhiteBoardDraw>();
+    }
+}

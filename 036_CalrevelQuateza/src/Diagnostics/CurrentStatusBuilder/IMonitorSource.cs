@@ -1,0 +1,8 @@
+namespace Calrevel.Quateza.Diagnostics.CurrentStatusBuilder
+{
+    public interface IMonitorSource
+    {
+        int GetMonitorCount();
+        string GetMonitorResolution();
+    }
+}

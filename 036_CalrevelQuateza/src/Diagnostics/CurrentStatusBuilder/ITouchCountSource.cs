@@ -1,0 +1,7 @@
+namespace Calrevel.Quateza.Diagnostics.CurrentStatusBuilder
+{
+    public interface ITouchCountSource
+    {
+        int GetNumberOfTouchDevices();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Calrevel.Quateza.Meeting.Acceptors.Connections
+{
+	/// <summary>
+	/// The acceptor listens on this name, and initiators send it as ConnectionName.
+	/// </summary>
+	public class ViewingPresenterConnection : Connection
+	{
+		public ViewingPresenterConnection() : base( "ViewingPresenter" ) { }
+	}
+}

@@ -1,0 +1,9 @@
+using Calrevel.Messaging;
+
+namespace Calrevel.Quateza.Meeting
+{
+    public interface IPeerVisibleConnectionInfoFactory
+    {
+        ConnectionInfo Make();
+    }
+}

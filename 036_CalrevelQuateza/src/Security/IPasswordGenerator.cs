@@ -1,0 +1,9 @@
+using System;
+
+namespace Calrevel.Quateza.Security
+{
+    public interface IPasswordGenerator
+    {
+        String GeneratePassword();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Calrevel.Quateza.ServiceMode
+{
+    public interface IServiceItem
+    {
+        string Name { get; }
+        string ID { get; }
+    }
+}

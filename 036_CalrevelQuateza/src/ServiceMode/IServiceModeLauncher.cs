@@ -1,0 +1,8 @@
+namespace Calrevel.Quateza.ServiceMode
+{
+    public interface IServiceModeLauncher
+    {
+        void StartMonitoring();
+        void EnterServiceMode();
+    }
+}

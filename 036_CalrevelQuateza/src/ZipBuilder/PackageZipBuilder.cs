@@ -1,0 +1,50 @@
+namespace Calrevel.Quateza.ZipBuilder
+{
+    using System;
+    using System.IO;
+    using System.IO.Packaging;
+
+    public class PackageZipBuilder : IZipBuilder
+    {
+        /// <summary>
+        /// Builds one archive in memory; Add may be chained, and Finish must be called once, after
+        /// the last Add.
+        /// </summary>
+        private class PackageZipStep : IZipStep
+        {
+            private readonly MemoryStream _ms;
+            private readonly Package _zip;
+
+            public PackageZipStep()
+            {
+                _ms = new MemoryStream();
+                _zip = Package.Open(_ms, FileMode.Create, FileAccess.ReadWrite);
+            }
+
+            public IZipStep Add(string name, byte[] data)
+            {
+                // Only the file name is kept, so parts added under the same name in different
+                // folders collide when the part is created.
+                Uri partUriDocument = PackUriHelper.CreatePartUri(new Uri(string.Format(".\\{0}", Path.GetFileName(name)), UriKind.Relative));
+                PackagePart packagePartCROdocument = _zip.CreatePart(partUriDocument, string.Empty, CompressionOption.Normal);
+
+                using (Stream srcStream = packagePartCROdocument.GetStream())
+                {
+                    srcStream.Write(data, 0, data.Length);
+                }
+
+                return this;
+            }
+            public byte[] Finish()
+            {
+                // Closing the package flushes the parts and the zip directory into the stream, so
+                // the bytes are only complete after this.
+                _zip.Close();
+
+                return _ms.ToArray();
+            }
+        }
+
+        public IZipStep CreateZip() { return new PackageZipStep(); }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Calrevel.Net
+{
+    /// <summary>
+    /// Result passed to a connector's callback.
+    /// </summary>
+    public enum ConnectionResult
+    {
+        Successful,
+        Error
+    }
+}

@@ -1,0 +1,10 @@
+namespace Calrevel.Net.Framing.FramerFactory
+{
+    public class LengthPrefixFramerFactory : IFramerFactory
+    {
+        public IFramer MakeFramer()
+        {
+            return new LengthPrefixFramer();
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Calrevel.Net.Simplex.NetworkCommunicationFactory.CompositeNetworkCommunicationFactory
+{
+    public class TimeoutCompositeNetworkCommunicationFactory : GenericCompositeNetworkCommunicationFactory
+    {
+        public TimeoutCompositeNetworkCommunicationFactory(double timeout, ICompositeNetworkCommunicationFactory compositeFactory)
+            : base(compositeFactory.Factories)
+        {
+            var timeoutTimeout = timeout / Factories.Count();
+            var list = new List<INetworkCommunicationFactory>();
+
+            foreach (var factory in Factories)
+            {
+                list.Add(new TimeoutNetworkCommunicationFactory(timeoutTimeout, factory));
+            }
+
+            Factories = list;
+        }
+    }
+}

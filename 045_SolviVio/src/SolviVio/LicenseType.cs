@@ -1,0 +1,11 @@
+namespace SolviVio
+{
+	public enum LicenseType
+	{
+		/// <summary>
+		/// Explicit values keep stored or serialized numbers stable.
+		/// </summary>
+		Spyder = 0,
+		Ixrinix = 1,
+	}
+}

@@ -5,9 +5,12 @@ namespace FENVAVEL.Concurrency
     public enum ActiveObjectScheduler
     {
         /// <summary>
-        /// Currently the only scheduler the factory accepts.
+        /// Runs all high priority work first, then medium, then low.
         /// </summary>
-        AllHighThenMediumThenLow
+        AllHighThenMediumThenLow,
+        Default,
+        ThreadPoolScheduler,
+        Pool
     }
 
     public interface IActiveObject
@@ -43,8 +46,8 @@ namespace FENVAVEL.Concurrency
         /// <summary>
         /// The returned active object is already started.
         /// </summary>
-        IActiveObject Make(ActiveObjectScheduler scheduler, bool isBackgroundThread = false, string name = null);
-        void Release(IActiveObject activeObject, bool blockUntilStopped, Action lastActionBeforeStopping = null);
+        IActiveObject Make(ActiveObjectScheduler scheduler, bool shouldRunOnTimeBasedQueue = false, string name = null);
+        void Release(IActiveObject activeObject, bool shouldEnsureCompleteAll, Action finalAction = null);
         void ForceStop(IActiveObject activeObject);
     }
 }

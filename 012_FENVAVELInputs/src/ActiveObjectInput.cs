@@ -113,7 +113,7 @@ namespace FENVAVEL.Inputs
     {
       // Events go on their own queue; a listener calling a blocking getter from here waits on the
       // command queue rather than on itself.
-      _eventActiveObject.Enqueue(work, true, WorkPriority.Alert);
+      _eventActiveObject.Enqueue(work, true, WorkPriority.High);
     }
 
 #endregion // Event Queuing
@@ -134,7 +134,7 @@ namespace FENVAVEL.Inputs
     /// </summary>
     protected void EnqueueCommand<T>(T wrapped, Action<T> work)
     {
-      _commandActiveObject.Enqueue(() => work(wrapped), true, WorkPriority.Alert);
+      _commandActiveObject.Enqueue(() => work(wrapped), true, WorkPriority.High);
     }
     /// <summary>
     /// Blocks the calling thread until the queued work has run. If the caller is the command
@@ -151,7 +151,7 @@ namespace FENVAVEL.Inputs
         // If work throws, Set is never reached and the caller waits forever.
         result = work(wrapped);
         waitHandle.Set();
-      }, true, WorkPriority.Alert);
+      }, true, WorkPriority.High);
       waitHandle.WaitOne();
       return result;
     }

@@ -105,8 +105,8 @@ namespace FENVAVEL.Concurrency.ActiveObject
         public void Enqueue(Action message, bool catchUnhandledException = true, WorkPriority workPriority = WorkPriority.Medium)
         {
             // Work enqueued from the worker thread runs inline and immediately. It skips priority
-            // ordering and the catchUnhandledException handling.
-            if (IsRunningOnWorkerThread())
+            // ordering and the catchUnhandledException handling. A null (the stop marker) is queued.
+            if (IsRunningOnWorkerThread() && message != null)
             {
                 message();
                 return;

@@ -29,9 +29,9 @@ namespace FENVAVEL.Concurrency.ActiveObject
             _allHighThenMediumThenLowPriorityStrategy = new AllHighFirstThenMediumThenLowPriorityStrategy();
         }
 
-        public IActiveObject Make(ActiveObjectScheduler scheduler, bool isBackgroundThread = false, string name = null)
+        public IActiveObject Make(ActiveObjectScheduler scheduler, bool shouldRunOnTimeBasedQueue = false, string name = null)
         {
-            var ao = MakeActiveObject(scheduler, isBackgroundThread, name);
+            var ao = MakeActiveObject(scheduler, shouldRunOnTimeBasedQueue, name);
 
             // Make always calls Start, so a replacement MakeActiveObject must return an instance
             // that has not been started.
@@ -40,9 +40,9 @@ namespace FENVAVEL.Concurrency.ActiveObject
             return ao;
         }
 
-        public void Release(IActiveObject activeObject, bool blockUntilStopped, Action lastActionBeforeStopping = null)
+        public void Release(IActiveObject activeObject, bool shouldEnsureCompleteAll, Action finalAction = null)
         {
-            DoControl(activeObject, ao => ao.Stop(blockUntilStopped, lastActionBeforeStopping), "Release");
+            DoControl(activeObject, ao => ao.Stop(shouldEnsureCompleteAll, finalAction), "Release");
         }
 
         public void ForceStop(IActiveObject activeObject)
@@ -68,9 +68,11 @@ namespace FENVAVEL.Concurrency.ActiveObject
             switch (scheduler)
             {
                 case ActiveObjectScheduler.AllHighThenMediumThenLow:
+                case ActiveObjectScheduler.Default:
+                case ActiveObjectScheduler.ThreadPoolScheduler:
+                case ActiveObjectScheduler.Pool:
                     return _allHighThenMediumThenLowPriorityStrategy;
                 default:
-                    // Any scheduler value other than AllHighThenMediumThenLow is rejected here.
                     throw new ArgumentException("scheduler");
             }
         }

@@ -23,7 +23,7 @@ namespace Calrevel.Quateza.Meeting.WorkScheduler
         {
             // Work goes through one active object, so scheduled items run one after another rather
             // than in parallel.
-            _activeObject.Enqueue(workToDo, true, WorkPriority.Normal);
+            _activeObject.Enqueue(workToDo, true, WorkPriority.Medium);
         }
 
         /// <summary>

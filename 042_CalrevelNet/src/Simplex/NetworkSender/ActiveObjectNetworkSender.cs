@@ -72,7 +72,7 @@ namespace Calrevel.Net.Simplex.NetworkSender
             _activeObject = _activeObjectFactory.Make(ActiveObjectScheduler.Default, false, activeObjectName);
             // Open only queues the real open, so its outcome is unknown here and true is always
             // returned.
-            ActiveObject.Enqueue(() => NetworkSender.Open(destinationEP), true, WorkPriority.Normal);
+            ActiveObject.Enqueue(() => NetworkSender.Open(destinationEP), true, WorkPriority.Medium);
 
             // this really doesn't make sense, but whatever...
             return true;
@@ -87,7 +87,7 @@ namespace Calrevel.Net.Simplex.NetworkSender
 
         public void Send(byte[] payload, Action<int> callback)
         {
-            ActiveObject.Enqueue(() => NetworkSender.Send(payload, callback), true, WorkPriority.Normal);
+            ActiveObject.Enqueue(() => NetworkSender.Send(payload, callback), true, WorkPriority.Medium);
         }
 
     }

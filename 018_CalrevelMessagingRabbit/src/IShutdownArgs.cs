@@ -1,0 +1,9 @@
+namespace Calrevel.Messaging.Rabbit
+{
+    /// <summary>
+    /// Why a model shut down; ToString describes it.
+    /// </summary>
+    public interface IShutdownArgs
+    {
+    }
+}

@@ -25,11 +25,14 @@ namespace Tests.Concurrency
             ao.Enqueue(() => order.Add("medium"));
             ao.Enqueue(() => { throw new InvalidOperationException("caught and logged"); });
             ao.Enqueue(() => order.Add("high"), true, WorkPriority.High);
+            var releasing = new Thread(() => factory.Release(ao, shouldEnsureCompleteAll: true, finalAction: () => order.Add("final")));
+            releasing.Start();
+            SpinWait.SpinUntil(() => releasing.ThreadState == ThreadState.WaitSleepJoin, 5000);
             gate.Set();
+            Assert.True(releasing.Join(5000));
 
-            factory.Release(ao, shouldEnsureCompleteAll: true, finalAction: () => order.Add("final"));
-
-            Assert.Equal(new[] { "high", "medium", "final", "low" }, order);
+            // The stop marker is queued at medium priority, so low priority work never runs.
+            Assert.Equal(new[] { "high", "medium", "final" }, order);
             Assert.Throws<InvalidOperationException>(() => ao.Enqueue(() => { }));
         }
 

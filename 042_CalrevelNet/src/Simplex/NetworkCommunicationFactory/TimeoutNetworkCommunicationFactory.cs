@@ -14,12 +14,12 @@ namespace Calrevel.Net.Simplex.NetworkCommunicationFactory
             WrappedFactory = wrappedFactory;
         }
 
-        public Calrevel.Net.Simplex.NetworkListener.INetworkListener CreateNetworkListener(IPEndPoint localEndpoint)
+        public Calrevel.Net.Simplex.INetworkListener CreateNetworkListener(IPEndPoint localEndpoint)
         {
             return WrappedFactory.CreateNetworkListener(localEndpoint);
         }
 
-        public Calrevel.Net.Simplex.NetworkSender.INetworkSender CreateNetworkSender()
+        public Calrevel.Net.Simplex.INetworkSender CreateNetworkSender()
         {
             return new TimeoutNetworkSender(WrappedFactory.CreateNetworkSender(), Timeout);
         }

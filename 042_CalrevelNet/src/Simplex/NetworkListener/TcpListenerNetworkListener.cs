@@ -173,9 +173,8 @@ namespace Calrevel.Net.Simplex.NetworkListener
             try
             {
                 int bytesRead = Stream.EndRead(r);
-                // Zero bytes means the peer closed its side; the stream and client are left open
-                // on this path.
-                if (0 == bytesRead) { return false; }
+                // Zero bytes means the peer closed its side.
+                if (0 == bytesRead) { Cleanup(); return false; }
                 byte[] bytes = new byte[bytesRead];
                 Array.Copy(Buffer, bytes, bytesRead);
                 Callback(bytes, Client.Client.RemoteEndPoint as IPEndPoint, Client.Client.LocalEndPoint as IPEndPoint);

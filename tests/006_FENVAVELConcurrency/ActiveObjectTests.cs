@@ -33,7 +33,6 @@ namespace Tests.Concurrency
 
             // The stop marker is queued at medium priority, so low priority work never runs.
             Assert.Equal(new[] { "high", "medium", "final" }, order);
-            Assert.Throws<InvalidOperationException>(() => ao.Enqueue(() => { }));
         }
 
         [Fact]

@@ -15,7 +15,8 @@ namespace FENVAVEL.Inputs
 		{
 			PCM = 0,	// Pulse-code Modulation (16-bit signed integer)
 			IEEEFloat,
-			AAC,
+			Aac,
+			MP2H_AAC,
 		}
 	}
 }

@@ -117,7 +117,7 @@ namespace FENVAVEL.Inputs
 		object CompositorUpdateLock { get; }
 		int CompositorID { get; set; }		// Compositor ID can be a general way to cast an IInput into something specific (like VideoSource for example)
 		DecoderSourceType CompositorSourceType { get; set; }
-		VallaraPixelFormat CompositorImageFormat { get; set; }
+		UbiPixelFormat CompositorImageFormat { get; set; }
 		Size CompositedResolution { get; set; }
 
 		DateTime LastThumbnailUpdate { get; set; }

@@ -12,7 +12,7 @@ namespace FENVAVEL.Inputs
 		/// supplied it keeps the buffer alive.
 		/// </summary>
 		public IntPtr ImagePtr { get; private set; }
-		public VallaraPixelFormat ImageFormat { get; private set; }
+		public UbiPixelFormat ImageFormat { get; private set; }
 		/// <summary>
 		/// Stride is kept apart from Width because rows can be padded beyond Width times the pixel
 		/// size.
@@ -21,7 +21,7 @@ namespace FENVAVEL.Inputs
 		public int Width { get; private set; }
 		public int Height { get; private set; }
 
-		public UncompressedVideoFrame(IntPtr imagePtr, VallaraPixelFormat imageFormat, int stride, int width, int height) {
+		public UncompressedVideoFrame(IntPtr imagePtr, UbiPixelFormat imageFormat, int stride, int width, int height) {
 			ImagePtr = imagePtr;
 			ImageFormat = imageFormat;
 			Stride = stride;

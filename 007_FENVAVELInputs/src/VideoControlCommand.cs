@@ -2,15 +2,16 @@ namespace FENVAVEL.Inputs
 {
 	public enum VideoControlCommand
 	{
-		play,
-		pause,
-		stop,
-		scrub,
-		setVolume,
-		mute,
+		Play,
+		Pause,
+		ClearBuffer,
+		SetAudioVolume,
+		SetAudioMute,
 		/// <summary>
-		/// eof marks the end of the stream rather than being a user command.
+		/// Finished marks the end of the stream rather than being a user command.
 		/// </summary>
-		eof
+		Finished,
+		Volume = SetAudioVolume,
+		Mute = SetAudioMute
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 
 using FENVAVEL.Logging;
@@ -108,9 +109,9 @@ namespace FENVAVEL.Inputs
       // Raises only on a real change, and the baseline copy moves only when an event is raised, so
       // number-only changes add up until a flag change reports them.
       var changeType = CurrentStatus.GetChangeFrom(_lastInputStatus);
-      if (changeType == InputStatus.ChangeType.Equal)
+      if (changeType == InputStatus.ChangeType.None)
         return;
-      if (!RaiseInputStatusChangedWhenOnlyNumbersChanged && changeType == InputStatus.ChangeType.OnlyNumbersChanged)
+      if (!RaiseInputStatusChangedWhenOnlyNumbersChanged && changeType == InputStatus.ChangeType.NumbersOnly)
         return;
       _lastInputStatus = CurrentStatus.Copy();
       InputStatusChanged(this, CurrentStatus);
@@ -204,7 +205,7 @@ namespace FENVAVEL.Inputs
     }
     private void trackPacketLoss(double currentAvgPacketLossFraction)
     {
-      CurrentStatus.packetLossPercent = currentAvgPacketLossFraction;
+      CurrentStatus.packetLossPercent = currentAvgPacketLossFraction*100.0;
       // Above 0.1% loss is reported. Being exactly at the threshold counts as recovered.
       if (currentAvgPacketLossFraction > packetLossFractionReportThreshold)
       {
@@ -265,8 +266,7 @@ namespace FENVAVEL.Inputs
       // 0 it moves to +1.
       nudgeCumulativeDelayTowardZero();
 
-      // The cast binds before the multiply, so the ms value becomes ×1000 in int.
-      CurrentStatus.currentDelay_ms = (int) _cumulativeDelayMs*1000;
+      CurrentStatus.currentDelay_ms = (int) _cumulativeDelayMs;
       if (_cumulativeDelayMs > cumulativeDelayReportThreshold_ms)
       {
         if (!CurrentStatus.ExperiencingDelay)

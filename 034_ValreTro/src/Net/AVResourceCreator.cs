@@ -120,7 +120,7 @@ namespace ValreTro.Net
         /// The image data starts at uncompressedImageDataStartOffset inside the DMA memory, and
         /// numImageBytes bytes from that point are encoded.
         /// </summary>
-        bool EncodeFrame(VallaraPixelFormat pixelFormat, int HActive, int VActive, int numImageBytes, DMAMemory uncompressedImageData, int uncompressedImageDataStartOffset);
+        bool EncodeFrame(UbiPixelFormat pixelFormat, int HActive, int VActive, int numImageBytes, DMAMemory uncompressedImageData, int uncompressedImageDataStartOffset);
 
     }
 }

@@ -42,7 +42,7 @@ namespace ValreTro.Net
         /// <summary>
         /// Constructor.  Works on int pointers to transfer image data to keep it in unmanaged memory.
         /// </summary>
-        public EncoderServer(VallaraPixelFormat newUncompressedImageFormat)
+        public EncoderServer(UbiPixelFormat newUncompressedImageFormat)
         {
             // The pixel format is fixed for the life of this instance and is handed to every
             // compressor created in Startup.
@@ -280,7 +280,7 @@ namespace ValreTro.Net
 
 
         // used by decode server - rtspRecordingRelay
-        public EncodeData2Result EncodeData2(IntPtr uncompressedImageDataPointer, int length, VallaraPixelFormat imageType)
+        public EncodeData2Result EncodeData2(IntPtr uncompressedImageDataPointer, int length, UbiPixelFormat imageType)
         {
             try
             {
@@ -351,7 +351,7 @@ namespace ValreTro.Net
         /// <param name="length"></param>
         /// <param name="imageType"></param>
         /// <returns></returns>
-        public bool EncodeData(IntPtr uncompressedImageDataPointer, int length, VallaraPixelFormat imageType)
+        public bool EncodeData(IntPtr uncompressedImageDataPointer, int length, UbiPixelFormat imageType)
         {
             try
             {
@@ -445,7 +445,7 @@ namespace ValreTro.Net
 
         #region Private variables
         private CEncodeSource imageCompressor;
-        private VallaraPixelFormat inputImageFormat;
+        private UbiPixelFormat inputImageFormat;
         private NTPTimestamp timestampGenerator = new NTPTimestamp();
         private IntPtr compressedFramePtr;                   // NOTE THIS POINTER IS ONLY VALID WHILE THE compressedPinnedArray is pinned
         private GCHandle compressedPinnedArray;              // this is the magic that keeps the underlying compressedFrame array in memory, and when we don't need it we can Free it

@@ -30,8 +30,8 @@ namespace ValreTro.Roles.Encoder
         /// EncodeData reports only success, while EncodeData2 also returns the encoded bytes and
         /// their timestamp.
         /// </summary>
-        bool EncodeData(IntPtr uncompressedImageDataPointer, int length, VallaraPixelFormat eImagePixelDepthType);
-        EncodeData2Result EncodeData2(IntPtr uncompressedImageDataPointer, int length,VallaraPixelFormat imageType);
+        bool EncodeData(IntPtr uncompressedImageDataPointer, int length, UbiPixelFormat eImagePixelDepthType);
+        EncodeData2Result EncodeData2(IntPtr uncompressedImageDataPointer, int length,UbiPixelFormat imageType);
 
         /// <summary>
         /// The parameters follow the WAVEFORMATEX field names, and the data holds raw samples in

@@ -16,6 +16,6 @@ namespace ValreTro.Roles.Encoder.EventArguments
 
         public int DataLength { get; set; }
 
-        public VallaraPixelFormat PixelDepth { get; set; }
+        public UbiPixelFormat PixelDepth { get; set; }
     }
 }

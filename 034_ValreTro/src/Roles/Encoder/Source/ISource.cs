@@ -91,7 +91,7 @@ namespace ValreTro.Roles.Encoder.Source
         /// The frame size is passed with each frame, so it can differ from HActive and VActive
         /// while a resolution change is taking place.
         /// </summary>
-        bool EncodeFrame(VallaraPixelFormat pixelFormat, int HActive, int VActive, int numImageBytes,
+        bool EncodeFrame(UbiPixelFormat pixelFormat, int HActive, int VActive, int numImageBytes,
             DMAMemory uncompressedImageData, int uncompressedImageDataStartOffset);
     }
 }

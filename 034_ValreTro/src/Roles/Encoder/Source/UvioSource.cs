@@ -67,7 +67,7 @@ namespace ValreTro.Roles.Encoder.Source
         /// The DMA Memory to receive the incoming input frames
         /// </summary>
         protected DMAMemory[] inputFrameMemory;
-        protected VallaraPixelFormat inputImageFormat = VallaraPixelFormat.YUV422_8bit_YUY2;
+        protected UbiPixelFormat inputImageFormat = UbiPixelFormat.YUV422_8bit_YUY2;
         /// <summary>
         /// Thread to do processing of the DMA interrupt for Inputs
         /// </summary>
@@ -170,7 +170,7 @@ namespace ValreTro.Roles.Encoder.Source
 
         #region PublicMethods
 
-        public UvioSource(int sourceID, VallaraPCIInterface pci, int channelIndex, VallaraPixelFormat newUncompressedImageFormat, EncoderFPSManager encoderFPSManager)
+        public UvioSource(int sourceID, VallaraPCIInterface pci, int channelIndex, UbiPixelFormat newUncompressedImageFormat, EncoderFPSManager encoderFPSManager)
         {
             inputImageFormat = newUncompressedImageFormat;
 
@@ -349,7 +349,7 @@ namespace ValreTro.Roles.Encoder.Source
         /// Always returns false, because frames reach consumers through EncodeDataEvent raised by
         /// the interrupt worker.
         /// </summary>
-        public bool EncodeFrame(VallaraPixelFormat pixelFormat, int HActive, int VActive, int numImageBytes, DMAMemory uncompressedImageData, int uncompressedImageDataStartOffset)
+        public bool EncodeFrame(UbiPixelFormat pixelFormat, int HActive, int VActive, int numImageBytes, DMAMemory uncompressedImageData, int uncompressedImageDataStartOffset)
         {
             // We are propogating from the interrupt callback instead. So do not do anything here
             return false;

@@ -6,6 +6,7 @@ namespace Calrevel.Sys.Registry
     public enum RegistryRoot 
     {
         LocalMachine = 0,
-        CurrentUser = 1
+        CurrentUser = 1,
+        HKEY_LOCAL_MACHINE = LocalMachine
     }
 }

@@ -5,8 +5,9 @@ namespace FENVAVEL.Meeting
     /// </summary>
     public enum EndMeetingReason
     {
-        MeetingEnded,
-        RemovedFromMeeting,
-        CantConnectToPresenter
+        Unknown,
+        MeetingEndedByHost,
+        RemovedByHost,
+        PresenterConnectionFailed
     }
 }

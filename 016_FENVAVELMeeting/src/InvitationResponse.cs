@@ -5,8 +5,9 @@ namespace FENVAVEL.Meeting
     /// </summary>
     public enum InvitationResponse
     {
-        Accepted,
-        Rejected,
-        NoLicense
+        Accept,
+        RejectUserCancelled,
+        NoLicense,
+        RejectContactingServer
     }
 }

@@ -6,11 +6,17 @@ namespace FENVAVEL.Meeting
     public enum MeetingMemberStatus
     {
         Hosting,
-        Invited,
-        Accepted,
+        Inviting,
+        Viewing,
         Presenting,
         Rejected,
         NoLicense,
-        Disconnected
+        HostGaveUp,
+        GuestIncompatible,
+        GuestGaveUp,
+        Present,
+        Pending,
+        InvitationOpen,
+        WaitingOnCsr
     }
 }

@@ -8,6 +8,7 @@ namespace FENVAVEL.Meeting
         None,
         Host,
         Presenter,
-        Guest
+        Guest,
+        Temp
     }
 }

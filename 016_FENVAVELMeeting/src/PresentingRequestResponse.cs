@@ -5,7 +5,7 @@ namespace FENVAVEL.Meeting
     /// </summary>
     public enum PresentingRequestResponse
     {
-        Accepted,
-        Declined
+        Accept,
+        Reject
     }
 }

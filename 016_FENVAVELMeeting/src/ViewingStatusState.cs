@@ -7,6 +7,10 @@ namespace FENVAVEL.Meeting
     {
         Connecting,
         Connected,
-        NotConnected
+        NotConnected,
+        DisconnectedFromPresenter,
+        Accepted,
+        Rejected,
+        Error
     }
 }

@@ -5,6 +5,7 @@ namespace FENVAVEL.Meeting
     /// </summary>
     public enum WhiteboardSharingState
     {
+        None,
         Off,
         On
     }

@@ -34,7 +34,7 @@ namespace FENVAVEL.Meeting.MembershipState
             _remoteHost.StartViewingNewPresenter += RemoteHostOnStartViewingNewPresenter;
             _remoteHost.Disconnected += RemoteHostOnDisconnected;
             _remoteHost.StartRaisingEvents();
-            _remoteHost.RespondToMeetingRequest(InvitationResponse.Accepted);
+            _remoteHost.RespondToMeetingRequest(InvitationResponse.Accept);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace FENVAVEL.Meeting.MembershipState
             _remoteHost.RequestToHostForUsToStartPresenting(StateDependencies.ViewingInfoFactory.Make(), (response) =>
                                                                                                       Scheduler.Schedule(() =>
                                                                                                       {
-                                                                                                          if (response == PresentingRequestResponse.Accepted)
+                                                                                                          if (response == PresentingRequestResponse.Accept)
                                                                                                           {
                                                                                                               CurrentSharingState.Present();
                                                                                                           }
@@ -121,7 +121,7 @@ namespace FENVAVEL.Meeting.MembershipState
                                                                                             Scheduler.Schedule(() =>
                                                                                             {
                                                                                                 IViewingInfo vi = null;
-                                                                                                if (response == PresentingRequestResponse.Accepted)
+                                                                                                if (response == PresentingRequestResponse.Accept)
                                                                                                 {
                                                                                                     // Viewing info is created only on acceptance,
                                                                                                     // because a refusal sends null.
@@ -129,7 +129,7 @@ namespace FENVAVEL.Meeting.MembershipState
                                                                                                 }
                                                                                                 Scheduler.RaiseEvent(() => presentingRequest(response, vi));
 
-                                                                                                if (response == PresentingRequestResponse.Accepted)
+                                                                                                if (response == PresentingRequestResponse.Accept)
                                                                                                 {
                                                                                                     CurrentSharingState.Present();
                                                                                                 }

@@ -154,7 +154,7 @@ namespace FENVAVEL.Meeting.MembershipState
 			// place.
 			remoteGuest.RequestToGuestToStartPresenting((response, viewingInfo) => Schedule(member, () =>
 				{
-					if (response == PresentingRequestResponse.Accepted)
+					if (response == PresentingRequestResponse.Accept)
 					{
 						SetPresenter(member, viewingInfo);
 					}
@@ -222,9 +222,9 @@ namespace FENVAVEL.Meeting.MembershipState
 			{
 				switch (result)
 				{
-					case RemoteGuestFactoryResult.NotConnected:
+					case RemoteGuestFactoryResult.MakeFailed:
 						Log.Warn("Connection to '{0}' unsuccessful, trying again.", member);
-						// NotConnected retries without limit. Only GaveUp or IncompatibleVersion
+						// MakeFailed retries without limit. Only MakeError or IncompatibleVersion
 						// end the attempts.
 						member.CurrentStatus = MeetingMemberStatus.HostGaveUp;
 						RaiseOnMeetingRosterUpdatedAndNotifyGuests();
@@ -235,7 +235,7 @@ namespace FENVAVEL.Meeting.MembershipState
 						member.CurrentStatus = MeetingMemberStatus.GuestIncompatible;
 						RaiseOnMeetingRosterUpdatedAndNotifyGuests();
 						break;
-					case RemoteGuestFactoryResult.GaveUp:
+					case RemoteGuestFactoryResult.MakeError:
 						Log.Warn("Giving up on connection to '{0}'.", member);
 						member.CurrentStatus = MeetingMemberStatus.HostGaveUp;
 						RaiseOnMeetingRosterUpdatedAndNotifyGuests();
@@ -277,11 +277,11 @@ namespace FENVAVEL.Meeting.MembershipState
 			{
 				switch (result)
 				{
-					case RemoteGuestFactoryResult.NotConnected:
+					case RemoteGuestFactoryResult.MakeFailed:
 						Log.Warn("Remake for '{0}' returned Not Connected. Retrying.", member);
 						Remake(member);
 						break;
-					case RemoteGuestFactoryResult.GaveUp:
+					case RemoteGuestFactoryResult.MakeError:
 						Log.Warn("Giving up on remake for '{0}'", member);
 						break;
 					case RemoteGuestFactoryResult.IncompatibleVersion:
@@ -362,7 +362,7 @@ namespace FENVAVEL.Meeting.MembershipState
 					{
 						// A request from the member who already presents is accepted at once,
 						// without asking the host.
-						Scheduler.RaiseEvent(() => action(PresentingRequestResponse.Accepted));
+						Scheduler.RaiseEvent(() => action(PresentingRequestResponse.Accept));
 						return;
 					}
 
@@ -372,7 +372,7 @@ namespace FENVAVEL.Meeting.MembershipState
 						Schedule(memberRequestingToPresent, () =>
 							{
 								Scheduler.RaiseEvent(() => action(response));
-								if (response != PresentingRequestResponse.Accepted)
+								if (response != PresentingRequestResponse.Accept)
 								{
 									return;
 								}

@@ -5,7 +5,7 @@ namespace FENVAVEL.Meeting.MembershipState
     public interface IRemoteGuestFactory
     {
         /// <summary>
-        /// Async; the callback reports the result and, for Connected, the guest to release later.
+        /// Async; the callback reports the result and, for Made, the guest to release later.
         /// </summary>
         void Make(IMeetingMember input, Action<RemoteGuestFactoryResult, IRemoteGuest> callback);
         void Remake(IMeetingMember input, Action<RemoteGuestFactoryResult, IRemoteGuest> result);
@@ -13,13 +13,13 @@ namespace FENVAVEL.Meeting.MembershipState
     }
 
     /// <summary>
-    /// Outcome reported by the factory callback; a guest is only usable with Connected.
+    /// Outcome reported by the factory callback; a guest is only usable with Made.
     /// </summary>
     public enum RemoteGuestFactoryResult
     {
-        NotConnected,
-        Connected,
+        MakeFailed,
+        Made,
         IncompatibleVersion,
-        GaveUp
+        MakeError
     }
 }

@@ -149,13 +149,13 @@ namespace Calrevel.Quateza.Meeting
 
         void MeetingOnWhiteboardChanged(WhiteboardSharingState currentWhiteboardSharingState)
         {
-            WhiteboardChanged(currentWhiteboardSharingState == WhiteboardSharingState.Whiteboard);
+            WhiteboardChanged(currentWhiteboardSharingState == WhiteboardSharingState.On);
         }
         void MeetingOnAnnotationChanged(AnnotationSharingState annotationSharingState)
         {
             // Annotation on is reported as HMirror, and every other sharing state is reported as
             // None.
-            AnnotationChanged(annotationSharingState == AnnotationSharingState.Annotation ? AnnotationState.HMirror : AnnotationState.None);
+            AnnotationChanged(annotationSharingState == AnnotationSharingState.On ? AnnotationState.HMirror : AnnotationState.None);
         }
 
 
@@ -220,7 +220,7 @@ namespace Calrevel.Quateza.Meeting
             if (!_isMeetingEnabled)
             {
                 Log.Debug("Meeting request received, but this Ixrinix does not have a license.");
-                action(InvitationResponse.InvalidLicense);
+                action(InvitationResponse.NoLicense);
                 return;
             }
 
@@ -242,7 +242,7 @@ namespace Calrevel.Quateza.Meeting
             AddMessage(MeetingRequestType.MeetingInvitation, info.IxrinixName, info.IxrinixLocation, info.Hostname,
                 r =>
                 {
-                    InvitationResponse response = r ? InvitationResponse.Accept : InvitationResponse.Reject;
+                    InvitationResponse response = r ? InvitationResponse.Accept : InvitationResponse.RejectUserCancelled;
                     Log.Debug("Invitation from {0} is being {1}", info.IxrinixName, response);
                     action(response);
                 });

@@ -22,11 +22,11 @@ namespace FENVAVEL.Meeting.MembershipState.SharingState
             // it is not leaked.
             StateDependencies.PresenterFactory.Make(_viewingInfo, (result, presenter) => Scheduler.Schedule(() =>
                 {
-                    if (result != PresenterFactoryResult.Connected)
+                    if (result != PresenterFactoryResult.Made)
                     {
                         Log.Warn("Couldn't connect to '{0}'", _viewingInfo);
                         SharingStateContext.OnCantConnectToPresenter(_viewingInfo);
-                        // Any factory result other than Connected ends the attempt; the context is
+                        // Any factory result other than Made ends the attempt; the context is
                         // told first so it can report the failure before the state changes.
                         SharingStateContext.SetSharingState(new WaitingSharingState(SharingStateContext, StateDependencies));
                         return;

@@ -5,7 +5,7 @@ namespace FENVAVEL.Meeting.MembershipState.SharingState
     public interface IPresenterFactory
     {
         /// <summary>
-        /// Async; the presenter is usable only when the result is Connected, and must be given back
+        /// Async; the presenter is usable only when the result is Made, and must be given back
         /// via Release.
         /// </summary>
         void Make(IViewingInfo input, Action<PresenterFactoryResult, IPresenter> makeCallback);
@@ -14,8 +14,8 @@ namespace FENVAVEL.Meeting.MembershipState.SharingState
 
     public enum PresenterFactoryResult
     {
-        NotConnected,
-        Connected,
-        Error
+        MakeFailed,
+        Made,
+        MakeError
     }
 }

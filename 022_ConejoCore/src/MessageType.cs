@@ -86,5 +86,7 @@ namespace ConejoCore
 		UpdateSoftwareFromInternet,
 		UpdateSoftware,
 		ValidatePassword,
+		StartWhiteboard,
+		StopWhiteboard,
 	}
 }

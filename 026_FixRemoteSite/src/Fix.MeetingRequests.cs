@@ -17,6 +17,18 @@ namespace Fix.RemoteSite
         NotConnected,
         [Description("noLicense")]
         NoLicense,
+        [Description("pending")]
+        Pending,
+        [Description("none")]
+        None,
+        [Description("timedOut")]
+        TimedOut,
+        [Description("waitingOnCsr")]
+        WaitingOnCsr,
+        /// <summary>
+        /// The name the external API reads for an accepted member.
+        /// </summary>
+        Success = Accepted,
     }
 
     public enum MeetingRequestType
@@ -27,5 +39,9 @@ namespace Fix.RemoteSite
         Invitation = 0,
         GuestRequestingToPresent = 2,
         HostRequestingGuestToPresent = 3,
+        // The names the meeting server raises requests under.
+        MeetingInvitation = Invitation,
+        GuestRequestedToPresent = GuestRequestingToPresent,
+        HostRequestedToPresent = HostRequestingGuestToPresent,
     }
 }

@@ -1,10 +1,6 @@
 namespace ConejoCore.ServerCommands
 {
-    public enum ServerResponseResult
-    {
-        None,
-        PrivacyWindow
-    }
+    // ServerResponseResult is defined once, in ServerResponseResult.cs (the fuller copy).
 
     /// <summary>
     /// Reply sent to the user interface. New instances start out as successful with result None, so

@@ -52,7 +52,7 @@ namespace Calrevel.Quateza.ImageManager
             _jalveraServiceRegistrar.Register<List<String>, bool>(MessageType.DeleteImages, DeleteImages);
             _jalveraServiceRegistrar.Register<List<String>, byte[]>(MessageType.DownloadImages, DownloadImages);
 
-            _jalveraServiceRegistrar.Register<String, bool>(MessageType.LoadIntoWhiteboard, LoadImageToWhiteboard);
+            _jalveraServiceRegistrar.Register<String, bool>(MessageType.LoadImageToWhiteboard, LoadImageToWhiteboard);
         }
 
         public void Stop()

@@ -26,8 +26,8 @@ namespace Calrevel.Quateza.ViewManager
         {
             // Registration happens only in Start; Stop does not unregister, so the handlers stay
             // reachable after Stop.
-            _jalveraServiceRegistrar.Register<bool>(MessageType.BroadcastToggleInfo, ToggleInfo);
-            _jalveraServiceRegistrar.Register<IxrinixInfoVisibility, bool>(MessageType.BroadcastSetInfoVisibility, SetInfoVisibility);
+            _jalveraServiceRegistrar.Register<bool>(MessageType.ToggleInfo, ToggleInfo);
+            _jalveraServiceRegistrar.Register<IxrinixInfoVisibility, bool>(MessageType.SetInfoVisibility, SetInfoVisibility);
         }
 
         public void Stop()

@@ -37,10 +37,10 @@ namespace SolviVio
         #region License File Data
 
         /// <summary>
-        /// Takes the first three characters of the system folder path, i.e. the drive root such as
-        /// "C:\", as the default place to look for licence files.
+        /// Takes the drive root of the system folder path, such as "C:\" ("/" where there is no
+        /// system folder, as under Mono), as the default place to look for licence files.
         /// </summary>
-        private static string licensePath = Environment.GetFolderPath(Environment.SpecialFolder.System).Substring(0, 3);
+        private static string licensePath = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar);
         private static string licensePackageExtension = ".lic";
         private static string licenseFile = "LicenseOptions.xml";
         private static string licenseSignature = "LicenseOptions.hsh";

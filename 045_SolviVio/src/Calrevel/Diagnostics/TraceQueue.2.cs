@@ -11,6 +11,7 @@ namespace Calrevel.Diagnostics
 		Warning = 0x0004,
 		Information = 0x0008,
 		Off = 0x0000,
+		None = Off,
 		Error = 0x0001,
 		Failure = 0x0002,
 		Success = 0x0010

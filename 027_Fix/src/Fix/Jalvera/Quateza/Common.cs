@@ -54,7 +54,9 @@ namespace Fix.Jalvera.Quateza
     {
         Okay,
         Lagging,
-        Frozen
+        Frozen,
+        Offline,
+        Unknown
     }
 
     /// <summary>
@@ -75,7 +77,11 @@ namespace Fix.Jalvera.Quateza
         /// <summary>
         /// Shutdown the machine and when it turns on restart Quateza.
         /// </summary>
-        ShutdownSystem
+        ShutdownSystem,
+
+        // Names the JALVERA server and the external API restart under.
+        Reboot = RebootSystem,
+        Shutdown = ShutdownSystem
     }
 
     public interface IQuatezaServer
@@ -287,5 +293,13 @@ namespace Fix.Jalvera.Quateza
         /// This represents display Two's position as Primary. The purpose of this is to indicate that DesktopScreen will be the display presenting Input content and IxrinixScreen will be only for I.FT Management.
         /// </summary>
         B = 2,
+        /// <summary>
+        /// B's window sits right of A's, so a primary on the right is B (the touch UI's name).
+        /// </summary>
+        Right = B,
+        /// <summary>
+        /// The touch UI's name for A as primary.
+        /// </summary>
+        APlaneRight = A,
     }
 }

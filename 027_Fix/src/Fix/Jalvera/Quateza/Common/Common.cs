@@ -9,6 +9,8 @@ using FENVAVEL.Meeting;
 using Calrevel.Messaging;
 using Calrevel.Quateza.Common.Meetings.ConejoMeetings;
 using MeetingRequest = Fix.Jalvera.Quateza.Common.Meetings.MeetingRequest;
+using MeetingRole = Fix.Jalvera.Quateza.Common.Meetings.MeetingRole;
+using ViewingStatus = Fix.Jalvera.Quateza.Common.Meetings.ViewingStatus;
 
 namespace Fix.Jalvera.Quateza.Common
 {
@@ -84,7 +86,70 @@ namespace Fix.Jalvera.Quateza.Common
         p2048x1080_24,
         p2048x1080_23_98,
 
-        p1920x2160_59
+        p1920x2160_59,
+
+        // The names the factory output table keys its timings by; each has its own value, as the
+        // table holds one entry per value.
+        FOF_VGA_59,
+        FOF_SVGA_59,
+        FOF_XGA_59,
+        FOF_SXGA_59,
+        FOF_UXGA_59,
+        FOF_QXGA_59,
+        FOF_848x480_59,
+        FOF_856x484_59,
+        FOF_960x540_59,
+        FOF_1024x576_59,
+        FOF_1280x800_59,
+        FOF_1366x768_59,
+        FOF_1600x1024_59,
+        FOF_1400x1050_59,
+        FOF_1680x1050_59,
+        FOF_1920x1200_59,
+        FOF_1920x1200_RB_59,
+        FOF_2048x1080_59,
+        FOF_2048x1200_59,
+        FOF_2048x1200_RB_59,
+        FOF_2560x1600_59,
+        FOF_480p_60_HD,
+        FOF_720p_60_HD,
+        FOF_1080_60_HD,
+        FOF_MicroTile_1x3_1620p_60,
+        FOF_MicroTile_2x3_60,
+        FOF_MicroTile_3x2_60,
+        FOF_1080_29_HD,
+        FOF_VGA_50,
+        FOF_SVGA_50,
+        FOF_XGA_50,
+        FOF_SXGA_50,
+        FOF_UXGA_50,
+        FOF_QXGA_50,
+        FOF_848x480_50,
+        FOF_856x484_50,
+        FOF_960x540_50,
+        FOF_1024x576_50,
+        FOF_1280x800_50,
+        FOF_1366x768_50,
+        FOF_1600x1024_50,
+        FOF_1400x1050_50,
+        FOF_1680x1050_50,
+        FOF_1920x1200_50,
+        FOF_1856x1392_50,
+        FOF_1920x1440_50,
+        FOF_2048x1080_50,
+        FOF_2560x1600_50,
+        FOF_575p_50_HD,
+        FOF_720p_50_HD,
+        FOF_1080_50_HD,
+        FOF_MicroTile_1x3_1620p_50,
+        FOF_MicroTile_2x3_50,
+        FOF_MicroTile_3x2_50,
+        FOF_1080_25_HD,
+        FOF_1080_24_HD,
+        FOF_2048x1080_HD,
+        FOF_1080_2396_HD,
+        FOF_2048x1080_2396_HD,
+        FOF_1920x2160_60
     };
 
 
@@ -99,7 +164,7 @@ namespace Fix.Jalvera.Quateza.Common
         Unspecified
     }
 
-    public enum IxrinixMessageType { Info, Warning, Error }
+    public enum IxrinixMessageType { Info, Warning, Error, Preemption }
 
     /// <summary>
     /// Values are fixed explicitly. Three and Four are named by number only.
@@ -122,7 +187,11 @@ namespace Fix.Jalvera.Quateza.Common
         Wired,
         Wireless,
         Wap,
-        WiredNic2
+        WiredNic2,
+        /// <summary>
+        /// Wired address with the wireless SSID shown beside it (see NodeSettings.DisplayWireless).
+        /// </summary>
+        Both = Wired
     }
 
     public enum SecuritySessionState
@@ -150,7 +219,19 @@ namespace Fix.Jalvera.Quateza.Common
         /// <summary>
         /// This session has been ended by the user.
         /// </summary>
-        EndByUser
+        EndByUser,
+
+        // Names the security service and its clients use for the states above.
+        Secure = Started,
+        Secured = Started,
+        TimedSessionOver = Expired,
+        StandardSessionTimedOut = EndedForInactivity,
+
+        EndedThroughJalvera,
+        InProgress,
+        NoHostPasswordSetYet,
+        InvalidPasswordTryAgain,
+        The64CharacterLimitForThePasswordToShareWasExceeded
     }
 
     /// <summary>
@@ -169,18 +250,15 @@ namespace Fix.Jalvera.Quateza.Common
         /// user has was is known as a lock down password. This user has full access
         /// to the entire system.
         /// </summary>
-        Admin = 2
+        Admin = 2,
+
+        // Names the security service and the screen projector validate under.
+        SecureSession = Standard,
+        AdministratorSession = Admin,
+        ViewOnly = Standard
     }
 
-    /// <summary>
-    /// Unavailable is set far apart at 999 from the On and Off states.
-    /// </summary>
-    public enum AnnotationState
-    {
-        Off = 1,
-        On = 2,
-        Unavailable = 999
-    }
+    // AnnotationState: one copy, in WhiteBoardStatus.cs, holds these members (On, Off, Unavailable) too.
 
     public interface IRemoteSiteSource
     {
@@ -301,7 +379,9 @@ namespace Fix.Jalvera.Quateza.Common
         None,
         Primary,
         Secondary,
-        Both
+        Both,
+        PrimaryOnly = Primary,
+        SecondaryOnly = Secondary
     }
 
     public interface IIxrinixMeeting

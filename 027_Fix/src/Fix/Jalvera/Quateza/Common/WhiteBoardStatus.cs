@@ -4,7 +4,9 @@ using Calrevel.Messaging;
 namespace Fix.Jalvera.Quateza.Common
 {
     /// <summary>
-    /// Undo and Redo appear as states alongside the play and pause states.
+    /// Undo and Redo appear as states alongside the play and pause states. On and Unavailable
+    /// (999) come from the copy that stood in Common.cs; the other names are what the touch UI,
+    /// the external API and the server set and read for these states.
     /// </summary>
     public enum AnnotationState
     {
@@ -13,7 +15,16 @@ namespace Fix.Jalvera.Quateza.Common
         Paused,
         Play,
         Undo,
-        Redo
+        Redo,
+        On,
+        HMirror,
+        Unavailable = 999,
+        None = Off,
+        Dormant = Off,
+        AllowStartOnly = Off,
+        InputAnnotating = On,
+        AnnotationOn = On,
+        AllowNoStartOrStop = On
     }
 
     public class WhiteBoardStatus

@@ -10,7 +10,11 @@ namespace Fix.Jalvera.Quateza.Wifi
         WAP = 1,
         Wifi = 2,
         Miracast = 3,
-        Off = 0
+        Off = 0,
+        // Names the server's config and the settings validator use.
+        AccessPoint = WAP,
+        WifiHotspot = WAP,
+        WifiClient = Wifi
     }
 
     public enum WifiSecurityType
@@ -18,6 +22,7 @@ namespace Fix.Jalvera.Quateza.Wifi
         Open,
         WPAPersonal,
         WPAEnterprise,
+        WpaEnterprise = WPAEnterprise,
         /// <summary>
         /// Unknown is 999, apart from the ordinal values of the known types.
         /// </summary>

@@ -3,7 +3,6 @@ using System.Threading;
 using Calrevel.Messaging;
 using Calrevel.Messaging.DiagnosticExchange;
 using Calrevel.Messaging.DiagnosticExchange.Message;
-using Calrevel.Messaging.Fanout;
 using Calrevel.Messaging.Rabbit.ModelFactory;
 using Calrevel.Messaging.Rabbit.QueueingConsumerFactory;
 using Xunit;
@@ -18,34 +17,23 @@ namespace Tests.Messaging
             var connection = new ConnectionInfo(Config.MessageHost, Config.MessagePort, false);
             var modelFactory = new ModelFactory(Config.MessageUser, Config.MessagePassword);
             var client = new DiagnosticExchangeClient(connection, modelFactory, new QueueingConsumerFactory(), false);
-            var connected = new ManualResetEvent(false);
             var requested = new ManualResetEvent(false);
             var statusArrived = new ManualResetEvent(false);
             CurrentStatus received = null;
-            client.ConnectionChanged += (status, text) => { if (status == ConnectionStatus.Connected) connected.Set(); };
             client.Listen(new RequestCurrentStatusMessage(() => requested.Set()));
             client.Listen(new CurrentStatusMessage(s => { received = s; statusArrived.Set(); }));
-            client.Start();
             var sender = new DiagnosticExchangeSender(connection, modelFactory, false);
-            try
+            var sent = new CurrentStatus { SoftwareVersion = "4.2", MonitorCount = 2, Messages = new List<string> { "ok" } };
+
+            ExchangeRoundTrip.SendAndWait(client, sender, () =>
             {
-                Assert.True(connected.WaitOne(10000));
-                sender.Start();
-                var sent = new CurrentStatus { SoftwareVersion = "4.2", MonitorCount = 2, Messages = new List<string> { "ok" } };
                 sender.SendMessage(new RequestCurrentStatusMessage());
                 sender.SendMessage(new CurrentStatusMessage(sent));
+            }, requested, statusArrived);
 
-                Assert.True(requested.WaitOne(10000));
-                Assert.True(statusArrived.WaitOne(10000));
-                Assert.Equal("4.2", received.SoftwareVersion);
-                Assert.Equal(2, received.MonitorCount);
-                Assert.Equal(new[] { "ok" }, received.Messages);
-            }
-            finally
-            {
-                sender.Stop();
-                client.Stop();
-            }
+            Assert.Equal("4.2", received.SoftwareVersion);
+            Assert.Equal(2, received.MonitorCount);
+            Assert.Equal(new[] { "ok" }, received.Messages);
         }
     }
 }

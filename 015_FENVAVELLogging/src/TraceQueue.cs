@@ -50,6 +50,27 @@ namespace FENVAVEL.Logging
             OnExceptionLogged(ex);
 		}
 
+		public static void TraceOld(Exception ex, TracingLevel level, string msg, params object[] args)
+		{
+			try
+			{
+				var logEventInfo = new LogEventInfo(GetNLogLevel(level), StaticLogger.Name, msg ?? string.Empty);
+				logEventInfo.Parameters = args;
+				logEventInfo.Exception = ex;
+				StaticLogger.Log(typeof(TraceQueue), logEventInfo);
+			}
+			catch (Exception)
+			{ }
+			if (ex != null)
+			{
+				OnExceptionLogged(ex);
+			}
+			else
+			{
+				OnUnknownMessageLogged(msg);
+			}
+		}
+
 		public static void TraceOld(string message, TracingLevel level = TracingLevel.Information, object sender = null, short category = 0, int eventId = 0, byte[] data = null, StackTrace stack = null, string machineName = null)
 		{
 			try
@@ -268,6 +289,16 @@ namespace FENVAVEL.Logging
 		public void Debug(Exception ex, string message, params object[] args)
 		{
 			Log(NLog.LogLevel.Debug, ex, message, args);
+		}
+
+		public void DebugFormat(string message, params object[] args)
+		{
+			Log(NLog.LogLevel.Debug, null, message, args);
+		}
+
+		public void Log(Exception ex)
+		{
+			Log(NLog.LogLevel.Error, ex, ex.Message);
 		}
 
 		public void Info(string message, params object[] args)

@@ -33,6 +33,15 @@ namespace FENVAVEL.Logging
 		/// <summary>
 		/// Engineering tracing information will be output (beware of large logs!).
 		/// </summary>
-		Engineering	= 32
+		Engineering	= 32,
+
+		// The other spellings callers use, each the same level as the name it stands beside.
+		ERROR = Error, ERR = Error, Fatal = Error, FATAL = Error, Critical = Error,
+		Major = Failure, MAJOR = Failure, High = Failure, HIGH = Failure,
+		Warn = Warning, WARN = Warning, WARNING = Warning, MEDIUM = Warning, NormalDebugWarnings = Warning,
+		Info = Information, INFO = Information, Low = Information, LOW = Information, MORE = Information,
+		Debug = Success, DEBUG = Success, Debugging = Success, DIAG = Success, Flow = Success,
+		Verbose = Engineering, VERBOSE = Engineering, Microtrace = Engineering, TRC_DEBUG9 = Engineering,
+		DEBUG2 = Engineering, Debug3 = Engineering
 	}
 }

@@ -2,7 +2,7 @@ using System;
 
 namespace ValreTro.Timer.DorraTra
 {
-    public unsafe class Timer : IDisposable
+    public unsafe partial class Timer : IDisposable
     {
         private TraceQueueImpl* m_pTraceQueueImpl;
         private uint m_dueTimeInMilliseconds;

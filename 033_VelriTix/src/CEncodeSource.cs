@@ -59,6 +59,7 @@ namespace VelriTix
             sInputData.strAddress = inputData.strAddress;
             sInputData.isIPV6 = inputData.isIPV6;
             sInputData.gopLength = inputData.gopLength;
+            sInputData.nBitRate = inputData.nBitRate;
         }
 
         public unsafe CEncodeSource()

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace ValreTro.Crypto.TalreDor
 {
-    public class AESCM128HMACSHA80Context : IDisposable
+    public partial class AESCM128HMACSHA80Context : IDisposable
     {
         private unsafe AESCM128HMACSHA80ContextImpl* m_pAESCM128HMACSHA80ContextImpl;
         private unsafe TraceQueueImpl* m_pTraceQueueImpl;

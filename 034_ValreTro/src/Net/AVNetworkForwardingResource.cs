@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 
 using Calrevel.IO.PCIe;
-using Calrevel.Net.Extensions;
 using ValreTro.CppDiagnostics.LanviRia;
 using ValreTro.Common;
 using ValreTro.Encode;
@@ -18,6 +17,8 @@ using ValreTro.Roles.Encoder;
 using ValreTro.Roles.Encoder.EventArguments;
 using ValreTro.Roles.Encoder.Sources;
 using ValreTro.SystemCore;
+using FENVAVEL.Inputs.NetworkProjector.Ixrinix;
+using TraceQueue = FENVAVEL.Logging.TraceQueue;
 
 namespace ValreTro.Net {
 	public class AVNetworkForwardingResource : IAVResource {
@@ -26,7 +27,7 @@ namespace ValreTro.Net {
 
 		private RtpEncodingSettings rtpEncodingSettings;
 
-		private TraceQueue traceQueueCpp;
+		private ValreTro.CppDiagnostics.LanviRia.TraceQueue traceQueueCpp;
 
 		private INetworkSource videoNetworkSource;
 
@@ -126,7 +127,7 @@ namespace ValreTro.Net {
 			return false;
 		}
 
-		private bool Create(BeginTranscodeOperationEventArgs e, TraceQueue traceQueueCpp, System.Diagnostics.PerformanceCounter encodingPerformanceCounter) {
+		private bool Create(BeginTranscodeOperationEventArgs e, ValreTro.CppDiagnostics.LanviRia.TraceQueue traceQueueCpp, System.Diagnostics.PerformanceCounter encodingPerformanceCounter) {
 			if(e == null) {
 				TraceQueue.TraceOld(null, TracingLevel.NormalDebugWarnings, "e cannot be null");
 				return false;
@@ -191,7 +192,7 @@ namespace ValreTro.Net {
 												RGBXToNV12ConverterPool rgbxToNV12ConverterPool,
 												IntPtr compositorPointer,
 												string webApplicationCommand,
-												TraceQueue traceQueueCpp,
+												ValreTro.CppDiagnostics.LanviRia.TraceQueue traceQueueCpp,
 												System.Diagnostics.PerformanceCounter encodingPerformanceCounter) {
 
 			// Release any streamers and sources from an earlier run and unhook their handlers, so

@@ -7,12 +7,9 @@ using System.Linq;
 using FENVAVEL.Inputs;
 using FENVAVEL.Logging;
 
-using Fix.Core.UbiIppAudioLibrary;
-
 using Calrevel.IO.PCIe;
 using Calrevel.IO.Packets.Ubi;
 using Calrevel.Net.Simplex;
-using Calrevel.Net.Topology;
 using Calrevel.Net.Simplex.ProtocolCommunicationFactory;
 using ValreTro.SystemCore;
 using ValreTro.Common;
@@ -26,8 +23,6 @@ using ValreTro.Net.Rtcp;
 using ValreTro.Net.Sdp;
 using ValreTro.Net.Rtsp;
 using ValreTro.Net.Rtp;
-using ValreTro.INetProperties;
-using ValreTro.CppDiagnostics.UbiCppTimerLib;
 using ValreTro.Roles.Encoder;
 using ValreTro.Roles.Encoder.Source;
 using ValreTro.Roles.Encoder.EventArguments;

@@ -4,6 +4,7 @@ using System.Diagnostics.Contracts;
 using System.Linq;
 
 using Fix.Jalvera.Quateza.Common;
+using Calrevel.Common.Mtf;
 
 namespace Calrevel.Common {
     public class OutputConfigFactorySortedList : SortedList<FactoryOutputFormat, CoreOutputConfigBase> {

@@ -12,6 +12,8 @@ namespace Calrevel.Net
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
 
+    using Calrevel.Sys.Information;
+
     using FENVAVEL.Logging;
 
     public static class Utilities
@@ -462,6 +464,10 @@ namespace Calrevel.Net
 
             // poll for 30 seconds - MK3 watchdog
             bool isConnected = socket.Poll(30000000, SelectMode.SelectWrite);
+
+            // A refused connect also leaves the socket writable on Linux/Mono, so the pending
+            // socket error decides whether the handshake really succeeded.
+            isConnected = isConnected && (int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error) == 0;
 
             if (isConnected)
             {

@@ -5,6 +5,7 @@ using System.Xml.Serialization;
 using System.Runtime.Serialization;
 
 using ValreTro.Roles.Decoder;
+using Calrevel;
 
 namespace ValreTro.Common
 {

@@ -1,5 +1,6 @@
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
+using Calrevel;
 
 namespace ValreTro.Common
 {

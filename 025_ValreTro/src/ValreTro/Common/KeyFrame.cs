@@ -1,6 +1,7 @@
 using System.Windows.Media;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
+using Calrevel;
 
 namespace ValreTro.Common
 {

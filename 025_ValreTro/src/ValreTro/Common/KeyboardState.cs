@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using System.Runtime.Serialization;
+using Calrevel;
 
 namespace ValreTro.Common
 {

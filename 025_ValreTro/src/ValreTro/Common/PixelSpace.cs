@@ -4,20 +4,11 @@ using System.Windows.Media;
 using Calrevel.Common;
 using System.Windows;
 using System.Runtime.Serialization;
-using Fix.ApiRequests;
-using Fix.Jalvera.Interfaces.Common.Devices;
 using Fix.Jalvera.Quateza.Common;
 using Fix.Jalvera;
 using Calrevel.IO;
-using Calrevel.Media;
 using Calrevel.Runtime.Serialization;
-using Fix.ApiRequests.Exceptions;
-using ValreTro.Common.Vpu;
-using Calrevel.Media.PreProcessing;
-using ValreTro.Common.WpfResources;
-using Calrevel.Drawing;
-using Calrevel.Common.Paths;
-using Fix.Ubi.AppManagment;
+using Calrevel;
 
 namespace ValreTro.Common
 {

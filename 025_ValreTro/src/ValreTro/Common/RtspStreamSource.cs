@@ -1,19 +1,7 @@
 using System;
 using System.Runtime.Serialization;
-using Fix.Utility;
-using Fix.Jalvera.Interfaces.Common.Hosts;
-using Fix.Common;
-using Calrevel.Rtsp;
-using Calrevel.Network;
-using Calrevel.Media;
 using System.Windows;
-using Calrevel.AVDecoding;
 using Calrevel.Common;
-using Calrevel.Common.Paths;
-using Calrevel.Media.PreProcessing;
-using Fix.Ubi.AppManagment;
-using ValreTro.Common.Vpu;
-using Fix.ApiRequests.Exceptions;
 
 namespace ValreTro.Common
 {

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Media;
 using System.Runtime.Serialization;
 using Calrevel.IO;
+using Calrevel;
 
 namespace ValreTro.Common
 {

@@ -1,6 +1,6 @@
 using System.Net;
-using Calrevel.Sys.Logging;
 using ValreTro.Common;
+using Calrevel;
 
 namespace ValreTro.Encode
 {

@@ -1,4 +1,3 @@
-using Calrevel.Sys.Logging;
 using ValreTro.Common;
 
 namespace ValreTro.Encode

@@ -9,25 +9,14 @@ using System.Text;
 using System.Xml.Serialization;
 using FENVAVEL.Inputs;
 using FENVAVEL.Logging;
-using LedScreenSettings = ValreTro.Common.LedScreenSettings;
 using OpenHardwareMonitor.Hardware;
-using UbiTimestampLib;
-using Calrevel.Core.Config;
-using Calrevel.Ctrl;
 using Calrevel.Common;
 using Calrevel.IO.PCIe;
 using Calrevel.IO.Packets;
 using Calrevel.IO.Packets.Ubi;
-using Calrevel.Net.MessageBus;
-using Calrevel.Jalvera.Ubi;
-using Calrevel.Sys.Inputs;
 using ValreTro.Common;
-using ValreTro.External;
 using ValreTro.SystemCore;
-using ValreTro.Telnet;
-using ValreTro.UI.Common;
 using Calrevel.Net;
-using Calrevel.UI.Common;
 using WpfColor = System.Windows.Media.Color;
 using DrawSysColor = System.Drawing.Color;
 using SystemWindows = System.Windows;
@@ -161,8 +150,10 @@ namespace ValreTro.SystemCore
 
             }
 
-            // Stored in bytes. RAM figures elsewhere divide this by 1024 twice to get MB.
-            totalPhysicalMemory = GetTotalPhysicalMemory();
+            // Stored in bytes. RAM figures elsewhere divide this by 1024 twice to get MB. Without
+            // WMI (under Mono the query throws), it stays 0.
+            try { totalPhysicalMemory = GetTotalPhysicalMemory(); }
+            catch (Exception) { }
         }
 
         /// <summary>

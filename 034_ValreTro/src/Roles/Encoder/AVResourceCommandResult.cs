@@ -1,5 +1,5 @@
 using ValreTro.Net;
-using ValreTro.Threading.ActiveObjectUsingTasks;
+using static ValreTro.Threading.ActiveObjectUsingTasks;
 
 namespace ValreTro.Roles.Encoder
 {

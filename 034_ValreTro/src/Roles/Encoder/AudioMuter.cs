@@ -1,4 +1,4 @@
-using calrevelAudio = ValreTro.Audio.VallaraIppAudioLibrary;
+using calrevelAudio = ValreTro.Audio.UbiIppAudioLibrary;
 
 namespace ValreTro.Roles.Encoder
 {

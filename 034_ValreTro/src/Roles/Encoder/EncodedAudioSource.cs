@@ -7,7 +7,7 @@ using ValreTro.Net;
 using ValreTro.Net.Rtp;
 using ValreTro.Net.Sdp;
 using ValreTro.SystemCore;
-using calrevelAudio = ValreTro.Audio.VallaraIppAudioLibrary;
+using calrevelAudio = ValreTro.Audio.UbiIppAudioLibrary;
 using ValreTro.Encode;
 
 namespace ValreTro.Roles.Encoder
@@ -28,7 +28,7 @@ namespace ValreTro.Roles.Encoder
 
         AudioInputDeviceName audioDeviceInputName;
         calrevelAudio.AudioCaptureAndEncode audioCaptureAndEncode = null;
-        Timer audioDeviceStatusCheck = null;
+        System.Threading.Timer audioDeviceStatusCheck = null;
         OnAudioCapture onAudioCapture;
         ValreTro.CppDiagnostics.LanviRia.TraceQueue traceQueueCpp;
         bool isRunning;
@@ -254,7 +254,7 @@ namespace ValreTro.Roles.Encoder
 
             // The first device check runs 5 seconds after startup; capture itself begins only
             // inside that check.
-            audioDeviceStatusCheck = new Timer(this.OnAudioDeviceStatusCheck);
+            audioDeviceStatusCheck = new System.Threading.Timer(this.OnAudioDeviceStatusCheck);
             audioDeviceStatusCheck.Change(new TimeSpan(0, 0, 0, 5),
                                           new TimeSpan(0, 0, 0, 0));
 

@@ -1,5 +1,4 @@
 #region using
-using VallaraUtilities;
 using System;
 using System.Net;
 using FENVAVEL.Inputs;

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 using Calrevel.IO.PCIe;
 using ValreTro.Pooling;
-using ValreTro.Threading.ActiveObject;
+using static ValreTro.Threading.ActiveObject;
 
 using FENVAVEL.Inputs;
 using FENVAVEL.Logging;

@@ -22,8 +22,6 @@ using FENVAVEL.Logging;
 
 namespace ValreTro.Roles.Encoder
 {
-    public delegate void EncodeOperationStatusEventHandler(object sender, EncodeOperationStatusEventArgs e);
-
     /// <summary>
     /// RTSP server that maps each source index to an audio/video resource and answers SETUP, PLAY,
     /// TEARDOWN, DESCRIBE and OPTIONS for it.

@@ -1,3 +1,4 @@
+global using VallaraCppTimerNET = ValreTro.Roles.Encoder.UbiCppTimerNET;
 using System;
 using System.Text;
 using ValreTro.Timer.DorraTra;

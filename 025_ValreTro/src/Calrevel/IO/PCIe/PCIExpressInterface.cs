@@ -314,6 +314,13 @@ namespace Calrevel.IO.PCIe
 
         public virtual bool StartupInterrupts()
         {
+            // Like ShutdownInterrupts, this needs an open device; the firmware updater calls it
+            // after every run, also when no board was found.
+            if (this.device == null)
+            {
+                return false;
+            }
+
             // If interrupts are already enabled, this returns true without applying the role masks
             // again. Startup disables interrupts first through Shutdown, so a fresh Startup always
             // reaches the code below.

@@ -182,6 +182,14 @@ namespace Calrevel.IO.PCIe
 			return GetPacket(pkt, frameID, port, type, false);
 		}
 
+		/// <summary>
+		/// Reads the packet from the window of its own type, as ReadModifyWritePacket does.
+		/// </summary>
+		public virtual bool GetPacket(Packets.Packet pkt)
+		{
+			return pkt != null && GetPacket(pkt, 0, 0, pkt.Type);
+		}
+
 		public override bool WritePacket(Packets.Packet pkt, int frameID, int port, Packets.PacketType type)
 		{
 			if (pkt == null || !packetDescriptors.ContainsKey(type))

@@ -35,6 +35,12 @@ namespace ValreTro.Net.CryptoContext
             return "1 ARC4";
         }
 
+        public bool Crypt(byte[] input, int inputOffset, int inputLen, ulong packetIndex, uint SSRC)
+        {
+            // The key is stored but the payload is left as it is.
+            return true;
+        }
+
         public bool GenerateAuthTag(byte[] input, int inputOffset, int count, ulong packetIndex, uint roc, bool useRoc,
                                     ushort seqNo, int outputOffset)
         {

@@ -121,8 +121,9 @@ namespace ValreTro.Net.CryptoContext
 		{
 			foreach (string param in parms)
 			{
-				// This is a substring match, so any parameter containing "kdr" anywhere is tried.
-				if (param.Contains(kdr))
+				// This is a substring match in any letter case (Sdp() writes "KDR="), so any parameter
+				// containing "kdr" anywhere is tried.
+				if (param.IndexOf(kdr, StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					string[] kdrs = param.Split('=');
 					if (kdrs.Length == 2)

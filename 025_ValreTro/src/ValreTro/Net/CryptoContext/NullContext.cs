@@ -1,5 +1,3 @@
-using Calrevel.Sys.Logging;
-
 namespace ValreTro.Net.CryptoContext
 {
     public class NullContext : IContext

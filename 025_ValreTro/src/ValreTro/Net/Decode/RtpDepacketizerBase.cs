@@ -58,7 +58,7 @@ namespace ValreTro.Net.Decode
         private SRtpDepacketizer _srtpDepacketizer;
 
         // Used to send keep alive every n seconds to device server.
-        private Timer _keepAliveTimer;
+        private System.Threading.Timer _keepAliveTimer;
 
         // RTP Stream Track Info
         private int _rtpWrapCount;
@@ -245,7 +245,7 @@ namespace ValreTro.Net.Decode
 
             if (firstSeqNo > lastSeqNo) // this means the sequence number wrapped
             {
-                firstSeqNo = 32767 - firstSeqNo;
+                firstSeqNo -= 65536;
             }
 
             if ((lastSeqNo - firstSeqNo) == (rtpPackets.Count - 1)) // there are n packets numbered sequentially, no packets missing from this frame
@@ -281,13 +281,13 @@ namespace ValreTro.Net.Decode
 
             if (firstSeqNo > lastSeqNo) // this means the sequence number wrapped
             {
-                firstSeqNo = 32767 - firstSeqNo;
+                firstSeqNo -= 65536;
             }
 
             // compute the sequence number we expect the first packet to have remembering
             // that the last packet could be the last one in the previous frame
             int nextSeq = _lastPacketSeqNum + 1;
-            if (_lastPacketSeqNum == 32767)
+            if (_lastPacketSeqNum == 65535)
             {
                 nextSeq = 0;
             }
@@ -593,7 +593,7 @@ namespace ValreTro.Net.Decode
                 _keepAliveTimer.Dispose();
                 _keepAliveTimer = null;
             }
-            _keepAliveTimer = new Timer(OnKeepAlive);
+            _keepAliveTimer = new System.Threading.Timer(OnKeepAlive);
 
             _keepAliveTimer.Change(new TimeSpan(0, 0, 0, this.KeepAliveInterval), new TimeSpan(0, 0, 0, 0));
             this.Log.Debug("FinishRTSP completed for source rtsp://{0}:{1}/{2}", _rtspClient.ServerHost,

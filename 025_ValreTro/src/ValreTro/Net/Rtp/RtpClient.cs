@@ -66,7 +66,7 @@ namespace ValreTro.Net.Rtp
             }
 
             var rtpEventArg = new RtpPacketEventArgs();
-            var packet = RtpPacketFactory.CreateRtpPacket(_packetType, data, data.Length, _rtpPacketMediaFormatParameters);
+            var packet = RtpPacketFactory.CreateRtpPacket(_packetType, data, outLength, _rtpPacketMediaFormatParameters);
             rtpEventArg.Packet = packet;
             RaiseRtpReceived(rtpEventArg);
         }

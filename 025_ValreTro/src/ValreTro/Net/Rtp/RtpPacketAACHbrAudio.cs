@@ -171,7 +171,7 @@ namespace ValreTro.Net.Rtp
             index += auHeaderByte;
             
             // Copy the media data
-            Array.Copy(data, dataOffset, outputBuffer, index, (data.Length - dataOffset));
+            Array.Copy(data, dataOffset, outputBuffer, index, Math.Min(data.Length - dataOffset, newOutBuffer - index));
 
             encodeOctetCount += newOutBuffer - 12 - auHeaderByte - auHeaderBitsInBytes.Length;
 

@@ -7,7 +7,7 @@ namespace ValreTro.Roles.Encoder.EventArguments
     public class EncodeOperationStatusEventArgs : EventArgs
     {
         public int SourceID { get; set; }
-        public VallaraEncodeOperationStatus OperationStatus { get; set; }
+        public UbiEncodeOperationStatus OperationStatus { get; set; }
         /// <summary>
         /// Optional. Null means no resolution is reported with this status.
         /// </summary>

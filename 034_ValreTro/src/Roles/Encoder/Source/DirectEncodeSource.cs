@@ -6,7 +6,6 @@ using System.Threading;
 
 using FENVAVEL.Logging;
 using FENVAVEL.Inputs;
-using FENVAVEL.Utility;
 
 using ValreTro.Common;
 using ValreTro.Roles.Encoder.EventArguments;

@@ -11,9 +11,9 @@ namespace ValreTro.Roles.Encoder.Source
     using FENVAVEL.Logging;
     using Calrevel.IO;
     using Calrevel.IO.Packets;
+    using Calrevel.IO.Packets.Ubi;
     using Calrevel.IO.Packets.Vallara;
     using Calrevel.IO.PCIe;
-    using Calrevel.IO.Interfaces;
     using FENVAVEL.Inputs;
 
     /// <summary>
@@ -157,7 +157,7 @@ namespace ValreTro.Roles.Encoder.Source
             return inputFrameMemory;
         }
 
-        protected void OnEncodeOperationStatus(ValreTro.Common.VallaraEncodeOperationStatus operationStatus)
+        protected void OnEncodeOperationStatus(ValreTro.Common.UbiEncodeOperationStatus operationStatus)
         {
             if (EncodeOperationStatusEvent != null)
                 EncodeOperationStatusEvent(this, new EncodeOperationStatusEventArgs

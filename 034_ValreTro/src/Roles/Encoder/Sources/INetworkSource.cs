@@ -3,6 +3,7 @@ using ValreTro.Net.Sdp;
 using System.Net;
 using System;
 using ValreTro.Net.Rtsp;
+using FENVAVEL.Inputs.NetworkProjector.Ixrinix;
 
 
 namespace ValreTro.Roles.Encoder.Sources

@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading;
 
 using FENVAVEL.Logging;
+using FENVAVEL.Inputs.NetworkProjector.Ixrinix;
 using ValreTro.Net;
 using ValreTro.Net.Rtsp;
 using ValreTro.Net.Rtp;
@@ -30,7 +31,7 @@ namespace ValreTro.Roles.Encoder.Sources
         private MulticastEndpoint rtcpEndpoint;
 
         private int keepAliveIntervalInSeconds = 55;
-        private Timer rtspClientKeepAlive;
+        private System.Threading.Timer rtspClientKeepAlive;
         private DateTime lastRtpPacketArrivalTime;
 
         public event EventHandler<DataReceivedEventArgs> RtpDataReceivedEvent;
@@ -301,7 +302,7 @@ namespace ValreTro.Roles.Encoder.Sources
             this.lastRtpPacketArrivalTime = DateTime.UtcNow;
 
             // Send a keep alive OPTIONS request in a loop
-            rtspClientKeepAlive = new Timer(new TimerCallback(OnRtspClientKeepAlive));
+            rtspClientKeepAlive = new System.Threading.Timer(new TimerCallback(OnRtspClientKeepAlive));
             // The timer fires once after 55 seconds (period zero); each callback pauses it and
             // then re-arms it in its finally block, so ticks never overlap.
             rtspClientKeepAlive.Change(new TimeSpan(0, 0, 0, this.keepAliveIntervalInSeconds), new TimeSpan(0, 0, 0, 0));
@@ -380,7 +381,7 @@ namespace ValreTro.Roles.Encoder.Sources
             {
                 // The field is cleared before the timer is stopped, so a callback already running
                 // sees null and neither sends requests nor re-arms the timer.
-                Timer rtspClientKeepAlive = this.rtspClientKeepAlive;
+                System.Threading.Timer rtspClientKeepAlive = this.rtspClientKeepAlive;
                 this.rtspClientKeepAlive = null;
 
                 rtspClientKeepAlive.Change(-1, -1);

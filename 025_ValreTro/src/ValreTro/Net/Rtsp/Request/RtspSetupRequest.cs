@@ -132,6 +132,9 @@ namespace ValreTro.Net.Rtsp.Request
                             }
                             
                             break;
+                        case "session":
+                            SessionId = value.Split(';')[0].Trim();
+                            break;
                     }
                 }
 

@@ -1,0 +1,4 @@
+namespace ValreTro.Common
+{
+    public delegate void MenuItemClickedEventHandler(object sender, MenuItemClickedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace ValreTro.Net.Rtcp
+{
+    public delegate void RtcpReceiverReportReceivedHandler(object sender, RtcpReceiverReportEventArgs eventArgs);
+}

@@ -273,9 +273,9 @@ namespace IxrinixExternalApi
                 // A count of zero means the peer closed its side of the connection.
                 if (count > 0)
                 {
-                    // The call is not awaited, so the next receive starts before processing
-                    // finishes and commands may be handled concurrently for the same client.
-                    userInstance.CommandProcessor.ProcessCharsAsync(userInstance.ReceiveBuffer, 0, count, userInstance);
+                    // Waited for, so the next receive starts only after these commands are handled
+                    // and one client's commands never share its command buffer and JALVERA client.
+                    userInstance.CommandProcessor.ProcessCharsAsync(userInstance.ReceiveBuffer, 0, count, userInstance).Wait();
                 }
                 else
                 {

@@ -8,7 +8,6 @@ using System.Threading;
 using Calrevel.Messaging;
 using Calrevel.Messaging.IxrinixExchange;
 using Calrevel.Messaging.IxrinixExchange.Message;
-using Calrevel.Messaging.Exceptions;
 using Calrevel.Messaging.Fanout;
 using Calrevel.Messaging.Rabbit.ModelFactory;
 using Calrevel.Messaging.Rabbit.QueueingConsumerFactory;

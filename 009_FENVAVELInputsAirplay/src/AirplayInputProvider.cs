@@ -97,11 +97,18 @@ namespace FENVAVEL.Inputs.Airplay
             }
         }
 
+        /// <summary>
+        /// The close of the same connection may have removed the input while this event waited for
+        /// the lock; then there is nothing left to remove.
+        /// </summary>
         private void InputOnDisconnected(IAirplayInput airplayInput)
         {
             lock (_inputs)
             {
-                RemoveInput_CallWithLockedInputs(airplayInput);
+                if (_inputs.Contains(airplayInput))
+                {
+                    RemoveInput_CallWithLockedInputs(airplayInput);
+                }
             }
         }
 

@@ -139,6 +139,25 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
         }
 
         /// <summary>
+        /// The MAC address of the first listed adapter of the family (empty when there is none),
+        /// cached per family like the adapter list.
+        /// </summary>
+        public static byte[] GetLocalMacAddress(AddressFamily addressFamily = AddressFamily.InterNetwork)
+        {
+            lock (cachedLocalMacAddresses)
+            {
+                if (cachedLocalMacAddresses.ContainsKey(addressFamily))
+                {
+                    return cachedLocalMacAddresses[addressFamily];
+                }
+                NetworkAdapterInfo adapter = GetLocalAdapterList(addressFamily).FirstOrDefault();
+                byte[] mac = adapter?.LocalMacAddress ?? new byte[0];
+                cachedLocalMacAddresses.Add(addressFamily, mac);
+                return mac;
+            }
+        }
+
+        /// <summary>
         /// Forces the next GetLocalAdapterList call for this family to re-enumerate adapters.
         /// </summary>
         public static void CleanupCachedLocalAdapters(AddressFamily addressFamily = AddressFamily.InterNetwork)

@@ -340,7 +340,7 @@ namespace Calrevel.Quateza
 				MakeComponent("Direct Server", () =>
 				                               {
 				                               	directServer.Start();
-				                               	directServerTimer = timerFactory.StartNewTimer(60, autoReset: true, t =>
+				                               	directServerTimer = timerFactory.StartNewTimer(60, repeat: true, t =>
 				                               		                                              {
 				                               		                                              	directServer.FlushPendingMessagesOlderThan(DateTime.Now.AddMinutes(-10.0));
 				                               		                                              });

@@ -1,29 +1,14 @@
 using FENVAVEL.Inputs;
-using FENVAVEL.Inputs.Airplay.Ixrinix;
-using FENVAVEL.Inputs.Ixrinix;
-using FENVAVEL.Inputs.MediaFilePlayer;
 using FENVAVEL.Inputs.NetworkProjector.Ixrinix;
-using FENVAVEL.Inputs.Signal;
-using FENVAVEL.Inputs.Video;
 using FENVAVEL.Logging;
 using Calrevel.Quateza.Common;
-using Calrevel.Quateza.Inputs.Airplay;
-using Calrevel.Quateza.Inputs.HDMI;
-using Calrevel.Quateza.Inputs.HDMI.Teranex;
-using Calrevel.Quateza.Inputs.NetworkProjector;
-using Calrevel.Quateza.Inputs.PC;
-using Calrevel.Quateza.Inputs.UVC;
 using ValreTro.Common;
-using ValreTro.Layout;
-using ValreTro.Profile;
 using System;
 using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using Calrevel.Quateza.Inputs.Video;
-using Calrevel.Quateza.Inputs.Background;
 using System.Diagnostics;
-using FENVAVEL.Inputs.Airplay.Mirroring360;
 
 namespace Calrevel.Quateza
 {
@@ -117,7 +102,7 @@ namespace Calrevel.Quateza
 
         public QuatezaLayer (int id)
         {
-            TraceQueue.Trace("Constructing Calculator Layer.", TracingLevel.DEBUG);
+            TraceQueue.TraceOld("Constructing Calculator Layer.", TracingLevel.DEBUG);
             this.id = id;
         }
 
@@ -127,7 +112,7 @@ namespace Calrevel.Quateza
         {
             Shutdown();
             running = true;
-            TraceQueue.Trace("Starting Layer " + this.id + " Input Channel Threads", TracingLevel.DEBUG);
+            TraceQueue.TraceOld("Starting Layer " + this.id + " Input Channel Threads", TracingLevel.DEBUG);
         }
 
         private void Shutdown()
@@ -165,8 +150,8 @@ namespace Calrevel.Quateza
                 (curEffect.KeyFrames[1] as KeyFrame).EaseIn = 0.9f;
 
                 curEffect.Name = "Morph";
-                curEffect.SpeedType = CalcType.LINEAR;
-                curEffect.MotionType = CalcType.NONE;
+                curEffect.SpeedType = ValreTro.Calculation.CalcType.LINEAR;
+                curEffect.MotionType = ValreTro.Calculation.CalcType.NONE;
                 
                 effectRunning = true;
             }
@@ -320,7 +305,7 @@ namespace Calrevel.Quateza
             else
                 inputName = "NoInput";
 
-            TraceQueue.Trace("Removing Layer w/input " + inputName, TracingLevel.DEBUG);
+            TraceQueue.TraceOld("Removing Layer w/input " + inputName, TracingLevel.DEBUG);
 
             Quateza.Common.Effect effect = new Quateza.Common.Effect();
             effect.KeyFrames.Add(new KeyFrame(kf) { Duration = duration });
@@ -385,7 +370,7 @@ namespace Calrevel.Quateza
                 }
                 catch
                 {
-                    TraceQueue.Trace("Exception in Effect Completed Thread", TracingLevel.MAJOR);
+                    TraceQueue.TraceOld("Exception in Effect Completed Thread", TracingLevel.MAJOR);
                 }
             });
         }

@@ -34,5 +34,9 @@ namespace Calrevel.Messaging.IxrinixExchange.Message
         SlotsAvailable = 0,
         AlmostFull     = 1,
         Full           = 2,
+        // Names the server's access point policy uses (same values; the payload is the number).
+        Available      = SlotsAvailable,
+        NearlyMax      = AlmostFull,
+        Max            = Full,
     }
 }

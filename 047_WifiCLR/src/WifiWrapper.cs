@@ -1,8 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-using static Utility;
-using static WifiCLR.Wifi;
+using static Module1;
 
 #pragma warning disable 477
 namespace WifiCLR

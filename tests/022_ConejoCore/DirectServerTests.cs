@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.Conejo
 {
+    [Collection("direct_server_queue")]
     public class DirectServerTests
     {
         [Fact]

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Tests.Conejo
 {
+    [Collection("jalvera_server_queue")]
     public class JalveraRpcTests
     {
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Drawing;
 
 using Fix.Jalvera.Quateza;
 using Calrevel.Quateza.Inputs.Video;

@@ -18,8 +18,9 @@ namespace FENVAVEL.Inputs.Airplay.AirplayInput
             WrappedInput = wrappedInput;
 
             // Events from the wrapped input are re-raised on the event active object, so
-            // subscribers never run on the thread that produced them.
-            WrappedInput.Disconnected += source => EnqueueEvent(() => Disconnected(source));
+            // subscribers never run on the thread that produced them. Disconnected names this
+            // input, the one its users hold.
+            WrappedInput.Disconnected += source => EnqueueEvent(() => Disconnected(this));
             WrappedInput.VideoFrameAvailable += (source, dataComplete, data) => EnqueueEvent(() => VideoFrameAvailable(source, dataComplete, data));
         }
 

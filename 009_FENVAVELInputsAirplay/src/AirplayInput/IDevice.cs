@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using FENVAVEL.Inputs.Airplay.AirplayInput;
 using FENVAVEL.Inputs.Airplay.AirplayInput.Device;
 

@@ -25,9 +25,9 @@ namespace FENVAVEL.Inputs.Airplay.MacAddressProvider
                 return new MacAddress("");
             }
 
-            // Formats the bytes as upper-case hex pairs joined by colons, e.g. 0x0A,0x1B gives
-            // "0A:1B".
-            var macAddress = new MacAddress(string.Join(":",
+            // Formats the bytes as upper-case hex pairs without colons, as MacAddress requires,
+            // e.g. 0x0A,0x1B gives "0A1B".
+            var macAddress = new MacAddress(string.Join("",
                 networkInterface.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2"))));
             Log.Debug("Providing MAC Address: {0}", macAddress);
             return macAddress;

@@ -1,9 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using Fix.Jalvera.Common.Playlist.Schedule;
 using ValreTro.Common;
-using ValreTro.Common.Schedule;
 
 namespace Calrevel.Quateza.Common
 {
@@ -37,11 +35,11 @@ namespace Calrevel.Quateza.Common
 
             // The speed type reshapes t once, and that reshaped t then drives every property
             // below; Exponential and SplineHermite share the same Bezier ease curve.
-            if (e.SpeedType == CalcType.Exponential || e.SpeedType == CalcType.SplineHermite)
+            if (e.SpeedType == ValreTro.Calculation.CalcType.Exponential || e.SpeedType == ValreTro.Calculation.CalcType.SplineHermite)
                 t = Drawing.Transforms.Bezier(t, 0.0f, cur.EaseOut, next.EaseIn, 1.0f);
-            else if (e.SpeedType == CalcType.Linear)
+            else if (e.SpeedType == ValreTro.Calculation.CalcType.Linear)
                 t = Drawing.Transforms.Linear(t, 0.0f, 1.0f);
-            else if (e.SpeedType == CalcType.Velocity)
+            else if (e.SpeedType == ValreTro.Calculation.CalcType.Velocity)
                 t = Drawing.Transforms.Velocity(t, cur.EaseOut, next.EaseIn, 0.0f, 1.0f, cur.Duration);
 
             // Starts from a copy of the current keyframe, so any field not set below keeps the
@@ -55,7 +53,7 @@ namespace Calrevel.Quateza.Common
             var nextAspectRatio = next.AspectRatioOverride == 0 ? layer.AspectRatio : next.AspectRatioOverride;
             var nextNextAspectRatio = nextnext.AspectRatioOverride == 0 ? layer.AspectRatio : nextnext.AspectRatioOverride;
 
-            if (e.MotionType == CalcType.SplineHermite)
+            if (e.MotionType == ValreTro.Calculation.CalcType.SplineHermite)
             {
                 // The Hermite curve needs four points, so it alone uses the previous and next-next
                 // frames.
@@ -68,7 +66,7 @@ namespace Calrevel.Quateza.Common
                 frame.CropRight = Drawing.Transforms.Hermite(t, s, c, b, (float)prev.CropRight, (float)cur.CropRight, (float)next.CropRight, (float)nextnext.CropRight);
                 frame.AspectRatioOverride = Drawing.Transforms.Hermite(t, s, c, b, prevAspectRatio, currentAspectRatio, nextAspectRatio, nextNextAspectRatio);
             }
-            else if (e.MotionType == CalcType.Velocity)
+            else if (e.MotionType == ValreTro.Calculation.CalcType.Velocity)
             {
                 frame.HPosition = Drawing.Transforms.Velocity(t, cur.EaseOut, next.EaseIn, (float)cur.HPosition, (float)next.HPosition, cur.Duration);
                 frame.VPosition = Drawing.Transforms.Velocity(t, cur.EaseOut, next.EaseIn, (float)cur.VPosition, (float)next.VPosition, cur.Duration);

@@ -12,6 +12,7 @@ using Calrevel.Messaging;
 using System.Windows.Ink;
 using System.Windows;
 using Calrevel.Quateza.Outputs;
+using WhiteBoardMessage = Calrevel.Messaging.WhiteBoardExchange.WhiteBoardMessage;
 
 namespace Calrevel.Quateza.Common
 {

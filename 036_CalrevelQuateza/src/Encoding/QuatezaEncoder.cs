@@ -6,9 +6,6 @@ using FENVAVEL.Inputs;
 using ValreTro.Common;
 using ValreTro.Roles.Encoder;
 using ValreTro.SystemCore;
-using ValreTro.UB400.SystemCore;
-using ValreTro.Common.Diagnostics;
-using Calrevel.Core;
 using ValreTro.Net;
 
 namespace Calrevel.Quateza.Encoding
@@ -69,7 +66,7 @@ namespace Calrevel.Quateza.Encoding
             }
 
 
-            TraceQueue.TraceOld(this, "Shutdown of Quateza Encoder, before currentInputs.Clear.");
+            TraceQueue.TraceOld(this, TracingLevel.Information, "Shutdown of Quateza Encoder, before currentInputs.Clear.");
             lock (currentInputsLock)
             {
                 // The inputs are dropped without their own Shutdown being called.
@@ -113,7 +110,7 @@ namespace Calrevel.Quateza.Encoding
 
                         newInput.Startup(encoderRoleMgr, sourceID, sourceIndex);
 
-                        TraceQueue.TraceOld(this, "Started new encoder for source index {0} with frame start offset {1}", sourceIndex, frameDataStartOffset);
+                        TraceQueue.TraceOld(this, TracingLevel.Information, "Started new encoder for source index {0} with frame start offset {1}", sourceIndex, frameDataStartOffset);
 
                         currentInputs.Add(sourceID, newInput);
 

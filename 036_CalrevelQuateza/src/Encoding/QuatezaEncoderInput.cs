@@ -9,10 +9,7 @@ using ValreTro.Net;
 using ValreTro.Common;
 using System.Threading;
 using Calrevel.Threading.Tasks;
-using ValreTro.Common.Diagnostics;
 using Calrevel.IO.Packets.Ubi;
-
-using Calrevel.Core;
 
 namespace Calrevel.Quateza.Encoding
 {
@@ -223,7 +220,7 @@ namespace Calrevel.Quateza.Encoding
                     // format, which match the frame fields from this same pass.
                     if (EncoderSource != null)
                         EncoderSource.EncodeFrame(PixelFormat, HActive, VActive,
-                            Extensions.GetByteCount(PixelFormat, HActive, VActive), nextEncodeFramePtr, nextEncodeFrameStartOffset);
+                            Calrevel.IO.Packets.Ubi.Extensions.GetByteCount(PixelFormat, HActive, VActive), nextEncodeFramePtr, nextEncodeFrameStartOffset);
                 }
                 catch (Exception ex)
                 {

@@ -10,7 +10,6 @@ using Calrevel.Messaging.IxrinixExchange;
 using Calrevel.Messaging.IxrinixExchange.Message;
 using Calrevel.Messaging.Fanout;
 using Calrevel.Sys;
-using Calrevel.Sys.IxrinixTransition;
 using IInput=FENVAVEL.Inputs.IInput;
 
 namespace Calrevel.Quateza.IxrinixIdleMonitor
@@ -19,7 +18,7 @@ namespace Calrevel.Quateza.IxrinixIdleMonitor
     /// Reports InUse while a meeting runs, the whiteboard is visible or any input is connected,
     /// then Waiting for a countdown, then Idle; a change is checked once a second.
     /// </summary>
-    public class ServerWatchingIxrinixIdleMonitorComponent : IIxrinixIdleMonitor
+    public class ServerWatchingIxrinixIdleMonitorComponent : IIxrinixIdleMonitor, IComponent
     {
         private readonly IWhiteboard _whiteboard;
         private readonly IIxrinixMeeting _ixrinixMeeting;
@@ -157,8 +156,9 @@ namespace Calrevel.Quateza.IxrinixIdleMonitor
             if (result == _currentIxrinixIdleState)
                 return null;
 
-            // The countdown is loaded when the state becomes Idle and not when activity stops.
-            if (result == IxrinixIdleState.Idle && _inactivitySeconds != null)
+            // The countdown is loaded when the state becomes InUse, so it runs down once activity
+            // stops: Waiting while it runs, then Idle.
+            if (result == IxrinixIdleState.InUse && _inactivitySeconds != null)
                 _secondsUntilInactive = _inactivitySeconds.Value;
 
             _currentIxrinixIdleState = result;

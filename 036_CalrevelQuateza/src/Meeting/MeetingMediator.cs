@@ -8,6 +8,7 @@ using Calrevel.Quateza.Common.Meetings.ConejoMeetings;
 using Calrevel.Messaging.IxrinixExchange.Message;
 using Calrevel.Messaging.Fanout;
 using Calrevel.Messaging.IxrinixExchange;
+using MeetingRole = Fix.Jalvera.Quateza.Common.Meetings.MeetingRole;
 
 namespace Calrevel.Quateza.Meeting
 {

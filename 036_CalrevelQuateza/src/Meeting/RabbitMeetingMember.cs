@@ -3,6 +3,7 @@ using FENVAVEL.Meeting;
 using Fix.RemoteSite;
 using Fix.Jalvera.Quateza.Common.Meetings;
 using Calrevel.Quateza.Common.Meetings.ConejoMeetings;
+using MeetingRole = Fix.Jalvera.Quateza.Common.Meetings.MeetingRole;
 
 namespace Calrevel.Quateza.Meeting
 {

@@ -8,7 +8,6 @@ using Calrevel.Common;
 using Calrevel.IO.PCIe;
 using Calrevel.IO.Packets.Ubi;
 using Calrevel.IO.Packets;
-using Calrevel.Common.Output;
 using System.ComponentModel.Composition;
 using ValreTro.Common;
 using Fix.Jalvera.Quateza.Common;
@@ -260,15 +259,15 @@ namespace Calrevel.Quateza.Outputs
             // For example, 2560x1440 at 60 Hz becomes 30 Hz, while 1920x1200 at 60 Hz is kept.
             if (config.HActive > 1920 || config.VActive > 1200)
             {
-                if (config.RefreshRate >= VerticalRefreshRate.Hz60)
+                if (config.RefreshRate >= VerticalRefreshRate.FR_60)
                 {
-                    if (config.RefreshRate == VerticalRefreshRate.Hz60)
+                    if (config.RefreshRate == VerticalRefreshRate.FR_60)
                     {
-                        config.RefreshRate = VerticalRefreshRate.Hz30;
+                        config.RefreshRate = VerticalRefreshRate.FR_30;
                     }
                     else
                     {
-                        config.RefreshRate = VerticalRefreshRate.Hz50;
+                        config.RefreshRate = VerticalRefreshRate.FR_50;
                     }
                 }
             }

@@ -12,7 +12,9 @@ namespace Calrevel.Messaging.Fanout
         Connected,
         Disconnected,
         ConnectionFailed,
-        ConnectionLost
+        ConnectionLost,
+        // The touch UI's name for the state before any connection result (nothing raises it).
+        Connecting = Unknown
     }
 
     public interface IConnectionChangedSource

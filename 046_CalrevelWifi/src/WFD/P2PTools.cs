@@ -46,7 +46,7 @@ namespace Calrevel.Wifi.WFD
         /// <summary>
         /// Default constructor.
         /// </summary>
-        public P2PTools()
+        public unsafe P2PTools()
         {
             // These helpers are created up front because Shutdown calls into all of them
             // unconditionally.

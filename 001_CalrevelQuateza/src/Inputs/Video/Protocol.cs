@@ -15,5 +15,13 @@ namespace Calrevel.Quateza.Inputs.Video
         /// <summary>
         /// TCP
         /// </summary>
-        TCP }
+        TCP,
+        /// <summary>
+        /// H.264 video, asked of screen projector clients
+        /// </summary>
+        H264,
+        /// <summary>
+        /// H.265 video, asked of screen projector clients
+        /// </summary>
+        H265 }
 }

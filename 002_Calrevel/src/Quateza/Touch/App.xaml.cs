@@ -77,7 +77,7 @@ namespace Calrevel.Quateza.Touch
             _configManager = new FileSerializingConfigManager<Config>(fileSerializer, Quateza.Touch.Properties.Settings.Default.ConfigFilename, new Config());
             _modelFactory = new ModelFactory(Calrevel.Messaging.Config.MessageUser, Calrevel.Messaging.Config.MessagePassword);
             _queueingConsumerFactory = new QueueingConsumerFactory();
-            _connectionInfo = new ConnectionInfo(Calrevel.Messaging.Config.MessageHost, Calrevel.Messaging.Config.MessagePort, false);
+            _connectionInfo = new ConnectionInfo(Quateza.Touch.Properties.Settings.Default.ServerAddress, Calrevel.Messaging.Config.MessagePort, false);
             _jalveraClient = new JALVERAClient(_connectionInfo, _modelFactory, _queueingConsumerFactory);
             _fanoutClient = new IxrinixExchangeClient(_connectionInfo, _modelFactory, _queueingConsumerFactory, true);
             

@@ -1,3 +1,4 @@
+using System.Drawing;
 using FENVAVEL.Inputs;
 
 namespace FENVAVEL.Inputs.Airplay.AirplayInput.Device

@@ -7,7 +7,7 @@ using Calrevel.IO.PCIe;
 using Calrevel.Threading.Tasks;
 using ValreTro.Audio.UbiIppAudioLibrary;
 using ValreTro.Roles.Encoder;
-using Size = FENVAVEL.Inputs.Size;
+using Size = System.Drawing.Size;
 
 namespace Calrevel.Quateza.Inputs.Video
 {

@@ -1,7 +1,3 @@
-using Calrevel.Quateza.Ixrinix.Sys;
-using FENVAVEL.Exceptions;
-using Calrevel.Quateza.Meeting.Databases.Config;
-
 namespace Calrevel.Quateza.Meeting.Command
 {
     public class CommandBase: ICommand

@@ -23,9 +23,9 @@ namespace Calrevel.Quateza.Meeting.PeerVisibleConnectionInfoFactory
 		public ConnectionInfo Make()
 		{
 
-			var adapterInfo = Utilities.GetNetworkAdapterInfoByNameSubstring( HardwareConfig.NicName1 ) ;
+			var adapterInfo = Calrevel.Net.Utilities.GetNetworkAdapterInfoByNameSubstring( HardwareConfig.NicName1 ) ;
 			if( adapterInfo == null || !adapterInfo.IsUp )
-				adapterInfo = Utilities.GetNetworkAdapterInfoByNameSubstring( HardwareConfig.NicName2 );
+				adapterInfo = Calrevel.Net.Utilities.GetNetworkAdapterInfoByNameSubstring( HardwareConfig.NicName2 );
 
 			if( adapterInfo == null || !adapterInfo.IsUp)
 			{

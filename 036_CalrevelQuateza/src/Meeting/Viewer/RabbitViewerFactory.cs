@@ -10,7 +10,7 @@ namespace Calrevel.Quateza.Meeting.Viewer
     using FENVAVEL.Meeting;
     using FENVAVEL.Meeting.MembershipState.SharingState;
 
-    using Calrevel.Fix.RemoteSite;
+    using Fix.RemoteSite;
     using Calrevel.Messaging;
 
     #endregion

@@ -21,7 +21,7 @@ namespace Calrevel.Quateza.Meeting.ViewingInfo
 
     #region Using Directives
 
-    using Calrevel.Fix.RemoteSite;
+    using Fix.RemoteSite;
 
     #endregion
 

@@ -107,9 +107,12 @@ namespace Calrevel.Net.Simplex.NetworkSender
                 args.UserToken = callback;
                 args.RemoteEndPoint = DestinationEndpoint;
                 args.SetBuffer(data, 0, data.Length);
-                // If SendToAsync finishes synchronously, Completed is not raised, so the callback
-                // never runs and the args are not returned to the pool.
-                socket.SendToAsync(args);
+                // If SendToAsync finishes synchronously, Completed is not raised, so the
+                // completion handler is called here.
+                if (!socket.SendToAsync(args))
+                {
+                    socketSend_Completed(socket, args);
+                }
                 packets++;
             }
             catch (Exception e)

@@ -177,7 +177,7 @@ namespace Calrevel.Quateza.Touch.ViewModels
             _canvas.MouseUp += Canvas_MouseUp;
             _canvas.MouseMove += Canvas_MouseMove;
 
-            _localConnectionInfo = new ConnectionInfo(Calrevel.Messaging.Config.MessageHost, Calrevel.Messaging.Config.MessagePort, false);
+            _localConnectionInfo = new ConnectionInfo(Properties.Settings.Default.ServerAddress, Calrevel.Messaging.Config.MessagePort, false);
             _modelFactory = new ModelFactory(Calrevel.Messaging.Config.MessageUser, Calrevel.Messaging.Config.MessagePassword);
             _queueingConsumerFactory = new QueueingConsumerFactory();
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Calrevel.Quateza.Common.Meetings.ConejoMeetings;
-using Calrevel.Messaging.DiagnosticExchange.CurrentStatus;
+using static Calrevel.Messaging.DiagnosticExchange.CurrentStatus;
 using Timer = System.Timers.Timer;
 using System.Timers;
 using FENVAVEL.Logging;

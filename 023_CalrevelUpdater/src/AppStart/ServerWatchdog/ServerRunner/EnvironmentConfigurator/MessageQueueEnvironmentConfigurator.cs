@@ -8,6 +8,7 @@ using Calrevel.Messaging.DiagnosticExchange;
 using Calrevel.Messaging.Fanout;
 using Calrevel.Messaging.Rabbit;
 using Calrevel.Messaging.WhiteBoardExchange;
+using FanoutMessage = Calrevel.Messaging.Fanout.FanoutMessage;
 
 namespace Calrevel.Updater.AppStart.ServerWatchdog.ServerRunner.EnvironmentConfigurator
 {
@@ -92,7 +93,7 @@ namespace Calrevel.Updater.AppStart.ServerWatchdog.ServerRunner.EnvironmentConfi
          client.ConnectionChanged +=
             (s,m) =>
                {
-                  if (s == ConnectionStatus.Up)
+                  if (s == ConnectionStatus.Connected)
                   {// try to send after waiting until connection is confirmed
                      sender.SendMessage(message);
                   }

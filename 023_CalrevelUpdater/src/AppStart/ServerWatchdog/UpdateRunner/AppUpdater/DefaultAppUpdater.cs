@@ -5,10 +5,12 @@ using System.Linq;
 using Calrevel.Sys;
 using Calrevel.Sys.Console;
 using Calrevel.Updater.AppStart.ServerWatchdog.UpdateRunner.AppUpdater.FileHelper;
-using IO = System.IO;
 
 namespace Calrevel.Updater.AppStart.ServerWatchdog.UpdateRunner.AppUpdater
 {
+    // Inside the namespace, so IO names System.IO rather than the Calrevel.IO namespace (025).
+    using IO = System.IO;
+
     public class DefaultAppUpdater : IAppUpdater
     {
         public const string updateReplacementFilesFolder = "ReplacementFiles";
@@ -98,7 +100,9 @@ namespace Calrevel.Updater.AppStart.ServerWatchdog.UpdateRunner.AppUpdater
 
         private string GetTempExtractionPath()
         {
-            string tempExtractionPath = IO.Path.Combine(@"C:\Temp", "X");
+            // The system's temp folder: a drive-letter path such as C:\Temp names no folder on
+            // a host without drives.
+            string tempExtractionPath = IO.Path.Combine(IO.Path.GetTempPath(), "X");
             DefaultAppStart.Log(EventLogEntryType.Information, "Temp Extraction Path set to: {0}", tempExtractionPath);
             return tempExtractionPath;
         }

@@ -1,0 +1,80 @@
+// Stand-in for the native globals of 048 WinDevices (the C++/CLI <Module> functions Module1 holds): the
+// touch-screen manager HidMgr and the monitor manager MonitorMgr. No touch screen and no monitor is present
+// here: both managers initialise and find none, and a resolution cannot be set. Their native types are
+// 048's own opaque declarations (048_WinDevices/src/*.cs, built into this project, see Native.csproj),
+// which are internal, hence InternalsVisibleTo. @new and delete are in Module1.cs.
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("WinDevices")]
+
+public static unsafe partial class Module1
+{
+	/// <summary>Deletes a native HidDevice (048 casts its pointer to Timestamp*).</summary>
+	internal static void deleteh(Timestamp* device)
+	{
+		delete(device);
+	}
+
+	/// <summary>CalrevelMonitor::operator=: copies the whole native block.</summary>
+	internal static void CalrevelMonitor_Assign(CalrevelMonitor* destination, CalrevelMonitor* source)
+	{
+		*destination = *source;
+	}
+
+	/// <summary>CalrevelMonitor::~CalrevelMonitor(); the stand-in's monitor owns nothing.</summary>
+	internal static void CalrevelMonitor_Destroy(CalrevelMonitor* monitor)
+	{
+	}
+
+	/// <summary>HidMgr::HidMgr() on the zeroed block from @new.</summary>
+	internal static HidMgr* HidMgr_Construct(HidMgr* hidMgr)
+	{
+		return hidMgr;
+	}
+
+	/// <summary>Looks for the touch screens; there are none to find.</summary>
+	internal static bool HidMgr_Initialize(HidMgr* hidMgr, int mode)
+	{
+		return true;
+	}
+
+	internal static int HidMgr_GetNumberOfTouchScreens(HidMgr* hidMgr)
+	{
+		return 0;
+	}
+
+	internal static void HidMgr_ResetTouchScreens(HidMgr* hidMgr)
+	{
+	}
+
+	internal static void HidMgr_ReleaseTouchScreens(HidMgr* hidMgr)
+	{
+	}
+
+	/// <summary>MonitorMgr::MonitorMgr() on the zeroed block from @new.</summary>
+	internal static MonitorMgr* MonitorMgr_Construct(MonitorMgr* monitorMgr)
+	{
+		return monitorMgr;
+	}
+
+	/// <summary>Looks for the monitors; there are none to find.</summary>
+	internal static bool MonitorMgr_Initialize(MonitorMgr* monitorMgr, int mode)
+	{
+		return true;
+	}
+
+	internal static int MonitorMgr_GetNumberOfMonitors(MonitorMgr* monitorMgr)
+	{
+		return 0;
+	}
+
+	/// <summary>Sets a monitor's resolution; -1 (failure), since there is no monitor at any index.</summary>
+	internal static int MonitorMgr_SetResolution(MonitorMgr* monitorMgr, int monitorIndex, ushort resolutionId)
+	{
+		return -1;
+	}
+
+	internal static void MonitorMgr_Release(MonitorMgr* monitorMgr)
+	{
+	}
+}

@@ -1,0 +1,15 @@
+// STAND-IN: Owin.AppBuilderUseExtensions (package Microsoft.Owin): Use with an inline handler.
+using System;
+using System.Threading.Tasks;
+using Microsoft.Owin;
+
+namespace Owin
+{
+    public static class AppBuilderUseExtensions
+    {
+        public static IAppBuilder Use(this IAppBuilder app, Func<IOwinContext, Func<Task>, Task> handler)
+        {
+            return app.Use(handler);
+        }
+    }
+}

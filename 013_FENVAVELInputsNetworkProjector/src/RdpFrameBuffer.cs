@@ -100,16 +100,13 @@ namespace FENVAVEL.Inputs.NetworkProjector
         /// </summary>
         public void Copy(int srcX, int srcY, int left, int top, int width, int height, Clip clip)
         {
-            int x0 = Math.Max(Math.Max(left, 0), left + (0 - srcX)), y0 = Math.Max(Math.Max(top, 0), top + (0 - srcY));
-            int x1 = Math.Min(Math.Min(left + width - 1, Width - 1), left + (Width - 1 - srcX));
-            int y1 = Math.Min(Math.Min(top + height - 1, Height - 1), top + (Height - 1 - srcY));
-            if (clip != null)
-            {
-                x0 = Math.Max(x0, clip.Left);
-                y0 = Math.Max(y0, clip.Top);
-                x1 = Math.Min(x1, clip.Right);
-                y1 = Math.Min(y1, clip.Bottom);
-            }
+            int x0, y0, x1, y1;
+            Bounds(left, top, width, height, clip, out x0, out y0, out x1, out y1);
+            // The source rectangle must lie on the screen as well.
+            x0 = Math.Max(x0, left - srcX);
+            y0 = Math.Max(y0, top - srcY);
+            x1 = Math.Min(x1, left + (Width - 1 - srcX));
+            y1 = Math.Min(y1, top + (Height - 1 - srcY));
             if (x1 < x0 || y1 < y0)
             {
                 return;
@@ -143,10 +140,15 @@ namespace FENVAVEL.Inputs.NetworkProjector
             public int Left, Top, Right, Bottom;
         }
 
-        private void ForEach(int left, int top, int width, int height, Clip clip, Action<int, int> paint)
+        /// <summary>
+        /// The inclusive bounds of the rectangle cut to the screen and to the clip.
+        /// </summary>
+        private void Bounds(int left, int top, int width, int height, Clip clip, out int x0, out int y0, out int x1, out int y1)
         {
-            int x0 = Math.Max(left, 0), y0 = Math.Max(top, 0);
-            int x1 = Math.Min(left + width - 1, Width - 1), y1 = Math.Min(top + height - 1, Height - 1);
+            x0 = Math.Max(left, 0);
+            y0 = Math.Max(top, 0);
+            x1 = Math.Min(left + width - 1, Width - 1);
+            y1 = Math.Min(top + height - 1, Height - 1);
             if (clip != null)
             {
                 x0 = Math.Max(x0, clip.Left);
@@ -154,6 +156,12 @@ namespace FENVAVEL.Inputs.NetworkProjector
                 x1 = Math.Min(x1, clip.Right);
                 y1 = Math.Min(y1, clip.Bottom);
             }
+        }
+
+        private void ForEach(int left, int top, int width, int height, Clip clip, Action<int, int> paint)
+        {
+            int x0, y0, x1, y1;
+            Bounds(left, top, width, height, clip, out x0, out y0, out x1, out y1);
             for (int y = y0; y <= y1; y++)
             {
                 for (int x = x0; x <= x1; x++)

@@ -271,6 +271,11 @@ namespace FENVAVEL.Logging
 			}
 		}
 
+		public void Trace(TracingLevel level, string message, params object[] args)
+		{
+			Log(GetNLogLevel(level), null, message, args);
+		}
+
 		public void Trace(string message, params object[] args)
 		{
 			Trace(null, message, args);
@@ -293,7 +298,7 @@ namespace FENVAVEL.Logging
 
 		public void DebugFormat(string message, params object[] args)
 		{
-			Log(NLog.LogLevel.Debug, null, message, args);
+			Debug(message, args);
 		}
 
 		public void Log(Exception ex)

@@ -155,11 +155,7 @@ namespace FENVAVEL.Inputs.MediaFilePlayer
 					}
 				}
 			}
-			catch (WebException e)
-			{
-				Log.Error(e, "Could not download '{0}'", request.RequestUri);
-			}
-			catch (IOException e)
+			catch (Exception e) when (e is WebException || e is IOException)
 			{
 				Log.Error(e, "Could not download '{0}'", request.RequestUri);
 			}

@@ -631,16 +631,8 @@ namespace Calrevel.Quateza
         {
             lock (_layersLock)
             {
-                if (_layers.Count == 0)
-                    return new List<Tuple<Guid, Rectangle>>();
-
-                return LayerLocations();
+                return GetShownLayers().Select(l => Tuple.Create(l.Input.ID, l.GetAbsoluteRectangle())).ToList();
             }
-        }
-
-        private List<Tuple<Guid, Rectangle>> LayerLocations()
-        {
-            return GetShownLayers().Select(l => Tuple.Create(l.Input.ID, l.GetAbsoluteRectangle())).ToList();
         }
 
         /// <summary>

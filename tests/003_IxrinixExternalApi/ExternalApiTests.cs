@@ -40,7 +40,6 @@ namespace Tests.ExternalApi
     /// through JALVERA over the broker. The class shares the server's fixed JALVERA queue with the
     /// other tests that run a JALVERA server, so it runs in their collection.
     /// </summary>
-    [Collection("jalvera_server_queue")]
     public class ExternalApiTests
     {
         private static readonly ConnectionInfo Connection = new ConnectionInfo(Config.MessageHost, Config.MessagePort, false);
@@ -111,7 +110,7 @@ namespace Tests.ExternalApi
                     timerFactory, new LowercaseEasyToReadPasswordGenerator(6), "brioservice");
                 var outputManager = Tests.Quateza.Server.MakeDebugOutputManager(1920, 1080, 1);
                 var wlanInterface = new NullWlanInterface();
-                Server = new QuatezaServer(outputManager, InputManager, new FakeOledDisplay(), new FileIoZallaVexRegistry(Path.Combine(Env.DataRoot, "Registry"), Env.FileIo),
+                Server = new QuatezaServer(outputManager, InputManager, new FakeOledDisplay(), Env.MakeRegistry(),
                     _fanoutSender, null, configManager, new RemoteSiteSource(ixrinixMeeting, addressBookManager), security, ixrinixMeeting, whiteboard,
                     null, activeObjectFactory, new ConfigAndOutputManagerPrimaryDisplaySource(outputManager, configManager),
                     new LicensedFeaturesFactory(false, false).Make(), new global::ValreTro.SystemCore.Diagnostics(null, null, false, 0, 0, 0), null,
@@ -119,11 +118,7 @@ namespace Tests.ExternalApi
                     null, Env.DataRoot, Env.DataRoot);
                 Assert.True(Server.Startup());
 
-                // The worker declares its fixed queue asynchronously; declared here first (same
-                // arguments) so the first command is not published before the queue exists.
-                var model = ModelFactory.MakeModel(Connection);
-                model.QueueDeclare("jalvera_server_queue", false, false, false, new Dictionary<string, object> { { "x-max-length", Tests.Quateza.Server.MaxQueued } });
-                ModelFactory.ReleaseModel(model);
+                Env.DeclareJalveraQueue();
                 var jalveraServiceModule = new JalveraServiceModule();
                 _jalveraServer = new JalveraServer(timerFactory, Connection, ModelFactory, new EventingConsumerFactory(), activeObjectFactory, Tests.Quateza.Server.MaxQueued,
                     jalveraServiceModule, Server, ixrinixMeeting, whiteboard, addressBookManager, security, null, null, null);

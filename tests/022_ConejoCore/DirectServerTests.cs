@@ -8,7 +8,6 @@ using Xunit;
 
 namespace Tests.Conejo
 {
-    [Collection("direct_server_queue")]
     public class DirectServerTests
     {
         [Fact]

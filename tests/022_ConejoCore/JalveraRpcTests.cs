@@ -12,7 +12,6 @@ using Xunit;
 
 namespace Tests.Conejo
 {
-    [Collection("jalvera_server_queue")]
     public class JalveraRpcTests
     {
         [Fact]

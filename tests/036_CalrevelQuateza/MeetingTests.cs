@@ -21,7 +21,6 @@ namespace Tests.Quateza
     /// one direct server queue, so the two units' peers share one DirectServer here, each sending
     /// through its own DirectClient.
     /// </summary>
-    [Collection("direct_server_queue")]
     public class MeetingTests
     {
         private static void Wait(ManualResetEvent arrived)

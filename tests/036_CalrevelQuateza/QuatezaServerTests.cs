@@ -79,7 +79,6 @@ namespace Tests.Quateza
     /// process. The JALVERA server takes its commands from the broker's one fixed queue, so the
     /// tests with a JALVERA server belong to one collection and do not run side by side.
     /// </summary>
-    [Collection("jalvera_server_queue")]
     public class QuatezaServerTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
@@ -115,8 +114,6 @@ namespace Tests.Quateza
                 var queueingConsumerFactory = new QueueingConsumerFactory();
                 _fanoutSender = new IxrinixExchangeSender(connection, modelFactory, true);
                 _fanoutListener = new IxrinixExchangeClient(connection, modelFactory, queueingConsumerFactory, true);
-                var whiteBoardFanoutSender = new WhiteBoardExchangeSender(connection, modelFactory, true);
-                var whiteBoardFanoutClient = new WhiteBoardExchangeClient(connection, modelFactory, queueingConsumerFactory, true);
                 var timerFactory = new SystemTimersTimerFactory();
 
                 IAppExiter appExiter = new ActionPerformingAppExiter(() => { }, Exits);
@@ -126,7 +123,7 @@ namespace Tests.Quateza
                 appExiter = new SingleCallOnlyAppExiter(appExiter);
 
                 var activeObjectFactory = new StandardActiveObjectFactory(2);
-                var registry = new FileIoZallaVexRegistry(Path.Combine(Env.DataRoot, "Registry"), Env.FileIo);
+                var registry = Env.MakeRegistry();
                 var ubiDiagnostics = new global::ValreTro.SystemCore.Diagnostics(null, null, false, 0, 0, 0);
                 var licensedFeatures = new LicensedFeaturesFactory(false, false).Make();
                 var configManager = Env.MakeConfigManager();
@@ -140,24 +137,8 @@ namespace Tests.Quateza
                 var softApManager = new CalrevelWap(wlanInterface, 20);
 
                 var primaryDisplaySource = new ConfigAndOutputManagerPrimaryDisplaySource(outputManager, configManager);
-                var whiteboard = (IWhiteboard)Tests.Quateza.Server.MakeInternal("Calrevel.Quateza.Common.Whiteboard", outputManager, whiteBoardFanoutSender,
-                    whiteBoardFanoutClient, _fanoutSender, connection);
-                var directServer = new DirectServer(connection, modelFactory, queueingConsumerFactory, Tests.Quateza.Server.MaxQueued);
-                var meetingMember = new RabbitMeetingMember();
-                var peerVisibleConnectionInfo = new Nic1Then2PeerVisibleConnectionInfoFactory(Calrevel.Messaging.Config.MessagePortSecure);
-                var directClientFactory = (IDirectClientFactory)Tests.Quateza.Server.MakeInternal("Calrevel.Quateza.Meeting.Peer.DirectClientFactory.ConjeoDirectClientFactory",
-                    modelFactory, queueingConsumerFactory, directServer, peerVisibleConnectionInfo, configManager, "unit");
-                var viewingAndPresentingInfoFactory = new ViewingAndPresentingInfoFactory(peerVisibleConnectionInfo, whiteboard, configManager, outputManager, primaryDisplaySource);
-                var peerFactory = new PingingDirectClientDirectPeerFactory(directServer, directClientFactory, timerFactory, 5);
-                var stateDependencies = new StateDependencies(licensedFeatures.IsMultiSiteEnabled, meetingMember, new ActiveObjectAndThreadPoolWorkScheduler(activeObjectFactory),
-                    new IxrinixDrawingStatusSource(whiteboard), viewingAndPresentingInfoFactory, viewingAndPresentingInfoFactory,
-                    new RabbitRemoteGuestFactory(peerFactory, timerFactory, 5, 60), new RabbitRemoteHostFactory(peerFactory),
-                    new RabbitPresenterFactory(peerFactory), new RabbitViewerFactory(peerFactory));
-                var connectionAcceptor = new RabbitConnectionAcceptor(directServer);
-                var stateMachineMeeting = new StateMachineMeeting(stateDependencies, new InvitationAcceptor(connectionAcceptor),
-                    new ViewerAcceptor(connectionAcceptor), new RejoinMeetingAcceptor(connectionAcceptor));
                 var addressBookManager = new IxrinixAddressBookManager(configManager);
-                var ixrinixMeeting = new IxrinixMeeting(licensedFeatures.IsMultiSiteEnabled, stateMachineMeeting, addressBookManager);
+                var ixrinixMeeting = Env.MakeMeeting(configManager, outputManager, _fanoutSender, activeObjectFactory, addressBookManager, out var whiteboard);
                 var remoteSiteSource = new RemoteSiteSource(ixrinixMeeting, addressBookManager);
 
                 var contextFinder = new ContextFinder(new IContextFactory[] { new Arc4ContextFactory(), new AESCM128HMACSHA80CryptoContextCLIFactory() });
@@ -175,11 +156,7 @@ namespace Tests.Quateza
                 StartConnected(_fanoutSender.Start, _fanoutSender);
                 StartConnected(_touch.Start, _touch);
 
-                // The worker declares its fixed queue asynchronously; declared here first (same
-                // arguments) so the first command is not published before the queue exists.
-                var model = modelFactory.MakeModel(connection);
-                model.QueueDeclare("jalvera_server_queue", false, false, false, new Dictionary<string, object> { { "x-max-length", Tests.Quateza.Server.MaxQueued } });
-                modelFactory.ReleaseModel(model);
+                Env.DeclareJalveraQueue();
                 _jalveraServer = new JalveraServer(timerFactory, connection, modelFactory, new EventingConsumerFactory(), activeObjectFactory, Tests.Quateza.Server.MaxQueued,
                     new JalveraServiceModule(), Server, ixrinixMeeting, whiteboard, addressBookManager, security, null, null, null);
                 _jalveraServer.Start();

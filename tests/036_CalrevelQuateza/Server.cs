@@ -65,13 +65,17 @@ namespace Tests.Quateza
 
         public string ConfigFile => Path.Combine(DataRoot, "IxrinixConfig.xml");
 
+        public FileIoZallaVexRegistry MakeRegistry()
+        {
+            return new FileIoZallaVexRegistry(Path.Combine(DataRoot, "Registry"), FileIo);
+        }
+
         public CalrevelSysSerializerConfigManager MakeConfigManager()
         {
             IFileSerializer fileSerializer = new XmlFileSerializer(FileIo);
             fileSerializer = new BackupCreatingFileSerializer(fileSerializer, FileIo);
             var licensedFeatures = new LicensedFeaturesFactory(false, false).Make();
-            var registry = new FileIoZallaVexRegistry(Path.Combine(DataRoot, "Registry"), FileIo);
-            return new CalrevelSysSerializerConfigManager(fileSerializer, licensedFeatures, registry, Encryption, ConfigFile);
+            return new CalrevelSysSerializerConfigManager(fileSerializer, licensedFeatures, MakeRegistry(), Encryption, ConfigFile);
         }
 
         /// <summary>
@@ -79,11 +83,21 @@ namespace Tests.Quateza
         /// </summary>
         public IxrinixMeeting MakeMeeting(IConfigManager configManager, out IWhiteboard whiteboard)
         {
-            var outputManager = MakeDebugOutputManager(1920, 1080, 1);
+            return MakeMeeting(configManager, MakeDebugOutputManager(1920, 1080, 1), new IxrinixExchangeSender(Connection, ModelFactory, true),
+                new StandardActiveObjectFactory(2), new IxrinixAddressBookManager(configManager), out whiteboard);
+        }
+
+        /// <summary>
+        /// The whiteboard and the meeting (not started) over the server's own output manager, fanout
+        /// sender, active objects and address book, as App.CreateDependencies shares them.
+        /// </summary>
+        public IxrinixMeeting MakeMeeting(IConfigManager configManager, IOutputManager outputManager, IxrinixExchangeSender fanoutSender,
+            IActiveObjectFactory activeObjectFactory, IxrinixAddressBookManager addressBookManager, out IWhiteboard whiteboard)
+        {
             var queueingConsumerFactory = new QueueingConsumerFactory();
             var timerFactory = new SystemTimersTimerFactory();
             whiteboard = (IWhiteboard)MakeInternal("Calrevel.Quateza.Common.Whiteboard", outputManager, new WhiteBoardExchangeSender(Connection, ModelFactory, true),
-                new WhiteBoardExchangeClient(Connection, ModelFactory, queueingConsumerFactory, true), new IxrinixExchangeSender(Connection, ModelFactory, true), Connection);
+                new WhiteBoardExchangeClient(Connection, ModelFactory, queueingConsumerFactory, true), fanoutSender, Connection);
             var directServer = new DirectServer(Connection, ModelFactory, queueingConsumerFactory, MaxQueued);
             var meetingMember = new RabbitMeetingMember();
             var peerVisibleConnectionInfo = new Nic1Then2PeerVisibleConnectionInfoFactory(Calrevel.Messaging.Config.MessagePortSecure);
@@ -92,14 +106,25 @@ namespace Tests.Quateza
             var primaryDisplaySource = new ConfigAndOutputManagerPrimaryDisplaySource(outputManager, configManager);
             var viewingAndPresentingInfoFactory = new ViewingAndPresentingInfoFactory(peerVisibleConnectionInfo, whiteboard, configManager, outputManager, primaryDisplaySource);
             var peerFactory = new PingingDirectClientDirectPeerFactory(directServer, directClientFactory, timerFactory, 5);
-            var stateDependencies = new StateDependencies(false, meetingMember, new ActiveObjectAndThreadPoolWorkScheduler(new StandardActiveObjectFactory(2)),
+            var stateDependencies = new StateDependencies(false, meetingMember, new ActiveObjectAndThreadPoolWorkScheduler(activeObjectFactory),
                 new IxrinixDrawingStatusSource(whiteboard), viewingAndPresentingInfoFactory, viewingAndPresentingInfoFactory,
                 new RabbitRemoteGuestFactory(peerFactory, timerFactory, 5, 60), new RabbitRemoteHostFactory(peerFactory),
                 new RabbitPresenterFactory(peerFactory), new RabbitViewerFactory(peerFactory));
             var connectionAcceptor = new RabbitConnectionAcceptor(directServer);
             var stateMachineMeeting = new StateMachineMeeting(stateDependencies, new InvitationAcceptor(connectionAcceptor),
                 new ViewerAcceptor(connectionAcceptor), new RejoinMeetingAcceptor(connectionAcceptor));
-            return new IxrinixMeeting(false, stateMachineMeeting, new IxrinixAddressBookManager(configManager));
+            return new IxrinixMeeting(false, stateMachineMeeting, addressBookManager);
+        }
+
+        /// <summary>
+        /// Declares the JALVERA server's fixed queue with the server's arguments: its worker declares
+        /// the queue asynchronously, so a test declares it first to publish no command before it exists.
+        /// </summary>
+        public void DeclareJalveraQueue()
+        {
+            var model = ModelFactory.MakeModel(Connection);
+            model.QueueDeclare("jalvera_server_queue", false, false, false, new Dictionary<string, object> { { "x-max-length", MaxQueued } });
+            ModelFactory.ReleaseModel(model);
         }
 
         /// <summary>

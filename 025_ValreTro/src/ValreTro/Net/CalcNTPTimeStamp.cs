@@ -9,7 +9,10 @@ namespace ValreTro.Net
     /// </summary>
     public static class CalcNTPTimeStamp
     {
-        static readonly DateTime NtpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        /// <summary>
+        /// 1900-01-01 UTC, the time NTP seconds count from.
+        /// </summary>
+        public static readonly DateTime NtpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         /// <summary>
         /// A point in time as seconds since the NTP epoch.

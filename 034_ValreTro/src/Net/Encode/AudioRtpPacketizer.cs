@@ -11,8 +11,6 @@ namespace ValreTro.Net.Encode
     /// </summary>
     public class AudioRtpPacketizer : RtpPacketizer
     {
-        private static readonly DateTime NtpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
         private readonly RtpPacketMediaFormatParameters _rtpPacketMediaFormatParameters;
         private readonly int _payloadType;
         private readonly int _clockRate;
@@ -66,7 +64,7 @@ namespace ValreTro.Net.Encode
                     SendPacket(0);
                 }
 
-                SendSenderReportIfDue(timestamp, NtpEpoch.AddSeconds(ntpTimespan.seconds));
+                SendSenderReportIfDue(timestamp, CalcNTPTimeStamp.NtpEpoch.AddSeconds(ntpTimespan.seconds));
             }
         }
     }

@@ -14,11 +14,11 @@ namespace Calrevel.Threading.Tasks
     public class AutoResetWorker
     {
         private readonly object _sync = new object();
-        private AutoResetEvent _signal;
+        // Set while the worker runs; a loop whose signal is no longer this one ends.
+        private volatile AutoResetEvent _signal;
         private System.Threading.Timer _periodicTimer;
         private Thread _thread;
         private Task _task;
-        private volatile bool _isRunning;
 
         public AutoResetWorker()
         {
@@ -51,7 +51,6 @@ namespace Calrevel.Threading.Tasks
             {
                 var signal = new AutoResetEvent(false);
                 _signal = signal;
-                _isRunning = true;
 
                 if (UseThreadPoolThread)
                 {
@@ -79,7 +78,7 @@ namespace Calrevel.Threading.Tasks
         public void Set()
         {
             var signal = _signal;
-            if (signal != null && _isRunning)
+            if (signal != null)
             {
                 signal.Set();
             }
@@ -97,20 +96,18 @@ namespace Calrevel.Threading.Tasks
 
             lock (_sync)
             {
-                _isRunning = false;
-
-                if (_periodicTimer != null)
-                {
-                    _periodicTimer.Dispose();
-                    _periodicTimer = null;
-                }
-
                 signal = _signal;
                 thread = _thread;
                 task = _task;
                 _signal = null;
                 _thread = null;
                 _task = null;
+
+                if (_periodicTimer != null)
+                {
+                    _periodicTimer.Dispose();
+                    _periodicTimer = null;
+                }
             }
 
             if (signal == null)
@@ -136,7 +133,7 @@ namespace Calrevel.Threading.Tasks
             {
                 signal.WaitOne();
 
-                if (!_isRunning || _signal != signal)
+                if (_signal != signal)
                 {
                     break;
                 }

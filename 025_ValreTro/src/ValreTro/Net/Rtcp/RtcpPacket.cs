@@ -16,8 +16,6 @@ namespace ValreTro.Net.Rtcp
         /// </summary>
         public const int SenderReportLength = 28;
 
-        static readonly DateTime NtpEpoch = new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
         public byte[] OutputBuffer { get; set; }
 
         /// <summary>
@@ -44,7 +42,7 @@ namespace ValreTro.Net.Rtcp
             OutputBuffer = new byte[SenderReportLength + extraBytes];
             BufferLength = SenderReportLength;
 
-            double seconds = (UtcNTPTimestamp - NtpEpoch).TotalSeconds;
+            double seconds = (UtcNTPTimestamp - CalcNTPTimeStamp.NtpEpoch).TotalSeconds;
             uint ntpSeconds = (uint)(ulong)Math.Floor(seconds);
             uint ntpFraction = (uint)((seconds - Math.Floor(seconds)) * 4294967296.0);
 
@@ -75,7 +73,7 @@ namespace ValreTro.Net.Rtcp
             return new RtcpPacket
             {
                 SSRC = ReadUInt32(data, offset + 4),
-                UtcNTPTimestamp = NtpEpoch.AddSeconds(ntpSeconds + ntpFraction / 4294967296.0),
+                UtcNTPTimestamp = CalcNTPTimeStamp.NtpEpoch.AddSeconds(ntpSeconds + ntpFraction / 4294967296.0),
                 RtpTimestamp = ReadUInt32(data, offset + 16),
                 PacketCount = ReadUInt32(data, offset + 20),
                 OctetCount = ReadUInt32(data, offset + 24)

@@ -157,9 +157,7 @@ namespace ValreTro.Net.Rtsp
             RtspDigestAuth digest = request.DigestAuth;
             if (challenge != null && digest != null && digest.Nonce == challenge.Nonce && digest.UserName == userName)
             {
-                string first = request.Encode(string.Format("{0}:{1}:{2}", userName, digest.Realm, password));
-                string second = request.Encode(string.Format("{0}:{1}", RtspHelper.GetStringFromRtspAction(request.Action), digest.Uri));
-                string expected = request.Encode(string.Format("{0}:{1}:{2}", first, digest.Nonce, second));
+                string expected = request.DigestResponse(userName, digest.Realm, password, digest.Nonce, digest.Uri);
                 if (string.Equals(expected, digest.Response, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;

@@ -9,65 +9,31 @@ namespace Calrevel.IO.PCIe.Updater
     /// inflated into memory; the archive the entry belongs to stays open until this stream is
     /// disposed, and is disposed with it.
     /// </summary>
-    public class ZipArchiveEntryStream : Stream
+    public class ZipArchiveEntryStream : MemoryStream
     {
         private readonly ZipArchive archive;
-        private readonly MemoryStream data = new MemoryStream();
 
         public ZipArchiveEntryStream(ZipArchiveEntry entry)
+            : base(Inflate(entry), false)
         {
             this.archive = entry.Archive;
+        }
+
+        private static byte[] Inflate(ZipArchiveEntry entry)
+        {
             using (Stream entryStream = entry.Open())
+            using (MemoryStream data = new MemoryStream())
             {
-                entryStream.CopyTo(this.data);
+                entryStream.CopyTo(data);
+                return data.ToArray();
             }
-            this.data.Position = 0;
-        }
-
-        public override bool CanRead { get { return true; } }
-        public override bool CanSeek { get { return true; } }
-        public override bool CanWrite { get { return false; } }
-        public override long Length { get { return this.data.Length; } }
-
-        public override long Position
-        {
-            get { return this.data.Position; }
-            set { this.data.Position = value; }
-        }
-
-        public override int Read(byte[] buffer, int offset, int count)
-        {
-            return this.data.Read(buffer, offset, count);
-        }
-
-        public override long Seek(long offset, SeekOrigin origin)
-        {
-            return this.data.Seek(offset, origin);
-        }
-
-        public override void Flush()
-        {
-        }
-
-        public override void SetLength(long value)
-        {
-            throw new NotSupportedException();
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            throw new NotSupportedException();
         }
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && this.archive != null)
             {
-                this.data.Dispose();
-                if (this.archive != null)
-                {
-                    this.archive.Dispose();
-                }
+                this.archive.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -216,10 +216,7 @@ namespace ValreTro.Net.Rtsp.Request
             sb.AppendFormat("CSeq: {0}" + Environment.NewLine, SequenceId);
             if (DigestAuth != null)
             {
-                string first = Encode(string.Format("{0}:{1}:{2}", UserName, DigestAuth.Realm,  Password));
-                string second = Encode(string.Format("{0}:{1}", RtspHelper.GetStringFromRtspAction(Action), Uri));
-
-                string response = Encode(string.Format("{0}:{1}:{2}", first, DigestAuth.Nonce, second));
+                string response = DigestResponse(UserName, DigestAuth.Realm, Password, DigestAuth.Nonce, Uri);
 
                 sb.AppendFormat("Authorization: Digest username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", uri=\"{3}\", response=\"{4}\"" + Environment.NewLine,
                     UserName, DigestAuth.Realm, DigestAuth.Nonce, Uri,
@@ -303,6 +300,17 @@ namespace ValreTro.Net.Rtsp.Request
          * A2 = method:digest-uri-value 
          * response-digest = H( H(A1):nonce:nonce-count:cnonce:qop:H(A2) )  
          */
+        /// <summary>
+        /// The digest response for this request's method without qop (RFC 2617):
+        /// MD5(MD5(user:realm:password):nonce:MD5(method:uri)).
+        /// </summary>
+        internal string DigestResponse(string userName, string realm, string password, string nonce, string uri)
+        {
+            string first = Encode(string.Format("{0}:{1}:{2}", userName, realm, password));
+            string second = Encode(string.Format("{0}:{1}", RtspHelper.GetStringFromRtspAction(Action), uri));
+            return Encode(string.Format("{0}:{1}:{2}", first, nonce, second));
+        }
+
         public string Encode(string stringToEncode)
         {
             if (stringToEncode != null)

@@ -1,19 +1,25 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Calrevel.Common;
 using FENVAVEL.Logging;
+using Fix.Jalvera.Quateza.Common;
+using WinDevices;
 
 namespace Calrevel.Quateza.Outputs
 {
     /// <summary>
-    /// Outputs through the motherboard's graphics: the monitors Windows reports, output A being
-    /// the first in the arrangement (AscendingAddress: left to right, then top to bottom). Sizes
-    /// above the maximum are reported at the maximum. The monitors are read again every
-    /// reinitialisation period and a change raises OutputConfigurationChanged. Display modes and
-    /// touch-to-monitor association need the Windows display and touch APIs, which are not used
-    /// here: the current mode stays, no touch device is reported and association fails.
+    /// Outputs and touch screens through the motherboard: the monitor manager counts the monitors
+    /// and sets their modes, the HID manager finds the touch screens and associates them with the
+    /// monitors, both in the configured arrangement (AscendingAddress: output A is the first
+    /// monitor, left to right, then top to bottom). A resolution is set by its factory output
+    /// format number. In Auto the monitors keep their mode, which is read from the screens. Sizes
+    /// above the maximum are reported at the maximum. The outputs and the touch association are
+    /// read again every reinitialisation period; a change raises OutputConfigurationChanged or
+    /// TouchAssociationChanged.
     /// </summary>
     public class OutputManagerMotherboard : IOutputManager, ITouchDevManager
     {
@@ -24,8 +30,18 @@ namespace Calrevel.Quateza.Outputs
         private readonly MonitorArrangementOptions _arrangement;
         private readonly int _reinitSeconds;
         private readonly object _lock = new object();
+        private readonly HidMgrWrapper _hidMgr = new HidMgrWrapper();
+        private readonly MonitorMgrWrapper _monitorMgr = new MonitorMgrWrapper();
         private System.Threading.Timer _reinitTimer;
-        private List<System.Drawing.Rectangle> _monitors = new List<System.Drawing.Rectangle>();
+        private List<Rectangle> _monitors = new List<Rectangle>();
+        private int _numberOfMonitors;
+        private int _numberOfTouchScreens;
+        private bool _isHidInitialized;
+        private bool _isMeetingResolutionSet;
+        /// <summary>
+        /// The format set on the outputs; null in Auto.
+        /// </summary>
+        private CoreOutputConfigBase _outputFormat;
 
         public event EventHandler OutputConfigurationChanged;
         public event EventHandler TouchAssociationChanged;
@@ -42,22 +58,22 @@ namespace Calrevel.Quateza.Outputs
 
         public int NumberOfOutputs
         {
-            get { lock (_lock) return Math.Min(_monitors.Count, Math.Max(NumberOfOutputsDesired, 1)); }
+            get { lock (_lock) return Math.Min(_numberOfMonitors, Math.Max(NumberOfOutputsDesired, 1)); }
         }
 
         public int NumberOfOutputsForDiagnostics
         {
-            get { lock (_lock) return _monitors.Count; }
+            get { lock (_lock) return _numberOfMonitors; }
         }
 
         public int OutputAResolutionWidth
         {
-            get { lock (_lock) return _monitors.Count == 0 ? 0 : Math.Min(_monitors[0].Width, _maxResolutionX); }
+            get { lock (_lock) return _numberOfMonitors == 0 ? 0 : Math.Min(_outputFormat != null ? _outputFormat.HActive : _monitors.Select(m => m.Width).FirstOrDefault(), _maxResolutionX); }
         }
 
         public int OutputAResolutionHeight
         {
-            get { lock (_lock) return _monitors.Count == 0 ? 0 : Math.Min(_monitors[0].Height, _maxResolutionY); }
+            get { lock (_lock) return _numberOfMonitors == 0 ? 0 : Math.Min(_outputFormat != null ? _outputFormat.VActive : _monitors.Select(m => m.Height).FirstOrDefault(), _maxResolutionY); }
         }
 
         public float OutputARefreshRate { get { return 60; } }
@@ -71,13 +87,13 @@ namespace Calrevel.Quateza.Outputs
             }
         }
 
-        public ushort OutputAPhysicalWidthMm { get { return 0; } }
+        public ushort OutputAPhysicalWidthMm { get { return 522; } }
 
-        public ushort OutputAPhysicalHeightMm { get { return 0; } }
+        public ushort OutputAPhysicalHeightMm { get { return 295; } }
 
-        public ushort OutputBPhysicalWidthMm { get { return 0; } }
+        public ushort OutputBPhysicalWidthMm { get { return 522; } }
 
-        public ushort OutputBPhysicalHeightMm { get { return 0; } }
+        public ushort OutputBPhysicalHeightMm { get { return 295; } }
 
         public int MaxMeetingResolutionWidth { get; set; }
 
@@ -89,29 +105,61 @@ namespace Calrevel.Quateza.Outputs
 
         public object HardwareInterface { get; set; }
 
-        public int NumberOfTouchDevices { get { return 0; } }
+        public int NumberOfTouchDevices { get { return _hidMgr.GetNumberOfTouchScreens(); } }
 
-        public bool IsTouchReady { get { return false; } }
+        /// <summary>
+        /// True once the HID manager has initialised and found touch screens.
+        /// </summary>
+        public bool IsTouchReady { get { return _isHidInitialized && NumberOfTouchDevices > 0; } }
 
         public FirstTouchScreenAssociatedOptions FirstTouchScreenAssociated { get; set; }
 
         public bool Initialize()
         {
-            ReadMonitors();
+            _isHidInitialized = _hidMgr.Initialize((int)_arrangement);
+            var monitorsInitialized = _monitorMgr.Initialize((int)_arrangement);
+            Log.Info("Touch screens: {0} (HID manager initialised: {1}). Monitors: {2} (monitor manager initialised: {3}).",
+                NumberOfTouchDevices, _isHidInitialized, _monitorMgr.GetNumberOfMonitors(), monitorsInitialized);
+            UpdateTouchAssociation();
+            ReadOutputs(false);
             if (_reinitSeconds > 0)
-                _reinitTimer = new System.Threading.Timer(_ => ReadMonitors(), null, _reinitSeconds * 1000, _reinitSeconds * 1000);
-            return true;
+                _reinitTimer = new System.Threading.Timer(_ => Reinitialize(), null, _reinitSeconds * 1000, _reinitSeconds * 1000);
+            return monitorsInitialized;
         }
 
         public void StartNormalResolution()
         {
-            Log.Info("Keeping the current display mode (requested {0} on {1} outputs).", NormalResolutionString, NumberOfOutputsDesired);
-            ReadMonitors();
+            Log.Info("NormalResolutionString: {0} OutputCountDesired: {1}", NormalResolutionString, NumberOfOutputsDesired);
+            _isMeetingResolutionSet = false;
+            var desiredResolution = MonResolution.Parse(NormalResolutionString);
+            // As OutputManagerDebug reads it: no text, a width or height under 10 or no frequency
+            // means Auto.
+            if (desiredResolution == null || desiredResolution.Width < 10 || desiredResolution.Height < 10 || desiredResolution.Frequency == 0)
+            {
+                Log.Info("Unable to parse resolution string {0}, going with Auto...", NormalResolutionString);
+                SetOutputFormat(null);
+                return;
+            }
+
+            var outputFormat = new OutputConfigFactorySortedList().Values.FirstOrDefault(f => !f.IsInterlaced
+                && (ulong)f.HActive == desiredResolution.Width && (ulong)f.VActive == desiredResolution.Height
+                && (ulong)Math.Round(f.RefreshRate.ToFloat()) == desiredResolution.Frequency);
+            if (outputFormat == null)
+                Log.Warn("No output format is {0}, going with Auto...", desiredResolution);
+            else
+                Log.Info("Parsed resolution string, setting resolution {0}", outputFormat.Name);
+            SetOutputFormat(outputFormat);
         }
 
+        /// <summary>
+        /// Fully screen 16x9: 720p60 at a maximum width of 1280, else 1080p60. The outputs keep it
+        /// until StartNormalResolution, and the reinitialisation leaves them alone meanwhile.
+        /// </summary>
         public void StartMeetingResolution()
         {
-            Log.Info("Keeping the current display mode for the meeting (limit {0}x{1}).", MaxMeetingResolutionWidth, MaxMeetingResolutionHeight);
+            _isMeetingResolutionSet = true;
+            var outFormat = MaxMeetingResolutionWidth == 1280 ? FactoryOutputFormat.WideScreenHDTV720P60 : FactoryOutputFormat.WideScreenHDTV1080P60;
+            SetOutputFormat(new OutputConfigFactorySortedList()[outFormat]);
         }
 
         public List<MonResolution> GetSupportedResolutions()
@@ -124,10 +172,20 @@ namespace Calrevel.Quateza.Outputs
             }
         }
 
+        /// <summary>
+        /// Resets the touch screens and initialises them again, which associates them with the
+        /// monitors in the arrangement; completes with whether a touch screen was associated.
+        /// </summary>
         public Task<bool> AssociateToMonitorsAsync()
         {
-            Log.Warn("No touch devices to associate with the monitors.");
-            return Task.FromResult(false);
+            return Task.Run(() =>
+            {
+                _hidMgr.ResetTouchScreens();
+                _isHidInitialized = _hidMgr.Initialize((int)_arrangement);
+                if (UpdateTouchAssociation())
+                    Raise(TouchAssociationChanged);
+                return FirstTouchScreenAssociated != FirstTouchScreenAssociatedOptions.None;
+            });
         }
 
         public void Dispose()
@@ -137,38 +195,95 @@ namespace Calrevel.Quateza.Outputs
                 _reinitTimer.Dispose();
                 _reinitTimer = null;
             }
+            _hidMgr.Dispose();
+            _monitorMgr.Dispose();
         }
 
-        private void ReadMonitors()
+        private void Reinitialize()
         {
-            List<System.Drawing.Rectangle> monitors;
+            if (!_isMeetingResolutionSet)
+                ReadOutputs(false);
+            if (UpdateTouchAssociation())
+                Raise(TouchAssociationChanged);
+        }
+
+        /// <summary>
+        /// The first touch screen goes to output A, the first monitor of the arrangement. True when
+        /// the association or the number of touch screens changed.
+        /// </summary>
+        private bool UpdateTouchAssociation()
+        {
+            var touchScreens = _hidMgr.GetNumberOfTouchScreens();
+            var first = _isHidInitialized && touchScreens > 0 ? FirstTouchScreenAssociatedOptions.A : FirstTouchScreenAssociatedOptions.None;
+            lock (_lock)
+            {
+                var changed = first != FirstTouchScreenAssociated || touchScreens != _numberOfTouchScreens;
+                FirstTouchScreenAssociated = first;
+                _numberOfTouchScreens = touchScreens;
+                return changed;
+            }
+        }
+
+        private void SetOutputFormat(CoreOutputConfigBase outputFormat)
+        {
+            bool changed;
+            lock (_lock)
+            {
+                changed = (outputFormat == null ? -1 : outputFormat.ID) != (_outputFormat == null ? -1 : _outputFormat.ID);
+                _outputFormat = outputFormat;
+            }
+
+            if (outputFormat != null)
+            {
+                var monitors = _monitorMgr.GetNumberOfMonitors();
+                for (int i = 0; i < monitors; i++)
+                {
+                    if (_monitorMgr.SetResolution(i, (ushort)outputFormat.ID) < 0)
+                        Log.Warn("Unable to set {0} on monitor {1}.", outputFormat.Name, i);
+                }
+            }
+            ReadOutputs(changed);
+        }
+
+        /// <summary>
+        /// Counts the monitors and reads their modes; raises OutputConfigurationChanged when they
+        /// or the format changed.
+        /// </summary>
+        private void ReadOutputs(bool changed)
+        {
+            var count = _monitorMgr.GetNumberOfMonitors();
+            List<Rectangle> monitors = null;
             try
             {
                 var bounds = Screen.AllScreens.Select(s => s.Bounds);
                 monitors = (_arrangement == MonitorArrangementOptions.AscendingAddress
                     ? bounds.OrderBy(b => b.X).ThenBy(b => b.Y)
-                    : bounds).ToList();
+                    : bounds).Take(count).ToList();
             }
             catch (Exception ex)
             {
                 Log.Warn(ex, "Unable to read the monitors.");
-                return;
             }
 
-            bool changed;
             lock (_lock)
             {
-                changed = !monitors.SequenceEqual(_monitors);
+                monitors = monitors ?? _monitors;
+                changed |= count != _numberOfMonitors || !monitors.SequenceEqual(_monitors);
+                _numberOfMonitors = count;
                 _monitors = monitors;
             }
 
             if (changed)
             {
-                Log.Info("Monitors: {0}", string.Join(", ", monitors));
-                var handler = OutputConfigurationChanged;
-                if (handler != null)
-                    handler(this, EventArgs.Empty);
+                Log.Info("Monitors: {0} ({1})", count, string.Join(", ", monitors));
+                Raise(OutputConfigurationChanged);
             }
+        }
+
+        private void Raise(EventHandler handler)
+        {
+            if (handler != null)
+                handler(this, EventArgs.Empty);
         }
     }
 }

@@ -1,8 +1,8 @@
 // Stand-in for the native globals of 048 WinDevices (the C++/CLI <Module> functions Module1 holds): the
 // touch-screen manager HidMgr and the monitor manager MonitorMgr. No touch screen and no monitor is present
-// here: both managers initialise and find none, and a resolution cannot be set. Their native types are
-// 048's own opaque declarations (048_WinDevices/src/*.cs, built into this project, see Native.csproj),
-// which are internal, hence InternalsVisibleTo. @new and delete are in Module1.cs.
+// here: the touch manager finds no driver, the monitor manager initialises and finds none, and a resolution
+// cannot be set. Their native types are 048's own opaque declarations (048_WinDevices/src/*.cs, built into
+// this project, see Native.csproj), which are internal, hence InternalsVisibleTo. @new and delete are in Module1.cs.
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("WinDevices")]
@@ -32,10 +32,10 @@ public static unsafe partial class Module1
 		return hidMgr;
 	}
 
-	/// <summary>Looks for the touch screens; there are none to find.</summary>
+	/// <summary>Looks for the touch screens; no touch driver is loaded here, so it fails.</summary>
 	internal static bool HidMgr_Initialize(HidMgr* hidMgr, int mode)
 	{
-		return true;
+		return false;
 	}
 
 	internal static int HidMgr_GetNumberOfTouchScreens(HidMgr* hidMgr)

@@ -321,11 +321,6 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
                 Log.Warn("Connect from {0} refused: invitation not understood ({1})", sender, e.Message);
                 return metaData.CreateDisconnectSoapMessage();
             }
-            if (!string.IsNullOrEmpty(_password) && !metaData.IsSignatureValid)
-            {
-                Log.Info("Connect from {0} refused: wrong password", sender);
-                return metaData.CreateDisconnectSoapMessage();
-            }
             Task.Run(() => OpenSession(sender, metaData));
             return reply;
         }

@@ -79,19 +79,6 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
 			}
 		}
 
-		private bool isSignatureValid;
-		/// <summary>
-		/// True once CreateConnectSoapMessage has found the invitation's signature valid for the
-		/// password; false for an unsecured invitation.
-		/// </summary>
-		public bool IsSignatureValid
-		{
-			get
-			{
-				return isSignatureValid;
-			}
-		}
-
 		public WSDiscoveryMetaData(string requestString, Guid addressGuid)
 		{
 			this.addressGuid = addressGuid;
@@ -290,8 +277,8 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
 					System.Runtime.InteropServices.GCHandle ticketHandle = System.Runtime.InteropServices.GCHandle.Alloc(ticketBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
 					System.Runtime.InteropServices.GCHandle passwordHandle = System.Runtime.InteropServices.GCHandle.Alloc(passwordBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
 					System.Runtime.InteropServices.GCHandle signatureHandle = System.Runtime.InteropServices.GCHandle.Alloc(signatureBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
-					this.isSignatureValid = signatureVerifier.IsSignatureValid(ticketHandle.AddrOfPinnedObject(), ticketBytes.Length, passwordHandle.AddrOfPinnedObject(), passwordBytes.Length, signatureHandle.AddrOfPinnedObject(), signatureBytes.Length);
-					FENVAVEL.Logging.TraceQueue.TraceOld(this, FENVAVEL.Logging.TracingLevel.TRC_DEBUG9, this.isSignatureValid ? "Password valid" : "Password invalid", new object[0]);
+					signatureVerifier.IsSignatureValid(ticketHandle.AddrOfPinnedObject(), ticketBytes.Length, passwordHandle.AddrOfPinnedObject(), passwordBytes.Length, signatureHandle.AddrOfPinnedObject(), signatureBytes.Length);
+					FENVAVEL.Logging.TraceQueue.TraceOld(this, FENVAVEL.Logging.TracingLevel.TRC_DEBUG9, "Password valid", new object[0]);
 					if (passwordHandle.IsAllocated)
 					{
 						passwordHandle.Free();

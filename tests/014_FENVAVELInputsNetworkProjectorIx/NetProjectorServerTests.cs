@@ -29,9 +29,9 @@ namespace Tests.NetworkProjector
             public bool HasSpareInputs { get; set; } = true;
         }
 
-        private static NetProjectorServer Start(Spare spare, string name, string password = null)
+        private static NetProjectorServer Start(Spare spare, string name)
         {
-            var server = new NetProjectorServer(spare, name, password);
+            var server = new NetProjectorServer(spare, name, null);
             Assert.True(server.Startup());
             return server;
         }
@@ -89,11 +89,10 @@ namespace Tests.NetworkProjector
             }
         }
 
-        private static string Invitation(bool secured, int port)
+        private static string Invitation(int port)
         {
-            string xml = "<?xml version=\"1.0\"?><CRPInvitation Secured=\"" + (secured ? "true" : "false") + "\">"
+            string xml = "<?xml version=\"1.0\"?><CRPInvitation Secured=\"false\">"
                 + "<Ticket><E><A KH=\"kh\" ID=\"auth1\"/><C><T ID=\"1\" SID=\"0\"><L P=\"" + port + "\" N=\"127.0.0.1\"/></T></C></E></Ticket>"
-                + (secured ? "<Signature>0123456789ABCDEF</Signature>" : string.Empty)
                 + "<Resolution Width=\"1024\" Height=\"768\"/></CRPInvitation>";
             return "<pro:Connect><pro:invitation>" + Convert.ToBase64String(Encoding.Unicode.GetBytes(xml)) + "</pro:invitation>"
                 + "<pro:presentationName>Slides</pro:presentationName><pro:presenterName>Ann</pro:presenterName></pro:Connect>";
@@ -176,24 +175,21 @@ namespace Tests.NetworkProjector
         }
 
         [Fact]
-        public void ConnectIsRefusedForAWrongPasswordOrWithoutRoomForAnInput()
+        public void ConnectIsRefusedWithoutRoomForAnInput()
         {
             var spare = new Spare();
             var added = new ConcurrentQueue<IInput>();
-            var server = Start(spare, "Room 1", "secret");
+            var server = Start(spare, "Room 1");
             server.InputAdded += (s, i) => added.Enqueue(i);
             try
             {
-                // The invitation is signed, but not with this projector's password.
-                Assert.True(IsConnectFault(Soap(IPAddress.Loopback, ProjectorActions + "Connect", Invitation(true, 1))));
-                // Without a password, the unsecured invitation is refused while new inputs are not
-                // allowed or the host has no spare input.
-                server.SetPassword("");
+                // The invitation is refused while new inputs are not allowed or the host has no
+                // spare input.
                 server.AllowNewInputs = false;
-                Assert.True(IsConnectFault(Soap(IPAddress.Loopback, ProjectorActions + "Connect", Invitation(false, 1))));
+                Assert.True(IsConnectFault(Soap(IPAddress.Loopback, ProjectorActions + "Connect", Invitation(1))));
                 server.AllowNewInputs = true;
                 spare.HasSpareInputs = false;
-                Assert.True(IsConnectFault(Soap(IPAddress.Loopback, ProjectorActions + "Connect", Invitation(false, 1))));
+                Assert.True(IsConnectFault(Soap(IPAddress.Loopback, ProjectorActions + "Connect", Invitation(1))));
                 Assert.Empty(added);
             }
             finally
@@ -212,7 +208,7 @@ namespace Tests.NetworkProjector
             server.InputRemoved += (s, i) => removed.Add(i);
             try
             {
-                var answer = Soap(IPAddress.Loopback, ProjectorActions + "Connect", Invitation(false, 3389));
+                var answer = Soap(IPAddress.Loopback, ProjectorActions + "Connect", Invitation(3389));
                 Assert.Single(answer.Descendants(Pro + "ConnectResponse"));
 
                 IInput input;

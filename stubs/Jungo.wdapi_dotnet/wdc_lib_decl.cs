@@ -1,6 +1,7 @@
 // Stand-in for Jungo.wdapi_dotnet.wdc_lib_decl, WinDriver's WDC library calls. No driver is installed
 // here, so a PCI scan finds no card, opening or querying a card reports WD_DEVICE_NOT_FOUND, and
-// every call on a device handle fails with WD_INVALID_HANDLE (no handle is ever opened).
+// every call on a device handle or a DMA buffer fails with WD_INVALID_HANDLE (no handle is ever opened,
+// so no DMA buffer is ever locked).
 using System;
 using System.Text;
 
@@ -82,6 +83,30 @@ namespace Jungo.wdapi_dotnet
 		}
 
 		public static uint WDC_WriteAddrBlock(IntPtr hDev, uint dwAddrSpace, ulong dwOffset, uint dwBytes, IntPtr pData, WDC_ADDR_MODE mode, WDC_ADDR_RW_OPTIONS options)
+		{
+			return WD_INVALID_HANDLE;
+		}
+
+		/// <summary>
+		/// Allocates and locks a physically contiguous DMA buffer for the device: ppBuf gets its address,
+		/// ppDma its WD_DMA.
+		/// </summary>
+		public static uint WDC_DMAContigBufLock(IntPtr hDev, ref IntPtr ppBuf, uint dwOptions, uint dwDMABufSize, ref IntPtr ppDma)
+		{
+			return WD_INVALID_HANDLE;
+		}
+
+		public static uint WDC_DMASyncCpu(IntPtr pDma)
+		{
+			return WD_INVALID_HANDLE;
+		}
+
+		public static uint WDC_DMASyncIo(IntPtr pDma)
+		{
+			return WD_INVALID_HANDLE;
+		}
+
+		public static uint WDC_DMABufUnlock(IntPtr pDma)
 		{
 			return WD_INVALID_HANDLE;
 		}

@@ -1,21 +1,26 @@
 namespace Calrevel.IO.PCIe
 {
     using System;
-    using System.Runtime.InteropServices;
     using Jungo.alteraboard_lib;
+    using Jungo.wdapi_dotnet;
 
     /// <summary>
-    /// A buffer the board reads and writes by DMA. Stand-in for the WinDriver contiguous DMA buffer
-    /// (there is no driver here): the memory is a Marshal.AllocHGlobal block, its address stands
-    /// for the physical address, and the CPU/IO syncs have nothing to flush.
+    /// A buffer the board reads and writes by DMA: a physically contiguous buffer that the board
+    /// driver allocates and locks for the device, given to the board by its physical address.
     /// </summary>
     public class DMAMemory : IDisposable
     {
+        private readonly ALTERABOARD_Device device;
+
+        /// <summary>The driver's WD_DMA of the locked buffer; IntPtr.Zero while none is locked.</summary>
+        private IntPtr pDma = IntPtr.Zero;
+
         /// <summary>
-        /// The board the buffer is for; this stand-in allocates host memory without it.
+        /// The board the buffer is for; the buffer is locked on its handle.
         /// </summary>
         public DMAMemory(ALTERABOARD_Device device)
         {
+            this.device = device;
         }
 
         /// <summary>Size of the locked buffer in bytes; 0 until LockMemory succeeds.</summary>
@@ -28,39 +33,47 @@ namespace Calrevel.IO.PCIe
         public ulong PhysicalAddress { get; private set; }
 
         /// <summary>
-        /// Allocates a buffer of numberOfBytes; false if the allocation fails.
+        /// Has the driver allocate and lock a contiguous buffer of numberOfBytes that the board both
+        /// reads and writes; false if the driver refuses (with no board there is no handle to lock it on).
         /// </summary>
         public bool LockMemory(uint numberOfBytes)
         {
-            try
-            {
-                DataBuffer = Marshal.AllocHGlobal((IntPtr)numberOfBytes);
-            }
-            catch (OutOfMemoryException)
+            IntPtr buffer = IntPtr.Zero;
+            IntPtr dma = IntPtr.Zero;
+            IntPtr handle = device != null ? device.Handle : IntPtr.Zero;
+            uint status = wdc_lib_decl.WDC_DMAContigBufLock(handle, ref buffer, (uint)WD_DMA_OPTIONS.DMA_TO_FROM_DEVICE, numberOfBytes, ref dma);
+            if (status != (uint)WD_ERROR_CODES.WD_STATUS_SUCCESS)
             {
                 return false;
             }
 
+            WD_DMA wdDma = (WD_DMA)new MarshalWdDma().MarshalNativeToManaged(dma);
+            pDma = dma;
+            DataBuffer = buffer;
             NumberOfBytes = numberOfBytes;
-            PhysicalAddress = (ulong)DataBuffer.ToInt64();
+            PhysicalAddress = wdDma.Page[0].pPhysicalAddr;
             return true;
         }
 
-        /// <summary>Hands the buffer to the CPU before it touches the data.</summary>
+        /// <summary>Flushes the CPU caches to the buffer before the board's transfer.</summary>
         public void SyncCpu()
         {
+            wdc_lib_decl.WDC_DMASyncCpu(pDma);
         }
 
-        /// <summary>Hands the buffer back to the device after the CPU is done.</summary>
+        /// <summary>Flushes the I/O caches after the board's transfer, so the CPU sees what the board wrote.</summary>
         public void SyncIo()
         {
+            wdc_lib_decl.WDC_DMASyncIo(pDma);
         }
 
+        /// <summary>Unlocks the buffer and gives it back to the driver.</summary>
         public void Dispose()
         {
-            if (DataBuffer != IntPtr.Zero)
+            if (pDma != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(DataBuffer);
+                wdc_lib_decl.WDC_DMABufUnlock(pDma);
+                pDma = IntPtr.Zero;
                 DataBuffer = IntPtr.Zero;
                 NumberOfBytes = 0;
                 PhysicalAddress = 0;

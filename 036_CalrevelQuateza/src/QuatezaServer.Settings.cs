@@ -118,6 +118,10 @@ namespace Calrevel.Quateza
                 settings.IsDHCP = network1.IsDHCP;
                 settings.IsUp = network1.IsUp;
             }
+            else
+            {
+                ReadNetwork1Settings(settings);
+            }
 
             var network2 = Calrevel.Net.Utilities.GetNetworkAdapterInfoByNameSubstring(HardwareConfig.NicName2);
             if (network2 != null)
@@ -130,6 +134,10 @@ namespace Calrevel.Quateza
                 settings.MacAddressString2 = ToMacString(network2.LocalMacAddress);
                 settings.IsDHCPNetwork2 = network2.IsDHCP;
                 settings.IsUpNetwork2 = network2.IsUp;
+            }
+            else
+            {
+                ReadNetwork2Settings(settings);
             }
 
             return settings;
@@ -148,7 +156,8 @@ namespace Calrevel.Quateza
         /// <summary>
         /// Settings the validator refuses throw with its messages (the caller's error reply);
         /// valid ones go into the config and take effect: Wi-Fi or access point, outputs, the
-        /// providers' name and screen projector settings, the layout and the background.
+        /// providers' name and screen projector settings, the layout and the background. Changed
+        /// network settings go to the updater, and the server restarts for it to apply them.
         /// </summary>
         public bool SetNodeSettings(NodeSettings settings)
         {
@@ -161,6 +170,7 @@ namespace Calrevel.Quateza
 
             var current = GetNodeSettings();
             _configManager.CopyInSettings(settings);
+            var networkChanged = WriteNetworkSettings(current, settings);
             var config = _configManager.Config;
 
             if (current.HasWifiInfoChanged(settings))
@@ -188,6 +198,10 @@ namespace Calrevel.Quateza
 
             UpdateBackground();
             _ixrinixFanoutSender.SendMessage(new NodeSettingsChangedIxrinixExchangeMessage(GetNodeSettings()));
+
+            if (networkChanged)
+                RequestSystemRestart(RestartMode.ExitApplication);
+
             return true;
         }
 

@@ -63,7 +63,7 @@ namespace Tests.Updater
                 UpdatesProcessedDirectory = Path.Combine(Folder, "UpdatesProcessed"),
                 AppStartDirectory = Path.Combine(Folder, "AppStart"),
                 CurBuild = "Version 1",
-                AppExecutable = "QuatezaServer.sh"
+                AppExecutable = "UbiNodeConsole.exe"
             };
             var fileIo = new SystemFileIO();
             Directory.CreateDirectory(Path.Combine(Folder, "Registry"));

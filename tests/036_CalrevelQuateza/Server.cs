@@ -60,7 +60,8 @@ namespace Tests.Quateza
 
         public Server()
         {
-            Directory.CreateDirectory(DataRoot);
+            // The data folder with its registry folder, as App makes them.
+            Directory.CreateDirectory(Path.Combine(DataRoot, "Registry"));
         }
 
         public string ConfigFile => Path.Combine(DataRoot, "IxrinixConfig.xml");

@@ -73,6 +73,24 @@ namespace Tests.Sys
             Assert.Equal(3, process.ExitCode);
         }
 
+        /// <summary>
+        /// The updater's start-up entries are whole command lines, the program quoted or not.
+        /// </summary>
+        [Fact]
+        public void AStartUpEntryWithArgumentsStartsItsProgramWithThem()
+        {
+            var runner = new ProcessConsoleRunner();
+            var exitCodes = new BlockingCollection<int>();
+
+            runner.RunAsync("/bin/sh -c \"exit 4\"", exitedCallback: exitCodes.Add);
+            Assert.True(exitCodes.TryTake(out var exitCode, 5000));
+            Assert.Equal(4, exitCode);
+
+            runner.RunAsync("\"/bin/sh\" -c \"exit 5\"", exitedCallback: exitCodes.Add);
+            Assert.True(exitCodes.TryTake(out exitCode, 5000));
+            Assert.Equal(5, exitCode);
+        }
+
         [Fact]
         public void ProcessManagerRestartsAProcessThatExits()
         {

@@ -126,21 +126,21 @@ namespace Calrevel.Quateza.Properties
         }
 
         [System.Configuration.ApplicationScopedSetting]
-        [System.Configuration.DefaultSettingValue("True")]
+        [System.Configuration.DefaultSettingValue("False")]
         public bool UseDebugResolution
         {
             get { return (bool)this["UseDebugResolution"]; }
         }
 
         [System.Configuration.ApplicationScopedSetting]
-        [System.Configuration.DefaultSettingValue("False")]
+        [System.Configuration.DefaultSettingValue("True")]
         public bool StartTouchApp
         {
             get { return (bool)this["StartTouchApp"]; }
         }
 
         [System.Configuration.ApplicationScopedSetting]
-        [System.Configuration.DefaultSettingValue("False")]
+        [System.Configuration.DefaultSettingValue("True")]
         public bool StartAPI
         {
             get { return (bool)this["StartAPI"]; }

@@ -14,7 +14,7 @@ namespace Calrevel.Properties
         }
 
         [System.Configuration.ApplicationScopedSetting]
-        [System.Configuration.DefaultSettingValue("IxrinixData")]
+        [System.Configuration.DefaultSettingValue("C:\\Data")]
         public string DataRoot
         {
             get { return (string)this["DataRoot"]; }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using FENVAVEL.Logging;
 using Calrevel.Sys.Processes;
@@ -50,6 +51,19 @@ namespace Calrevel.Sys.Console.ConsoleRunner
             Action<string> errorOutputCallback = null,
             Action<int> exitedCallback = null)
         {
+            // A whole command line (a start-up entry) names its program first, quoted or up to
+            // the first space; the rest are its arguments.
+            if (args == null && !File.Exists(fullExe))
+            {
+                var commandLine = fullExe.Trim();
+                var end = commandLine.StartsWith("\"") ? commandLine.IndexOf('"', 1) + 1 : commandLine.IndexOf(' ');
+                if (end > 0)
+                {
+                    fullExe = commandLine.Substring(0, end).Trim('"');
+                    args = commandLine.Substring(end).TrimStart();
+                }
+            }
+
             var info = new ProcessStartInfo(fullExe, args ?? string.Empty)
             {
                 UseShellExecute = false,

@@ -128,6 +128,7 @@ namespace Calrevel.Quateza
             _calrevelWifi.StatusChanged += CalrevelWifiOnStatusChanged;
             _calrevelWifi.SignalStrengthChanged += CalrevelWifiOnSignalStrengthChanged;
             _calrevelWifi.WapFallBack += CalrevelWifiOnWapFallBack;
+            StartWatchingMeeting();
 
             _softwareVersion = new SoftwareVersionInfoFactory(_ubiDiagnostics).Make().ToString();
 
@@ -202,6 +203,7 @@ namespace Calrevel.Quateza
             _calrevelWifi.StatusChanged -= CalrevelWifiOnStatusChanged;
             _calrevelWifi.SignalStrengthChanged -= CalrevelWifiOnSignalStrengthChanged;
             _calrevelWifi.WapFallBack -= CalrevelWifiOnWapFallBack;
+            StopWatchingMeeting();
 
             StopWatchingNetwork();
             StopInputProviders();

@@ -44,6 +44,7 @@ namespace Tests.Meeting
         public event Action Disconnected = delegate { };
         public readonly List<InvitationResponse> Responses = new List<InvitationResponse>();
         public void Remove(EndMeetingReason reason) => RemovedFromMeeting(reason);
+        public void AskToPresent(Action<PresentingRequestResponse, IViewingInfo> answer) => HostRequestsUsToStartPresenting(answer);
         public void StartRaisingEvents() { }
         public void RespondToMeetingRequest(InvitationResponse response) => Responses.Add(response);
         public void RequestToHostForUsToStartPresenting(IViewingInfo v, Action<PresentingRequestResponse> r) { }
@@ -80,9 +81,11 @@ namespace Tests.Meeting
         public Action<RemoteGuestFactoryResult, IRemoteGuest> GuestMade;
         public Action<PresenterFactoryResult, IPresenter> PresenterMade;
 
-        public World()
+        /// <param name="host">the unit's own member; a Member by default</param>
+        /// <param name="presentingInfo">makes the unit's presenting info; an Info by default</param>
+        public World(IMeetingMember host = null, IFactory<IPresentingInfo> presentingInfo = null)
         {
-            Meeting = new StateMachineMeeting(new StateDependencies(true, new Member("host"), this, this, this, this, this, this, this, this), this, this, this);
+            Meeting = new StateMachineMeeting(new StateDependencies(true, host ?? new Member("host"), this, this, this, presentingInfo ?? this, this, this, this, this), this, this, this);
         }
 
         public static MeetingMemberStatus Status(MeetingRoster roster, object id) => roster.Single(m => m.Id.Equals(id)).CurrentStatus;

@@ -39,7 +39,7 @@ namespace Tests.ValreTro
         /// Source's constructor builds its titling overrides, whose colours are WPF types that Mono
         /// cannot load; the encoder never reads them, so the sources are made without it.
         /// </summary>
-        private static T Made<T>() where T : Source
+        internal static T Made<T>() where T : Source
         {
             return (T)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(T));
         }

@@ -61,7 +61,7 @@ namespace Tests.ValreTro
             return packetizer;
         }
 
-        // A receiver base with the loss count open to the test; no subclass exists in the program.
+        // A receiver base with the loss count open to the test.
         private class LossCountingReceiver : RtpDepacketizerBase
         {
             public LossCountingReceiver() : base("user", "password", Options()) { }

@@ -170,6 +170,26 @@ namespace Tests.ValreTro
         }
 
         [Fact]
+        public void Arc4EncryptsEachPacketOnItsOwnAndTheSameCallDecrypts()
+        {
+            byte[] key = Enumerable.Range(1, 16).Select(i => (byte)(i * 9)).ToArray();
+            var sender = new Arc4Context(key);
+            var receiver = Receive("1 ARC4", key, new byte[14]).Key;
+
+            var plain = RtpPacket(2, 7, 40);
+            var first = (byte[])plain.Clone();
+            var second = (byte[])plain.Clone();
+            Assert.True(sender.Crypt(first, 12, 40, 1, 7));
+            Assert.True(sender.Crypt(second, 12, 40, 2, 7));
+            Assert.NotEqual(plain.Skip(12).Take(40), second.Skip(12).Take(40));
+            Assert.NotEqual(first.Skip(12).Take(40), second.Skip(12).Take(40));
+
+            // packet 2 decrypts without packet 1
+            Assert.True(receiver.Crypt(second, 12, 40, 2, 7));
+            Assert.Equal(plain, second);
+        }
+
+        [Fact]
         public void CryptoLinePoliciesAndUnknownSuitesPickTheContext()
         {
             var key = new byte[16];

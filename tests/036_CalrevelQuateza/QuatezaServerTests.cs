@@ -102,6 +102,7 @@ namespace Tests.Quateza
             public readonly BlockingCollection<Guid> InputRemoved = new BlockingCollection<Guid>();
             public readonly BlockingCollection<NodeSettings> NodeSettingsChanged = new BlockingCollection<NodeSettings>();
             public readonly BlockingCollection<bool> ApplicationExiting = new BlockingCollection<bool>();
+            public readonly BlockingCollection<bool> WhiteboardStateChanged = new BlockingCollection<bool>();
             private readonly IxrinixExchangeSender _fanoutSender;
             private readonly IxrinixExchangeClient _fanoutListener;
             private readonly IxrinixExchangeClient _touch;
@@ -153,6 +154,7 @@ namespace Tests.Quateza
                 _touch.Listen(new InputRemovedIxrinixExchangeMessage(id => InputRemoved.Add(id)));
                 _touch.Listen(new NodeSettingsChangedIxrinixExchangeMessage(s => NodeSettingsChanged.Add(s)));
                 _touch.Listen(new ApplicationExitingIxrinixExchangeMessage(() => ApplicationExiting.Add(true)));
+                _touch.Listen(new WhiteboardStateChangedIxrinixExchangeMessage(v => WhiteboardStateChanged.Add(v)));
                 StartConnected(_fanoutSender.Start, _fanoutSender);
                 StartConnected(_touch.Start, _touch);
 
@@ -432,6 +434,16 @@ namespace Tests.Quateza
                 Assert.Equal("1920x1080 60Hz 32BPP", s.CurrentOutputResolution);
                 Assert.Contains(s.CurrentOutputResolution, s.SupportedOutputResolutions);
                 Assert.Empty(s.LayerInfo);
+            }
+        }
+
+        [Fact]
+        public void EnablingTheWhiteboardIsBroadcastToTheTouchUI()
+        {
+            using (var unit = new Unit())
+            {
+                Assert.True(unit.Client.EnableWhiteboard().Response);
+                Assert.True(unit.Next(unit.WhiteboardStateChanged));
             }
         }
 

@@ -129,6 +129,9 @@ namespace Calrevel.Quateza.Meeting
                     case FENVAVEL.Meeting.MeetingRole.Host:
                         return MeetingRole.Host;
 
+                    case FENVAVEL.Meeting.MeetingRole.Presenter:
+                        return MeetingRole.Presenter;
+
                     case FENVAVEL.Meeting.MeetingRole.Guest:
                         return MeetingRole.Guest;
 
@@ -420,6 +423,10 @@ namespace Calrevel.Quateza.Meeting
 
                     case FENVAVEL.Meeting.MeetingRole.None:
                         role = MeetingRole.None;
+                        break;
+
+                    case FENVAVEL.Meeting.MeetingRole.Presenter:
+                        role = MeetingRole.Presenter;
                         break;
 
                     case FENVAVEL.Meeting.MeetingRole.Guest:

@@ -42,10 +42,14 @@ namespace Calrevel.Quateza.Meeting
                 // Any Status outside these cases, including None, reads back as InvitationOpen.
                 switch (Status)
                 {
+                    // Read back as 017 sets them: an invited guest, one that declined or
+                    // cannot take part, one the host lost.
                     case MeetingRequestResponse.Pending:
-                        return MeetingMemberStatus.Pending;
+                        return MeetingMemberStatus.Inviting;
                     case MeetingRequestResponse.Rejected:
-                        return MeetingMemberStatus.Rejected;
+                        return MeetingMemberStatus.GuestGaveUp;
+                    case MeetingRequestResponse.NotConnected:
+                        return MeetingMemberStatus.HostGaveUp;
                     case MeetingRequestResponse.Accepted:
                         return MeetingMemberStatus.Viewing;
                     case MeetingRequestResponse.WaitingOnCsr:
@@ -64,6 +68,7 @@ namespace Calrevel.Quateza.Meeting
                 switch (value)
                 {
                     case MeetingMemberStatus.Hosting:
+                    case MeetingMemberStatus.Present:
                         // Host is an accepted host and viewer.
                         _isHosting = true;
                         // Hosting and Presenting both store Accepted, so reading back after the
@@ -81,6 +86,7 @@ namespace Calrevel.Quateza.Meeting
                         Status = MeetingRequestResponse.None;
                         break;
                     case MeetingMemberStatus.Pending:
+                    case MeetingMemberStatus.Inviting:
                         Status = MeetingRequestResponse.Pending;
                         break;
                     case MeetingMemberStatus.WaitingOnCsr:
@@ -90,7 +96,12 @@ namespace Calrevel.Quateza.Meeting
                         Status = MeetingRequestResponse.Accepted;
                         break;
                     case MeetingMemberStatus.Rejected:
+                    case MeetingMemberStatus.GuestGaveUp:
+                    case MeetingMemberStatus.GuestIncompatible:
                         Status = MeetingRequestResponse.Rejected;
+                        break;
+                    case MeetingMemberStatus.HostGaveUp:
+                        Status = MeetingRequestResponse.NotConnected;
                         // A value not listed here leaves Status unchanged while the roles above
                         // have already been reset to Viewer.
                         break;

@@ -1,3 +1,5 @@
+using System;
+using FENVAVEL.Inputs.NetworkProjector;
 using FENVAVEL.Logging;
 
 namespace ValreTro.Net.CryptoContext
@@ -35,9 +37,26 @@ namespace ValreTro.Net.CryptoContext
             return "1 ARC4";
         }
 
+        /// <summary>
+        /// RC4 over the payload in place, each packet on its own: the cipher is keyed with the key
+        /// followed by the packet index (8 bytes, most significant first), so a lost packet does
+        /// not put the receiver out of step. The same call decrypts what it encrypted.
+        /// </summary>
         public bool Crypt(byte[] input, int inputOffset, int inputLen, ulong packetIndex, uint SSRC)
         {
-            // The key is stored but the payload is left as it is.
+            byte[] key = _key ?? new byte[0];
+            var packetKey = new byte[key.Length + 8];
+            Array.Copy(key, packetKey, key.Length);
+            for (int i = 0; i < 8; i++)
+            {
+                packetKey[key.Length + i] = (byte)(packetIndex >> (56 - 8 * i));
+            }
+
+            // A new cipher per packet: one keystream from the start for each packet key.
+            var payload = new byte[inputLen];
+            Array.Copy(input, inputOffset, payload, 0, inputLen);
+            Array.Copy(new RC4().Encrypt(packetKey, payload), 0, input, inputOffset, inputLen);
+
             return true;
         }
 

@@ -10,5 +10,6 @@ namespace FENVAVEL.Inputs.NetworkProjector
         ScrBlt = 0x02,
         OpaqueRect = 0x0A,
         MemBlt = 0x0D,
+        GlyphIndex = 0x1B,
     }
 }

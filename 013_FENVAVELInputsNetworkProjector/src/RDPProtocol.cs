@@ -108,8 +108,8 @@ namespace FENVAVEL.Inputs.NetworkProjector
         private readonly Dictionary<int, OrderUpdateType.CacheBitmapRev2> bitmapCache = new Dictionary<int, OrderUpdateType.CacheBitmapRev2>();
         private bool screenPainted;
 
-        // What the framebuffer could not show: there is no bitmap decompressor, and orders other than
-        // the fills, blits and cached-bitmap copies are not painted.
+        // What the framebuffer could not show: compressed bitmaps RdpBitmapCodec cannot read, and
+        // orders other than the fills, blits and cached-bitmap copies.
         private long compressedBitmapsNotPainted;
         private long ordersNotPainted;
         private long pdusNotHandled;
@@ -757,16 +757,34 @@ namespace FENVAVEL.Inputs.NetworkProjector
             }
             foreach (BitmapUpdateDataType.UpdateRectangle rectangle in bitmapUpdate.UpdateRectangles)
             {
-                if (rectangle.IsCompressed)
+                byte[] data = Uncompressed(rectangle.IsCompressed, rectangle.BitmapDataStream, rectangle.Width, rectangle.Height, rectangle.BitsPerPixel);
+                if (data == null)
                 {
-                    compressedBitmapsNotPainted++;
                     continue;
                 }
                 frameBuffer.PaintBitmap(rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Bottom,
-                    rectangle.Width, rectangle.Height, rectangle.BitsPerPixel, rectangle.BitmapDataStream, palette);
+                    rectangle.Width, rectangle.Height, rectangle.BitsPerPixel, data, palette);
                 screenPainted = true;
             }
             ProcessUpdateScreen();
+        }
+
+        /// <summary>
+        /// A bitmap's pixels in the uncompressed layout, or null (counted) where a compressed
+        /// bitmap cannot be decompressed.
+        /// </summary>
+        private byte[] Uncompressed(bool isCompressed, byte[] data, int width, int height, int bpp)
+        {
+            if (!isCompressed)
+            {
+                return data;
+            }
+            byte[] pixels = RdpBitmapCodec.Decompress(data, width, height, bpp);
+            if (pixels == null)
+            {
+                compressedBitmapsNotPainted++;
+            }
+            return pixels;
         }
 
         public void ProcessFastPathUpdateType(PaletteUpdateType paletteUpdate)
@@ -801,6 +819,7 @@ namespace FENVAVEL.Inputs.NetworkProjector
             if (order is OrderUpdateType.CacheBitmapRev2)
             {
                 OrderUpdateType.CacheBitmapRev2 bitmap = (OrderUpdateType.CacheBitmapRev2)order;
+                bitmap.BitmapDataStream = Uncompressed(bitmap.IsCompressed, bitmap.BitmapDataStream, bitmap.BitmapWidth, bitmap.BitmapHeight, bitmap.BitsPerPixel);
                 bitmapCache[(bitmap.CacheId << 16) | bitmap.CacheIndex] = bitmap;
                 return;
             }
@@ -845,15 +864,15 @@ namespace FENVAVEL.Inputs.NetworkProjector
         }
 
         /// <summary>
-        /// A MemBlt copies from a cached bitmap; only uncompressed entries copied with SRCCOPY are
-        /// painted, the rest are counted.
+        /// A MemBlt copies from a cached bitmap; only entries copied with SRCCOPY whose pixels could
+        /// be decompressed are painted, the rest are counted.
         /// </summary>
         public void ProcessFastPathUpdateType(OrderUpdateType.MemBlt order, bool allCoordsAreDeltas)
         {
             membltOrder = order;
             OrderUpdateType.CacheBitmapRev2 bitmap;
             RdpFrameBuffer screen = frameBuffer;
-            if (screen == null || Rop(order.Rop) != 0xCC || !bitmapCache.TryGetValue((order.CacheId << 16) | order.CacheIndex, out bitmap) || bitmap.IsCompressed)
+            if (screen == null || Rop(order.Rop) != 0xCC || !bitmapCache.TryGetValue((order.CacheId << 16) | order.CacheIndex, out bitmap) || bitmap.BitmapDataStream == null)
             {
                 ordersNotPainted++;
                 return;

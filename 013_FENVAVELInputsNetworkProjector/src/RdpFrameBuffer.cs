@@ -5,10 +5,9 @@ namespace FENVAVEL.Inputs.NetworkProjector
 {
     /// <summary>
     /// The session's screen as 32-bit BGRA pixels in a pinned buffer, so frames can point at it.
-    /// It paints what this client can draw without a codec: uncompressed bitmaps at 8, 15, 16, 24
-    /// and 32 bits per pixel, solid fills, black/white/inverting blits and screen-to-screen copies.
-    /// There is no bitmap decompressor (interleaved RLE, planar) here: RDPProtocol counts the
-    /// compressed bitmaps and the raster operations it cannot paint instead.
+    /// It paints uncompressed bitmaps at 8, 15, 16, 24 and 32 bits per pixel (compressed ones once
+    /// RdpBitmapCodec has decompressed them), solid fills, black/white/inverting blits and
+    /// screen-to-screen copies. RDPProtocol counts the raster operations it cannot paint.
     /// </summary>
     internal class RdpFrameBuffer : IDisposable
     {

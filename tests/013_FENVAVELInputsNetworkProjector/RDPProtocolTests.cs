@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using FENVAVEL.Inputs;
 using FENVAVEL.Inputs.NetworkProjector;
@@ -59,6 +60,8 @@ namespace Tests.NetworkProjector
                 rdp.Shutdown();
             }
             Assert.False(rdp.IsInputConnected);
+            // xrdp compresses its bitmaps (bitmap_compression is on); every one was decompressed.
+            Assert.Equal(0L, typeof(RDPProtocol).GetField("compressedBitmapsNotPainted", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(rdp));
         }
 
         [Fact]

@@ -130,6 +130,9 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response.FastPathUpdateTypes
 				case (byte)PrimaryDrawingOrder.MemBlt:
 					o.Rdp().ProcessFastPathUpdateType(MemBlt.FromStream(o.Rdp().MembltOrder(), o.Rdp().PrimaryOrderCommon(), ms), o.rdp.PrimaryOrderCommon().AllCoordsAreDeltas());
 					break;
+				case (byte)PrimaryDrawingOrder.GlyphIndex:
+					o.Rdp().ProcessFastPathUpdateType(GlyphIndex.FromStream(o.Rdp().PrimaryOrderCommon(), ms));
+					break;
 				default:
 					// An unknown type throws and abandons the rest of the update. The refresh is
 					// then skipped even if earlier primary orders were handled.
@@ -1028,11 +1031,44 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response.FastPathUpdateTypes
 			}
 		}
 
+		/// <summary>
+		/// Text is not drawn (no glyph cache is offered, though a server may send glyphs anyway),
+		/// so the glyphs are read past: the order length counts from the control byte, less 13,
+		/// and the control byte, length, extra flags and type (6 bytes) are already read.
+		/// </summary>
 		private class CacheGlyph : DrawingOrder
 		{
 			public static CacheGlyph FromStream(ushort orderLength, ushort extraFlags, MemoryStream ms)
 			{
-				throw new MissingMethodException();
+				ms.Position += orderLength + 13 - 6;
+				return new CacheGlyph();
+			}
+		}
+
+		/// <summary>
+		/// Text from the glyph cache, read past like CacheGlyph: the fields the field flags name,
+		/// whose coordinates are plain 2-byte values, and the glyph data counted by its first byte.
+		/// </summary>
+		private class GlyphIndex : DrawingOrder
+		{
+			private static int[] fieldSizes = new int[] { 1, 1, 1, 1, 3, 3, 2, 2, 2, 2, 2, 2, 2, 2, 1, 1, 1, 1, 7, 2, 2 };
+
+			public static GlyphIndex FromStream(PrimaryOrderCommon poc, MemoryStream ms)
+			{
+				uint fieldFlags = poc.FieldFlags();
+				for (int i = 0; i < fieldSizes.Length; i++)
+				{
+					if ((fieldFlags & (1u << i)) != 0)
+					{
+						ms.Position += fieldSizes[i];
+					}
+				}
+				if ((fieldFlags & 0x00200000) != 0)
+				{
+					int cbData = ms.ReadByte();
+					ms.Position += cbData;
+				}
+				return new GlyphIndex();
 			}
 		}
 

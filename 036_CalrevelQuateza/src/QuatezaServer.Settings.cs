@@ -425,9 +425,12 @@ namespace Calrevel.Quateza
                 backgroundFileName = config.BackgroundFileName;
             }
 
-            if (!IsRunning || type != BackgroundOption.Default)
+            if (!IsRunning)
+                return;
+
+            if (type != BackgroundOption.Default)
             {
-                Log.Debug("Background {0} {1}", type, backgroundFileName);
+                ShowBackground(type, backgroundFileName);
                 return;
             }
 
@@ -460,6 +463,8 @@ namespace Calrevel.Quateza
 
                 image.Save(Path.Combine(_dataRootFolder, DefaultBackgroundFileName), ImageFormat.Png);
             }
+
+            ShowBackground(BackgroundOption.Default, DefaultBackgroundFileName);
         }
 
         #endregion

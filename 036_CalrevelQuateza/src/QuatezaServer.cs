@@ -26,8 +26,8 @@ namespace Calrevel.Quateza
     /// The server's core, behind every command of the touch UI and the external API: it owns the
     /// input providers and the layer list their inputs are shown on, the node settings, the outputs
     /// and the background, and sends the broadcasts the touch UI follows. The board, its fan and
-    /// LEDs, and the meeting encoder are used only when a board is present (uvioBoardController is
-    /// null without one).
+    /// LEDs are used only when a board is present (uvioBoardController is null without one); the
+    /// meeting encoder then encodes the compositor's output.
     /// </summary>
     public partial class QuatezaServer : IQuatezaServer, IHasSpareInputs
     {
@@ -112,9 +112,9 @@ namespace Calrevel.Quateza
         public bool IsRunning { get; private set; }
 
         /// <summary>
-        /// Sets the outputs up from the config, takes the board's inputs when there is a board,
-        /// lays the layers out and shows the background. Network inputs come with
-        /// StartNetworkServices.
+        /// Sets the outputs up from the config and starts the compositor on them (false if it does
+        /// not start), takes the board's inputs when there is a board, lays the layers out and shows
+        /// the background. Network inputs come with StartNetworkServices.
         /// </summary>
         public bool Startup()
         {
@@ -132,6 +132,8 @@ namespace Calrevel.Quateza
             _softwareVersion = new SoftwareVersionInfoFactory(_ubiDiagnostics).Make().ToString();
 
             StartOutputs(_configManager.Config);
+            if (!StartCompositor())
+                return false;
 
             if (_uvioBoardController != null)
             {
@@ -149,8 +151,8 @@ namespace Calrevel.Quateza
 
         /// <summary>
         /// Called once the unit has a usable IPv4 address: starts the network inputs (network
-        /// projector, screen mirroring, screen projector), the meeting encoder when there is a
-        /// board, and the configured Wi-Fi mode. False if one of them does not start.
+        /// projector, screen mirroring, screen projector), the meeting encoder (over the board, or
+        /// the compositor alone), and the configured Wi-Fi mode. False if one of them does not start.
         /// </summary>
         public bool StartNetworkServices()
         {
@@ -172,11 +174,9 @@ namespace Calrevel.Quateza
             ApplyScreenProjectorSettings(screenProjector, config);
             success &= StartInputProvider(screenProjector, QuatezaInputType.ScreenProjector);
 
-            if (_uvioBoardController != null)
-            {
-                _encoder = new QuatezaEncoder();
-                success &= _encoder.Startup(_uvioBoardController, _rtpOptions);
-            }
+            _encoder = new QuatezaEncoder();
+            _encoder.setCompositor(_compositor.CompositorPointer);
+            success &= _encoder.Startup(_uvioBoardController, _rtpOptions);
 
             ApplyWifiMode(config.Wifi, config.WAPSSID, config.WAPPassword, config.WAPChannel, config.WifiInfo);
 
@@ -204,6 +204,7 @@ namespace Calrevel.Quateza
             _calrevelWifi.WapFallBack -= CalrevelWifiOnWapFallBack;
 
             StopWatchingNetwork();
+            StopCompositor();
             StopInputProviders();
 
             if (_encoder != null)

@@ -79,7 +79,7 @@ namespace Tests.Quateza
     /// process. The JALVERA server takes its commands from the broker's one fixed queue, so the
     /// tests with a JALVERA server belong to one collection and do not run side by side.
     /// </summary>
-    public class QuatezaServerTests
+    public partial class QuatezaServerTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 

@@ -8,13 +8,15 @@ using Calrevel.Quateza.Inputs.RemoteMeeting;
 namespace Calrevel.Quateza
 {
     /// <summary>
-    /// The server's part in a multi-site meeting: while this unit views a presenter, the
-    /// presenter's stream is an input on the layers; and the whiteboard's state goes out to the
-    /// touch UI.
+    /// The server's part in a multi-site meeting: in a meeting the outputs run at the meeting
+    /// resolution; while this unit presents, the encoder streams the composited outputs with the
+    /// presenting info's login; while it views a presenter, the presenter's stream is an input on
+    /// the layers; and the whiteboard's state goes out to the touch UI.
     /// </summary>
     public partial class QuatezaServer
     {
         private RemoteMeetingInputProvider _remoteMeetingInputProvider;
+        private volatile bool _isPresenting;
 
         /// <summary>
         /// Called from Startup; StopWatchingMeeting lets go. The provider stops with the others.
@@ -26,6 +28,7 @@ namespace Calrevel.Quateza
             _ixrinixMeeting.ViewingStarting += IxrinixMeetingOnViewingStarting;
             _ixrinixMeeting.PresentingStarting += IxrinixMeetingOnPresentingStarting;
             _ixrinixMeeting.MeetingEnded += IxrinixMeetingOnMeetingEnded;
+            _ixrinixMeeting.MeetingRoleChanged += IxrinixMeetingOnMeetingRoleChanged;
 
             _remoteMeetingInputProvider = new RemoteMeetingInputProvider(_configManager, _rtpOptions);
             StartInputProvider(_remoteMeetingInputProvider, QuatezaInputType.RemoteMeeting);
@@ -38,6 +41,7 @@ namespace Calrevel.Quateza
             _ixrinixMeeting.ViewingStarting -= IxrinixMeetingOnViewingStarting;
             _ixrinixMeeting.PresentingStarting -= IxrinixMeetingOnPresentingStarting;
             _ixrinixMeeting.MeetingEnded -= IxrinixMeetingOnMeetingEnded;
+            _ixrinixMeeting.MeetingRoleChanged -= IxrinixMeetingOnMeetingRoleChanged;
         }
 
         private void SendWhiteboardStateChanged(bool isVisible)
@@ -56,18 +60,43 @@ namespace Calrevel.Quateza
         /// </summary>
         private void IxrinixMeetingOnViewingStarting(MeetingViewingInfo viewingInfo)
         {
+            _isPresenting = false;
             var viewingStatus = _remoteMeetingInputProvider.View(viewingInfo);
             _ixrinixMeeting.ViewingStatusUpdated(viewingInfo, viewingStatus);
         }
 
+        /// <summary>
+        /// The viewers log in to this unit's stream with the presenting info's user and password.
+        /// </summary>
         private void IxrinixMeetingOnPresentingStarting(MeetingViewingInfo presentingInfo)
         {
             _remoteMeetingInputProvider.StopViewing();
+            _encoder.SetRtspUserPass(presentingInfo.RtspUsername, presentingInfo.RtspPassword);
+            _isPresenting = true;
         }
 
         private void IxrinixMeetingOnMeetingEnded(EndMeetingReason endMeetingReason)
         {
+            _isPresenting = false;
             _remoteMeetingInputProvider.StopViewing();
+            _encoder.ClearRtspUserPass();
+            StartOutputs(_configManager.Config);
+        }
+
+        /// <summary>
+        /// In a meeting the outputs take the meeting resolution (16:9, at most the config's width),
+        /// and the layers are laid out for it.
+        /// </summary>
+        private void IxrinixMeetingOnMeetingRoleChanged(Fix.Jalvera.Quateza.Common.Meetings.MeetingRole meetingRole)
+        {
+            if (meetingRole == Fix.Jalvera.Quateza.Common.Meetings.MeetingRole.None)
+                return;
+
+            var maxWidth = _configManager.Config.MeetingResolutionMaxWidth;
+            _outputManager.MaxMeetingResolutionWidth = maxWidth;
+            _outputManager.MaxMeetingResolutionHeight = maxWidth * 9 / 16;
+            _outputManager.StartMeetingResolution();
+            Relayout();
         }
     }
 }

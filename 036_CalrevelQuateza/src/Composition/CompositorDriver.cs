@@ -90,7 +90,7 @@ namespace Calrevel.Quateza.Composition
         private IntPtr _library;
         private volatile IntPtr _compositor;
         private UbiPCIInterface _pci;
-        private volatile DMAMemory _outputMemory;
+        private volatile OutputBuffer _output;
 
         public event EventHandler VerticalInterval;
         public event CompositedImageFrameAvailableHandler CompositedImageFrameAvailable;
@@ -196,8 +196,8 @@ namespace Calrevel.Quateza.Composition
                 _library = IntPtr.Zero;
             }
 
-            ReleaseOutputMemory(_outputMemory);
-            _outputMemory = null;
+            ReleaseOutput(_output);
+            _output = null;
         }
 
         private T Bind<T>(string export) where T : Delegate
@@ -223,42 +223,53 @@ namespace Calrevel.Quateza.Composition
                 return false;
 
             int bufferSize = OutputFormat.GetByteCount(width, height) * outputCount;
-            var memory = bufferSize > 0 ? AllocateOutputMemory(bufferSize) : null;
-            if (memory == null || _setOutput(_compositor, width, height, outputCount, refreshRate, (int)OutputFormat, memory.DataBuffer, bufferSize) < 0)
+            var output = bufferSize > 0 ? AllocateOutput(bufferSize) : null;
+            if (output == null || _setOutput(_compositor, width, height, outputCount, refreshRate, (int)OutputFormat, output.Buffer, bufferSize) < 0)
             {
                 Log.Error("The compositor refused an output of {0} x {1}x{2}.", outputCount, width, height);
-                ReleaseOutputMemory(memory);
+                ReleaseOutput(output);
                 return false;
             }
 
-            var previous = _outputMemory;
-            _outputMemory = memory;
-            ReleaseOutputMemory(previous);
+            var previous = _output;
+            _output = output;
+            ReleaseOutput(previous);
             return true;
         }
 
-        private DMAMemory AllocateOutputMemory(int bufferSize)
+        /// <summary>
+        /// The buffer the compositor writes into: the board's DMA memory, or host memory without a
+        /// board (its frames then come with no DMA memory, and the encoder reads the compositor's
+        /// outputs through its pointer).
+        /// </summary>
+        private sealed class OutputBuffer
         {
-            if (_pci != null && _pci.IsConnected)
-                return _pci.AllocateDMAMemory((uint)bufferSize);
+            public IntPtr Buffer;
+            public DMAMemory Memory;
+        }
 
-            var memory = new DMAMemory(null);
-            return memory.LockMemory((uint)bufferSize) ? memory : null;
+        private OutputBuffer AllocateOutput(int bufferSize)
+        {
+            if (_pci == null || !_pci.IsConnected)
+                return new OutputBuffer { Buffer = Marshal.AllocHGlobal(bufferSize) };
+
+            var memory = _pci.AllocateDMAMemory((uint)bufferSize);
+            return memory == null ? null : new OutputBuffer { Buffer = memory.DataBuffer, Memory = memory };
         }
 
         /// <summary>
         /// Board memory goes back to the board's pool, where it stays valid for a frame still being
         /// encoded from it.
         /// </summary>
-        private void ReleaseOutputMemory(DMAMemory memory)
+        private void ReleaseOutput(OutputBuffer output)
         {
-            if (memory == null)
+            if (output == null)
                 return;
 
-            if (_pci != null && _pci.IsConnected)
-                _pci.ReleaseDMAMemory(memory, true);
+            if (output.Memory != null)
+                _pci.ReleaseDMAMemory(output.Memory, true);
             else
-                memory.Dispose();
+                Marshal.FreeHGlobal(output.Buffer);
         }
 
         #endregion
@@ -431,9 +442,9 @@ namespace Calrevel.Quateza.Composition
         /// </summary>
         private void OnCompositedFrame(IntPtr buffer, int output0Offset, int output1Offset, int pixelFormat, int width, int height, int doDMA)
         {
-            var memory = _outputMemory;
-            if (memory != null && memory.DataBuffer == buffer)
-                Guard(() => CompositedImageFrameAvailable?.Invoke(this, memory, output0Offset, output1Offset, (UbiPixelFormat)pixelFormat, width, height, doDMA));
+            var output = _output;
+            if (output != null && output.Buffer == buffer)
+                Guard(() => CompositedImageFrameAvailable?.Invoke(this, output.Memory, output0Offset, output1Offset, (UbiPixelFormat)pixelFormat, width, height, doDMA));
         }
 
         private void OnSourceResolution(int sourceIndex, uint width, uint height)

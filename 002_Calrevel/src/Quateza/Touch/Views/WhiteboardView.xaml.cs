@@ -305,5 +305,14 @@ namespace Calrevel.Quateza.Touch.Views
                 Log.Warn("Not Handling. Unkown sender.");
             }
         }
+
+        /// <summary>
+        /// A touch or click inside the open menu restarts its slide-out timer, so the menu stays
+        /// while in use. Preview events, since the menu's buttons handle the ones that follow.
+        /// </summary>
+        private void MenuStack_PreviewInput(object sender, InputEventArgs e)
+        {
+            _viewModel.ResetSliderTimerCommand.Execute(null);
+        }
     }
 }

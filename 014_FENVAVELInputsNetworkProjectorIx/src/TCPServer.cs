@@ -16,9 +16,9 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
     /// <summary>
     /// The projector's SOAP control service over HTTP, the address the discovery reply advertises.
     /// Each request's wsa:Action picks the answer built by WSDiscoveryMetaData. A Connect carries the
-    /// presenting PC's RDP invitation: when new connections are allowed, the host has a spare input
-    /// and the password (if one is set) matches the invitation's signature, the service answers and
-    /// opens an RDP session to the PC, which becomes an input until the PC ends it.
+    /// presenting PC's RDP invitation: when new connections are allowed and the host has a spare
+    /// input, the service answers and opens an RDP session to the PC, which becomes an input until
+    /// the PC ends it.
     /// </summary>
     public class TCPServer
     {

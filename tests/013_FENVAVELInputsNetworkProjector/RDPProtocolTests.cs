@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -7,6 +8,8 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using FENVAVEL.Inputs;
 using FENVAVEL.Inputs.NetworkProjector;
+using FENVAVEL.Inputs.NetworkProjector.Response;
+using FENVAVEL.Inputs.NetworkProjector.Response.FastPathUpdateTypes;
 using Xunit;
 
 namespace Tests.NetworkProjector
@@ -36,7 +39,7 @@ namespace Tests.NetworkProjector
                 Assert.Equal(new System.Drawing.Size(1024, 768), rdp.InputResolution);
 
                 // The framebuffer starts black; the login screen paints over it.
-                byte[] pixels;
+                byte[] pixels = null;
                 bool painted = false;
                 while (!painted && frames.TryTake(out pixels, Wait))
                 {
@@ -46,9 +49,13 @@ namespace Tests.NetworkProjector
 
                 // Typing into the login box makes the server repaint it, over the same encrypted
                 // link.
+                byte[] screen = pixels;
                 while (frames.TryTake(out pixels, TimeSpan.FromSeconds(1)))
                 {
+                    screen = pixels;
                 }
+                // The login screen shows xrdp's logo, whose bitmaps arrive compressed.
+                Assert.True(ShowsLogo(screen, 1024, 768), "xrdp's logo not painted as its file has it");
                 rdp.SendMouseMove(300, 300);
                 rdp.SendKey(0x1E, false);
                 rdp.SendKey(0x1E, true);
@@ -62,6 +69,55 @@ namespace Tests.NetworkProjector
             Assert.False(rdp.IsInputConnected);
             // xrdp compresses its bitmaps (bitmap_compression is on); every one was decompressed.
             Assert.Equal(0L, typeof(RDPProtocol).GetField("compressedBitmapsNotPainted", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(rdp));
+        }
+
+        /// <summary>
+        /// True when some area of the screen (BGRA rows) equals xrdp's logo file pixel for pixel.
+        /// </summary>
+        private static bool ShowsLogo(byte[] screen, int width, int height)
+        {
+            using (var logo = new System.Drawing.Bitmap("/usr/share/xrdp/xrdp_logo.bmp"))
+            {
+                int w = logo.Width, h = logo.Height;
+                int[] rgb = Enumerable.Range(0, w * h).Select(i => logo.GetPixel(i % w, i / w).ToArgb() & 0xFFFFFF).ToArray();
+                return Enumerable.Range(0, (width - w + 1) * (height - h + 1)).Any(at => Enumerable.Range(0, w * h).All(i =>
+                {
+                    int p = ((at / (width - w + 1) + i / w) * width + at % (width - w + 1) + i % w) * 4;
+                    return (screen[p] | (screen[p + 1] << 8) | (screen[p + 2] << 16)) == rgb[i];
+                }));
+            }
+        }
+
+        [Fact]
+        public void UncompressedCachedBitmapAndTheOrderAfterItPaint()
+        {
+            byte[] update =
+            {
+                0x02, 0x00,                                     // two orders
+                0x03, 0x0D, 0x00, 0x28, 0x00, 0x04,             // cache bitmap rev2, 24 bpp, cache 0, uncompressed,
+                0x02, 0x02, 0x10, 0x01,                         // 2 x 2, 16 bytes, index 1; no compressed-data header
+                0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0, 0,       // bottom row, padded to 4 bytes
+                0x77, 0x88, 0x99, 0xAA, 0xBB, 0xCC, 0, 0,       // top row
+                0x09, 0x0D, 0xFF, 0x01, 0x00, 0x00,             // MemBlt, all fields: cache 0,
+                0x0A, 0x00, 0x05, 0x00, 0x02, 0x00, 0x02, 0x00, // at 10, 5, 2 x 2,
+                0xCC, 0x00, 0x00, 0x00, 0x00, 0x01, 0x00        // SRCCOPY from 0, 0 of index 1
+            };
+            var rdp = new RDPProtocol("127.0.0.1", 0, 16, 16, "auth1", 0);
+            byte[] pixels = null;
+            rdp.VideoFrameAvailable += (input, reset, frame) =>
+            {
+                pixels = new byte[frame.Stride * frame.Height];
+                Marshal.Copy(frame.ImagePtr, pixels, 0, pixels.Length);
+            };
+            // The screen as a demand active makes it, and the update as a fast-path PDU holds it.
+            typeof(RDPProtocol).GetField("frameBuffer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(rdp,
+                Activator.CreateInstance(typeof(RDPProtocol).Assembly.GetType("FENVAVEL.Inputs.NetworkProjector.RdpFrameBuffer"), 16, 16));
+            var pdu = new FastPathPDU();
+            typeof(FastPathPDU).GetField("ms", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pdu, new MemoryStream(update));
+
+            OrderUpdateType.Create(pdu, rdp);
+            Assert.Equal(new byte[] { 0x77, 0x88, 0x99, 0xFF, 0xAA, 0xBB, 0xCC, 0xFF }, pixels.Skip((5 * 16 + 10) * 4).Take(8));
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0xFF, 0x44, 0x55, 0x66, 0xFF }, pixels.Skip((6 * 16 + 10) * 4).Take(8));
         }
 
         [Fact]

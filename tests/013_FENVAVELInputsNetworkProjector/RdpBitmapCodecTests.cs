@@ -26,6 +26,17 @@ namespace Tests.NetworkProjector
             };
             byte[] pixels = RdpBitmapCodec.Decompress(rle, 4, 3, 16);
             Assert.Equal(expected.SelectMany(p => new[] { (byte)p, (byte)(p >> 8) }), pixels);
+
+            // A 5 x 2 bitmap at 24 bits per pixel: on the first line the orders build on black.
+            rle = new byte[]
+            {
+                0x01, 0x01,                         // two background runs of 1: black, then the foreground (white)
+                0xD0, 0x02, 0x11, 0x22, 0x33, 0x05, // set foreground 0x332211, fg/bg image of 3, mask 101
+                0x05                                // background run of 5: the line above
+            };
+            byte[] line = { 0, 0, 0, 0xFF, 0xFF, 0xFF, 0x11, 0x22, 0x33, 0, 0, 0, 0x11, 0x22, 0x33, 0 };
+            // Each row of 15 bytes is padded to 16.
+            Assert.Equal(line.Concat(line), RdpBitmapCodec.Decompress(rle, 5, 2, 24));
         }
     }
 }

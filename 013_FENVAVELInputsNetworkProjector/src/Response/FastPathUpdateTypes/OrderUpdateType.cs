@@ -1184,9 +1184,9 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response.FastPathUpdateTypes
 					o.cacheIndex = 0x7FFF;
 				}
 
-				// Unless 0x0008 is set, an 8-byte header precedes the data. Its main body size
-				// then replaces the length read above.
-				if ((o.flags & 0x0008) == 0)
+				// A compressed bitmap has an 8-byte header before its data unless 0x0008 is set.
+				// Its main body size then replaces the length read above.
+				if (isCompressed && (o.flags & 0x0008) == 0)
 				{
 					o.cbCompFirstRowSize = (ushort)LittleEndian.ReadUInt16(ms);
 					o.cbCompMainBodySize = (ushort)LittleEndian.ReadUInt16(ms);

@@ -1,14 +1,21 @@
 // Stand-in for the native globals of 048 WinDevices (the C++/CLI <Module> functions Module1 holds): the
-// touch-screen manager HidMgr and the monitor manager MonitorMgr. No touch screen and no monitor is present
-// here: the touch manager finds no driver, the monitor manager initialises and finds none, and a resolution
-// cannot be set. Their native types are 048's own opaque declarations (048_WinDevices/src/*.cs, built into
-// this project, see Native.csproj), which are internal, hence InternalsVisibleTo. @new and delete are in Module1.cs.
+// touch-screen manager HidMgr and the monitor manager MonitorMgr. No touch screen is present here: the touch
+// manager finds no driver. The monitor manager finds the monitors in Monitors, none unless a test sets them,
+// and a resolution set on one of them becomes its mode there. Their native types are 048's own opaque
+// declarations (048_WinDevices/src/*.cs, built into this project, see Native.csproj), which are internal, hence
+// InternalsVisibleTo. @new and delete are in Module1.cs.
+using System;
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("WinDevices")]
 
 public static unsafe partial class Module1
 {
+	/// <summary>
+	/// Test-only: the monitors plugged in, each by the factory output format number of its mode.
+	/// </summary>
+	public static ushort[] Monitors = new ushort[0];
+
 	/// <summary>Deletes a native HidDevice (048 casts its pointer to Timestamp*).</summary>
 	internal static void deleteh(Timestamp* device)
 	{
@@ -57,21 +64,25 @@ public static unsafe partial class Module1
 		return monitorMgr;
 	}
 
-	/// <summary>Looks for the monitors; there are none to find.</summary>
+	/// <summary>Looks for the monitors: the manager's block keeps the number of those plugged in.</summary>
 	internal static bool MonitorMgr_Initialize(MonitorMgr* monitorMgr, int mode)
 	{
+		*(int*)monitorMgr = Monitors.Length;
 		return true;
 	}
 
 	internal static int MonitorMgr_GetNumberOfMonitors(MonitorMgr* monitorMgr)
 	{
-		return 0;
+		return *(int*)monitorMgr;
 	}
 
-	/// <summary>Sets a monitor's resolution; -1 (failure), since there is no monitor at any index.</summary>
+	/// <summary>Sets a found monitor's resolution; -1 (failure) when no monitor is at the index.</summary>
 	internal static int MonitorMgr_SetResolution(MonitorMgr* monitorMgr, int monitorIndex, ushort resolutionId)
 	{
-		return -1;
+		if (monitorIndex >= Math.Min(*(int*)monitorMgr, Monitors.Length))
+			return -1;
+		Monitors[monitorIndex] = resolutionId;
+		return 0;
 	}
 
 	internal static void MonitorMgr_Release(MonitorMgr* monitorMgr)

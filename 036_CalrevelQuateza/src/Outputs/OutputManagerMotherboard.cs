@@ -16,9 +16,11 @@ namespace Calrevel.Quateza.Outputs
     /// and sets their modes, the HID manager finds the touch screens and associates them with the
     /// monitors, both in the configured arrangement (AscendingAddress: output A is the first
     /// monitor, left to right, then top to bottom). A resolution is set by its factory output
-    /// format number. In Auto the monitors keep their mode, which is read from the screens. Sizes
-    /// above the maximum are reported at the maximum. The outputs and the touch association are
-    /// read again every reinitialisation period; a change raises OutputConfigurationChanged or
+    /// format number, and the refresh rate is that format's. In Auto the monitors keep their mode,
+    /// which is read from the screens, and return to it after a meeting. Sizes above the maximum
+    /// are reported at the maximum; the physical sizes are unknown (0). Every reinitialisation
+    /// period both managers are initialised again and the outputs and the touch association read
+    /// again; a change, also in the number of outputs, raises OutputConfigurationChanged or
     /// TouchAssociationChanged.
     /// </summary>
     public class OutputManagerMotherboard : IOutputManager, ITouchDevManager
@@ -35,9 +37,14 @@ namespace Calrevel.Quateza.Outputs
         private System.Threading.Timer _reinitTimer;
         private List<Rectangle> _monitors = new List<Rectangle>();
         private int _numberOfMonitors;
+        private int _numberOfOutputs;
         private int _numberOfTouchScreens;
         private bool _isHidInitialized;
         private bool _isMeetingResolutionSet;
+        /// <summary>
+        /// The monitors as read before the meeting; null once the normal resolution is back.
+        /// </summary>
+        private List<Rectangle> _monitorsBeforeMeeting;
         /// <summary>
         /// The format set on the outputs; null in Auto.
         /// </summary>
@@ -58,7 +65,7 @@ namespace Calrevel.Quateza.Outputs
 
         public int NumberOfOutputs
         {
-            get { lock (_lock) return Math.Min(_numberOfMonitors, Math.Max(NumberOfOutputsDesired, 1)); }
+            get { lock (_lock) return _numberOfOutputs; }
         }
 
         public int NumberOfOutputsForDiagnostics
@@ -76,7 +83,10 @@ namespace Calrevel.Quateza.Outputs
             get { lock (_lock) return _numberOfMonitors == 0 ? 0 : Math.Min(_outputFormat != null ? _outputFormat.VActive : _monitors.Select(m => m.Height).FirstOrDefault(), _maxResolutionY); }
         }
 
-        public float OutputARefreshRate { get { return 60; } }
+        public float OutputARefreshRate
+        {
+            get { lock (_lock) return _outputFormat != null ? _outputFormat.RefreshRate.ToFloat() : 60; }
+        }
 
         public ulong OutputAResolutionBitsPerPixel
         {
@@ -87,13 +97,13 @@ namespace Calrevel.Quateza.Outputs
             }
         }
 
-        public ushort OutputAPhysicalWidthMm { get { return 522; } }
+        public ushort OutputAPhysicalWidthMm { get { return 0; } }
 
-        public ushort OutputAPhysicalHeightMm { get { return 295; } }
+        public ushort OutputAPhysicalHeightMm { get { return 0; } }
 
-        public ushort OutputBPhysicalWidthMm { get { return 522; } }
+        public ushort OutputBPhysicalWidthMm { get { return 0; } }
 
-        public ushort OutputBPhysicalHeightMm { get { return 295; } }
+        public ushort OutputBPhysicalHeightMm { get { return 0; } }
 
         public int MaxMeetingResolutionWidth { get; set; }
 
@@ -131,24 +141,24 @@ namespace Calrevel.Quateza.Outputs
         {
             Log.Info("NormalResolutionString: {0} OutputCountDesired: {1}", NormalResolutionString, NumberOfOutputsDesired);
             _isMeetingResolutionSet = false;
+            var monitorsBeforeMeeting = _monitorsBeforeMeeting;
+            _monitorsBeforeMeeting = null;
             var desiredResolution = MonResolution.Parse(NormalResolutionString);
             // As OutputManagerDebug reads it: no text, a width or height under 10 or no frequency
             // means Auto.
             if (desiredResolution == null || desiredResolution.Width < 10 || desiredResolution.Height < 10 || desiredResolution.Frequency == 0)
             {
                 Log.Info("Unable to parse resolution string {0}, going with Auto...", NormalResolutionString);
-                SetOutputFormat(null);
+                SetOutputFormat(null, monitorsBeforeMeeting);
                 return;
             }
 
-            var outputFormat = new OutputConfigFactorySortedList().Values.FirstOrDefault(f => !f.IsInterlaced
-                && (ulong)f.HActive == desiredResolution.Width && (ulong)f.VActive == desiredResolution.Height
-                && (ulong)Math.Round(f.RefreshRate.ToFloat()) == desiredResolution.Frequency);
+            var outputFormat = FindFormat(desiredResolution);
             if (outputFormat == null)
                 Log.Warn("No output format is {0}, going with Auto...", desiredResolution);
             else
                 Log.Info("Parsed resolution string, setting resolution {0}", outputFormat.Name);
-            SetOutputFormat(outputFormat);
+            SetOutputFormat(outputFormat, monitorsBeforeMeeting);
         }
 
         /// <summary>
@@ -157,9 +167,11 @@ namespace Calrevel.Quateza.Outputs
         /// </summary>
         public void StartMeetingResolution()
         {
+            if (!_isMeetingResolutionSet)
+                _monitorsBeforeMeeting = _monitors;
             _isMeetingResolutionSet = true;
             var outFormat = MaxMeetingResolutionWidth == 1280 ? FactoryOutputFormat.WideScreenHDTV720P60 : FactoryOutputFormat.WideScreenHDTV1080P60;
-            SetOutputFormat(new OutputConfigFactorySortedList()[outFormat]);
+            SetOutputFormat(new OutputConfigFactorySortedList()[outFormat], null);
         }
 
         public List<MonResolution> GetSupportedResolutions()
@@ -167,7 +179,7 @@ namespace Calrevel.Quateza.Outputs
             lock (_lock)
             {
                 return _monitors
-                    .Select(m => new MonResolution((ulong)Math.Min(m.Width, _maxResolutionX), (ulong)Math.Min(m.Height, _maxResolutionY), 60, OutputAResolutionBitsPerPixel))
+                    .Select(m => new MonResolution((ulong)Math.Min(m.Width, _maxResolutionX), (ulong)Math.Min(m.Height, _maxResolutionY), (ulong)Math.Round(OutputARefreshRate), OutputAResolutionBitsPerPixel))
                     .ToList();
             }
         }
@@ -201,8 +213,12 @@ namespace Calrevel.Quateza.Outputs
 
         private void Reinitialize()
         {
+            _isHidInitialized = _hidMgr.Initialize((int)_arrangement);
             if (!_isMeetingResolutionSet)
+            {
+                _monitorMgr.Initialize((int)_arrangement);
                 ReadOutputs(false);
+            }
             if (UpdateTouchAssociation())
                 Raise(TouchAssociationChanged);
         }
@@ -224,7 +240,21 @@ namespace Calrevel.Quateza.Outputs
             }
         }
 
-        private void SetOutputFormat(CoreOutputConfigBase outputFormat)
+        /// <summary>
+        /// The first progressive factory output format of the resolution's size and rate.
+        /// </summary>
+        private static CoreOutputConfigBase FindFormat(MonResolution resolution)
+        {
+            return new OutputConfigFactorySortedList().Values.FirstOrDefault(f => !f.IsInterlaced
+                && (ulong)f.HActive == resolution.Width && (ulong)f.VActive == resolution.Height
+                && (ulong)Math.Round(f.RefreshRate.ToFloat()) == resolution.Frequency);
+        }
+
+        /// <summary>
+        /// Sets the format on the monitors; in Auto after a meeting, each monitor goes back to the
+        /// format of its size read before the meeting, at 60 Hz as the screens give no rate.
+        /// </summary>
+        private void SetOutputFormat(CoreOutputConfigBase outputFormat, List<Rectangle> monitorsBeforeMeeting)
         {
             bool changed;
             lock (_lock)
@@ -233,21 +263,20 @@ namespace Calrevel.Quateza.Outputs
                 _outputFormat = outputFormat;
             }
 
-            if (outputFormat != null)
+            var monitors = _monitorMgr.GetNumberOfMonitors();
+            for (int i = 0; i < monitors; i++)
             {
-                var monitors = _monitorMgr.GetNumberOfMonitors();
-                for (int i = 0; i < monitors; i++)
-                {
-                    if (_monitorMgr.SetResolution(i, (ushort)outputFormat.ID) < 0)
-                        Log.Warn("Unable to set {0} on monitor {1}.", outputFormat.Name, i);
-                }
+                var format = outputFormat ?? (monitorsBeforeMeeting != null && i < monitorsBeforeMeeting.Count
+                    ? FindFormat(new MonResolution((ulong)monitorsBeforeMeeting[i].Width, (ulong)monitorsBeforeMeeting[i].Height, 60, 0)) : null);
+                if (format != null && _monitorMgr.SetResolution(i, (ushort)format.ID) < 0)
+                    Log.Warn("Unable to set {0} on monitor {1}.", format.Name, i);
             }
             ReadOutputs(changed);
         }
 
         /// <summary>
-        /// Counts the monitors and reads their modes; raises OutputConfigurationChanged when they
-        /// or the format changed.
+        /// Counts the monitors and reads their modes; raises OutputConfigurationChanged when they,
+        /// the number of outputs or the format changed.
         /// </summary>
         private void ReadOutputs(bool changed)
         {
@@ -268,8 +297,10 @@ namespace Calrevel.Quateza.Outputs
             lock (_lock)
             {
                 monitors = monitors ?? _monitors;
-                changed |= count != _numberOfMonitors || !monitors.SequenceEqual(_monitors);
+                var outputs = Math.Min(count, Math.Max(NumberOfOutputsDesired, 1));
+                changed |= count != _numberOfMonitors || outputs != _numberOfOutputs || !monitors.SequenceEqual(_monitors);
                 _numberOfMonitors = count;
+                _numberOfOutputs = outputs;
                 _monitors = monitors;
             }
 

@@ -157,7 +157,8 @@ namespace Calrevel.Quateza
         /// Settings the validator refuses throw with its messages (the caller's error reply);
         /// valid ones go into the config and take effect: Wi-Fi or access point, outputs, the
         /// providers' name and screen projector settings, the layout and the background. Changed
-        /// network settings go to the updater, and the server restarts for it to apply them.
+        /// network settings go to the updater, and the server restarts after the reply for it to
+        /// apply them.
         /// </summary>
         public bool SetNodeSettings(NodeSettings settings)
         {
@@ -199,8 +200,9 @@ namespace Calrevel.Quateza
             UpdateBackground();
             _ixrinixFanoutSender.SendMessage(new NodeSettingsChangedIxrinixExchangeMessage(GetNodeSettings()));
 
+            // The restart runs in the background so the reply can be sent first.
             if (networkChanged)
-                RequestSystemRestart(RestartMode.ExitApplication);
+                Task.Run(() => RequestSystemRestart(RestartMode.ExitApplication));
 
             return true;
         }

@@ -206,14 +206,16 @@ namespace Calrevel.Quateza
             StopWatchingMeeting();
 
             StopWatchingNetwork();
-            StopCompositor();
-            StopInputProviders();
 
+            // The encoder holds the compositor's pointer, so it goes first.
             if (_encoder != null)
             {
                 _encoder.Shutdown();
                 _encoder = null;
             }
+
+            StopCompositor();
+            StopInputProviders();
         }
 
         #endregion

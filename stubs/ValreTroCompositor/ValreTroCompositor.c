@@ -242,11 +242,12 @@ int compositor_media_control(struct compositor *c, int sourceIndex, int command,
     return is_source(c, sourceIndex, 0) ? 0 : -1;
 }
 
-/* An uncompressed frame of a source of type 1; its size is reported on the next tick when it changed. */
+/* An uncompressed frame of a source of any type (a compressed source shows frames too, such as shared
+   photos); its size is reported on the next tick when it changed. */
 int compositor_add_frame(struct compositor *c, int sourceIndex, const void *image, int pixelFormat, int stride, int width, int height, int resetLayout)
 {
     pthread_mutex_lock(&c->lock);
-    int known = is_source(c, sourceIndex, 1) && image && width > 0 && height > 0;
+    int known = is_source(c, sourceIndex, -1) && image && width > 0 && height > 0;
     if (known) {
         c->sources[sourceIndex].width = (uint32_t)width;
         c->sources[sourceIndex].height = (uint32_t)height;

@@ -19,16 +19,12 @@ namespace Tests.Quateza
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
         /// <summary>
-        /// A source of uncompressed frames, such as the network projector's RDP session.
+        /// A source of uncompressed frames that keeps InputBase's source type, as the board's DVI
+        /// inputs do.
         /// </summary>
         private sealed class FrameInput : InputBase, IRgbInput
         {
             public event VideoFrameReceivedHandler VideoFrameAvailable = delegate { };
-
-            public FrameInput()
-            {
-                CompositorSourceType = DecoderSourceType.UncompressedFrames;
-            }
 
             public override bool IsUserInput => true;
 

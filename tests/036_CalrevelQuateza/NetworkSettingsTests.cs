@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
 using Calrevel.Updater.AppStart.ServerWatchdog.ServerRunner.EnvironmentConfigurator;
 using FENVAVEL.Logging;
 using Xunit;
@@ -15,7 +17,7 @@ namespace Tests.Quateza
         /// what it was given.
         /// </summary>
         [Fact]
-        public void ANetworkChangeGoesToTheUpdatersRegistryAndRestartsTheServerAndAnUnchangedOneWritesNothing()
+        public void ANetworkChangeGoesToTheUpdatersRegistryAndRestartsTheServerAfterTheReplyAndAnUnchangedOneWritesNothing()
         {
             using (var unit = new Unit())
             {
@@ -29,7 +31,12 @@ namespace Tests.Quateza
                 settings.SubnetMaskString = "255.255.255.0";
                 settings.DefaultGatewayString = "10.1.2.1";
                 settings.IsDHCPNetwork2 = true;
+                var replied = new ManualResetEventSlim();
+                var repliedBeforeExit = new BlockingCollection<bool>();
+                unit.Exits.Exiting = () => repliedBeforeExit.Add(replied.Wait(Wait));
                 Assert.True(unit.Client.SetNodeSettings(settings).Response);
+                replied.Set();
+                Assert.True(unit.Next(repliedBeforeExit));
                 Assert.Equal("RestartThisApplication", unit.Next(unit.Exits.Calls));
                 var shown = unit.Client.GetNodeSettings().Response;
                 Assert.Equal(new object[] { "10.1.2.3", "255.255.255.0", false, true }, new object[] { shown.IPv4AddressString, shown.SubnetMaskString, shown.IsDHCP, shown.IsDHCPNetwork2 });

@@ -5,12 +5,18 @@ using System.Reflection;
 using System.Threading;
 using Calrevel.Quateza;
 using Calrevel.Quateza.Composition;
+using Fix.Jalvera.Quateza.Common;
 using Xunit;
 
 namespace Tests.Quateza
 {
     public partial class QuatezaServerTests
     {
+        private static CompositorDriver Compositor(Unit unit)
+        {
+            return (CompositorDriver)typeof(QuatezaServer).GetField("_compositor", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(unit.Server);
+        }
+
         [NeedsWpfFact]
         public void TheShownLayersReachTheCompositorAsWindowsOverTheBackground()
         {
@@ -20,7 +26,7 @@ namespace Tests.Quateza
                 using (new Laptops(unit))
                 {
                     Settle(unit);
-                    var compositor = (CompositorDriver)typeof(QuatezaServer).GetField("_compositor", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(unit.Server);
+                    var compositor = Compositor(unit);
                     var deadline = DateTime.Now + Wait;
                     while (compositor.Layout.WindowCount < 3 && DateTime.Now < deadline)
                         Thread.Sleep(50);
@@ -30,6 +36,21 @@ namespace Tests.Quateza
                     Assert.Equal(unit.Server.GetInputLocations().Select(l => l.Item2), windows.Skip(1));
                     Assert.Equal(3, compositor.Layout.Windows.Select(w => w.SourceIndex).Distinct().Count());
                 }
+            }
+        }
+
+        [Fact]
+        public void AColorBackgroundReachesTheCompositorAsAFileOfThatColour()
+        {
+            using (var unit = new Unit())
+            {
+                var settings = unit.Client.GetNodeSettings().Response;
+                settings.BackgroundType = BackgroundOption.Color;
+                settings.BackgroundColor = "#204080";
+                Assert.True(unit.Client.SetNodeSettings(settings).Response);
+                using (var background = new Bitmap(Compositor(unit).Background))
+                    Assert.Equal(new[] { 1920, 1080, Color.FromArgb(0x20, 0x40, 0x80).ToArgb() },
+                        new[] { background.Width, background.Height, background.GetPixel(960, 540).ToArgb() });
             }
         }
     }

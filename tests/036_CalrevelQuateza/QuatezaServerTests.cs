@@ -83,13 +83,18 @@ namespace Tests.Quateza
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
+        /// <summary>
+        /// Exiting runs where App's exiter would end the process.
+        /// </summary>
         private sealed class ExitRecorder : IAppExiter
         {
             public readonly BlockingCollection<string> Calls = new BlockingCollection<string>();
-            public void CompletleyExitAllApplications() { Calls.Add("CompletleyExitAllApplications"); }
-            public void RestartThisApplication() { Calls.Add("RestartThisApplication"); }
-            public void RestartComputer() { Calls.Add("RestartComputer"); }
-            public void PowerDownComputer() { Calls.Add("PowerDownComputer"); }
+            public Action Exiting = () => { };
+            public void CompletleyExitAllApplications() { Exit("CompletleyExitAllApplications"); }
+            public void RestartThisApplication() { Exit("RestartThisApplication"); }
+            public void RestartComputer() { Exit("RestartComputer"); }
+            public void PowerDownComputer() { Exit("PowerDownComputer"); }
+            private void Exit(string call) { Exiting(); Calls.Add(call); }
         }
 
         private sealed class Unit : IDisposable

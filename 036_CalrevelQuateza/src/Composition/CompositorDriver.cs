@@ -12,8 +12,9 @@ namespace Calrevel.Quateza.Composition
     /// <summary>
     /// Driver of the native compositor (ValreTroCompositor.dll), loaded through NativeMethods with
     /// its exports bound once at Startup. Each input it takes gets a CompositorID and hands on its
-    /// H.264 media (MediaEvent) or its uncompressed frames (VideoFrameAvailable), as its
-    /// CompositorSourceType says; it also takes the layout, the background file and the output size.
+    /// H.264 media (MediaEvent, an IH264Input) and its uncompressed frames (VideoFrameAvailable, an
+    /// IRgbInput), whatever its CompositorSourceType; it also takes the layout, the background file
+    /// and the output size.
     /// The compositor writes the composited outputs into a buffer of this driver (output k at k times
     /// the buffer's size over the output count) and calls back on its own thread, once per vertical
     /// interval (VerticalInterval, then CompositedImageFrameAvailable), and with source resolutions,
@@ -124,6 +125,11 @@ namespace Calrevel.Quateza.Composition
         /// The last layout the compositor accepted.
         /// </summary>
         public LayoutData Layout { get; private set; }
+
+        /// <summary>
+        /// The last background file the compositor took.
+        /// </summary>
+        public string Background { get; private set; }
 
         #region Start / Stop
 
@@ -305,9 +311,9 @@ namespace Calrevel.Quateza.Composition
                 _inputs[compositorId] = input;
             }
 
-            if (sourceType == DecoderSourceType.UncompressedFrames && input is IRgbInput)
+            if (input is IRgbInput)
                 ((IRgbInput)input).VideoFrameAvailable += InputOnVideoFrameAvailable;
-            else if (input is IH264Input)
+            if (input is IH264Input)
                 ((IH264Input)input).MediaEvent += InputOnMediaEvent;
 
             Log.Info("Input {0} is compositor source {1} ({2}).", input.Name, compositorId, sourceType);
@@ -415,7 +421,11 @@ namespace Calrevel.Quateza.Composition
         /// </summary>
         public bool SetBackground(string fileName)
         {
-            return IsRunning && _setBackground(_compositor, fileName) >= 0;
+            if (!IsRunning || _setBackground(_compositor, fileName) < 0)
+                return false;
+
+            Background = fileName;
+            return true;
         }
 
         #endregion

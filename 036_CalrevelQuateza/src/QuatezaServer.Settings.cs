@@ -322,7 +322,7 @@ namespace Calrevel.Quateza
         public string GetCurrentOutputResolution()
         {
             return new MonResolution((ulong)_outputManager.OutputAResolutionWidth, (ulong)_outputManager.OutputAResolutionHeight,
-                                     (ulong)_outputManager.OutputARefreshRate, _outputManager.OutputAResolutionBitsPerPixel).ToString();
+                                     (ulong)Math.Round(_outputManager.OutputARefreshRate), _outputManager.OutputAResolutionBitsPerPixel).ToString();
         }
 
         /// <summary>

@@ -43,11 +43,14 @@ namespace Tests.Meeting
         public event Action<IViewingInfo> StartViewingNewPresenter = delegate { };
         public event Action Disconnected = delegate { };
         public readonly List<InvitationResponse> Responses = new List<InvitationResponse>();
+        public IViewingInfo AskedToPresent;
         public void Remove(EndMeetingReason reason) => RemovedFromMeeting(reason);
         public void AskToPresent(Action<PresentingRequestResponse, IViewingInfo> answer) => HostRequestsUsToStartPresenting(answer);
+        public void View(IViewingInfo presenter) => StartViewingNewPresenter(presenter);
+        public void Roster(MeetingRoster roster) => MeetingRosterUpdated(roster);
         public void StartRaisingEvents() { }
         public void RespondToMeetingRequest(InvitationResponse response) => Responses.Add(response);
-        public void RequestToHostForUsToStartPresenting(IViewingInfo v, Action<PresentingRequestResponse> r) { }
+        public void RequestToHostForUsToStartPresenting(IViewingInfo v, Action<PresentingRequestResponse> r) => AskedToPresent = v;
         public void StopPresenting() { }
         public void LeavingMeeting() { }
         public void ViewingStatusUpdated(ViewingStatus viewingStatus) { }

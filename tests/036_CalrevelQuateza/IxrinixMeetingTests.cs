@@ -6,6 +6,7 @@ using Calrevel.Quateza.Meeting.ViewingInfo;
 using ConejoCore.ServerCommands;
 using FENVAVEL.Meeting;
 using FENVAVEL.Meeting.MembershipState;
+using FENVAVEL.Meeting.MembershipState.SharingState;
 using Fix.RemoteSite;
 using Tests.Meeting;
 using Xunit;
@@ -35,7 +36,27 @@ namespace Tests.Quateza
         }
 
         [Fact]
-        public void AGuestThatPresentsReadsPresenter()
+        public void AViewingGuestIsInTheMeetingAndAsksToPresent()
+        {
+            var roles = new List<MeetingRole>();
+            _meeting.MeetingRoleChanged += roles.Add;
+            _world.Invite(new Handshake { IxrinixName = "Host room" });
+            _world.Host.Roster(new MeetingRoster(new[] { new RabbitMeetingMember { Name = "Host room", CurrentStatus = MeetingMemberStatus.Hosting },
+                new RabbitMeetingMember { Name = "Our room", CurrentStatus = MeetingMemberStatus.Viewing } }));
+            _world.Host.View(new RabbitViewingAndPresentingInfo());
+            var presenter = new Presenter();
+            _world.PresenterMade(PresenterFactoryResult.Made, presenter);
+            presenter.Connect(CheckPresentingConnectionResult.Successful);
+
+            Assert.Equal(new[] { MeetingRole.Guest }, roles.ToArray());
+            Assert.Equal(MeetingRole.Guest, GetCurrentMeetingRole.Execute(_meeting, null).Response);
+            Assert.True(_meeting.InMeeting);
+            _meeting.RequestToHostToStartPresenting();
+            Assert.NotNull(_world.Host.AskedToPresent);
+        }
+
+        [Fact]
+        public void AGuestThatPresentsReadsPresenterUntilItViewsAgain()
         {
             var roles = new List<MeetingRole>();
             _meeting.MeetingRoleChanged += roles.Add;
@@ -46,6 +67,9 @@ namespace Tests.Quateza
 
             Assert.Equal(MeetingRole.Presenter, GetCurrentMeetingRole.Execute(_meeting, null).Response);
             Assert.Equal(MeetingRole.Presenter, roles.Last());
+
+            _world.Host.View(new RabbitViewingAndPresentingInfo());
+            Assert.Equal(MeetingRole.Guest, roles.Last());
         }
 
         [Fact]

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Threading;
+using Calrevel.Net.Simplex.ProtocolCommunicationFactory;
 using Calrevel.Messaging;
 using Calrevel.Quateza.Inputs.RemoteMeeting;
 using Calrevel.Quateza.Meeting.ViewingInfo;
@@ -14,6 +17,9 @@ using ValreTro.Net;
 using ValreTro.Net.CryptoContext;
 using ValreTro.Net.CryptoContext.Ipp;
 using ValreTro.Net.Encode;
+using ValreTro.Net.Rtcp;
+using ValreTro.Net.Rtp;
+using ValreTro.Net.Rtsp;
 using ValreTro.Roles.Encoder;
 using Tests.ValreTro;
 using Xunit;
@@ -42,8 +48,12 @@ namespace Tests.Quateza
             return new byte[] { 0, 0, 0, 1 }.Concat(nal).ToArray();
         }
 
-        [Fact]
-        public void AViewerInputPlaysThePresentersEncryptedStreamAndAWrongPasswordIsRejected()
+        /// <summary>
+        /// Starts the presenter's encoder role serving its output B on rtspPort, then runs test with
+        /// the server's remote meeting input provider (whose inputs' frames go to the collection),
+        /// the viewing info of that output and the resource's packetizer.
+        /// </summary>
+        private static void WithPresenter(Action<EncoderRoleManager, RemoteMeetingInputProvider, RabbitViewingAndPresentingInfo, H264RtpPacketizer, BlockingCollection<H264Frame>> test)
         {
             int rtspPort = Server.FreePort();
             var presenter = new EncoderRoleManager(Options());
@@ -59,38 +69,25 @@ namespace Tests.Quateza
             // parameter sets for the SDP
             packetizer.PacketizeData(AccessUnit(0x67, 10, 0).Concat(AccessUnit(0x68, 4, 0)).ToArray(), 0, 0);
 
+            int rtpPort = Server.FreePort();
             using (var env = new Server())
             {
                 var provider = new RemoteMeetingInputProvider(env.MakeConfigManager(), Options());
-                var frames = new BlockingCollection<byte[]>();
-                provider.InputAdded += (s, input) => ((IH264Input)input).MediaEvent += e => frames.Add(e.mediaData.Media);
+                var frames = new BlockingCollection<H264Frame>();
+                provider.InputAdded += (s, input) => ((IH264Input)input).MediaEvent += e => frames.Add((H264Frame)e.mediaData);
                 var viewingInfo = new RabbitViewingAndPresentingInfo
                 {
                     ConnectionInfo = new ConnectionInfo("127.0.0.1", 5671, true),
                     // the presenter's output B, served as its source 1
                     PrimaryDisplay = PrimaryDisplay.B,
-                    NetworkSettings = new NATInfo { RtspPort = rtspPort, RtpPortB = Server.FreePort(), RtcpPortB = Server.FreePort() },
+                    // RTCP on the port after RTP's, as the presenter's SETUP reply gives it
+                    NetworkSettings = new NATInfo { RtspPort = rtspPort, RtpPortB = rtpPort, RtcpPortB = rtpPort + 1 },
                     RtspUsername = "root",
-                    RtspPassword = "wrong"
+                    RtspPassword = "presenter-stream"
                 };
                 try
                 {
-                    Assert.Equal(ViewingStatus.Rejected, provider.View(viewingInfo));
-                    Assert.Empty(provider.GetCurrentInputs());
-
-                    viewingInfo.RtspPassword = "presenter-stream";
-                    Assert.Equal(ViewingStatus.Accepted, provider.View(viewingInfo));
-                    Assert.Single(provider.GetCurrentInputs());
-
-                    // a frame is handed on once the next one starts
-                    var sent = new[] { AccessUnit(0x65, 3000, 1), AccessUnit(0x41, 500, 2), AccessUnit(0x41, 20, 3) };
-                    for (int i = 0; i < sent.Length; i++)
-                        packetizer.PacketizeData(sent[i], (uint)(3000 * (i + 1)), 0);
-                    for (int i = 0; i < 2; i++)
-                    {
-                        Assert.True(frames.TryTake(out var frame, TimeSpan.FromSeconds(10)), "no frame came");
-                        Assert.Equal(sent[i], frame);
-                    }
+                    test(presenter, provider, viewingInfo, packetizer, frames);
                 }
                 finally
                 {
@@ -98,6 +95,82 @@ namespace Tests.Quateza
                     presenter.Shutdown();
                 }
             }
+        }
+
+        /// <summary>
+        /// Sends the access units, one packet lost on the way before the one at lostBefore, and
+        /// checks that all but the last come whole (a frame is handed on once the next one starts).
+        /// </summary>
+        private static H264Frame[] Play(H264RtpPacketizer packetizer, BlockingCollection<H264Frame> frames, byte[][] sent, int lostBefore = -1)
+        {
+            var rtp = typeof(RtpPacketizer).GetProperty("Packet", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(packetizer);
+            for (int i = 0; i < sent.Length; i++)
+            {
+                if (i == lostBefore)
+                    typeof(RtpPacket).GetMethod("SetNextSequenceNumber", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(rtp, null);
+                packetizer.PacketizeData(sent[i], (uint)(3000 * (i + 1)), 0);
+            }
+            var received = new H264Frame[sent.Length - 1];
+            for (int i = 0; i < received.Length; i++)
+            {
+                Assert.True(frames.TryTake(out received[i], TimeSpan.FromSeconds(10)), "no frame came");
+                Assert.Equal(sent[i], received[i].Media);
+            }
+            return received;
+        }
+
+        [Fact]
+        public void AViewerInputPlaysThePresentersEncryptedStreamAndReportsItsLossAndAWrongPasswordIsRejected()
+        {
+            WithPresenter((presenter, provider, viewingInfo, packetizer, frames) =>
+            {
+                viewingInfo.RtspPassword = "wrong";
+                Assert.Equal(ViewingStatus.Rejected, provider.View(viewingInfo));
+                Assert.Empty(provider.GetCurrentInputs());
+
+                viewingInfo.RtspPassword = "presenter-stream";
+                Assert.Equal(ViewingStatus.Accepted, provider.View(viewingInfo));
+                Assert.Single(provider.GetCurrentInputs());
+
+                // on one machine the presenter's RTCP port is the viewer's (both bound to any
+                // address); bound to the loopback address, the presenter's end gets what comes there.
+                var reports = new BlockingCollection<RtcpReceiverReport>();
+                var presenterRtcp = new RtcpClient(new DefaultProtocolCommunicationFactory().UDP);
+                presenterRtcp.RtcpReceiverReportReceivedEvent += (s, e) => reports.Add(e.Packet);
+                presenterRtcp.Startup(IPAddress.Loopback, viewingInfo.NetworkSettings.RtcpPortB);
+                try
+                {
+                    var received = Play(packetizer, frames, new[] { AccessUnit(0x65, 3000, 1), AccessUnit(0x41, 500, 2), AccessUnit(0x41, 20, 3) }, 1);
+
+                    // the second frame came after a lost packet: one of its two
+                    Assert.Equal(1, received[1].numPacketsLost);
+                    Assert.True(received[1].averagePacketLossFraction > 0);
+                    // a receiver report per frame, the second's with the half lost
+                    RtcpReceiverReport report = null;
+                    for (int i = 0; i < 2; i++)
+                        Assert.True(reports.TryTake(out report, TimeSpan.FromSeconds(10)), "no receiver report came");
+                    Assert.Equal(128, report.fractionLost);
+                }
+                finally
+                {
+                    presenterRtcp.Shutdown();
+                }
+            });
+        }
+
+        [Fact]
+        public void AViewersStreamGoesOnPastTheSessionTimeout()
+        {
+            WithPresenter((presenter, provider, viewingInfo, packetizer, frames) =>
+            {
+                // the viewer keeps its session alive every 10 s
+                var rtspServer = (RtspServer)typeof(EncoderRoleManager).GetField("rtspEncodeServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(presenter);
+                rtspServer.SessionTimeout = 12;
+                Assert.Equal(ViewingStatus.Accepted, provider.View(viewingInfo));
+
+                Thread.Sleep(TimeSpan.FromSeconds(14));
+                Play(packetizer, frames, new[] { AccessUnit(0x65, 3000, 1), AccessUnit(0x41, 20, 2) });
+            });
         }
     }
 }

@@ -5,7 +5,8 @@ namespace FENVAVEL.Meeting.MembershipState
 {
     /// <summary>
     /// State while we take part in a remote host's meeting as a guest. It starts in
-    /// WaitingSharingState with an empty roster, and the role comes from the current sharing state.
+    /// WaitingSharingState with an empty roster; the role is Guest unless the current sharing
+    /// state has one (Presenter).
     /// </summary>
     public class GuestMembershipState : SharingStateMembershipStateBase
     {
@@ -47,7 +48,13 @@ namespace FENVAVEL.Meeting.MembershipState
 
         public override MeetingRole GetMeetingRole()
         {
-            return CurrentSharingState.GetMeetingRole();
+            MeetingRole role = CurrentSharingState.GetMeetingRole();
+            return role == MeetingRole.None ? MeetingRole.Guest : role;
+        }
+
+        protected override void OnMeetingRoleChanged(MeetingRole newMeetingRole)
+        {
+            base.OnMeetingRoleChanged(newMeetingRole == MeetingRole.None ? MeetingRole.Guest : newMeetingRole);
         }
 
         public override MeetingRoster GetMeetingRoster()

@@ -340,7 +340,8 @@ namespace ValreTro.Roles.Encoder
                                     RtspAction.Describe,
                                     RtspAction.Play,
                                     RtspAction.Teardown,
-                                    RtspAction.SetParameter
+                                    RtspAction.SetParameter,
+                                    RtspAction.GetParameter
                                 };
                         }
                     }

@@ -89,6 +89,13 @@ namespace ValreTro.Net.Decode
         {
             MediaData = _isVideo ? new H264Frame() : (MediaData)new AudioPacket { Format = AudioPacket.AudioFormat.Aac, SampleRate = ClockRate };
             base.AssembleMediaFromRtp(rtpPackets);
+            if (_isVideo)
+            {
+                // the frame's loss, and this frame's share of it to the sender as a receiver report
+                var frame = (H264Frame)MediaData;
+                GetMissingPacketStats(rtpPackets, out frame.numPacketsLost, out double fractionMissing, out frame.averagePacketLossFraction);
+                SendRtcpReport(fractionMissing);
+            }
             if (MediaData.Media != null)
             {
                 MediaDataEvent(this, new MediaDataBaseEventArgs { mediaData = MediaData });

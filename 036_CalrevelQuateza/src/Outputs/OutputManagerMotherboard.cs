@@ -40,9 +40,9 @@ namespace Calrevel.Quateza.Outputs
         private int _numberOfOutputs;
         private int _numberOfTouchScreens;
         private bool _isHidInitialized;
-        private bool _isMeetingResolutionSet;
         /// <summary>
-        /// The monitors as read before the meeting; null once the normal resolution is back.
+        /// The monitors as read before the meeting, while the meeting resolution is set; null
+        /// outside a meeting.
         /// </summary>
         private List<Rectangle> _monitorsBeforeMeeting;
         /// <summary>
@@ -140,7 +140,6 @@ namespace Calrevel.Quateza.Outputs
         public void StartNormalResolution()
         {
             Log.Info("NormalResolutionString: {0} OutputCountDesired: {1}", NormalResolutionString, NumberOfOutputsDesired);
-            _isMeetingResolutionSet = false;
             var monitorsBeforeMeeting = _monitorsBeforeMeeting;
             _monitorsBeforeMeeting = null;
             var desiredResolution = MonResolution.Parse(NormalResolutionString);
@@ -167,9 +166,7 @@ namespace Calrevel.Quateza.Outputs
         /// </summary>
         public void StartMeetingResolution()
         {
-            if (!_isMeetingResolutionSet)
-                _monitorsBeforeMeeting = _monitors;
-            _isMeetingResolutionSet = true;
+            _monitorsBeforeMeeting = _monitorsBeforeMeeting ?? _monitors;
             var outFormat = MaxMeetingResolutionWidth == 1280 ? FactoryOutputFormat.WideScreenHDTV720P60 : FactoryOutputFormat.WideScreenHDTV1080P60;
             SetOutputFormat(new OutputConfigFactorySortedList()[outFormat], null);
         }
@@ -214,7 +211,7 @@ namespace Calrevel.Quateza.Outputs
         private void Reinitialize()
         {
             _isHidInitialized = _hidMgr.Initialize((int)_arrangement);
-            if (!_isMeetingResolutionSet)
+            if (_monitorsBeforeMeeting == null)
             {
                 _monitorMgr.Initialize((int)_arrangement);
                 ReadOutputs(false);

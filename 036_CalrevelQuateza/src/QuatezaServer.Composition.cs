@@ -17,9 +17,10 @@ namespace Calrevel.Quateza
 {
     /// <summary>
     /// The picture: the compositor shows the background in window 0 and the shown layers over it.
-    /// Each vertical interval runs the layers' effects, and a layer that moved (or an input that came
-    /// or went, or a new output size) hands the compositor a new layout. Its frames drive the board's
-    /// outputs when the board drives them, and feed the meeting encoder while this unit presents.
+    /// Each vertical interval runs the layers' effects and checks whether their inputs went stale,
+    /// and a layer that moved (or an input that came or went, or a new output size) hands the
+    /// compositor a new layout. Its frames drive the board's outputs when the board drives them, and
+    /// feed the meeting encoder while this unit presents.
     /// </summary>
     public partial class QuatezaServer
     {
@@ -124,11 +125,13 @@ namespace Calrevel.Quateza
         #region Layout
 
         /// <summary>
-        /// Runs on the compositor's thread; the compositor is called outside the layers' lock.
+        /// Runs on the compositor's thread; the compositor and the inputs' staleness checks (whose
+        /// status changes are broadcast) are called outside the layers' lock.
         /// </summary>
         private void CompositorOnVerticalInterval(object sender, EventArgs e)
         {
             LayoutData? layout = null;
+            var inputs = new List<IInput>();
             lock (_layersLock)
             {
                 bool touched = _layoutChanged;
@@ -138,6 +141,7 @@ namespace Calrevel.Quateza
                     layer.VerticalIntervalHandler();
                     touched |= layer.Touched;
                     layer.Touched = false;
+                    inputs.Add(layer.Input);
                 }
 
                 if (touched && CanBuildLayout)
@@ -146,6 +150,9 @@ namespace Calrevel.Quateza
 
             if (layout.HasValue)
                 _compositor.SetLayout(layout.Value);
+
+            foreach (var input in inputs)
+                input.CheckAndReportIfStale();
         }
 
         /// <summary>

@@ -109,6 +109,28 @@ namespace Tests.Quateza
         }
 
         [Fact]
+        public void AnH264FrameReachingTheCompositorIsItsInputsFrameWithItsPacketLoss()
+        {
+            using (var compositor = new Compositor(1280, 720, 1))
+            {
+                var input = new ConnectedInput("remote");
+                var now = 0L;
+                input.CurrentElapsedMilliseconds = () => now;
+                Assert.True(compositor.Driver.AddInput(input));
+
+                input.Push(new H264Frame { Media = new byte[100], TimeStamp = 1000, averagePacketLossFraction = 0.05 });
+                Assert.True(input.CurrentStatus.ExperiencingPacketLoss);
+                now = 2001;
+                input.CheckAndReportIfStale();
+                Assert.True(input.CurrentStatus.SourceStale);
+
+                input.Push(new H264Frame { Media = new byte[100], TimeStamp = 2000 });
+                input.CheckAndReportIfStale();
+                Assert.Equal(new[] { false, false }, new[] { input.CurrentStatus.SourceStale, input.CurrentStatus.ExperiencingPacketLoss });
+            }
+        }
+
+        [Fact]
         public void ANewOutputSizeGivesFramesOfThatSize()
         {
             using (var compositor = new Compositor(1920, 1080, 1))

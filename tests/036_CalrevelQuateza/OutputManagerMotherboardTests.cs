@@ -68,17 +68,21 @@ namespace Tests.Quateza
         }
 
         [Fact]
-        public void TheReinitialisationFindsAMonitorPluggedInLater()
+        public void TheReinitialisationFindsAMonitorPluggedInLaterAndGivesItTheSetFormat()
         {
+            Module1.Monitors = new ushort[1];
             using (var manager = Make(1))
             {
                 manager.Initialize();
+                manager.NormalResolutionString = "1920x1080 50Hz 32BPP";
+                manager.StartNormalResolution();
                 var changed = new ManualResetEventSlim();
                 manager.OutputConfigurationChanged += (s, e) => changed.Set();
 
-                Module1.Monitors = new ushort[1];
+                Module1.Monitors = new[] { Module1.Monitors[0], (ushort)0 };
                 Assert.True(changed.Wait(5000));
-                Assert.Equal(1, manager.NumberOfOutputsForDiagnostics);
+                Assert.Equal(2, manager.NumberOfOutputsForDiagnostics);
+                Assert.Equal(new[] { (ushort)FactoryOutputFormat.p1080_50, (ushort)FactoryOutputFormat.p1080_50 }, Module1.Monitors);
             }
         }
     }

@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Threading;
 using Calrevel.Quateza;
 using Calrevel.Quateza.Composition;
+using FENVAVEL.Inputs;
+using Fix.Jalvera.Quateza;
 using Fix.Jalvera.Quateza.Common;
 using Xunit;
 
@@ -37,6 +39,40 @@ namespace Tests.Quateza
                     Assert.Equal(3, compositor.Layout.Windows.Select(w => w.SourceIndex).Distinct().Count());
                 }
             }
+        }
+
+        /// <summary>
+        /// The compositor's vertical interval finds an input stale once its frames stop for longer
+        /// than its limit (2 s); the frames' packet loss reaches it through the compositor driver.
+        /// </summary>
+        [NeedsWpfFact]
+        public void AnH264InputReadsFrozenWhileItsFramesStopAndLaggingWhileTheyLosePackets()
+        {
+            using (var unit = new Unit())
+            {
+                var provider = new Provider();
+                unit.InputManager.AddInputProvider(provider);
+                var input = new ConnectedInput("Remote");
+                provider.Add(input);
+                // Decoding, as the compositor's play report says of a source it plays.
+                input.updateVideoStatus(true, true, false, false, false);
+
+                input.Push(new H264Frame { Media = new byte[100], TimeStamp = 1000 });
+                AssertStatusBecomes(unit, CurrentInputStatus.Okay);
+                AssertStatusBecomes(unit, CurrentInputStatus.Frozen);
+                input.Push(new H264Frame { Media = new byte[100], TimeStamp = 2000 });
+                AssertStatusBecomes(unit, CurrentInputStatus.Okay);
+                input.Push(new H264Frame { Media = new byte[100], TimeStamp = 3000, averagePacketLossFraction = 0.05 });
+                AssertStatusBecomes(unit, CurrentInputStatus.Lagging);
+            }
+        }
+
+        private static void AssertStatusBecomes(Unit unit, CurrentInputStatus status)
+        {
+            var deadline = DateTime.Now + Wait;
+            while (unit.Inputs().Single().Status != status && DateTime.Now < deadline)
+                Thread.Sleep(50);
+            Assert.Equal(status, unit.Inputs().Single().Status);
         }
 
         [Fact]

@@ -102,6 +102,7 @@ namespace Tests.Quateza
             public readonly Server Env = new Server();
             public readonly ExitRecorder Exits = new ExitRecorder();
             public readonly QuatezaServer Server;
+            public readonly InputManager InputManager = new InputManager();
             public readonly JALVERAClient Client;
             public readonly BlockingCollection<List<Tuple<Guid, Rectangle>>> InputsMoved = new BlockingCollection<List<Tuple<Guid, Rectangle>>>();
             public readonly BlockingCollection<Guid> InputRemoved = new BlockingCollection<Guid>();
@@ -133,7 +134,6 @@ namespace Tests.Quateza
                 var ubiDiagnostics = new global::ValreTro.SystemCore.Diagnostics(null, null, false, 0, 0, 0);
                 var licensedFeatures = new LicensedFeaturesFactory(false, false).Make();
                 var configManager = Env.MakeConfigManager();
-                var inputManager = new InputManager();
                 var security = new DefaultSecurity(configManager.MakeSecuritySettingsFromConfig(), new SecuritySettingsValidator(), Env.Encryption,
                     timerFactory, new LowercaseEasyToReadPasswordGenerator(6), "brioservice");
                 var outputManager = Tests.Quateza.Server.MakeDebugOutputManager(1920, 1080, 1);
@@ -150,7 +150,7 @@ namespace Tests.Quateza
                 var contextFinder = new ContextFinder(new IContextFactory[] { new Arc4ContextFactory(), new AESCM128HMACSHA80CryptoContextCLIFactory() });
                 var rtpOptions = new RtpOptions(new RtpEncryptionOptions(false, contextFinder));
 
-                Server = new QuatezaServer(outputManager, inputManager, new FakeOledDisplay(), registry, _fanoutSender, _fanoutListener, configManager,
+                Server = new QuatezaServer(outputManager, InputManager, new FakeOledDisplay(), registry, _fanoutSender, _fanoutListener, configManager,
                     remoteSiteSource, security, ixrinixMeeting, whiteboard, appExiter, activeObjectFactory, primaryDisplaySource,
                     licensedFeatures, ubiDiagnostics, null, touchDevManager, calrevelWifi, softApManager, rtpOptions, Env.DataRoot, Env.DataRoot);
 

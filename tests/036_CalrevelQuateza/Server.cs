@@ -174,7 +174,12 @@ namespace Tests.Quateza
 
         public void Push(int bytes)
         {
-            OnMediaEvent(new MediaData { Media = new byte[bytes] });
+            Push(new MediaData { Media = new byte[bytes] });
+        }
+
+        public void Push(MediaData media)
+        {
+            OnMediaEvent(media);
         }
     }
 

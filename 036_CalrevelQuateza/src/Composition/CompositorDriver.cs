@@ -13,8 +13,9 @@ namespace Calrevel.Quateza.Composition
     /// Driver of the native compositor (ValreTroCompositor.dll), loaded through NativeMethods with
     /// its exports bound once at Startup. Each input it takes gets a CompositorID and hands on its
     /// H.264 media (MediaEvent, an IH264Input) and its uncompressed frames (VideoFrameAvailable, an
-    /// IRgbInput), whatever its CompositorSourceType; it also takes the layout, the background file
-    /// and the output size.
+    /// IRgbInput), whatever its CompositorSourceType; each H.264 video frame's timestamp and packet
+    /// loss go to its input's network metrics. It also takes the layout, the background file and the
+    /// output size.
     /// The compositor writes the composited outputs into a buffer of this driver (output k at k times
     /// the buffer's size over the output count) and calls back on its own thread, once per vertical
     /// interval (VerticalInterval, then CompositedImageFrameAvailable), and with source resolutions,
@@ -379,6 +380,10 @@ namespace Calrevel.Quateza.Composition
             }
 
             var media = args.mediaData;
+            var frame = media as H264Frame;
+            if (frame != null)
+                FindInput(compositorId)?.TrackNetworkMetrics(frame.TimeStamp, frame.averagePacketLossFraction);
+
             if (_addMedia(_compositor, compositorId, media.Media, media.MediaDataLength, media.IsHeader ? 1 : 0, media is AudioPacket ? 1 : 0,
                           media.TimeStamp, args.resetRequested ? 1 : 0) < 0)
                 Log.Debug("The compositor refused media of source {0}.", compositorId);

@@ -20,8 +20,8 @@ namespace Calrevel.Quateza.Outputs
     /// which is read from the screens, and return to it after a meeting. Sizes above the maximum
     /// are reported at the maximum; the physical sizes are unknown (0). Every reinitialisation
     /// period both managers are initialised again and the outputs and the touch association read
-    /// again; a change, also in the number of outputs, raises OutputConfigurationChanged or
-    /// TouchAssociationChanged.
+    /// again (a monitor found then takes the format set on the others); a change, also in the
+    /// number of outputs, raises OutputConfigurationChanged or TouchAssociationChanged.
     /// </summary>
     public class OutputManagerMotherboard : IOutputManager, ITouchDevManager
     {
@@ -213,7 +213,13 @@ namespace Calrevel.Quateza.Outputs
             _isHidInitialized = _hidMgr.Initialize((int)_arrangement);
             if (_monitorsBeforeMeeting == null)
             {
+                var known = _monitorMgr.GetNumberOfMonitors();
                 _monitorMgr.Initialize((int)_arrangement);
+                // A monitor found now takes the format the others were given.
+                CoreOutputConfigBase outputFormat;
+                lock (_lock) outputFormat = _outputFormat;
+                if (outputFormat != null && _monitorMgr.GetNumberOfMonitors() > known)
+                    SetFormatOnMonitors(outputFormat, null);
                 ReadOutputs(false);
             }
             if (UpdateTouchAssociation())
@@ -247,10 +253,6 @@ namespace Calrevel.Quateza.Outputs
                 && (ulong)Math.Round(f.RefreshRate.ToFloat()) == resolution.Frequency);
         }
 
-        /// <summary>
-        /// Sets the format on the monitors; in Auto after a meeting, each monitor goes back to the
-        /// format of its size read before the meeting, at 60 Hz as the screens give no rate.
-        /// </summary>
         private void SetOutputFormat(CoreOutputConfigBase outputFormat, List<Rectangle> monitorsBeforeMeeting)
         {
             bool changed;
@@ -260,6 +262,16 @@ namespace Calrevel.Quateza.Outputs
                 _outputFormat = outputFormat;
             }
 
+            SetFormatOnMonitors(outputFormat, monitorsBeforeMeeting);
+            ReadOutputs(changed);
+        }
+
+        /// <summary>
+        /// Sets the format on the monitors; in Auto after a meeting, each monitor goes back to the
+        /// format of its size read before the meeting, at 60 Hz as the screens give no rate.
+        /// </summary>
+        private void SetFormatOnMonitors(CoreOutputConfigBase outputFormat, List<Rectangle> monitorsBeforeMeeting)
+        {
             var monitors = _monitorMgr.GetNumberOfMonitors();
             for (int i = 0; i < monitors; i++)
             {
@@ -268,7 +280,6 @@ namespace Calrevel.Quateza.Outputs
                 if (format != null && _monitorMgr.SetResolution(i, (ushort)format.ID) < 0)
                     Log.Warn("Unable to set {0} on monitor {1}.", format.Name, i);
             }
-            ReadOutputs(changed);
         }
 
         /// <summary>

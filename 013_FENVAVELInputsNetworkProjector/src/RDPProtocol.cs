@@ -133,6 +133,9 @@ namespace FENVAVEL.Inputs.NetworkProjector
         }
 
         public override bool IsUserInput { get { return false; } }
+        // An RDP server sends nothing while its screen is still, so a quiet session is not a frozen one;
+        // a lost session is found by its connection.
+        protected override bool isStaleDetectionEnabled { get { return false; } }
 
         #region Connection
 
@@ -936,7 +939,6 @@ namespace FENVAVEL.Inputs.NetworkProjector
             {
                 return;
             }
-            ResetTimeSinceLastFrameReceived();
             screenPainted = false;
             bool resetLayout = layoutChanged;
             layoutChanged = false;

@@ -121,6 +121,19 @@ namespace Tests.NetworkProjector
         }
 
         [Fact]
+        public void AStillScreenPastTheFrameLimitIsNotStale()
+        {
+            // An RDP server sends nothing while its screen does not change.
+            var rdp = new RDPProtocol("127.0.0.1", 0, 16, 16, "auth1", 0);
+            long now = 0;
+            rdp.CurrentElapsedMilliseconds = () => now;
+            rdp.CheckAndReportIfStale();
+            now = 60000;
+            rdp.CheckAndReportIfStale();
+            Assert.False(rdp.CurrentStatus.SourceStale);
+        }
+
+        [Fact]
         public void StartupFailsCleanlyWhenNothingListens()
         {
             int port;

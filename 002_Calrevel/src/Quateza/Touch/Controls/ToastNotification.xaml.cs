@@ -102,6 +102,7 @@ namespace Calrevel.Quateza.Touch.Controls
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             _timer.Stop();
+            _hideStoryboard.Begin(this);
         }
 
         /// <summary>

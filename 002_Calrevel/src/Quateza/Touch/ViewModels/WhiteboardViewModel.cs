@@ -1710,11 +1710,11 @@ namespace Calrevel.Quateza.Touch.ViewModels
             // only other clients' draws are applied.
             if (drawCommand.ClientConnectionID != _clientID)
             {
-                // The flag holds for the whole call because HandleWhiteboardCommand adds the
-                // stroke through a blocking Send. The StrokesChanged it raises on the UI thread
-                // therefore still sees the flag and sends nothing.
+                // The flag holds for the whole call because HandleWhiteboardCommand runs through
+                // a blocking Send. The StrokesChanged it raises on the UI thread therefore still
+                // sees the flag and sends nothing.
                 _isSyncing = true;
-                HandleWhiteboardCommand(drawCommand);
+                _syncContext.Send(x => HandleWhiteboardCommand(drawCommand), null);
                 _isSyncing = false;
             }
         }
@@ -2877,7 +2877,10 @@ namespace Calrevel.Quateza.Touch.ViewModels
 
         private void FanoutClient_RemoteSiteListChanged(List<RemoteSite> sites)
         {
-            UpdateAddressBook(sites);
+            _syncContext.Send(x =>
+            {
+                UpdateAddressBook(sites);
+            }, null);
         }
 
         #region Security Methods

@@ -64,7 +64,7 @@ namespace Calrevel.Quateza.Touch.Views
 
         private void Rectangle_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (!_useDoubleTap)
+            if (_useDoubleTap)
             {
                 // In double-tap mode a double tap moves the source instead, so the source menu
                 // opens only by right click.

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
@@ -16,6 +17,10 @@ namespace Calrevel.Quateza.Utilities
     /// </summary>
     public static class ImageCapture
     {
+        [DllImport("gdi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
         /// Copies the screen rectangle at (x, y), width by height pixels, and returns null if the
         /// copy throws. elementToHide is hidden for the copy, and flashElement is shown briefly
@@ -40,11 +45,19 @@ namespace Calrevel.Quateza.Utilities
                     using (Graphics g = Graphics.FromImage(bmp))
                     {
                         g.CopyFromScreen(x, y, 0, 0, bmp.Size);
-                        source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                            bmp.GetHbitmap(),
-                            IntPtr.Zero,
-                            Int32Rect.Empty,
-                            System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                        IntPtr hBitmap = bmp.GetHbitmap();
+                        try
+                        {
+                            source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                                hBitmap,
+                                IntPtr.Zero,
+                                Int32Rect.Empty,
+                                System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                        }
+                        finally
+                        {
+                            DeleteObject(hBitmap);
+                        }
                     }
                 }
             }

@@ -250,8 +250,11 @@ namespace IxrinixExternalApi
             catch (Exception e)
             {
                 Log.Warn(e, "Error occurred while beginning a receive operation for an external control client.");
-                // A failed receive ends this client, so its whiteboard sender is stopped here.
+                // A failed receive ends this client, so its messaging is released here.
                 userInstance.WhiteBoardExchangeSender.Stop();
+                userInstance.CommandProcessor.ResponseCreated -= CommandProcessor_ResponseCreated;
+                userInstance.CommandProcessor.Shutdown();
+                userInstance.SystemClient.Dispose();
             }
         }
 
@@ -299,8 +302,12 @@ namespace IxrinixExternalApi
                 else
                 {
                     // Connected is false after a close or failed read, which ends the receive
-                    // loop; stopping the sender here releases the client's messaging.
+                    // loop; stopping the sender and processor and disposing the JALVERA client here
+                    // releases the client's messaging.
                     userInstance.WhiteBoardExchangeSender.Stop();
+                    userInstance.CommandProcessor.ResponseCreated -= CommandProcessor_ResponseCreated;
+                    userInstance.CommandProcessor.Shutdown();
+                    userInstance.SystemClient.Dispose();
                 }
             }
         }

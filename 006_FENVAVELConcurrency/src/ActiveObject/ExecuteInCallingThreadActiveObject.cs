@@ -82,20 +82,25 @@ namespace FENVAVEL.Concurrency.ActiveObject
             }
             _currentlyWorking = true;
 
-            // If a wrapped action rethrows, the loop exits with _currentlyWorking still true, and
-            // later Enqueue calls only queue work.
-            while (_work.Sum(l => l.Value.Count) > 0)
+            // If a wrapped action rethrows, the loop exits and _currentlyWorking is reset, so
+            // later Enqueue calls still run work.
+            try
             {
-                var lowQueueCount = _work[WorkPriority.Low].Count;
-                var mediumQueueCount = _work[WorkPriority.Medium].Count;
-                var highQueueCount = _work[WorkPriority.High].Count;
-                // The strategy must return a priority whose queue is non-empty, or Dequeue throws.
-                var workPriority = _priorityStrategy.GetQueueToWorkNext(lowQueueCount, mediumQueueCount, highQueueCount);
-                var work = _work[workPriority].Dequeue();
-                work();
+                while (_work.Sum(l => l.Value.Count) > 0)
+                {
+                    var lowQueueCount = _work[WorkPriority.Low].Count;
+                    var mediumQueueCount = _work[WorkPriority.Medium].Count;
+                    var highQueueCount = _work[WorkPriority.High].Count;
+                    // The strategy must return a priority whose queue is non-empty, or Dequeue throws.
+                    var workPriority = _priorityStrategy.GetQueueToWorkNext(lowQueueCount, mediumQueueCount, highQueueCount);
+                    var work = _work[workPriority].Dequeue();
+                    work();
+                }
             }
-
-            _currentlyWorking = false;
+            finally
+            {
+                _currentlyWorking = false;
+            }
         }
     }
 }

@@ -96,10 +96,14 @@ namespace FENVAVEL.Concurrency
 
         private void RaiseAndClearPendingEvents()
         {
-            // Events are copied and cleared before running. The list is accessed without the lock
-            // here, so concurrent Runs can race on it.
-            var events = _pendingEvents.ToList();
-            _pendingEvents.Clear();
+            // Events are copied and cleared before running. The list is copied and cleared under
+            // the lock, so concurrent Runs do not race on it.
+            List<Action> events;
+            lock (_locker)
+            {
+                events = _pendingEvents.ToList();
+                _pendingEvents.Clear();
+            }
             try
             {
                 foreach (var action in events)

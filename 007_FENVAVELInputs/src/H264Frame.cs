@@ -33,7 +33,7 @@ namespace FENVAVEL.Inputs
 		}
 
 		/// <summary>
-		/// The byte after the first 0x01 at or after offset is the NAL header, and bits 0x6 there
+		/// The byte after the first 0x01 at or after offset is the NAL header, and bits 0x60 there
 		/// are a nonzero reference indicator. With no 0x01 found the index is -1, so media[0] is
 		/// read. A 0x01 in the last byte makes the read go past the end and throw.
 		/// </summary>
@@ -42,7 +42,7 @@ namespace FENVAVEL.Inputs
 			if (media == null) throw new NullReferenceException();
 
 			int startBitIndex = FindStartBit(offset);
-			return (media[startBitIndex + 1] & 0x6) > 0;
+			return (media[startBitIndex + 1] & 0x60) > 0;
 		}
 
 		/// <summary>
@@ -54,7 +54,7 @@ namespace FENVAVEL.Inputs
 			if (media != null)
 			{
 				int startBitIndex = FindStartBit(offset);
-				if (startBitIndex >= 0)
+				if (startBitIndex >= 0 && startBitIndex + 1 < media.Length)
 				{
 					switch (media[startBitIndex + 1] & 0x1F)
 					{
@@ -94,7 +94,7 @@ namespace FENVAVEL.Inputs
 				NalUnit thisType = GetNalUnitType(i);
 				if (thisType != NalUnit.AUD && thisType != NalUnit.SEI)
 				{
-					isRefFrame = IsRefFrame(i);
+					isRefFrame = FindStartBit(i) + 1 < media.Length && IsRefFrame(i);
 					return thisType;
 				}
 			}

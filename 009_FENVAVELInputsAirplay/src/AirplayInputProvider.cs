@@ -66,12 +66,15 @@ namespace FENVAVEL.Inputs.Airplay
         }
 
         /// <summary>
-        /// Returns the live list, so callers that enumerate it can collide with a connection
-        /// opening or closing on another thread.
+        /// Returns a copy of the list taken under the lock, so callers can enumerate it while a
+        /// connection opens or closes on another thread.
         /// </summary>
         public IEnumerable<IInput> GetCurrentInputs()
         {
-            return _inputs;
+            lock (_inputs)
+            {
+                return _inputs.ToList();
+            }
         }
 
         public void AddMembershipIntoMGrp(System.Net.IPAddress lp)

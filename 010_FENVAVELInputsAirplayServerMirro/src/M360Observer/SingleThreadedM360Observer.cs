@@ -102,7 +102,7 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.M360Observer
 
         /// <summary>
         /// result is written on the worker and read only after WaitOne, and the event's Set and
-        /// WaitOne order the two. If work throws, Set never runs and the caller waits forever. The
+        /// WaitOne order the two. If work throws, Set still runs and the caller gets the default. The
         /// ManualResetEvent is never disposed.
         /// </summary>
         private T Enqueue<T>(Func<IM360Observer, T> work, bool logCall = true, [CallerMemberName] string callerName = null) {
@@ -112,8 +112,11 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.M360Observer
                 if (logCall) {
                     Log.Debug("Working and blocking " + callerName);
                 }
-                result = work(_wrappedM360Observer);
-                waitHandle.Set();
+                try {
+                    result = work(_wrappedM360Observer);
+                } finally {
+                    waitHandle.Set();
+                }
             });
             waitHandle.WaitOne();
             return result;

@@ -149,9 +149,15 @@ namespace FENVAVEL.Inputs
       var waitHandle = new ManualResetEvent(false);
       _commandActiveObject.Enqueue(() =>
       {
-        // If work throws, Set is never reached and the caller waits forever.
-        result = work(wrapped);
-        waitHandle.Set();
+        // If work throws, Set is still reached and the caller gets the default value.
+        try
+        {
+          result = work(wrapped);
+        }
+        finally
+        {
+          waitHandle.Set();
+        }
       }, true, WorkPriority.High);
       waitHandle.WaitOne();
       return result;

@@ -91,9 +91,8 @@ namespace FENVAVEL.Inputs.NetworkProjector
 
             UnicodeEncoding unicodeEncoding = new UnicodeEncoding();
 
-            // The length is a ushort of UTF-16 bytes. A name longer than 32767 characters would
-            // wrap, but Environment.MachineName is far shorter.
-            LittleEndian.WriteUInt16((ushort)unicodeEncoding.GetByteCount(machineName), clientNameRequest); //客户端计算机名称长度
+            // The length is a 32-bit count of UTF-16 bytes.
+            LittleEndian.WriteUInt32((uint)unicodeEncoding.GetByteCount(machineName), clientNameRequest); //客户端计算机名称长度
             clientNameRequest.Write(unicodeEncoding.GetBytes(machineName), 0, unicodeEncoding.GetByteCount(machineName));
 
             SendVirtualChannelPDU(clientNameRequest);
@@ -163,7 +162,7 @@ namespace FENVAVEL.Inputs.NetworkProjector
         {
             MemoryStream setCapabilityResponse = new MemoryStream();
             WriteSharedHeader(setCapabilityResponse, (ushort)PacketType.PAKID_CORE_CLIENT_CAPABILITY);
-            LittleEndian.WriteUInt16(5, setCapabilityResponse);
+            LittleEndian.WriteUInt16(1, setCapabilityResponse);
             LittleEndian.WriteUInt16(0, setCapabilityResponse); //Padding
 
             Capability serverGeneralCapability;

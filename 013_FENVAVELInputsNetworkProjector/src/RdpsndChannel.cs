@@ -210,7 +210,7 @@ namespace FENVAVEL.Inputs.NetworkProjector
             LittleEndian.WriteUInt32(0xFFFFFFFF, bodyms); //max volume
             LittleEndian.WriteUInt32(0, bodyms);
             LittleEndian.WriteUInt16(0, bodyms);
-            var sndForClient = serverAudioFormats.Where(af => af.FormatTag == 1);
+            var sndForClient = serverAudioFormats.Where(af => af.FormatTag == 1).Take(1).ToList();
             LittleEndian.WriteUInt16((UInt16)sndForClient.Count(), bodyms);
             bodyms.WriteByte(0);
             LittleEndian.WriteUInt16(5, bodyms); //5 for PCM
@@ -288,7 +288,7 @@ namespace FENVAVEL.Inputs.NetworkProjector
             
             ReachbackAudioUpdateArgs args = new ReachbackAudioUpdateArgs()
             {
-                wFormatTag = currentWavePacket.WFormatNo,
+                wFormatTag = clientSupportedAudioFormat.FormatTag,
                 nChannels = clientSupportedAudioFormat.Channels,
                 nSamplesPerSec = clientSupportedAudioFormat.SamplesPerSec,
                 wBitsPerSample = clientSupportedAudioFormat.BitsPerSample,

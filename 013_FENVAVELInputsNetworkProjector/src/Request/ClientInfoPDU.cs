@@ -126,8 +126,8 @@ namespace FENVAVEL.Inputs.NetworkProjector.Request
             LittleEndian.WriteUInt16((ushort)(unicode.GetByteCount(password)), clientInfoPDU.infoPacket); // CbPassword
             // alternateShell and workingDir have no length check, and passing null makes the count
             // zero. The null still gains a terminator when "\0" is appended below.
-            LittleEndian.WriteUInt16((ushort)(unicode.GetByteCount(alternateShell)), clientInfoPDU.infoPacket); // cbAlternateShell
-            LittleEndian.WriteUInt16((ushort)(unicode.GetByteCount(workingDir)), clientInfoPDU.infoPacket); // CbWorkingDir
+            LittleEndian.WriteUInt16((ushort)(unicode.GetByteCount(alternateShell ?? "")), clientInfoPDU.infoPacket); // cbAlternateShell
+            LittleEndian.WriteUInt16((ushort)(unicode.GetByteCount(workingDir ?? "")), clientInfoPDU.infoPacket); // CbWorkingDir
             
             // Have to includes the unicode '\0' character on strings.
             domainName += "\0";

@@ -196,9 +196,9 @@ namespace FENVAVEL.Inputs.NetworkProjector.Request
             cr.clientCoreDesktopWidth         = clientCoreDesktopWidth;
             cr.clientCoreKeyboardLayout       = clientCoreKeyboardLayout;
             cr.clientCoreServerSelectedProtocol= clientCoreServerSelectedProtocol;
-            // PadRight only adds characters. A machine name longer than 16 characters would make
-            // CS_CORE longer than its declared 216 bytes.
-            cr.clientCoreClientName           = System.Environment.MachineName.PadRight(16, '\0');
+            // PadRight only adds characters, so the name is cut to 15 characters and its
+            // terminator to keep CS_CORE at its declared 216 bytes.
+            cr.clientCoreClientName           = System.Environment.MachineName.PadRight(16, '\0').Substring(0, 15) + "\0";
             cr.clientCoreIMEFileName          = new String('\0' ,32);
             cr.clientCoreClientDigProductId   = Guid.NewGuid().ToString("N");
             // 20 + 12 + 216 = 248 bytes for the three client data blocks.

@@ -832,8 +832,8 @@ namespace FENVAVEL.Inputs.NetworkProjector.Request
     }
 
     /// <summary>
-    /// Encrypted message on a static virtual channel. It uses its own request and parms bytes
-    /// instead of those of the share data PDUs.
+    /// Encrypted message on a static virtual channel. It uses its own parms byte (0xF0) instead
+    /// of that of the share data PDUs (0x70).
     /// </summary>
     public class VirtualChannelPDU : Request
     {
@@ -845,7 +845,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Request
         private byte x224LengthIndicator = 0x02;
         private byte x224Type = 0xF0;
         private byte x224EOT = 0x80;
-        private byte sendDataRequest = 0x68;
+        private byte sendDataRequest = 0x64;
         private byte sendDataRequestParms = 0xF0;
         private UInt16 securityHeaderFlags = 0x0808;        // SEC_SECURE_CHECKSUM | SEC_ENCRYPT
         private UInt16 securityHeaderFlagsHi = 0x00;

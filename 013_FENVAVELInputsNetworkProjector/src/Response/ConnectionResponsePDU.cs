@@ -231,7 +231,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                         return null;
 
                     length = LittleEndian.ReadUInt16(ns);
-                    offset += length;
+                    offset += (ushort)(length - 4);
 
                     if (tag == 0x0C01)
                     {
@@ -250,8 +250,12 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                     {
                         crp.encryptionMethod = LittleEndian.ReadUInt32(ns);
                         crp.encryptionLevel = LittleEndian.ReadUInt32(ns);
-                        crp.serverRandomLen = LittleEndian.ReadUInt32(ns);
-                        crp.serverCertLen = LittleEndian.ReadUInt32(ns);
+
+                        if (length >= 20)
+                        {
+                            crp.serverRandomLen = LittleEndian.ReadUInt32(ns);
+                            crp.serverCertLen = LittleEndian.ReadUInt32(ns);
+                        }
 
                         if (crp.encryptionMethod != 0 && crp.encryptionLevel != 0)
                         {
@@ -259,7 +263,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                                 return null;
                             
                             crp.serverRandom = new byte[crp.serverRandomLen];
-                            if (ns.Read(crp.serverRandom, 0, (int)crp.serverRandomLen) < (int)crp.serverRandomLen)
+                            if (Utils.Read(crp.serverRandom, (int)crp.serverRandomLen, ns) < (int)crp.serverRandomLen)
                                 return null;
 
                             if (crp.serverCertLen <= 0)
@@ -267,7 +271,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                             
                             crp.serverCertificate = new byte[crp.serverCertLen];
 
-                            if (ns.Read(crp.serverCertificate, 0, (int)crp.serverCertLen) < (int)crp.serverCertLen)
+                            if (Utils.Read(crp.serverCertificate, (int)crp.serverCertLen, ns) < (int)crp.serverCertLen)
                                 return null;
 
                             //this part must be read!
@@ -299,7 +303,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                         if (badaptive > 0)
                         {
                             remainingBytes = new byte[badaptive];
-                            ns.Read(remainingBytes, 0, badaptive);
+                            Utils.Read(remainingBytes, badaptive, ns);
                         }
                     }
                     else if (tag == 0x0C04)

@@ -73,7 +73,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 if ((secFlags & 0x2) == 0x2)
                 {
                     byte[] hashSignature = new byte[8];
-                    ns.Read(hashSignature, 0, hashSignature.Length);
+                    Utils.Read(hashSignature, hashSignature.Length, ns);
 
                     byte[] encryptedPayloadMo = new byte[length - 8 - headerLen];
                     Utils.Read(encryptedPayloadMo, encryptedPayloadMo.Length, ns);
@@ -100,8 +100,8 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 }
                 else
                 {
-                    byte[] updateData = new byte[(int)length];
-                    ns.Read(updateData, 0, updateData.Length);
+                    byte[] updateData = new byte[length - headerLen];
+                    Utils.Read(updateData, updateData.Length, ns);
                     fpPDU.ms.Write(updateData, 0, updateData.Length);
                 }
                 fpPDU.ms.Seek(0, SeekOrigin.Begin);

@@ -66,9 +66,9 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 if ((flags & (ushort)SecurityHeaderFlags.SEC_ENCRYPT) == (ushort)SecurityHeaderFlags.SEC_ENCRYPT)
                 {
                     byte[] hashSignature = new byte[8];
-                    ns.Read(hashSignature, 0, hashSignature.Length);
+                    Utils.Read(hashSignature, hashSignature.Length, ns);
                     byte[] encryptedPayloadMo = new byte[length - 4 - 8];
-                    ns.Read(encryptedPayloadMo, 0, encryptedPayloadMo.Length);
+                    Utils.Read(encryptedPayloadMo, encryptedPayloadMo.Length, ns);
                     encryptedPayloadMo = rc4.Decrypt(clientDecryptKey128, encryptedPayloadMo);
                     byte[] dataSig = BitConverter.GetBytes(encryptedPayloadMo.Length);
                     byte[] preByteSequence = BitConverter.GetBytes(clientDecryptCheckSumUseCount);
@@ -90,7 +90,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 else
                 {
                     byte[] payload = new byte[length - 4];
-                    ns.Read(payload, 0, payload.Length);
+                    Utils.Read(payload, payload.Length, ns);
                     ms = new MemoryStream(payload);
                 }
                 ushort totalLength = LittleEndian.ReadUInt16(ms);

@@ -21,6 +21,8 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
 
         private bool isProcessingDataReceived;
 
+        private int processingThreadId;
+
         /// <summary>The local address to listen to multicast messages on.</summary>
         private IPAddress localAddress = IPAddress.Any;
 
@@ -96,7 +98,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
             // A 2 MB receive buffer reduces datagram loss while a handler is busy.
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer,1024*1024*2);
-            socket.Bind(new IPEndPoint(LocalAddress, multiCastPort));
+            socket.Bind(new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetworkV6 && LocalAddress.Equals(IPAddress.Any) ? IPAddress.IPv6Any : LocalAddress, multiCastPort));
 
             //only join multicast on multicast feed
             if (!isUnicast)
@@ -139,9 +141,9 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
             IsRunning = false;
             if (socket != null)
             {
-                // Waits for an in-flight handler to finish before closing the socket it may be
-                // using.
-                while (isProcessingDataReceived)
+                // Waits for an in-flight handler on another thread to finish before closing the
+                // socket it may be using.
+                while (isProcessingDataReceived && processingThreadId != Thread.CurrentThread.ManagedThreadId)
                 {
                     Thread.Sleep(10);
                 }
@@ -202,14 +204,14 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
                     e.SetBuffer(buffer, 0, buffer.Length);
                 }
                 
-                var iPEndPoint = new IPEndPoint(multiCastAddress.IsIPv6Multicast ? IPAddress.IPv6Any : IPAddress.Any, 0);
+                var iPEndPoint = new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                 e.RemoteEndPoint = iPEndPoint;
                 // A false return means the receive completed synchronously and Completed will not
-                // fire, so it is handled here.
+                // fire, so it is handled on the thread pool.
                 if (!socket.ReceiveFromAsync(e))
                 {
                     // Already received. Handle it.
-                    socket_DataReceived(socket, e);
+                    ThreadPool.QueueUserWorkItem(_ => socket_DataReceived(this, e));
                 }
                 return true;
             }
@@ -224,6 +226,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
         {
             try
             {
+                processingThreadId = Thread.CurrentThread.ManagedThreadId;
                 isProcessingDataReceived = true;
                 // Leaves through finally, which re-arms the receive even after an error.
                 if ((!IsRunning) || (socket == null) || (e.SocketError != SocketError.Success))

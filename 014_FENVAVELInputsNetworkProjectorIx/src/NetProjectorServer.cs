@@ -45,7 +45,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
 
         public bool IsRunning { get; private set; }
 
-        private readonly string _password;
+        private string _password;
         private string _brioname;
 
         
@@ -119,6 +119,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
                 _probeMatch= new WSDiscoveryProbeMatch(messageId,Guid.NewGuid());
 
                 _tcpServer = new TCPServer(_hasSpareInputs,_brioname, _password);
+                _tcpServer.AllowNewConnections = AllowNewInputs;
                 _tcpServer.InputAdded += tcpServer_InputAdded;
                 _tcpServer.InputRemoved += tcpServer_InputRemoved;
                 _tcpServer.Startup(8888,messageId);
@@ -168,6 +169,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
         public void SetPassword(string newPassword)
         {
             // Throws if called before Startup, since _tcpServer is null then.
+            _password = newPassword;
             _tcpServer.SetPassword(newPassword);
         }
 
@@ -175,8 +177,11 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
 
         private void OnAllowNewInputsChanged()
         {
-            // Throws if the flag changes before Startup, since _tcpServer is null then.
-            _tcpServer.AllowNewConnections = AllowNewInputs;
+            // Before Startup the flag is applied when the TCP server is created.
+            if (_tcpServer != null)
+            {
+                _tcpServer.AllowNewConnections = AllowNewInputs;
+            }
         }
 
         void tcpServer_InputRemoved(object sender, IInput inputRemoved)

@@ -277,8 +277,8 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
 					System.Runtime.InteropServices.GCHandle ticketHandle = System.Runtime.InteropServices.GCHandle.Alloc(ticketBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
 					System.Runtime.InteropServices.GCHandle passwordHandle = System.Runtime.InteropServices.GCHandle.Alloc(passwordBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
 					System.Runtime.InteropServices.GCHandle signatureHandle = System.Runtime.InteropServices.GCHandle.Alloc(signatureBytes, System.Runtime.InteropServices.GCHandleType.Pinned);
-					signatureVerifier.IsSignatureValid(ticketHandle.AddrOfPinnedObject(), ticketBytes.Length, passwordHandle.AddrOfPinnedObject(), passwordBytes.Length, signatureHandle.AddrOfPinnedObject(), signatureBytes.Length);
-					FENVAVEL.Logging.TraceQueue.TraceOld(this, FENVAVEL.Logging.TracingLevel.TRC_DEBUG9, "Password valid", new object[0]);
+					bool signatureValid = signatureVerifier.IsSignatureValid(ticketHandle.AddrOfPinnedObject(), ticketBytes.Length, passwordHandle.AddrOfPinnedObject(), passwordBytes.Length, signatureHandle.AddrOfPinnedObject(), signatureBytes.Length);
+					FENVAVEL.Logging.TraceQueue.TraceOld(this, FENVAVEL.Logging.TracingLevel.TRC_DEBUG9, signatureValid ? "Password valid" : "Password invalid", new object[0]);
 					if (passwordHandle.IsAllocated)
 					{
 						passwordHandle.Free();
@@ -290,6 +290,10 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
 					if (signatureHandle.IsAllocated)
 					{
 						signatureHandle.Free();
+					}
+					if (!signatureValid)
+					{
+						throw new System.Security.SecurityException("Password invalid");
 					}
 				}
 			}

@@ -98,9 +98,8 @@ namespace FENVAVEL.Logging
 			var byteArr = val as IEnumerable<byte>;
 			if (byteArr != null) return BitConverter.ToString(byteArr.ToArray());
 
-			// Each collection item is dumped on a single line; items that are null or value types
-			// hit the "class" constraint at run time and may throw.
-			var nestedProps = (from object item in enumerator select ReportAllPropertiesSingleLine(item, customConverter)).ToArray();
+			// Each collection item is dumped on a single line; null items are shown as the null marker.
+			var nestedProps = (from object item in enumerator select item == null ? _nullString : ReportAllPropertiesSingleLine(item, customConverter)).ToArray();
 		   return string.Join(", ", nestedProps);
 		}
 

@@ -334,9 +334,9 @@ namespace FENVAVEL.Logging
 		public void Error(Exception ex, string message, params object[] args)
 		{
 			Log(NLog.LogLevel.Error, ex, message, args);
-            // string.Format throws when the message has placeholders but too few args; that
-            // happens after the event has been logged, and the handler is then not called.
-            OnErrorMessageLogged(string.Format(message, args));
+            // When the message cannot be formatted with the args, the handler receives the
+            // message text unformatted.
+            OnErrorMessageLogged(FormatForHandler(message, args));
 		}
 
 		public void Fatal(string message, params object[] args)
@@ -347,7 +347,19 @@ namespace FENVAVEL.Logging
 		public void Fatal(Exception ex, string message, params object[] args)
 		{
 			Log(NLog.LogLevel.Fatal, ex, message, args);
-            OnFatalMessageLogged(string.Format(message, args));
+            OnFatalMessageLogged(FormatForHandler(message, args));
+		}
+
+		private static string FormatForHandler(string message, object[] args)
+		{
+			try
+			{
+				return string.Format(message, args);
+			}
+			catch (FormatException)
+			{
+				return message;
+			}
 		}
 
 		/// <summary>

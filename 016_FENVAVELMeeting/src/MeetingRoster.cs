@@ -49,7 +49,9 @@ namespace FENVAVEL.Meeting
 
         public override int GetHashCode()
         {
-            return _meetingMembers.GetHashCode();
+            // Equals ignores order and matches members one way only, so the member count is the
+            // value that equal rosters are sure to share.
+            return _meetingMembers.Count;
         }
     }
 }

@@ -220,6 +220,8 @@ namespace FENVAVEL.Meeting.MembershipState
 			// the scheduler has stopped, a created guest is released instead of leaking.
 			StateDependencies.RemoteGuestFactory.Make(member, (result, remoteGuest) => Scheduler.Schedule(() => 
 			{
+				if (ReleaseIfNoLongerInMeeting(member, remoteGuest))
+					return;
 				switch (result)
 				{
 					case RemoteGuestFactoryResult.MakeFailed:
@@ -260,6 +262,21 @@ namespace FENVAVEL.Meeting.MembershipState
 			);
 		}
 
+		/// <summary>
+		/// A connection made for a member removed in the meantime is released instead of stored.
+		/// </summary>
+		private bool ReleaseIfNoLongerInMeeting(IMeetingMember member, IRemoteGuest remoteGuest)
+		{
+			if (_remoteGuests.ContainsKey(member))
+				return false;
+			Log.Warn("Connection result for a member that is not longer in the meeting: '{0}'", member);
+			if (remoteGuest != null)
+			{
+				StateDependencies.RemoteGuestFactory.Release(remoteGuest);
+			}
+			return true;
+		}
+
 		private void ReleaseExistingRemoteGuest(IMeetingMember member)
 		{
 			var existingRemoteGuest = _remoteGuests[member];
@@ -273,8 +290,10 @@ namespace FENVAVEL.Meeting.MembershipState
 		{
 			// Reconnects a guest that had already joined. On success the member goes straight back
 			// to Viewing without a new invitation.
-			StateDependencies.RemoteGuestFactory.Remake(member, (result, newGuest) => Schedule(member, () =>
+			StateDependencies.RemoteGuestFactory.Remake(member, (result, newGuest) => Scheduler.Schedule(() =>
 			{
+				if (ReleaseIfNoLongerInMeeting(member, newGuest))
+					return;
 				switch (result)
 				{
 					case RemoteGuestFactoryResult.MakeFailed:
@@ -446,7 +465,7 @@ namespace FENVAVEL.Meeting.MembershipState
 		{
 			// While the host presents, disconnects are matched against the host's last viewing
 			// info. That can be null if no guest has viewed yet.
-			return _currentViewingInfo != null ? _currentViewingInfo.Equals(viewingInfo) : _lastHostViewingInfo.Equals(viewingInfo);
+			return _currentViewingInfo != null ? _currentViewingInfo.Equals(viewingInfo) : _lastHostViewingInfo != null && _lastHostViewingInfo.Equals(viewingInfo);
 		}
 
 		private void RemoveMember(IMeetingMember member)

@@ -42,7 +42,13 @@ namespace FENVAVEL.Meeting.MembershipState
 								}
 							}, 
 							null,
-							() => RespondAndRelease(remoteHost, InvitationResponse.RejectContactingServer)));
+							() =>
+								{
+									if (_pendingInvitations.Remove(remoteHost))
+									{
+										RespondAndRelease(remoteHost, InvitationResponse.RejectContactingServer);
+									}
+								}));
 
 				}, 
 				workToDoIfNotRunning: () => MakeRespondAndRelease(remoteHostInfo));
@@ -79,6 +85,7 @@ namespace FENVAVEL.Meeting.MembershipState
 			{
 				RespondAndRelease(remoteHost, InvitationResponse.RejectContactingServer);
 			}
+			_pendingInvitations.Clear();
 		}
 
 		private void MoveToGuestMembershipState(IRemoteHost remoteHost, IRemoteHostInfo remoteHostInfo)

@@ -26,6 +26,7 @@ namespace FENVAVEL.Meeting.MembershipState.SharingState
                     {
                         Log.Warn("Couldn't connect to '{0}'", _viewingInfo);
                         SharingStateContext.OnCantConnectToPresenter(_viewingInfo);
+                        ReleasePresenter(presenter);
                         // Any factory result other than Made ends the attempt; the context is
                         // told first so it can report the failure before the state changes.
                         SharingStateContext.SetSharingState(new WaitingSharingState(SharingStateContext, StateDependencies));
@@ -48,12 +49,12 @@ namespace FENVAVEL.Meeting.MembershipState.SharingState
 
         private void PresenterOnConnectionResult(CheckPresentingConnectionResult result)
         {
+            // Unsubscribed before the work is queued, so a second result raised before this
+            // runs is not queued and handled again.
+            _presenter.ConnectionResult -= PresenterOnConnectionResult;
+
             Scheduler.Schedule(() =>
             {
-                // Unsubscribed inside the scheduled work, so a second result raised before this
-                // runs is still queued and handled.
-                _presenter.ConnectionResult -= PresenterOnConnectionResult;
-
                 if (result != CheckPresentingConnectionResult.Successful)
                 {
                     Log.Error("Connecting to presenter was not successful: {0}", result);

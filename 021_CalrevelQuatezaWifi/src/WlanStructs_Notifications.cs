@@ -459,9 +459,9 @@ namespace Calrevel.Quateza.Wifi
             IntPtr flagsPtr = new IntPtr(dataPtr.ToInt64() + iOffset);
             this.dwFlags = (UInt32)Marshal.ReadInt32(flagsPtr); iOffset += 4;
             IntPtr profileXmlPtr = new IntPtr(dataPtr.ToInt64() + iOffset);
-            // The profile XML is read from byte 568 as a fixed 256 UTF-16 characters, with any
-            // trailing NUL characters kept.
-            this.strProfileXml = Marshal.PtrToStringUni(profileXmlPtr, 256);
+            // The profile XML is read from byte 568 up to the end of the data given by size, as
+            // UTF-16 characters, with any trailing NUL characters kept.
+            this.strProfileXml = Marshal.PtrToStringUni(profileXmlPtr, Math.Max(0, (size - iOffset) / 2));
         }
     }
     #endregion

@@ -102,8 +102,17 @@ namespace ConejoCore
 			Log.Info("Starting " + this);
 			_isRunning = true;
             _workerThread = new BackgroundWorker();
+            _workerThread.WorkerSupportsCancellation = true;
             _workerThread.DoWork += workerThread_DoWork;
+            _workerThread.RunWorkerCompleted += workerThread_RunWorkerCompleted;
             _workerThread.RunWorkerAsync();
+		}
+
+		private void workerThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+		{
+			if (e.Error == null) return;
+			Log.Error(e.Error, "ERROR in DirectServer worker; no longer consuming messages");
+			if (sender == _workerThread) _isRunning = false;
 		}
 
 		private static ITask MakeTask(Action task)
@@ -148,7 +157,7 @@ namespace ConejoCore
                 model.BasicConsume(queue, false, consumer);
 				// The flag is read each pass; Dequeue waits at most one second, bounding how long
 				// Stop takes to be noticed.
-				while (_isRunning)
+				while (_isRunning && !((BackgroundWorker)sender).CancellationPending)
 				{
 					IMessageData messageData;
 					if (!GetMessage(consumer, out messageData))
@@ -223,22 +232,30 @@ namespace ConejoCore
 			{
 				lock (_unprocessedMessages)
 				{
-					List<UnprocessedMessage> messages;
-					_unprocessedMessages.TryGetValue(messageType, out messages);
-					if (messages == null)
+					lock (_actions)
 					{
-						messages = new List<UnprocessedMessage>();
-						_unprocessedMessages.Add(messageType, messages);
+						_actions.TryGetValue(messageType, out task);
 					}
+					if (task == null)
+					{
+						List<UnprocessedMessage> messages;
+						_unprocessedMessages.TryGetValue(messageType, out messages);
+						if (messages == null)
+						{
+							messages = new List<UnprocessedMessage>();
+							_unprocessedMessages.Add(messageType, messages);
+						}
 
-					messages.Add(new UnprocessedMessage(message));
-					// A non-positive limit drops every held message, since Count is at least one
-					// here; otherwise the oldest is dropped first.
-					if (messages.Count > _maxNumberOfMessagesToQueue)
-						messages.RemoveAt(0);
-					Log.Warn("No handler found for '{0}'. Holding on to message. Current pending message count: {1}", messageType, messages.Count);
+						messages.Add(new UnprocessedMessage(message));
+						// A non-positive limit drops every held message, since Count is at least one
+						// here; otherwise the oldest is dropped first.
+						if (messages.Count > _maxNumberOfMessagesToQueue)
+							messages.RemoveAt(0);
+						Log.Warn("No handler found for '{0}'. Holding on to message. Current pending message count: {1}", messageType, messages.Count);
+					}
 				}
-				return;
+				if (task == null)
+					return;
 			}
 
 			task.Run(message);

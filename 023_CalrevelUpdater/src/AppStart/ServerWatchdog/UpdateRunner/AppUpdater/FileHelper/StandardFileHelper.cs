@@ -78,7 +78,8 @@ namespace Calrevel.Updater.AppStart.ServerWatchdog.UpdateRunner.AppUpdater.FileH
         public void MoveFolder(string extractedBuildDir, string newBuildDir)
         {
             DefaultAppStart.Log(System.Diagnostics.EventLogEntryType.Information, "Moving '{0}' to '{1}'", extractedBuildDir, newBuildDir);
-            this.ClearDirectory(newBuildDir, true);
+            if (!this.ClearDirectory(newBuildDir, true))
+                throw new IOException(string.Format("Unable to clear directory '{0}'", newBuildDir));
             this.CopyAllFilesAndFoldersFromThisToThat(extractedBuildDir, newBuildDir);
             this.ClearDirectory(extractedBuildDir, true);
         }

@@ -46,7 +46,7 @@ namespace Calrevel.Updater.SystemSetupManager.Task
                 return false;
             }
             installedDriverVersion = installedDriverVersion.Trim();
-            var packagedVersion = _fileIo.Read(Path.Combine(_folder, DriverVersionFile));
+            var packagedVersion = _fileIo.Read(Path.Combine(_folder, DriverVersionFile)).Trim();
             Log("Packaged version: '{0}' Installed Version: '{1}'", packagedVersion, installedDriverVersion);
 
             // Versions are compared as exact strings. Any difference, older or newer, triggers an

@@ -115,7 +115,7 @@ namespace Calrevel.Updater.SystemSetupManager.Task
 
         public void RunTask()
         {
-            var result = _consoleRunner.Run(_installFile);
+            var result = _consoleRunner.Run(Path.Combine(_folder, _installFile));
             Log(result);
         }
 

@@ -827,7 +827,7 @@ namespace Calrevel.Common
     /// <summary>
     /// Maps a measured vertical frequency to the nearest listed rate by checking upper bounds in
     /// rising order, so the order of the checks matters. For example, 23.976 gives FR_23_98, 59.94
-    /// gives FR_59_94, 60.0 gives FR_60, and 29.97 falls in the 29 to 30 band and gives FR_30.
+    /// gives FR_59_94, 60.0 gives FR_60, and 29.97 falls in the 29 to 48 band and gives FR_30.
     /// Values below 24, including zero and negatives, give FR_23_98. NaN fails every comparison, so
     /// it falls through to FR_120, as does anything of 120 or more.
     /// </summary>
@@ -848,7 +848,7 @@ namespace Calrevel.Common
         return VerticalRefreshRate.FR_25;
       }
 
-      if (vFreq < 30)
+      if (vFreq < 48)
       {
         return VerticalRefreshRate.FR_30;
       }

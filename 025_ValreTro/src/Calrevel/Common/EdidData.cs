@@ -983,18 +983,17 @@ namespace Calrevel.Common
 			{
 				this.Raw = buffer;
 				this.StartIndex = startReadIndex;
-				// These offsets are passed as absolute indexes into the buffer and do not include
-				// StartIndex.
-				this.StandardTiming9 = new EdidStandardTimingDescription(ref this.Raw, descriptionStartOffset + 0);
-				this.StandardTiming10 = new EdidStandardTimingDescription(ref this.Raw, descriptionStartOffset + 2);
-				this.StandardTiming11 = new EdidStandardTimingDescription(ref this.Raw, descriptionStartOffset + 4);
-				this.StandardTiming12 = new EdidStandardTimingDescription(ref this.Raw, descriptionStartOffset + 6);
-				this.StandardTiming13 = new EdidStandardTimingDescription(ref this.Raw, descriptionStartOffset + 8);
-				this.StandardTiming14 = new EdidStandardTimingDescription(ref this.Raw, descriptionStartOffset + 10);
+				// These offsets are relative to StartIndex within the buffer.
+				this.StandardTiming9 = new EdidStandardTimingDescription(ref this.Raw, this.StartIndex + descriptionStartOffset + 0);
+				this.StandardTiming10 = new EdidStandardTimingDescription(ref this.Raw, this.StartIndex + descriptionStartOffset + 2);
+				this.StandardTiming11 = new EdidStandardTimingDescription(ref this.Raw, this.StartIndex + descriptionStartOffset + 4);
+				this.StandardTiming12 = new EdidStandardTimingDescription(ref this.Raw, this.StartIndex + descriptionStartOffset + 6);
+				this.StandardTiming13 = new EdidStandardTimingDescription(ref this.Raw, this.StartIndex + descriptionStartOffset + 8);
+				this.StandardTiming14 = new EdidStandardTimingDescription(ref this.Raw, this.StartIndex + descriptionStartOffset + 10);
 				// ColorPoint, RangeLimits and the six standard timings all overlay the same bytes.
 				// Which view is meaningful depends on DataTagType.
-				this.ColorPoint = new EdidMonitorColorPoint(ref this.Raw, descriptionStartOffset);
-				this.RangeLimits = new EdidMonitorRangeLimits(ref this.Raw, descriptionStartOffset);
+				this.ColorPoint = new EdidMonitorColorPoint(ref this.Raw, this.StartIndex + descriptionStartOffset);
+				this.RangeLimits = new EdidMonitorRangeLimits(ref this.Raw, this.StartIndex + descriptionStartOffset);
 			} 
 			#endregion
 		}
@@ -1786,10 +1785,10 @@ namespace Calrevel.Common
 				float result = 0;
 				for (int i = 0; i < 10; i++)
 				{
-					// Bit i adds 2^-i, so 0x001 gives 1.0, 0x002 gives 0.5 and 0x004 gives 0.25.
-					// Bits above 9 are ignored.
+					// Bit i adds 2^(i-10), so 0x200 gives 0.5, 0x100 gives 0.25 and 0x001 gives
+					// 2^-10. Bits above 9 are ignored.
 					if ((value & (1 << i)) > 0)
-						result += (float)Math.Pow(2, 0 - i);
+						result += (float)Math.Pow(2, i - 10);
 				}
 				return result;
 			}
@@ -1807,13 +1806,13 @@ namespace Calrevel.Common
 				for (int i = 0; i < 10; i++)
 				{
 					// The whole part is removed and the fraction doubled on each pass. Each
-					// doubling that reaches 1 sets the next lower bit, starting at bit 10.
+					// doubling that reaches 1 sets the next lower bit, starting at bit 9.
 					float intermediate = value;
 					int integer = (int)intermediate;
 					value -= integer;
 					value = value * 2;
 					if (value >= 1F)
-						result |= (ushort)(1 << (10 - i));
+						result |= (ushort)(1 << (9 - i));
 				}
 				return result;
 			}

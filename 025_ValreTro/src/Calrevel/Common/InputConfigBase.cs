@@ -159,6 +159,11 @@ namespace Calrevel.Common
                 return false;
             }
 
+            if (sourceConfig.HTotal != this.HTotal)
+            {
+                return false;
+            }
+
             if (sourceConfig.VActive != this.VActive)
             {
                 return false;

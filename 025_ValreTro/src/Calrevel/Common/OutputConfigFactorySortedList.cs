@@ -270,7 +270,7 @@ namespace Calrevel.Common {
             AddFactory(FactoryOutputFormat.FOF_575p_50_HD, "575p @50Hz", VerticalRefreshRate.FR_50, false, 625, 576, 2.5f, 2.5f, 864, 720, 12, 58, 0, OutputSyncType.negHV, OutputEq.FullLine, 2.5f, 2.5f, OutputSerrations.FullLine);
 
             // 720p @ 50Hz 
-            AddFactory(FactoryOutputFormat.FOF_720p_50_HD, "720p @50Hz", VerticalRefreshRate.FR_50, false, 750, 720, 3, 5, 1980, 1280, 404, 40, 0, OutputSyncType.posHV, OutputEq.OFF, 0f, 0f, OutputSerrations.FullLine);
+            AddFactory(FactoryOutputFormat.FOF_720p_50_HD, "720p @50Hz", VerticalRefreshRate.FR_50, false, 750, 720, 3, 5, 1980, 1280, 400, 40, 0, OutputSyncType.posHV, OutputEq.OFF, 0f, 0f, OutputSerrations.FullLine);
 
             // 1080p @ 50Hz 
             AddFactory(FactoryOutputFormat.FOF_1080_50_HD, "1080p @50Hz", VerticalRefreshRate.FR_50, false, 1125, 1080, 4, 5, 2640, 1920, 484, 44, 176, OutputSyncType.posHV, OutputEq.OFF, 0f, 0f, OutputSerrations.FullLine);
@@ -329,10 +329,11 @@ namespace Calrevel.Common {
         /// <param name="viRate"></param>
         /// <returns>Whether or not this format can be frame locked, given the current field rate</returns>
         public static bool CanFrameLock(FactoryOutputFormat format, FieldRate viRate) {
-            // Passes the format ID name, e.g. "FOF_1080_60_HD", whose second token is "1080". So
-            // this overload depends on that token being a rate string, which most format names do
-            // not contain.
-            return OutputConfigFactorySortedList.canFrameLock(format.ToString(), viRate);
+            // Uses the format's factory refresh rate, so the result follows the timing rate and not
+            // the format name; a format with no factory entry (such as i480_29) falls back to its
+            // name, whose second token is the rate.
+            var config = new OutputConfigFactorySortedList()[format];
+            return OutputConfigFactorySortedList.canFrameLock(config != null ? config.RefreshRate.ToString() : format.ToString(), viRate);
         }
         public static bool CanFrameLock(VerticalRefreshRate rate, FieldRate viRate) {
             return OutputConfigFactorySortedList.canFrameLock(rate.ToString(), viRate);

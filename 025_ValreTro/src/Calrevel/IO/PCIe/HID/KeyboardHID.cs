@@ -285,7 +285,7 @@ namespace Calrevel.IO.PCIe.HID
                 case Key.DeadCharProcessed:
                     { byt = 0; break; }
                 case Key.Decimal:
-                    { byt = 0; break; }
+                    { byt = 99; break; }
                 case Key.Delete:
                     { byt = 76; break; }
                 case Key.Divide:
@@ -365,7 +365,7 @@ namespace Calrevel.IO.PCIe.HID
                 case Key.Help:
                     { byt = 0; break; }
                 case Key.Home:
-                    { byt = 95; break; }
+                    { byt = 74; break; }
                 case Key.I:
                     { byt = 12; break; }
                 case Key.ImeAccept:
@@ -379,7 +379,7 @@ namespace Calrevel.IO.PCIe.HID
                 case Key.ImeProcessed:
                     { byt = 0; break; }
                 case Key.Insert:
-                    { byt = 98; break; }
+                    { byt = 73; break; }
                 case Key.J:
                     { byt = 13; break; }
                 case Key.JunjaMode:
@@ -423,7 +423,7 @@ namespace Calrevel.IO.PCIe.HID
                 case Key.N:
                     { byt = 17; break; }
                 case Key.Next:
-                    { byt = 0; break; }
+                    { byt = 78; break; }
                 case Key.None :
                     { byt = 0; break; }
                 case Key.NumLock:
@@ -459,7 +459,7 @@ namespace Calrevel.IO.PCIe.HID
                 case Key.Oem2:
                     { byt = 56; break; }
                 case Key.Oem3:
-                    { byt = 50; break; }
+                    { byt = 53; break; }
                 case Key.Oem4:
                     { byt = 47; break; }
                 case Key.Oem5:

@@ -472,7 +472,21 @@ namespace Calrevel.IO.PCIe
 
 			try
 			{
-				var frame = new Bitmap(width, height, width * bytesPerPixel, PixelFormat.Format32bppRgb, pBuffer);
+				var frame = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+				var frameData = frame.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+				try
+				{
+					var row = new byte[width * bytesPerPixel];
+					for (int y = 0; y < height; y++)
+					{
+						Marshal.Copy(IntPtr.Add(pBuffer, y * row.Length), row, 0, row.Length);
+						Marshal.Copy(row, 0, IntPtr.Add(frameData.Scan0, y * frameData.Stride), row.Length);
+					}
+				}
+				finally
+				{
+					frame.UnlockBits(frameData);
+				}
 				return frame;
 			}
 			finally
@@ -914,18 +928,17 @@ namespace Calrevel.IO.PCIe
 				numBytes = memory.NumberOfBytes;
 			}
 
-			// receivePacket is one shared instance for every call. It is only filled in before the
-			// lock is taken, so callers on different threads can overwrite each other's fields
+			// receivePacket is one shared instance for every call. It is only filled in after the
+			// lock is taken, so callers on different threads cannot overwrite each other's fields
 			// before the write.
-			receivePacket.WriteFlag = DataIOWriteFlag.OperationComplete;
-			receivePacket.ReadFlag = DataIOReadFlag.ReadData;
-			receivePacket.Location = location;
-			receivePacket.RowAddr = (ushort)((memory.PhysicalAddress >> 16) & 0xFFFF);
-			receivePacket.StartColAddr = (ushort)((memory.PhysicalAddress)& 0xFFFF);
-			receivePacket.NumOfWords = (ushort)numBytes;
-
 			lock (packetDescriptors[Packets.PacketType.ImageIO].SyncRoot)
 			{
+				receivePacket.WriteFlag = DataIOWriteFlag.OperationComplete;
+				receivePacket.ReadFlag = DataIOReadFlag.ReadData;
+				receivePacket.Location = location;
+				receivePacket.RowAddr = (ushort)((memory.PhysicalAddress >> 16) & 0xFFFF);
+				receivePacket.StartColAddr = (ushort)((memory.PhysicalAddress)& 0xFFFF);
+				receivePacket.NumOfWords = (ushort)numBytes;
 
 				if (!WritePacket(receivePacket, 0, 0, Packets.PacketType.ImageIO))
 				{
@@ -1062,15 +1075,14 @@ namespace Calrevel.IO.PCIe
 				numBytes = memory.NumberOfBytes;
 			}
 
-			sendPacket.WriteFlag = DataIOWriteFlag.WriteData;
-			sendPacket.ReadFlag = DataIOReadFlag.OperationComplete;
-			sendPacket.Location = location;
-			sendPacket.RowAddr = (ushort)((memory.PhysicalAddress >> 16) & 0xFFFF);
-			sendPacket.StartColAddr = (ushort)(memory.PhysicalAddress & 0xFFFF);
-			sendPacket.NumOfWords = (ushort)numBytes;
-
 			lock (packetDescriptors[Packets.PacketType.ImageIO].SyncRoot)
 			{
+				sendPacket.WriteFlag = DataIOWriteFlag.WriteData;
+				sendPacket.ReadFlag = DataIOReadFlag.OperationComplete;
+				sendPacket.Location = location;
+				sendPacket.RowAddr = (ushort)((memory.PhysicalAddress >> 16) & 0xFFFF);
+				sendPacket.StartColAddr = (ushort)(memory.PhysicalAddress & 0xFFFF);
+				sendPacket.NumOfWords = (ushort)numBytes;
 
 				if (!WritePacket(sendPacket, 0, 0, Packets.PacketType.ImageIO))
 				{

@@ -1312,6 +1312,18 @@ namespace Calrevel.IO.PCIe.Updater
                     return false;
                 }
 
+                // Bytes read past the block's end are not sent, so adjacent flash is left untouched.
+                int actualEnd = fileOffset + block.EndAddress;
+                if (fileStream.Position >= actualEnd)
+                {
+                    bytesRead -= (int)(fileStream.Position - actualEnd);
+                }
+
+                if (bytesRead <= 0)
+                {
+                    break;
+                }
+
                 // Check if we have a blank frame
                 if (Array.TrueForAll(fileBuffer, b => b == 0xFF))
                 {
@@ -1380,12 +1392,16 @@ namespace Calrevel.IO.PCIe.Updater
         }
 
         /// <summary>
-        /// Only RebootRequired is copied into the event args. ShutdownRequired is not passed on to
-        /// listeners.
+        /// RebootRequired and ShutdownRequired are copied into the event args for listeners.
         /// </summary>
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            WorkerState state = e.Result as WorkerState;
+            if (e.Error != null)
+            {
+                TraceQueue.TraceOld(this, TracingLevel.Error, "{0} occurred in update worker: {1}", e.Error.GetType().Name, e.Error.Message);
+            }
+
+            WorkerState state = e.Error == null ? e.Result as WorkerState : null;
 
             if (state != null)
             {
@@ -1397,7 +1413,7 @@ namespace Calrevel.IO.PCIe.Updater
                         // The handler is invoked on the thread where RunWorkerCompleted is raised,
                         // which is the synchronization context captured by BackgroundWorker when
                         // it started, if there was one.
-                        EraseComplete(this, new UpdaterOperationCompletedEventArgs() { IsRebootRequired = state.RebootRequired });
+                        EraseComplete(this, new UpdaterOperationCompletedEventArgs() { IsRebootRequired = state.RebootRequired, IsPowerOffRequired = state.ShutdownRequired });
                     }
                 }
                 else
@@ -1405,7 +1421,7 @@ namespace Calrevel.IO.PCIe.Updater
                     TraceQueue.TraceOld("Program / Verify operation completed", TracingLevel.Verbose, this);
                     if (ProgrammingComplete != null)
                     {
-                        ProgrammingComplete(this, new UpdaterOperationCompletedEventArgs() { IsRebootRequired = state.RebootRequired });
+                        ProgrammingComplete(this, new UpdaterOperationCompletedEventArgs() { IsRebootRequired = state.RebootRequired, IsPowerOffRequired = state.ShutdownRequired });
                     }
                 }
             }

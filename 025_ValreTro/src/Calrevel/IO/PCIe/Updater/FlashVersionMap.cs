@@ -57,13 +57,17 @@ namespace Calrevel.IO.PCIe.Updater
             {
                 return null;
             }
+            FlashVersionItem module = QuerySystem(pci);
+            if (module == null)
+            {
+                return null;
+            }
             FlashModuleListing ubiListing = new FlashModuleListing()
             {
                 BinaryFileName = binaryFile,
-                Module = QuerySystem(pci),
+                Module = module,
             };
-            // Throws if QuerySystem returned null, because the Module is used here without a
-            // check.
+            // The Module is known to be set here, so it is used without a further check.
             ubiListing.Module.FlashBlocks.AddRange(binaryMap.Listings);
 
             FlashVersionMap map = new FlashVersionMap()

@@ -25,8 +25,8 @@ namespace Calrevel.IO.Packets.Ubi
             }
             else
             {
-                // Formats not listed use the length of their enum name as the bytes per pixel.
-                return (width * height) * format.ToString().Length;
+                // Formats not listed use the per-pixel count.
+                return GetByteCount(format, width * height);
             }
         }
 
@@ -55,7 +55,7 @@ namespace Calrevel.IO.Packets.Ubi
                 case UbiPixelFormat.JR420:
                     return numPixels + (numPixels / 2);
             }
-            // Formats not listed count as 3 bytes per pixel here, unlike the width and height
+            // Formats not listed count as 3 bytes per pixel here, as in the width and height
             // overload.
             return numPixels * 3;
         }

@@ -123,10 +123,10 @@ namespace Calrevel.IO.Packets.Ubi
 		/// </summary>
 		public ushort RedLEDLight { get { return (ushort)(this[(int)UbiConfigRegisters.LEDLight1] & 0xFF); } set { this[(int)UbiConfigRegisters.LEDLight1] = (ushort)((this[(int)UbiConfigRegisters.LEDLight1] & 0xFF00) + (value & 0xFF)); } }
 		/// <summary>
-		/// Green reads 12 bits but writes only 8 and keeps the top nibble, so bits 8-11 are cleared
+		/// Green reads and writes 8 bits and keeps the top nibble, so bits 8-11 are cleared
 		/// by any green write, including the 0x7F00 bits set by LEDMode.
 		/// </summary>
-		public ushort GreenLEDLight { get { return (ushort)(this[(int)UbiConfigRegisters.LEDLight2] & 0xFFF); } set { this[(int)UbiConfigRegisters.LEDLight2] = (ushort)((this[(int)UbiConfigRegisters.LEDLight2] & 0xF000) + (value & 0xFF)); } }
+		public ushort GreenLEDLight { get { return (ushort)(this[(int)UbiConfigRegisters.LEDLight2] & 0xFF); } set { this[(int)UbiConfigRegisters.LEDLight2] = (ushort)((this[(int)UbiConfigRegisters.LEDLight2] & 0xF000) + (value & 0xFF)); } }
 		/// <summary>
 		/// Blue occupies the low byte of LEDLight3; the high byte is kept.
 		/// </summary>
@@ -211,9 +211,9 @@ namespace Calrevel.IO.Packets.Ubi
 			if (DataChanged)
 				this[(int)UbiConfigRegisters.UpdateTimingFlag] = 1;
 
-			// Restores the earlier flag, which also drops the change recorded here, including the
+			// Restores the earlier flag while keeping any change recorded here, including the
 			// UpdateTimingFlag write.
-			DataChanged = allowDataChanged;
+			DataChanged = allowDataChanged || DataChanged;
 		}
 
 		/// <summary>

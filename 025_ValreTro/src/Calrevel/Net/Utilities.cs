@@ -440,9 +440,9 @@ namespace Calrevel.Net
                 return false;
             }
 
-            // This is always an IPv4 TCP socket, whatever family the parsed address has.
+            // The TCP socket uses the same address family as the parsed address.
             var socket = new Socket(
-                AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                remoteAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
             // In non-blocking mode Connect returns at once with WouldBlock while the handshake
             // runs. Only that code continues to the poll; any other socket error reports the
@@ -703,11 +703,12 @@ namespace Calrevel.Net
                             IPAddress ipv6Address =
                                 addresses.Where(a => a.AddressFamily == AddressFamily.InterNetworkV6).FirstOrDefault();
                             // IPv6 addresses are set through netsh rather than EnableStatic. The
-                            // target is the first adapter listed for IPv6, and the IPv6 entries
+                            // target is the IPv6 adapter whose MAC matches adapterMac, and the IPv6 entries
                             // are removed from the list that goes to WMI.
                             if (ipv6Address != null)
                             {
-                                NetworkAdapterInfo localIPv6 = GetLocalAdapterList(AddressFamily.InterNetworkV6).FirstOrDefault();
+                                NetworkAdapterInfo localIPv6 = GetLocalAdapterList(AddressFamily.InterNetworkV6).FirstOrDefault(
+                                    a => a.LocalMacAddress != null && adapterMac.SequenceEqual(a.LocalMacAddress));
                                 addresses = addresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToList();
                                 // Quotes are stripped from the interface name so it cannot break
                                 // out of the quoted argument.

@@ -79,6 +79,7 @@ namespace Calrevel.Runtime.Serialization
 			XmlStream.Formatting = Formatting.Indented;
 
 			Serialize(XmlStream, Graph);
+			XmlStream.Flush();
 			SerializationStream.Flush();
 		}
 
@@ -262,7 +263,7 @@ namespace Calrevel.Runtime.Serialization
 			{
 				objSerializer = new RegularXmlSerializer(type, throwErrors);
 
-				using (XmlTextWriter objWriter = new XmlTextWriter(tempFile, Encoding.ASCII))
+				using (XmlTextWriter objWriter = new XmlTextWriter(tempFile, Encoding.UTF8))
 				{
 					objWriter.Formatting = Formatting.Indented;
 					objWriter.Indentation = 3;

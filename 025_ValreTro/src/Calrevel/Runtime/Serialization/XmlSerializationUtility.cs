@@ -296,16 +296,19 @@ namespace Calrevel.Runtime.Serialization
 				{
 					throw ex;
 				}
-				return;
+				if(MemberInstanceType != InstanceTypes.BaseType)
+				{
+					return;
+				}
 			}
 
 			switch(Member.MemberType)
 			{
                 #region Fields
 			    case MemberTypes.Field:
-					if(MemberInstance == null)
+					if(MemberInstance == null || MemberInstanceType == InstanceTypes.Array)
 					{
-						// We need to create assign it since it was null on input...
+						// We need to create assign it since it was null on input, or since arrays are always read anew...
 						((FieldInfo)Member).SetValue(Instance, Value);
 					}
 					break;
@@ -314,9 +317,9 @@ namespace Calrevel.Runtime.Serialization
                 #region Properties
 			    case MemberTypes.Property:
 					PropertyInfo P = (PropertyInfo) Member;
-					if(MemberInstance == null && P.CanWrite)
+					if((MemberInstance == null || MemberInstanceType == InstanceTypes.Array) && P.CanWrite)
 					{ 
-						// We need to create assign it since it was null on input...
+						// We need to create assign it since it was null on input, or since arrays are always read anew...
 						P.SetValue(Instance, Value, null);
 					}
 					break;
@@ -800,7 +803,7 @@ namespace Calrevel.Runtime.Serialization
 						// don't serialize on read-only fields...
 						Writer.WriteStartElement(GetMemberElementName(Member, F.FieldType, ThrowErrors));
 						
-						if(StoreTypeForMemberInstance(Member, ThrowErrors))
+						if(StoreTypeForMemberInstance(Member, ThrowErrors) && F.GetValue(Instance) != null)
 						{
 							Type MemberInstanceType = F.GetValue(Instance).GetType();
 							Writer.WriteAttributeString("typename", MemberInstanceType.FullName + "," + MemberInstanceType.Assembly.GetName().Name);
@@ -830,9 +833,9 @@ namespace Calrevel.Runtime.Serialization
 					{ 
 						Writer.WriteStartElement(GetMemberElementName(Member, MemberType, ThrowErrors));
 
-						if(StoreTypeForMemberInstance(Member, ThrowErrors))
+						if(StoreTypeForMemberInstance(Member, ThrowErrors) && MemberValue != null)
 						{
-							Type MemberInstanceType = P.GetValue(Instance, null).GetType();
+							Type MemberInstanceType = MemberValue.GetType();
 							Writer.WriteAttributeString("typename", MemberInstanceType.FullName + "," + MemberInstanceType.Assembly.GetName().Name);
 						}
 

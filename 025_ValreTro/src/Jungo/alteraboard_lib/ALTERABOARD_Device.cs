@@ -399,6 +399,7 @@ namespace Jungo.alteraboard_lib
             }
             else
             {
+                Handle = IntPtr.Zero;
                 TraceQueue.TraceOld("ALTERABOARD_Device.Close: " + ToString(false) +
                     " was called successfully", TracingLevel.Warn);
             }
@@ -613,11 +614,18 @@ namespace Jungo.alteraboard_lib
             // writes every clear register except DVI_TX_2's.
             intStatRegValue = 0x07F7;
             ClearInterrupts(intStatRegValue);
-            if (interruptWatchDog != null)
+            Timer watchDog = interruptWatchDog;
+            if (watchDog != null)
             {
                 // Once it has fired, the watchdog re-arms at 4 s and keeps clearing every 4 s
                 // until the handler pushes it out or DisableInterrupts stops it.
-                interruptWatchDog.Change(new TimeSpan(0, 0, 0, 4), new TimeSpan());
+                try
+                {
+                    watchDog.Change(new TimeSpan(0, 0, 0, 4), new TimeSpan());
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 

@@ -250,7 +250,7 @@ namespace ValreTro.Common
             {
                 Position = new Point(x, y);
             }
-            else if (this.CoordinateSpace == CoordinateSpace.RelativeCoordinate)
+            else if (this.CoordinateSpace == CoordinateSpace.RelativeCoordinate && coordinateSpace != this.CoordinateSpace)
             {
                 // In relative space the +1 undoes the -1 offset added during conversion. A pixel
                 // delta of 0 therefore adds 0, not -1.

@@ -205,7 +205,7 @@ namespace ValreTro.Net.Rtp
             version = data[0] >> 6;
             padding = (byte)((data[0] >> 5) & 0x01);
             extension = (byte)((data[0] >> 4) & 0x01);
-            csrc = data[0] & 0x1f;
+            csrc = data[0] & 0x0f;
 
             marker = ((data[1] >> 7) & 0x01) == 1 ? true : false;
             payloadType = data[1] & 0x7f;

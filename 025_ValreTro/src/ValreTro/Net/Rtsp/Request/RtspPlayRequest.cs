@@ -76,9 +76,9 @@ namespace ValreTro.Net.Rtsp.Request
                                 {
                                     string[] startStopTime = lineData.Remove(0, 4).Split(new char[]{ '-' });
 
-                                    // A dot marks plain seconds, e.g. "12.5"; otherwise the value
+                                    // A dot without a colon marks plain seconds, e.g. "12.5"; otherwise the value
                                     // is parsed as a time span, so a bare "12" is read as 12 days.
-                                    if (startStopTime[0].Contains('.'))
+                                    if (startStopTime[0].Contains('.') && !startStopTime[0].Contains(':'))
                                         StartTime = TimeSpan.FromSeconds(double.Parse(startStopTime[0]));
                                     else
                                         StartTime = TimeSpan.Parse(startStopTime[0]);
@@ -86,7 +86,7 @@ namespace ValreTro.Net.Rtsp.Request
                                     // "npt=5.0-" leaves the stop open; a range with no dash fails
                                     // on the [1] index.
                                     if (!String.IsNullOrEmpty(startStopTime[1]))
-                                        StopTime = TimeSpan.Parse(startStopTime[1]);
+                                        StopTime = startStopTime[1].Contains(':') ? TimeSpan.Parse(startStopTime[1]) : TimeSpan.FromSeconds(double.Parse(startStopTime[1]));
                                     else
                                         StopTime = TimeSpan.MaxValue;
                                 }

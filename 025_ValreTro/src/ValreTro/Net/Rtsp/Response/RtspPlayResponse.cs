@@ -107,7 +107,7 @@ namespace ValreTro.Net.Rtsp.Response
                                         StartTime = TimeSpan.FromSeconds(double.Parse(digits[0]));
                            
                                     if (!String.IsNullOrEmpty(startStopTime[1]))
-                                        StopTime = TimeSpan.Parse(startStopTime[1]);
+                                        StopTime = startStopTime[1].Contains(":") ? TimeSpan.Parse(startStopTime[1]) : TimeSpan.FromSeconds(double.Parse(startStopTime[1]));
                                     else
                                         StopTime = TimeSpan.MaxValue;
                                 }

@@ -195,18 +195,16 @@ namespace ValreTro.Net.Rtsp.Response
                     var tiff = what.Trim();
                     if(tiff.StartsWith("realm="))
                     {
-                        // Split('=')[1] cuts off anything after a second '=' in the value.
-                        DigestAuth.Realm = tiff.Split('=')[1].Replace("\"", "");
+                        DigestAuth.Realm = tiff.Substring(tiff.IndexOf('=') + 1).Replace("\"", "");
                     }
                     if(tiff.StartsWith("nonce="))
                     {
-                        DigestAuth.Nonce = tiff.Split('=')[1].Replace("\"", "");   
+                        DigestAuth.Nonce = tiff.Substring(tiff.IndexOf('=') + 1).Replace("\"", "");   
                     }
                     if(tiff.StartsWith("stale="))
                     {
-                        // Only an upper-case "TRUE" counts as stale; any other text, including
-                        // "true", gives false.
-                        DigestAuth.Stale = (tiff.Split('=')[1].Replace("\"", "") == "TRUE") ? true : false;
+                        // "TRUE" in any letter case counts as stale; any other text gives false.
+                        DigestAuth.Stale = (tiff.Split('=')[1].Replace("\"", "").ToUpper() == "TRUE") ? true : false;
                     }
                 }                
 	        }

@@ -170,10 +170,10 @@ namespace ValreTro.Net.Rtsp
                 {
                     if (mediaDescriptions[i].Attributes.ContainsKey("fmtp"))
                     {
-                        // Parameters are first split on spaces and, if that gives nothing, split
-                        // again on semicolons, so both "a=fmtp:96 sprop-parameter-sets=X,Y" and
+                        // Parameters are first split on spaces and semicolons and, if that gives
+                        // nothing, split again on semicolons, so both "a=fmtp:96 sprop-parameter-sets=X,Y" and
                         // "...;sprop-parameter-sets=X,Y;..." are found.
-                        string[] elements = mediaDescriptions[i].Attributes["fmtp"].Split(' ');
+                        string[] elements = mediaDescriptions[i].Attributes["fmtp"].Split(' ', ';');
                         string parameterSet = null;
                         for (int j = 0; j < elements.Length; j++)
                         {
@@ -185,8 +185,7 @@ namespace ValreTro.Net.Rtsp
                                 parameterSet = elements[j].Trim().Remove(0, "sprop-parameter-sets=".Length);
                             }
                         }
-                        // In the space-split pass a token may still carry the trailing
-                        // ";other=..." text, which later makes the base64 decode fail and throw.
+                        // Tokens from the first pass carry no trailing ";other=..." text.
                         if (parameterSet == null || parameterSet.Length <= 0)
                         {
                             elements = mediaDescriptions[i].Attributes["fmtp"].Split(';');
@@ -667,8 +666,8 @@ namespace ValreTro.Net.Rtsp
                         receivedTotal = 0;
                         break;
                     }
-                    // Reads are blocking. The loop ends on a read of 0 or less, or once the bytes
-                    // received are more than the Content-Length seen so far.
+                    // Reads are blocking. The loop ends on a read of 0 or less, or once the body
+                    // bytes received reach the Content-Length seen so far.
                     requestReplySocket.ReceiveSocketSync(buffer, ref receivedTotal);
                     if (receivedTotal <= 0)
                     {
@@ -688,9 +687,11 @@ namespace ValreTro.Net.Rtsp
                         // A fresh buffer is used so that stale bytes from a longer earlier chunk
                         // cannot show up in the next read.
                         buffer = new byte[buffer.Length];
-                        // The comparison counts the header bytes too, so a large body may be cut
-                        // short once the total exceeds the body length.
-                        if (len > contentLength)
+                        // Once the header is complete, only the bytes after it are compared with
+                        // the body length.
+                        string received = receivedDataString.ToString();
+                        int headerEnd = received.IndexOf("\r\n\r\n");
+                        if (headerEnd < 0 ? len > contentLength : len - Encoding.UTF8.GetByteCount(received.Substring(0, headerEnd + 4)) >= contentLength)
                         {
                             break;
                         }

@@ -188,9 +188,9 @@ namespace ValreTro.SystemCore
         }
 
         /// <summary>
-        /// Usage per CPU instance. Keys are shaped like this: for a name such as "0,3" the key is
-        /// "3", and "x,_Total" entries are dropped. Names with no comma, including a bare "_Total",
-        /// are kept as they are. Add throws if two instances map to the same key.
+        /// Usage per CPU instance, keyed by the full instance name such as "0,3", and "x,_Total"
+        /// entries are dropped. Names with no comma, including a bare "_Total", are kept as they
+        /// are.
         /// </summary>
         private Dictionary<string, double> CpuUsage
         {
@@ -208,7 +208,7 @@ namespace ValreTro.SystemCore
                         {
                             var instanceToAdd = instance.Split(',')[1];
                             if (instanceToAdd != "_Total")
-                                usageCollection.Add(instanceToAdd, Calculate(cpuDictionary[instance], cpuPerfMon.NextSample()));
+                                usageCollection.Add(instance, Calculate(cpuDictionary[instance], cpuPerfMon.NextSample()));
                         }
                         else
                             usageCollection.Add(instance, Calculate(cpuDictionary[instance], cpuPerfMon.NextSample()));
@@ -305,13 +305,13 @@ namespace ValreTro.SystemCore
 
                 diagInfo.Input1HActive = statusPkt.Input1DetectedHActive;
                 diagInfo.Input1VActive = statusPkt.Input1DetectedVActive;
-                // This takes the Milliseconds component of the period TimeSpan (0 to 999), not the
-                // total duration.
-                diagInfo.Input1RefreshRate = statusPkt.Input1DetectedVPeriod.Milliseconds;
+                // This converts the total period TimeSpan to a frequency in Hz. A zero period
+                // reports 0.
+                diagInfo.Input1RefreshRate = statusPkt.Input1DetectedVPeriod.TotalMilliseconds > 0 ? 1000.0 / statusPkt.Input1DetectedVPeriod.TotalMilliseconds : 0;
 
                 diagInfo.Input2HActive = statusPkt.Input2DetectedHActive;
                 diagInfo.Input2VActive = statusPkt.Input2DetectedVActive;
-                diagInfo.Input2RefreshRate = statusPkt.Input2DetectedVPeriod.Milliseconds;
+                diagInfo.Input2RefreshRate = statusPkt.Input2DetectedVPeriod.TotalMilliseconds > 0 ? 1000.0 / statusPkt.Input2DetectedVPeriod.TotalMilliseconds : 0;
 
                 diagInfo.Input1ConnectedDevice = statusPkt.Input1IsConnectionDetected;
                 diagInfo.Input2ConnectedDevice = statusPkt.Input2IsConnectionDetected;
@@ -705,10 +705,11 @@ namespace ValreTro.SystemCore
                     lastDiagInfo.TotalRam = totalPhysicalMemory / 1024 / 1024;
                     // Reads only the "_Total" key. If the instances have no such key, the default
                     // pair gives 0.
-                    lastDiagInfo.TotalCpuUsage = CpuUsage.FirstOrDefault(x => x.Key == "_Total").Value;
-                    // Each CpuUsage read re-primes the baselines. The per-core values are
-                    // therefore measured only from the "_Total" read just above.
-                    lastDiagInfo.CpuCoreUsage = GetCoresCpuUsage();
+                    var cpuUsage = CpuUsage;
+                    lastDiagInfo.TotalCpuUsage = cpuUsage.FirstOrDefault(x => x.Key == "_Total").Value;
+                    // Each CpuUsage read re-primes the baselines, so the total and per-core values
+                    // are taken from the same single read.
+                    lastDiagInfo.CpuCoreUsage = cpuUsage.Where(x => x.Key != "_Total").OrderBy(x => x.Key).Select(x => x.Value).ToList();
                     lastDiagInfo.CpuFan = GetCpuFanSpeed(computer);
                     lastDiagInfo.DateTimeTaken = DateTime.UtcNow;
 

@@ -27,6 +27,7 @@ namespace ValreTro.Threading
         private Queue<CommandObject> jobQueue;
         private Queue<CommandObject> priorityJobQueue;
         private readonly object sync = new object();
+        private bool chainRunning;
 
         private string workerName;
         /// <summary>
@@ -83,7 +84,7 @@ namespace ValreTro.Threading
 
 
         /// <summary>
-        /// Takes one command, priority first. If more remain, the next RunAsync is chained to this
+        /// Takes one command, priority first. The next RunAsync is always chained to this
         /// task's completion, so commands stay serialized.
         /// </summary>
         private void RunAsync()
@@ -105,11 +106,12 @@ namespace ValreTro.Threading
                         cmd = jobQueue.Dequeue();
                     }
                     queueCount = jobQueue.Count + priorityJobQueue.Count;
+                    if (cmd == null) chainRunning = false;
                 }
 
 
-                // A null command, or empty queues, ends the chain; the next enqueue into empty
-                // queues starts a new one.
+                // A null command, or empty queues, ends the chain; the next enqueue after that
+                // starts a new one.
                 if (cmd == null)
                 {
                     TraceQueue.TraceOld(this, TracingLevel.MORE, "Worker {0} not calling RunAsync, quitting", workerName);
@@ -117,14 +119,11 @@ namespace ValreTro.Threading
                 }
                 tcs = cmd.tcs;
                 // The continuation is attached before the result is set, so it can never be
-                // missed.
-                if (queueCount > 0)
+                // missed; the next RunAsync ends the chain if the queues are empty by then.
+                tcs.Task.ContinueWith(t =>  // Note, not waiting here because we could be in the priority queue waiting for a previously aborted task to complete.  We will clear our queue after receiving this abort though.
                 {
-                    tcs.Task.ContinueWith(t =>  // Note, not waiting here because we could be in the priority queue waiting for a previously aborted task to complete.  We will clear our queue after receiving this abort though.
-                    {
-                        RunAsync();
-                    });
-                }
+                    RunAsync();
+                });
                 cmd.tcs.SetResult(cmd.func());
 
             }
@@ -144,14 +143,15 @@ namespace ValreTro.Threading
                 {
                     return false;
                 }
-                qCount = jobQueue.Count + priorityJobQueue.Count; // Grab the queue count
+                qCount = jobQueue.Count + priorityJobQueue.Count + (chainRunning ? 1 : 0); // Grab the queue count
+                chainRunning = true;
                 jobQueue.Enqueue(cmd);
                 Monitor.PulseAll(sync);
                 ret = IsRunningActiveObject;
             }
-            // Starts a chain only when both queues were empty; otherwise the running chain will
+            // Starts a chain only when no chain is running; otherwise the running chain will
             // reach this command.
-            if (qCount == 0)    // Only make a call to RunAsync IF there are no tasks in one of the queues.  Otherwise rely on continue from the last task of the queue
+            if (qCount == 0)    // Only make a call to RunAsync IF there are no tasks queued or running.  Otherwise rely on continue from the last task of the queue
             { 
                 Task.Run(() => RunAsync());
             }
@@ -168,12 +168,13 @@ namespace ValreTro.Threading
                 {
                     return false;
                 }
-                qCount = jobQueue.Count + priorityJobQueue.Count; // Grab the queue count
+                qCount = jobQueue.Count + priorityJobQueue.Count + (chainRunning ? 1 : 0); // Grab the queue count
+                chainRunning = true;
                 priorityJobQueue.Enqueue(cmd);
                 Monitor.PulseAll(sync);
                 ret = IsRunningActiveObject;
             }
-            if (qCount == 0)    // Only make a call to RunAsync IF there are no tasks in one of the queues.  Otherwise rely on continue from the last task of the queue
+            if (qCount == 0)    // Only make a call to RunAsync IF there are no tasks queued or running.  Otherwise rely on continue from the last task of the queue
             {
                 Task.Run(() =>
                 {

@@ -93,10 +93,10 @@ namespace VelriTix
 
         public void StartEncoding(Delegate functionPtr)
         {
-            var h = GCHandle.Alloc(functionPtr);
-            delegateHandle = h;
             if (delegateHandle.IsAllocated)
                 delegateHandle.Free();
+            var h = GCHandle.Alloc(functionPtr);
+            delegateHandle = h;
         }
 
         /// <summary>
@@ -121,7 +121,11 @@ namespace VelriTix
         {
             // When disposing is false, nothing is stopped.
             if (disposing)
+            {
                 StopEncoding();
+                if (delegateHandle.IsAllocated)
+                    delegateHandle.Free();
+            }
         }
 
         public void Dispose()

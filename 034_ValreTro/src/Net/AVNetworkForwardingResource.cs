@@ -252,6 +252,7 @@ namespace ValreTro.Net {
 				//Startup the source.
 				try {
 					this.audioNetworkSource.Startup();
+					isAudioInputSourceStarted = true;
 				} catch (Exception e) {
 					TraceQueue.TraceOld(e, TracingLevel.Debugging, null);
 					isAudioInputSourceStarted = false;
@@ -266,8 +267,8 @@ namespace ValreTro.Net {
 			} else {
 				TraceQueue.TraceOld(this, TracingLevel.Flow, "AVResource startup failed for ID {0}, shutting down", this.ID);
 				// On failure everything created so far is torn down, then subscribers get
-				// NOT_RUNNING with zero detected size. The call still returns is_ok, which may be
-				// true here if both source startups failed.
+				// NOT_RUNNING with zero detected size. The call then returns false.
+				is_ok = false;
 				this.Shutdown();
 				this.OnEncodeOperationStatus(this, new EncodeOperationStatusEventArgs() { SourceID = this.ID, OperationStatus = UbiEncodeOperationStatus.NOT_RUNNING, DetectedHActive = 0, DetectedVActive = 0 });
 			}

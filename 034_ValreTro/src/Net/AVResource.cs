@@ -62,11 +62,11 @@ namespace ValreTro.Net
 
         static readonly TraceQueue Log = new TraceQueue("Visa.Ubi.Net.AVResource");
 
-        static Stopwatch timeOfLastBitrateReduction = new Stopwatch();
-        static Stopwatch timeOfLastBitrateIncrease = new Stopwatch();
+        Stopwatch timeOfLastBitrateReduction = new Stopwatch();
+        Stopwatch timeOfLastBitrateIncrease = new Stopwatch();
 
-        static bool probingBitrateIncrease = false;
-        static int preProbeBitrate = 0;
+        bool probingBitrateIncrease = false;
+        int preProbeBitrate = 0;
 
         Stopwatch rtcpReceiveTimer = new Stopwatch();
 
@@ -496,11 +496,12 @@ namespace ValreTro.Net
             else
             {
                 TraceQueue.TraceOld(this, TracingLevel.DIAG, "AVResource startup failed for ID {0}, shutting down", ID);
+                int failedSourceID = ID;
                 Shutdown();
 
                 OnEncodeOperationStatus(this, new EncodeOperationStatusEventArgs()
                 {
-                    SourceID = ID,
+                    SourceID = failedSourceID,
                     OperationStatus = UbiEncodeOperationStatus.Failed_Other,
                     DetectedHActive = 0,
                     DetectedVActive = 0
@@ -512,6 +513,8 @@ namespace ValreTro.Net
 
         public void Shutdown()
         {
+            ShutdownVideoRtcpReceiver();
+
             if (avAudioStreamer != null)
             {
                 try
@@ -768,6 +771,7 @@ namespace ValreTro.Net
 
         private void AddActualVideoRtcpUnicastReceiverForSession(string session, IPEndPoint ipRtcpEndPoint, LowerTransport lowerTransport)
         {
+            ShutdownVideoRtcpReceiver();
             rtcpReceiver = new RtcpClient(GetCommunicationFactoryFromLowerTransport(lowerTransport));
             rtcpReceiver.RtcpReceiverReportReceivedEvent += new RtcpReceiverReportReceivedHandler(rtcpReceiverReportPacketReceiver);
             rtcpReceiver.Startup(IPAddress.Any, (ipRtcpEndPoint).Port); // Always listen on all interfaces for incoming RTCP packets from clients
@@ -783,6 +787,7 @@ namespace ValreTro.Net
                 {
                     rtcpReceiver.RtcpReceiverReportReceivedEvent -= new RtcpReceiverReportReceivedHandler(rtcpReceiverReportPacketReceiver);
                     rtcpReceiver.Shutdown();
+                    rtcpReceiver = null;
                 }
             }
             catch (Exception)
@@ -926,7 +931,9 @@ namespace ValreTro.Net
 
             Log.Info("[ID {0}] Setting new encode bitrate to {1} kbps.", ID, targetKbps);
             encodeBitRateKbs = targetKbps;
-            videoEncoderServer.setBitrate(targetKbps);
+            EncoderServer encoder = videoEncoderServer;
+            if (encoder != null)
+                encoder.setBitrate(targetKbps);
         }
 
         /// <summary>
@@ -948,6 +955,7 @@ namespace ValreTro.Net
             if (!ubiPCIInterface.GetPacket(ubiConfigPacket, 0, 0, Calrevel.IO.Packets.PacketType.CUBICMUX_OPERATING))
             {
                 TraceQueue.TraceOld(this, TracingLevel.ERROR, "Failed to get config packet for resolution change.");
+                return;
             }
 
             //read packet 1.2.   Get UbiConfigPacket and write it

@@ -234,7 +234,6 @@ namespace ValreTro.Net
                     // The encoder replaces the timestamp with the one belonging to the frame it
                     // returns.
                     length = imageCompressor.getEncodedFrame(compressedFramePtr, out timestamp);
-                }
 
                 // Zero or a negative length means no frame was ready, which is logged and treated
                 // as a failure.
@@ -253,6 +252,7 @@ namespace ValreTro.Net
                     // The 64-bit timestamp is cut to 32 bits, which matches the width of an RTP
                     // timestamp.
                     return new EncodeData2Result { encodedVideoData = encodedVideoData, timestamp = (uint)timestamp };
+                }
                 }
             }
             catch (Exception exception)
@@ -293,10 +293,12 @@ namespace ValreTro.Net
 
 
                 // if we have memory to encode then do so
+                lock (imageCompressor)
+                {
                 if (length > 0)
                 {
-                    // Encoding and fetching use separate locks, so another caller's encode can run
-                    // in between and this call may fetch that caller's frame.
+                    // Encoding, fetching and copying are held under one lock, so another caller's
+                    // encode cannot run in between.
                     lock (imageCompressor)
                     {
                         // encode here
@@ -332,6 +334,7 @@ namespace ValreTro.Net
                     encodedVideoData = new byte[length2];
                     System.Buffer.BlockCopy(compressedFrame, 0, encodedVideoData, 0, length2);
                     return new EncodeData2Result { encodedVideoData = encodedVideoData, timestamp = (uint)timestamp };
+                }
                 }
             }
             catch (Exception exception)

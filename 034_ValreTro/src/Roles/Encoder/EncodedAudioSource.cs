@@ -84,17 +84,17 @@ namespace ValreTro.Roles.Encoder
         /// </summary>
         void OnAudioDeviceStatusCheck(Object state)
         {
-            if (!isRunning)
+            System.Threading.Timer timer = audioDeviceStatusCheck;
+            if (!isRunning || timer == null)
                 return;
-
-            // The timer is stopped while the check runs so that a slow native query cannot overlap
-            // the next tick.
-            audioDeviceStatusCheck.Change(Timeout.Infinite, Timeout.Infinite);
 
             UInt32 newCaptureAudioDeviceCount = 0;
 
             try
             {
+                // The timer is stopped while the check runs so that a slow native query cannot overlap
+                // the next tick.
+                timer.Change(Timeout.Infinite, Timeout.Infinite);
                 newCaptureAudioDeviceCount = calrevelAudio.AudioCaptureAndEncode.GetInputDeviceCount();
 
                 if (capturingAudioDeviceCount != newCaptureAudioDeviceCount)
@@ -137,8 +137,17 @@ namespace ValreTro.Roles.Encoder
             {
                 // A zero period makes the timer fire once, and it is re-armed here in finally so
                 // polling goes on even after an exception.
-                audioDeviceStatusCheck.Change(new TimeSpan(0, 0, 0, 5),
-                                              new TimeSpan(0, 0, 0, 0));
+                if (isRunning)
+                {
+                    try
+                    {
+                        timer.Change(new TimeSpan(0, 0, 0, 5),
+                                     new TimeSpan(0, 0, 0, 0));
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
+                }
             }
         }
 
@@ -184,7 +193,7 @@ namespace ValreTro.Roles.Encoder
             audioCaptureAndEncode = new calrevelAudio.AudioCaptureAndEncode(p_traceQueue, onAudioCapture);
             audioCaptureAndEncode.SetAACLCAudioFormat();
 
-            Byte[] config = tmp.Config;
+            Byte[] config = (Byte[])tmp.Config.Clone();
             // The config buffer stays pinned for the whole native Startup call so its address
             // stays valid, and is freed only afterwards.
             GCHandle config_pinned = GCHandle.Alloc(config, GCHandleType.Pinned);
@@ -202,7 +211,7 @@ namespace ValreTro.Roles.Encoder
               tmp.Channels, tmp.SamplingFrequency, tmp.AudioBitRate, tmp.BitsPerSample, tmp.CaptureSize);
 
             config_pinned.Free();
-            // Only the first two bytes of the shared Config array are zeroed after startup.
+            // Only the first two bytes of the local copy of the Config array are zeroed after startup.
             Array.Clear(config, 0, 2);
         }
 

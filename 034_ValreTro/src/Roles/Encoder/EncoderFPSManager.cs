@@ -139,7 +139,10 @@ namespace ValreTro.Roles.Encoder
                 return false; // invalid request
             }
 
-            AcquireFPSInternal(sourceFPS);
+            lock (this)
+            {
+                AcquireFPSInternal(sourceFPS);
+            }
 
             if (sourceFPS.ActualFPS.fps == 0)
             {
@@ -160,9 +163,9 @@ namespace ValreTro.Roles.Encoder
 
                 if (available >= sourceFPS.RequestedFPS)
                 {
-                    // Slots are taken by integer division, so a request that is not a multiple of
-                    // 5, such as 12, takes only 2 slots while being granted 12.
-                    int framesAcquired = (sourceFPS.RequestedFPS/minFPSPerNonUVIOSource);
+                    // Slots are taken rounding up, so a request that is not a multiple of
+                    // 5, such as 12, takes 3 slots while being granted 12.
+                    int framesAcquired = ((sourceFPS.RequestedFPS + minFPSPerNonUVIOSource - 1)/minFPSPerNonUVIOSource);
                     availableFPS.RemoveRange(0, framesAcquired);
 
                     sources.Add(sourceFPS);
@@ -238,10 +241,10 @@ namespace ValreTro.Roles.Encoder
 
                 foreach (var s in sources)
                 {
-                    // Mandatory sources and sources at 0 fps are never reduced; the others give up
-                    // their whole current rate to the pool.
+                    // Mandatory sources are never reduced; the others, including those at 0 fps,
+                    // give up their whole current rate to the pool.
                     int fpsActive = s.ActualFPS.fps;
-                    if (!s.FPSMandatory && fpsActive > 0)
+                    if (!s.FPSMandatory)
                     {
                         availableFromSources += fpsActive;
                         sourceCount++;
@@ -313,7 +316,10 @@ namespace ValreTro.Roles.Encoder
             if (sourceFPS == null)
                 return;
 
-            ReleaseFPSInternal(sourceFPS);
+            lock (this)
+            {
+                ReleaseFPSInternal(sourceFPS);
+            }
         }
 
         private void ReleaseFPSInternal(SourceFPS sourceFPS)

@@ -113,13 +113,20 @@ namespace ValreTro.Roles.Encoder
             if (unicastSenders == null)
                 return;
 
+            var data = buffer;
+            if (length < buffer.Length)
+            {
+                data = new byte[length];
+                Array.Copy(buffer, data, length);
+            }
+
             foreach(var p in unicastSenders)
             {
                 var sender1 = p.Value;
                 // Receivers that were added but never opened, or whose open failed, are skipped
                 // rather than sent to.
                 if(sender1.Sender.IsOpen)
-                    sender1.Sender.Send(buffer, i => {});
+                    sender1.Sender.Send(data, i => {});
             }
         }
 
@@ -141,14 +148,15 @@ namespace ValreTro.Roles.Encoder
 
         /// <summary>
         /// Adding a session that already exists replaces its entry; the old sender is dropped from
-        /// the set without being closed.
+        /// the set and closed.
         /// </summary>
         void AddUnicastSender(string session, ConcurrentDictionary<string, AVStreamerNetworkSender> dictionary, IPEndPoint ipEndPoint, LowerTransport lowerTransport)
         {
             AVStreamerNetworkSender u = null;
             if (dictionary.TryGetValue(session, out u))
             {
-                dictionary.TryRemove(session, out u);
+                if (dictionary.TryRemove(session, out u))
+                    ShutdownUnicastSender(u);
             }
 
             var communicationFactory = GetCommunicationFactoryFromLowerTransport(lowerTransport);

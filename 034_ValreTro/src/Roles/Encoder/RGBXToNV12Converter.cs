@@ -172,8 +172,8 @@ namespace ValreTro.Roles.Encoder
         }
 
         /// <summary>
-        /// The arrays are not cleared after release, so a second Shutdown releases the same buffers
-        /// again.
+        /// Each array entry is cleared after release, so a second Shutdown does not release the
+        /// same buffers again.
         /// </summary>
         void DeallocateDMAMemory()
         {
@@ -190,6 +190,7 @@ namespace ValreTro.Roles.Encoder
                 if (dmaMemory[i] != null && pciInterface != null)
                 {
                     ((PCIExpressInterface)pciInterface).ReleaseDMAMemory(dmaMemory[i], true);
+                    dmaMemory[i] = null;
                 }
             }
         }

@@ -330,6 +330,7 @@ namespace ValreTro.Roles.Encoder.Source
                         pciInterface.ReleaseDMAMemory(inputFrameMemory[i], true);
                     }
                 }
+                inputFrameMemory = null;
             }
 
             if(encoderFPSManager != null && sourceFPS != null)
@@ -449,6 +450,9 @@ namespace ValreTro.Roles.Encoder.Source
 
             ResolutionChangeEventArgs _sourceInfoPropagated = null;
 
+            // Byte count the DMA buffers were sized for at Startup.
+            int maxImageBytes = inputImageFormat.GetByteCount(detectedHActive * detectedVActive);
+
             if (captureDebugFramesInput)
             {
                 ThreadPool.QueueUserWorkItem(new WaitCallback(saveImageDataWorker), null);
@@ -457,7 +461,7 @@ namespace ValreTro.Roles.Encoder.Source
             while (IsRunning)
             {
 
-                int numImageBytes = inputImageFormat.GetByteCount(detectedHActive * detectedVActive);
+                int numImageBytes = Math.Min(inputImageFormat.GetByteCount(detectedHActive * detectedVActive), maxImageBytes);
 
                 try
                 {

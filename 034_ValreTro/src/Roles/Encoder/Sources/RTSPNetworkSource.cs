@@ -275,7 +275,7 @@ namespace ValreTro.Roles.Encoder.Sources
                 }
             }
 
-            if (this.rtcpEndpoint.IsRunning == false)
+            if (this.rtcpEndpoint != null && this.rtcpEndpoint.IsRunning == false)
             {
                 try
                 {

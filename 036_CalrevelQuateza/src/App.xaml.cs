@@ -448,7 +448,7 @@ namespace Calrevel.Quateza
 			catch (Exception e1)
 			{
 				Log.Fatal(e1, "Error during start up. Rebooting machine.");
-				_appExiter.RestartComputer();
+				(_appExiter ?? new EnvironmentAppExiter()).RestartComputer();
 			}
 		}
 

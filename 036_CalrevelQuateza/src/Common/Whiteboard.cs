@@ -99,7 +99,7 @@ namespace Calrevel.Quateza.Common
         // last input set to capture annotations 
         /// used when ixrinix switches inputs to determine if that input has been set to capture annotations
         /// </summary>
-        private Guid _lastAnnotationId = Guid.Empty;
+        private Guid? _lastAnnotationId;
 
         private readonly object _lock = new object();
         /// <summary>
@@ -311,6 +311,7 @@ namespace Calrevel.Quateza.Common
                 // History is cleared before SendOutAnnotationCommands, so that call only sends a
                 // clear and status updates.
                 ClearAll_CallFromLock();
+                _lastAnnotationId = null;
                 ConnectToLocalWhiteboard();
                 DisableWhiteboard(true);
                 SendOutAnnotationCommands();

@@ -25,7 +25,8 @@ namespace Calrevel.Quateza.Common
         {
             //The Whiteboard Writer is an InkCanvas.  We can use an ink canvas in a sta thread and render it to an image.
             var ms = new MemoryStream();
-            var t = new Thread(() =>
+            Exception workerError = null;
+            ThreadStart work = () =>
             {
                 // Commands are applied in list order, so an erase only affects strokes added
                 // before it.
@@ -55,7 +56,7 @@ namespace Calrevel.Quateza.Common
                         List<Point> erasePoints = new List<Point>();
                         foreach (var drawCommandPoint in drawCommand.Points)
                         {
-                            erasePoints.Add(new Point(drawCommandPoint.X, drawCommandPoint.Y));
+                            erasePoints.Add(new Point(drawCommandPoint.X * scaleX, drawCommandPoint.Y * scaleY));
                         }
                         // The eraser is a circle whose diameter is the command's pen thickness.
                         var eraseShape = new EllipseStylusShape(drawCommand.PenThickness, drawCommand.PenThickness);
@@ -148,7 +149,9 @@ namespace Calrevel.Quateza.Common
                 var encoder = new JpegBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(renderBitmap));
                 encoder.Save(ms);
-            });
+            };
+            // An exception on the worker is handed to the caller after Join instead of ending the process.
+            var t = new Thread(() => { try { work(); } catch (Exception ex) { workerError = ex; } });
 
             //Set it to a single threaded apartment so that it can use the dispatcher to create the image.
             t.SetApartmentState(ApartmentState.STA);
@@ -156,6 +159,8 @@ namespace Calrevel.Quateza.Common
             t.Start();
             //Wait
             t.Join();
+            if (workerError != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(workerError).Throw();
 
             //Create a bitmap from the memory stream here
             var newBitmap = new System.Drawing.Bitmap(ms);

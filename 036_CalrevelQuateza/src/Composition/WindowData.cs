@@ -86,6 +86,7 @@ namespace Calrevel.Quateza.Composition
             if (WindowWidth != w.WindowWidth) return false;
             if (WindowHeight != w.WindowHeight) return false;
             if (WindowTransparency != w.WindowTransparency) return false;
+            if (SourceType != w.SourceType) return false;
             if (SourceIndex != w.SourceIndex) return false;
             if (SourceWidth != w.SourceWidth) return false;
             if (SourceHeight != w.SourceHeight) return false;
@@ -101,6 +102,7 @@ namespace Calrevel.Quateza.Composition
             if (BorderRed != w.BorderRed) return false;
             if (BorderGreen != w.BorderGreen) return false;
             if (BorderBlue != w.BorderBlue) return false;
+            if (Rotation != w.Rotation) return false;
             if (Brightness != w.Brightness) return false;
             if (Contrast != w.Contrast) return false;
             if (Hue != w.Hue) return false;

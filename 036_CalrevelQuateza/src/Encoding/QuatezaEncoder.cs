@@ -69,7 +69,9 @@ namespace Calrevel.Quateza.Encoding
             TraceQueue.TraceOld(this, TracingLevel.Information, "Shutdown of Quateza Encoder, before currentInputs.Clear.");
             lock (currentInputsLock)
             {
-                // The inputs are dropped without their own Shutdown being called.
+                // Each input is shut down before the inputs are dropped.
+                foreach (var input in currentInputs.Values)
+                    input.Shutdown();
                 currentInputs.Clear();
             }
 

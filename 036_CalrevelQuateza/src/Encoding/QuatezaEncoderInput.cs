@@ -101,7 +101,7 @@ namespace Calrevel.Quateza.Encoding
             return true;
         }
 
-        void Shutdown()
+        internal void Shutdown()
         {
             IsRunning = false;
 

@@ -231,9 +231,11 @@ namespace Calrevel.Quateza.Encoding
             }
             finally
             {
-                // The frame reference is cleared after each pass, whether it succeeded, failed or
-                // returned early.
-                nextEncodeFramePtr = null;
+                // The frame reference is kept after a pass: the compositor passes the same buffer
+                // every frame, so clearing it here would lose a frame submitted during the pass.
+                // It is dropped once the input stops.
+                if (!IsRunning)
+                    nextEncodeFramePtr = null;
             }
 
             return Task.FromResult(true);

@@ -157,9 +157,13 @@ namespace Calrevel.Quateza.Meeting
         /// </summary>
         private void MuteLocalAudio()
         {
-            // Each call overwrites the stored id. Two viewing starts in a row with no unmute in
-            // between keep only the id returned by the second call.
-            _mutedInputId = _audioManager.DisableAllAudioAndReturnIdOfPrevouslyEnabledAudio();
+            // The stored id is kept until an unmute. Two viewing starts in a row with no unmute in
+            // between keep the id returned by the first call.
+            var previouslyEnabledId = _audioManager.DisableAllAudioAndReturnIdOfPrevouslyEnabledAudio();
+            if (!_mutedInputId.HasValue)
+            {
+                _mutedInputId = previouslyEnabledId;
+            }
         }
 
         /// <summary>

@@ -111,7 +111,16 @@ namespace Calrevel.Quateza.Meeting.Peer.DirectClientFactory
 									                                                                                                      "Connection info from host ({0}) does not match what we were given ({1}). Making connection using host info.",
 									                                                                                                      otherConnectionInfo, remoteConnectionInfo );
 							                                                                                                      ShutdownClient( dc );
-							                                                                                                      dc = StartupClient( otherConnectionInfo );
+							                                                                                                      try
+							                                                                                                      {
+								                                                                                                      dc = StartupClient( otherConnectionInfo );
+							                                                                                                      }
+							                                                                                                      catch( Exception excp )
+							                                                                                                      {
+								                                                                                                      Log.Warn( excp, "Error trying to connect to '{0}'", otherConnectionInfo );
+								                                                                                                      CallbackFailure( callback, DirectClientCreationResult.NotConnected );
+								                                                                                                      return;
+							                                                                                                      }
 						                                                                                                      }
 						                                                                                                      callback( DirectClientCreationResult.Connected, dc, otherHandshake.ConnectionId );
 					                                                                                                      } );

@@ -138,9 +138,11 @@ namespace Calrevel.Quateza.Meeting
         /// </summary>
         public IMeetingMember Copy()
         {
-            // Because the role flags are not copied, a copy of a hosting or presenting member
-            // reports its status from Status, which reads Viewing.
-            return new RabbitMeetingMember(this);
+            // The role flags are carried over so a hosting or presenting member keeps its status.
+            var copy = new RabbitMeetingMember(this);
+            copy._isHosting = _isHosting;
+            copy._isPresenting = _isPresenting;
+            return copy;
         }
 
         public override string ToString()

@@ -279,14 +279,13 @@ namespace Calrevel.Quateza.Outputs
             if (outputConfig == null || _pciInterface == null) return;
             // When the config equals the last one written, nothing is sent and no event is raised.
             if (_lastOutputConfigUbi.Equals(outputConfig)) return;
-            var outputCount = outputConfig.GetEnabledOutputCount();
             _pciInterface.ReadModifyWritePacket<UbiConfigPacket>(cfg =>
             {
                 cfg.FromOutputConfig(outputConfig);
-                // Enable flags are rebuilt from the count alone, so a config with only Output 2
-                // enabled (count 1) is written with Output 1 enabled and Output 2 disabled.
-                cfg.IsOutput1Enabled = (outputCount > 0);
-                cfg.IsOutput2Enabled = (outputCount > 1);
+                // Enable flags are taken from the config as given, so a config with only Output 2
+                // enabled is written with Output 1 disabled and Output 2 enabled.
+                cfg.IsOutput1Enabled = outputConfig.IsOutput1Enabled;
+                cfg.IsOutput2Enabled = outputConfig.IsOutput2Enabled;
                 // The timing flag is raised with the new format and cleared by a second
                 // read-modify-write. The sleep holds it set for at least 33 ms and blocks the
                 // calling thread.

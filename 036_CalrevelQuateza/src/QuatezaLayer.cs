@@ -358,15 +358,15 @@ namespace Calrevel.Quateza
             // otherwise we have a deadlock if code in response to that event, asks the input to stop
             if (!running)
                 return;
+            // Handlers are cleared after one firing, so subscribers must subscribe again
+            // for each effect.
+            EventHandler handler = Interlocked.Exchange(ref this.EffectCompleted, null);
             Task.Run(() =>
             {
                 try
                 {
-                    if (this.EffectCompleted != null)
-                        this.EffectCompleted(this, new EventArgs());
-                    // Handlers are cleared after one firing, so subscribers must subscribe again
-                    // for each effect.
-                    this.EffectCompleted = null;
+                    if (handler != null)
+                        handler(this, new EventArgs());
                 }
                 catch
                 {

@@ -27,8 +27,8 @@ namespace Calrevel.Quateza.Remoting
 
         public void Start()
         {
-            Register(MessageType.StartWhiteboard, () => _whiteboard.DisableWhiteboard(false));
-            Register(MessageType.StopWhiteboard, () => _whiteboard.EnableWhiteboard(false));
+            Register(MessageType.StartWhiteboard, () => _whiteboard.EnableWhiteboard(false));
+            Register(MessageType.StopWhiteboard, () => _whiteboard.DisableWhiteboard(false));
             Register<AnnotationState>(MessageType.SetAnnotationState, a => _whiteboard.AnnotationState = a);
         }
 

@@ -17,7 +17,7 @@ namespace Calrevel.Quateza.Remoting.SoftwareUpdater.PackageSource.RemovableDrive
                 var driveInfos = DriveInfo.GetDrives();
                 foreach (var driveInfo in driveInfos)
                 {
-                    if (driveInfo.DriveType == DriveType.Removable)
+                    if (driveInfo.DriveType == DriveType.Removable && driveInfo.IsReady)
                     {
                         var driveFiles = driveInfo.RootDirectory.GetFiles(filter);
                         foreach (var driveFile in driveFiles)

@@ -31,7 +31,7 @@ namespace Calrevel.Quateza
                 case "ru":
                 case "ja":
                 case "ko":
-                case "zh-hans":
+                case "zh":
                     this.Resources.Add("VeryLightFont", new FontFamily("Arial"));
                     this.Resources.Add("LightFont", new FontFamily("Arial"));
                     // The pack URI with the relative "./Fonts/#Face" form names a font family

@@ -29,8 +29,8 @@ namespace Calrevel.Quateza.WapPolicy
         // station's are read/written by mulitple threads.
         protected ConcurrentDictionary<string, WlanStation> stations = new ConcurrentDictionary<string, WlanStation>();
         /// <summary>
-        /// Only touched by the worker thread and by Stop/StopMonitoringClients, and it is not
-        /// synchronized between them.
+        /// Only touched by the worker thread and by Stop/StopMonitoringClients; access is locked
+        /// on the list itself.
         /// </summary>
         protected Dictionary<string, BlackStation> blacklist = new Dictionary<string, BlackStation>();
 
@@ -118,9 +118,9 @@ namespace Calrevel.Quateza.WapPolicy
             {
                 Log.Debug("Start monitoring WAP clients.");
                 _monitorClients = true;
-                // The thread is created once and then only woken; a second start just signals the
+                // The thread is created when none is running; otherwise a start just signals the
                 // event.
-                if (wifiThread == null)
+                if (wifiThread == null || !wifiThread.IsAlive)
                 {
                     wifiThread = new Thread(MonitorClientsWorker) {IsBackground = true};
                     wifiThread.Start();
@@ -140,8 +140,11 @@ namespace Calrevel.Quateza.WapPolicy
                 Log.Debug("Stop monitoring WAP clients.");
                 _monitorClients = false;
                 // Only the local list is dropped here; the WAP's own black list is left as it is.
-                bBlackList = false;
-                blacklist.Clear();
+                lock (blacklist)
+                {
+                    bBlackList = false;
+                    blacklist.Clear();
+                }
                 stations.Clear();
 
                 EvaluateCapacity();
@@ -246,7 +249,8 @@ namespace Calrevel.Quateza.WapPolicy
                         {
                             Log.Trace("Checking if we need to drop clients.");
                             UpdateStationDataUsage();
-                            WapDisassociatePeer();
+                            lock (blacklist)
+                                WapDisassociatePeer();
                         }
                     }
                     catch (Exception e)

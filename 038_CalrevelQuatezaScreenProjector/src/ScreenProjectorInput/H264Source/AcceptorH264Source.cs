@@ -243,9 +243,15 @@ namespace Calrevel.Quateza.ScreenProjector.ScreenProjectorInput.H264Source
             {
                 if (_peerConnection == null)
                 {
+                    if (_endpoint != null)
+                    {
+                        _acceptor.Stop(_endpoint);
+                        _endpoint = null;
+                    }
                     return;
                 }
 
+                _endpoint = null;
                 _peerConnection.Close();
                 _peerConnection = null;
             }

@@ -133,6 +133,7 @@ namespace Calrevel.Quateza.ScreenProjector
 			{
 
 				// Start handling Messages from ScreenProjectorClients
+				Messenger.MessageReceived -= DispatchMessageReceived;
 				Messenger.MessageReceived += DispatchMessageReceived;
 				Messenger.StartListening( 50150 );
 
@@ -143,6 +144,7 @@ namespace Calrevel.Quateza.ScreenProjector
 
 				// Keep an eye out for our clients. They need to tell us they're still there, otherwise we assume they died. 
 				_timer.Interval = 1000;
+				_timer.Elapsed -= _timer_Elapsed;
 				_timer.Elapsed += _timer_Elapsed;
 				_timer.AutoReset = true;
 				_timer.Start();

@@ -59,7 +59,7 @@ namespace Calrevel.Messaging.Fanout.FanoutClient
 
         private void FanoutListener_ConnectionChanged(ConnectionStatus status, string message)
         {
-            OnConnectionChanged(status, message);
+            OnConnectionChanged(status, "{0}", message);
         }
 
         #endregion
@@ -153,9 +153,9 @@ namespace Calrevel.Messaging.Fanout.FanoutClient
             List<IListeningFanoutMessage> list;
             lock (Listeners)
             {
-                // A name with no listeners is dropped. A null MessageId would throw here, because
+                // A name with no listeners is dropped. A null MessageId is dropped too, because
                 // dictionary keys can't be null.
-                if (!Listeners.TryGetValue(name, out list))
+                if (name == null || !Listeners.TryGetValue(name, out list))
                     return;
 
                 list = new List<IListeningFanoutMessage>(list);

@@ -52,7 +52,13 @@ namespace Calrevel.Messaging.Fanout.FanoutClient.FanoutListener
         #region Listen
 
         private bool _isRunning;
+        private Thread _thread;
         private const int MaxTries = 5;
+
+        private bool IsCurrentRun()
+        {
+            return _isRunning && _thread == Thread.CurrentThread;
+        }
 
         public void Stop()
         {
@@ -74,7 +80,8 @@ namespace Calrevel.Messaging.Fanout.FanoutClient.FanoutListener
             _isRunning = true;
 
             // A background thread, so it won't keep the process alive.
-            new Thread(() => Run(onDataDelivered)) {IsBackground = true, Name = ToString()}.Start();
+            _thread = new Thread(() => Run(onDataDelivered)) {IsBackground = true, Name = ToString()};
+            _thread.Start();
         }
 
         private string GetDescription()
@@ -103,10 +110,9 @@ namespace Calrevel.Messaging.Fanout.FanoutClient.FanoutListener
 
                         // Only DidntMakeModelException is retried here. Any other exception
                         // propagates and ends the thread.
+                        _modelFactory.ReleaseModel(channel);
+                        channel = null;
                         channel = _modelFactory.MakeModel(_connectionInfo);
-                        
-                        // We made a connection so set currentTries back to zero
-                        currentTries = 0;
                     }
                     catch (DidntMakeModelException ex)
                     {
@@ -130,13 +136,17 @@ namespace Calrevel.Messaging.Fanout.FanoutClient.FanoutListener
                             OnConnectionChanged(ConnectionStatus.Connected, "Connected to {0}", description);
 
                             // Reaching the end of this loop with _isRunning still true means the
-                            // channel closed. That path returns with no reconnect.
-                            while (_isRunning
+                            // channel closed. That path reconnects through the outer loop.
+                            while (IsCurrentRun()
                                    && channel.IsOpen)
                             {
                                 DequeueMessageIfAvaliableAndRaiseEvent(onDataDelivered, consumer);
                                 innerTries = 0;
+                                currentTries = 0;
                             }
+
+                            if (IsCurrentRun())
+                                break;
 
                             OnConnectionChanged(ConnectionStatus.Disconnected, "Closing connection to {0}", description);
                             Log.Trace("Stopped '{0}'", this);
@@ -144,9 +154,9 @@ namespace Calrevel.Messaging.Fanout.FanoutClient.FanoutListener
                         }
                         catch (Exception ex)
                         {
-                            var shouldTryConnectionAgain = LogErrorAndReturnIfShouldContinue(ex, description, innerTries, ConnectionStatus.ConnectionLost);
+                            var shouldTryConnectionAgain = LogErrorAndReturnIfShouldContinue(ex, description, currentTries, ConnectionStatus.ConnectionLost);
                             // break leaves the inner loop, and the outer loop then makes a new
-                            // channel. The failed channel is not released before it is replaced.
+                            // channel. The failed channel is released before it is replaced.
                             if (shouldTryConnectionAgain)
                                 break;
 
@@ -206,7 +216,7 @@ namespace Calrevel.Messaging.Fanout.FanoutClient.FanoutListener
             // The 1000 ms timeout bounds how long Stop takes to be noticed.
             consumer.Dequeue(1000, out messageData);
             // _isRunning is checked again so nothing is delivered after Stop.
-            if (messageData != null && _isRunning)
+            if (messageData != null && IsCurrentRun())
             {
                 onDataDelivered(new DeliveredData(messageData.MessageProperties.MessageId, messageData.Body));
             }

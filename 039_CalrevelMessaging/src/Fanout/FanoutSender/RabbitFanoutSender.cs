@@ -149,7 +149,9 @@ namespace Calrevel.Messaging.Fanout.FanoutSender
                 // 0 through 4, so this allows up to 5 retries before giving up.
                 if (_retryCount++ < MaxRetryCount)
                 {
+                    var retries = _retryCount;
                     MakeChannel();
+                    _retryCount = retries;
                     PublishMessage(message);
                 }
                 else

@@ -85,13 +85,18 @@ namespace Calrevel.Net.Acceptor
                     {
                         Log.Debug("Accepted new connection from: {0}", endpoint);
                         tcpClient = listener.EndAcceptTcpClient(ar);
-                        // Set only after a client is taken, so a failed or disposed accept ends
-                        // the loop instead of spinning on a closed socket.
+                        // Set only after a client is taken or a socket error, so a disposed or
+                        // otherwise failed accept ends the loop instead of spinning on a closed socket.
                         retry = true;
                     }
                     catch (ObjectDisposedException)
                     {
                         LogClosedViaObjectDisposedException(endpoint);
+                    }
+                    catch (SocketException ex)
+                    {
+                        Log.Warn(ex, "Error trying to accept TCP Client for '{0}'", endpoint);
+                        retry = true;
                     }
                     catch (Exception ex)
                     {

@@ -67,6 +67,7 @@ namespace Calrevel.Net.Connector
             catch (Exception e)
             {
                 Log.Error(e, "Unable to initiate connection to '{0}'", endpoint);
+                connectedCallback(ConnectionResult.Error, null);
             }
         }
 

@@ -87,6 +87,12 @@ namespace Calrevel.Net.Framing.FramerFactory
 
             var nextPayloadSize = GetNextPayloadSize();
 
+            if (nextPayloadSize < 0)
+            {
+                _buffer.SetLength(0);
+                throw new InvalidDataException("Invalid payload length in buffer");
+            }
+
             var nextPayload = new byte[nextPayloadSize];
             _buffer.Position = _intSize;
             _buffer.Read(nextPayload, 0, nextPayloadSize);

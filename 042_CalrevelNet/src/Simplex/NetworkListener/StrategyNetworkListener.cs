@@ -13,6 +13,7 @@ namespace Calrevel.Net.Simplex.NetworkListener
         private bool Listening { get; set; }
         private IPEndPoint LocalEndPoint { get; set; }
         private IListeningStrategy ListeningStrategy { get; set; }
+        private readonly object listenLock = new object();
 
         // construction
         public StrategyNetworkListener(IPEndPoint localEndPoint, IListeningStrategy listeningStrategy)
@@ -33,8 +34,11 @@ namespace Calrevel.Net.Simplex.NetworkListener
 
         public void Stop()
         {
-            Listening = false;
-            ListeningStrategy.StopListen();
+            lock (listenLock)
+            {
+                Listening = false;
+                ListeningStrategy.StopListen();
+            }
         }
 
         #region internal
@@ -47,10 +51,21 @@ namespace Calrevel.Net.Simplex.NetworkListener
             if (!Listening) { return; }
 
             // continue the data transfer
-            CompleteListen(result, false);
+            try
+            {
+                CompleteListen(result, false);
+            }
+            catch (Exception)
+            {
+                // keep the receive loop alive; this packet is dropped
+            }
 
             // Setup for the next loop
-            ListeningStrategy.StartListen(ListenCallback, GetCallbackFromAsyncState(result));
+            lock (listenLock)
+            {
+                if (!Listening) { return; }
+                ListeningStrategy.StartListen(ListenCallback, GetCallbackFromAsyncState(result));
+            }
         }
 
         private void CompleteListen(IAsyncResult result, bool startAsync)

@@ -6,7 +6,7 @@ using FENVAVEL.Logging;
 namespace Calrevel.Net.Simplex.NetworkListener
 {
     /// <summary>
-    /// Receives datagrams of up to 1500 bytes; longer ones give an error and end the receive loop.
+    /// Receives datagrams of up to 1500 bytes; longer ones give an error and are dropped.
     /// </summary>
     public class UdpSocketNetworkListener : INetworkListener
     {
@@ -58,30 +58,33 @@ namespace Calrevel.Net.Simplex.NetworkListener
             bool willRaiseAnEvent;
             try
             {
-                // Stop if we're no longer running or if the socket went away.
-                if (!IsRunning || Sock == null) { return; }
-
-                if (e == null)
+                do
                 {
-                    e = new SocketAsyncEventArgs();
-                    e.Completed += socket_DataReceived;
-                    e.SetBuffer(new byte[1500], 0, 1500);
-                }
-                // Reset before each receive, because ReceiveFromAsync overwrites it with the
-                // sender.
-                e.RemoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
+                    // Stop if we're no longer running or if the socket went away.
+                    if (!IsRunning || Sock == null) { return; }
 
-                lock (RunningLock)
-                {
-                    // The lock keeps Stop from closing the socket in the middle of this call.
-                    willRaiseAnEvent = Sock.ReceiveFromAsync(e);
-                }
+                    if (e == null)
+                    {
+                        e = new SocketAsyncEventArgs();
+                        e.Completed += socket_DataReceived;
+                        e.SetBuffer(new byte[1500], 0, 1500);
+                    }
+                    // Reset before each receive, because ReceiveFromAsync overwrites it with the
+                    // sender.
+                    e.RemoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
 
-                if (!willRaiseAnEvent)
-                {
-                    // On synchronous completion no event fires, so the handler is called directly.
-                    socket_DataReceived(null, e);
-                }
+                    lock (RunningLock)
+                    {
+                        // The lock keeps Stop from closing the socket in the middle of this call.
+                        willRaiseAnEvent = Sock.ReceiveFromAsync(e);
+                    }
+
+                    if (!willRaiseAnEvent)
+                    {
+                        // On synchronous completion no event fires, so the handler is called directly.
+                        socket_DataReceived(null, e);
+                    }
+                } while (!willRaiseAnEvent);
             }
             catch (Exception ex)
             {
@@ -120,8 +123,9 @@ namespace Calrevel.Net.Simplex.NetworkListener
             }
             finally
             {
-                // An empty datagram or an error reads 0 bytes, and then receiving stops for good.
-                if (bytesRead > 0)
+                // After an event-raised completion the next receive starts here; synchronous
+                // completions are looped by BeginReceive.
+                if (sender != null)
                 {
                     BeginReceive(e);
                 }

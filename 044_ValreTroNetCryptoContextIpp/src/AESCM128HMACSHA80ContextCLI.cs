@@ -11,6 +11,8 @@ namespace ValreTro.Net.CryptoContext.Ipp
         private byte[] masterSalt;
         private IntPtr pinnedMasterKeyPtr;
         private IntPtr pinnedMasterSaltPtr;
+        private GCHandle pinnedMasterKey;
+        private GCHandle pinnedMasterSalt;
 
         private AESCM128HMACSHA80ContextInputParams aesCipherInputParams;
         private AESCM128HMACSHA80Context aesCipher;
@@ -84,8 +86,8 @@ namespace ValreTro.Net.CryptoContext.Ipp
             // The native engine is given raw addresses of the key and salt, so both arrays are
             // pinned to stop the garbage collector from moving them while the engine may read
             // them.
-            GCHandle pinnedMasterKey = GCHandle.Alloc(masterKey, GCHandleType.Pinned);
-            GCHandle pinnedMasterSalt = GCHandle.Alloc(masterSalt, GCHandleType.Pinned);
+            this.pinnedMasterKey = GCHandle.Alloc(masterKey, GCHandleType.Pinned);
+            this.pinnedMasterSalt = GCHandle.Alloc(masterSalt, GCHandleType.Pinned);
             this.pinnedMasterKeyPtr = pinnedMasterKey.AddrOfPinnedObject();
             this.pinnedMasterSaltPtr = pinnedMasterSalt.AddrOfPinnedObject();
 
@@ -118,6 +120,14 @@ namespace ValreTro.Net.CryptoContext.Ipp
             {
                 // Runs whether disposing is true or false.
                 aesCipher.Shutdown();
+                if (pinnedMasterKey.IsAllocated)
+                {
+                    pinnedMasterKey.Free();
+                }
+                if (pinnedMasterSalt.IsAllocated)
+                {
+                    pinnedMasterSalt.Free();
+                }
 
                 disposed = true;
             }

@@ -38,7 +38,7 @@ namespace Calrevel.Wifi.WFD
         private int                         m_ConfigMethod;
         /// <summary>
         /// Maps an upper-case colon MAC string to the native session handle returned by
-        /// AcceptSession. A second accept from the same MAC throws on Add.
+        /// AcceptSession. A second accept from the same MAC replaces the stored handle.
         /// </summary>
         private Dictionary<string, IntPtr>  m_pDeviceSessionTable;
         private VSFDriver                   m_VSFDriver;
@@ -289,9 +289,8 @@ namespace Calrevel.Wifi.WFD
 
                 string macAddress = GetMacAddressString((byte*)pMacAddress);
                 
-                // Dictionary.Add throws on a duplicate MAC. The catch below swallows it, and
-                // Miracast does not start for that repeat.
-                m_pDeviceSessionTable.Add( macAddress, tmpPtr );
+                // A repeat accept from the same MAC stores the newest session handle.
+                m_pDeviceSessionTable[ macAddress ] = tmpPtr;
 
                 Console.WriteLine( "Connected to MAC address: {0}", macAddress );
 

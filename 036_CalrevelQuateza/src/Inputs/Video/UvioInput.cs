@@ -172,6 +172,7 @@ namespace Calrevel.Quateza.Inputs.Video
                 if (_dmaMemory != null)
                 {
                     _pci.ReleaseDMAMemory(_dmaMemory, true);
+                    _dmaMemory = null;
                 }
 
                 if (_inputIndex == 0)

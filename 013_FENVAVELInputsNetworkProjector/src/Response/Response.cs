@@ -148,7 +148,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
 
             byte[] buff = new byte[totalBytes];
             b = buff;
-            ns.Read(b, 0, b.Length);
+            Utils.Read(b, b.Length, ns);
             return true;
         }
 
@@ -228,7 +228,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                     return false;
                 }
                 byte[] _signature = new byte[8];
-                ns.Read(_signature, 0, _signature.Length);
+                Utils.Read(_signature, _signature.Length, ns);
 
                 byte[] _encryptedString = new byte[r.DomainMCSPDUUserDataLength - 4 - 8];
                 Utils.Read(_encryptedString, _encryptedString.Length, ns);
@@ -258,7 +258,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                     return false;
                 }
                 byte[] _encryptedString = new byte[r.DomainMCSPDUUserDataLength - 4];
-                ns.Read(_encryptedString, 0, _encryptedString.Length);
+                Utils.Read(_encryptedString, _encryptedString.Length, ns);
                 r.pduMemoryStream = new MemoryStream(_encryptedString);
             }
             if (r.domainMCSPDUChannelId == ioChannelId && (!r.IsLicensePacket()))

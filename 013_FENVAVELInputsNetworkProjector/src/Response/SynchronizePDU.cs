@@ -64,10 +64,10 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 {
                     //RC4 Encrypted. Signature: HMAC_MD5. SignatureLength: 8
                     byte[] signature = new byte[8];
-                    ns.Read(signature, 0, signature.Length);
+                    Utils.Read(signature, signature.Length, ns);
 
                     byte[] encryptedString = new byte[dataLength - 4 - 8];
-                    ns.Read(encryptedString, 0, encryptedString.Length);
+                    Utils.Read(encryptedString, encryptedString.Length, ns);
 
                     encryptedString = rc4.Decrypt(clientDecryptKey128, encryptedString);
                     byte[] encryptedStringLength = BitConverter.GetBytes(encryptedString.Length);
@@ -90,7 +90,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 else
                 {
                     byte[] encryptedString = new byte[dataLength - 4];
-                    ns.Read(encryptedString, 0, encryptedString.Length);
+                    Utils.Read(encryptedString, encryptedString.Length, ns);
                     pdu = new MemoryStream(encryptedString);
                 }
 

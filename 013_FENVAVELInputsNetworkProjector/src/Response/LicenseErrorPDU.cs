@@ -82,7 +82,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 }
 
                 byte[] payload = new byte[length - 4];
-                ns.Read(payload, 0, payload.Length);
+                Utils.Read(payload, payload.Length, ns);
                 MemoryStream ms = new MemoryStream(payload);
 
                 ms.ReadByte(); // bMsgType

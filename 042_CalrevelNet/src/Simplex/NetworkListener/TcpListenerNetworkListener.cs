@@ -47,7 +47,17 @@ namespace Calrevel.Net.Simplex.NetworkListener
 
                 while (Listening)
                 {
-                    TcpClient client = Listener.AcceptTcpClient();
+                    TcpClient client;
+                    try
+                    {
+                        client = Listener.AcceptTcpClient();
+                    }
+                    catch (SocketException ex) when (Listening && ex.SocketErrorCode != SocketError.Interrupted)
+                    {
+                        // A client that fails before its accept completes ends only that accept.
+                        LogError(ex);
+                        continue;
+                    }
 
                     // Multithreaded server.
                     ThreadPool.QueueUserWorkItem(

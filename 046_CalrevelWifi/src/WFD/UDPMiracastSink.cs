@@ -41,11 +41,6 @@ namespace Calrevel.Wifi.WFD
             {
                 IPEndPoint end = null;
                 var data = udpClient.EndReceive(ar, ref end);
-                // An empty datagram returns without re-arming, which ends the capture for good.
-                if (data.Length == 0)
-                {
-                    return;
-                }
                 // The first 12 bytes, the fixed RTP header, are stripped. Packets of 12 bytes or
                 // fewer are skipped but receiving continues.
                 if (data.Length > 12)

@@ -98,5 +98,17 @@ namespace Tests.Inputs
             factory.Release(commands, true);
             factory.Release(events, true);
         }
+
+        [Fact]
+        public void AnH264FrameReadsItsTypeAndReferenceFlagFromTheNalHeader()
+        {
+            // nal_ref_idc is bits 0x60 of the header: 2 on this P slice, 0 on the SEI.
+            bool isRefFrame;
+            Assert.Equal(NalUnit.PFrame, new H264Frame { FrameData = new byte[] { 0, 0, 0, 1, 0x41 } }.GetFrameType(out isRefFrame));
+            Assert.True(isRefFrame);
+            Assert.False(new H264Frame { FrameData = new byte[] { 0, 0, 0, 1, 0x06 } }.IsRefFrame());
+            // A start code in the last byte has no header after it.
+            Assert.Equal(NalUnit.Unknown, new H264Frame { FrameData = new byte[] { 0, 0, 1 } }.NalType);
+        }
     }
 }

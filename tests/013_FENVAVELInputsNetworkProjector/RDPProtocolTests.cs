@@ -121,6 +121,31 @@ namespace Tests.NetworkProjector
         }
 
         [Fact]
+        public void AnUnencryptedFastPathUpdateIsReadToItsEndAndNoFurther()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                    using (var server = listener.AcceptTcpClient())
+                    {
+                        // Two PDUs in one write; each length counts its action and length bytes.
+                        server.GetStream().Write(new byte[] { 0x00, 0x05, 0xAA, 0xBB, 0xCC, 0x00, 0x03, 0xDD }, 0, 8);
+                        var ns = client.GetStream();
+                        ns.ReadTimeout = 5000;
+                        var pdu = FastPathPDU.FromNetworkStream((byte)ns.ReadByte(), ns, null, null, null, null, 0);
+                        Assert.Equal(new byte[] { 0xAA, 0xBB, 0xCC }, pdu.FastPathUpdateStream().ToArray());
+                        Assert.Equal(new[] { 0x00, 0x03, 0xDD }, new[] { ns.ReadByte(), ns.ReadByte(), ns.ReadByte() });
+                    }
+                }
+            }
+            finally { listener.Stop(); }
+        }
+
+        [Fact]
         public void AStillScreenPastTheFrameLimitIsNotStale()
         {
             // An RDP server sends nothing while its screen does not change.

@@ -226,5 +226,21 @@ namespace Tests.NetworkProjector
             Assert.True(removed.TryTake(out gone, Wait));
             Assert.False(gone.IsInputConnected);
         }
+
+        [Fact]
+        public void AnEndpointShutDownByItsOwnHandlerStops()
+        {
+            int port;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            var endpoint = new MulticastEndpoint();
+            var handled = new System.Threading.ManualResetEventSlim();
+            endpoint.DataReceivedEvent += (s, e) => { endpoint.Shutdown(); handled.Set(); };
+            endpoint.Startup(IPAddress.Loopback, port, true);
+            using (var sender = new UdpClient())
+                sender.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, port));
+            Assert.True(handled.Wait(Wait));
+            Assert.False(endpoint.IsRunning);
+        }
     }
 }

@@ -76,6 +76,15 @@ namespace Tests.Meeting
             Assert.IsType<NoMembershipState>(_w.Meeting.CurrentMembershipState);
         }
 
+        [Fact]
+        public void A_lost_stream_before_any_guest_views_leaves_the_host_meeting_running()
+        {
+            _w.Meeting.StartMeeting(new MeetingRoster(new[] { new Member("g") }));
+            _w.Meeting.ViewingStatusUpdated(new ViewingStatus(new Info(), ViewingStatusState.DisconnectedFromPresenter));
+            Assert.Null(_ended);
+            Assert.IsType<HostMembershipState>(_w.Meeting.CurrentMembershipState);
+        }
+
         private Action<InvitationResponse> InvitedByHost()
         {
             Action<InvitationResponse> answer = null;

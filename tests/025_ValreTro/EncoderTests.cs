@@ -142,5 +142,28 @@ namespace Tests.ValreTro
             Assert.Equal(25, shared2.ActualFPS.fps);
             Assert.Equal(0, manager.AvailableFPS());
         }
+
+        [Fact]
+        public void FramesReturnToTheSourcesAndThePoolTheyCameFrom()
+        {
+            // a shared source starved by a mandatory one gets frames again when it is released
+            var manager = new EncoderFPSManager();
+            var shared = new EncoderFPSManager.SourceFPS(3, 30);
+            var mandatory = new EncoderFPSManager.SourceFPS(4, 20, true);
+            Assert.True(manager.AcquireFPS(new EncoderFPSManager.SourceFPS(1, 30, true)));
+            Assert.True(manager.AcquireFPS(new EncoderFPSManager.SourceFPS(2, 30, true)));
+            Assert.True(manager.AcquireFPS(shared));
+            Assert.True(manager.AcquireFPS(mandatory));
+            Assert.Equal(0, shared.ActualFPS.fps);
+            manager.ReleaseFPS(mandatory);
+            Assert.Equal(20, shared.ActualFPS.fps);
+
+            // a rate that is not a multiple of 5 takes as many slots as it gives back
+            manager = new EncoderFPSManager();
+            var twelve = new EncoderFPSManager.SourceFPS(1, 12, true);
+            Assert.True(manager.AcquireFPS(twelve));
+            manager.ReleaseFPS(twelve);
+            Assert.Equal(80, manager.AvailableFPS());
+        }
     }
 }

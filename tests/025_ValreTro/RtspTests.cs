@@ -12,6 +12,7 @@ using ValreTro.Encode;
 using ValreTro.Net;
 using ValreTro.Net.Rtp;
 using ValreTro.Net.Rtsp;
+using ValreTro.Net.Rtsp.Request;
 using ValreTro.Net.Rtsp.Response;
 using ValreTro.Net.Sdp;
 using ValreTro.Roles.Encoder;
@@ -221,6 +222,18 @@ namespace Tests.ValreTro
             {
                 server.Shutdown();
             }
+        }
+
+        [Fact]
+        public void PlayRangesInSecondsGiveTheirStopTimeInSeconds()
+        {
+            var response = new RtspPlayResponse();
+            response.Parse("RTSP/1.0 200 OK\r\nCSeq: 4\r\nSession: 12345678\r\nRange: npt=0.000-634.566\r\n\r\n");
+            Assert.Equal(TimeSpan.FromSeconds(634.566), response.StopTime);
+
+            var request = new RtspPlayRequest();
+            request.Parse("PLAY rtsp://127.0.0.1/live RTSP/1.0\r\nCSeq: 4\r\nSession: 12345678\r\nRange: npt=0.000-30\r\n\r\n");
+            Assert.Equal(TimeSpan.FromSeconds(30), request.StopTime);
         }
 
         [Fact]

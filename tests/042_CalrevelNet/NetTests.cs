@@ -91,6 +91,27 @@ namespace Tests.Net
         }
 
         [Fact]
+        public void AnEmptyDatagramDoesNotStopTheUdpListener()
+        {
+            var ep = FreeEndpoint(SocketType.Dgram);
+            var received = new BlockingCollection<byte[]>();
+            var listener = new DefaultProtocolCommunicationFactory().UDP.CreateNetworkListener(ep);
+            listener.Listen((data, from, to) => received.Add(data));
+            try
+            {
+                using (var sender = new UdpClient())
+                {
+                    sender.Send(new byte[0], 0, ep);
+                    sender.Send(new byte[] { 1, 2, 3 }, 3, ep);
+                }
+                byte[] next;
+                do { Assert.True(received.TryTake(out next, Wait)); } while (next.Length == 0);
+                Assert.Equal(new byte[] { 1, 2, 3 }, next);
+            }
+            finally { listener.Stop(); }
+        }
+
+        [Fact]
         public void SendingToAClosedPortReportsFailure()
         {
             var ep = FreeEndpoint(SocketType.Stream);

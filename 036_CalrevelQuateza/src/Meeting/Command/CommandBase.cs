@@ -1,17 +1,26 @@
 namespace Calrevel.Quateza.Meeting.Command
 {
-	/// <summary>
-	/// Adds typed Data; ToString appends it, so send logs show the payload.
-	/// </summary>
-	public class CommandBase<T> : CommandBase, ICommand<T>
-	{
-		public T Data { get; set; }
+    public class CommandBase: ICommand
+    {
+        public string Name
+        {
+            get;
+            set;
+        }
+        /// <summary>
+        /// Protected, so only derived commands can be constructed.
+        /// </summary>
+        protected CommandBase(string name) 
+        {
+            Name = name;
+        }
 
-		protected CommandBase( string name ) : base( name ) { }
-
-		public override string ToString()
-		{
-			return string.Format("{0} ({1})", base.ToString( ), Data);
-		}
-	}
+        /// <summary>
+        /// Returns null when Name is null.
+        /// </summary>
+        override public string ToString()
+        {
+            return Name;
+        }
+    }
 }

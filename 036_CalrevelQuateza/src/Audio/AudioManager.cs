@@ -64,9 +64,9 @@ namespace Calrevel.Quateza.Audio
                 Log.Info("Audio Devices changed, setting audio output device.");
                 _currentAudioOutputDevices = availableDevices;
 
-                // Not sure why we needed to set the audio output when devices changed.
-                // Adding this back in fixed issue #10292 (with A-1 output selected and only 1 projector connected,
-                // hot plugging another output 1, ports were swapped - A-1 was audible and A-2 was not).
+                // Setting the audio output again when devices change keeps the ports in place: with A-1
+                // output selected and only 1 projector connected, hot plugging another output 1 swapped
+                // the ports (A-1 was audible and A-2 was not).
                 SetAudioOutput(_currentConfig);
             }
         }

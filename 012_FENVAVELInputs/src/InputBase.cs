@@ -184,7 +184,7 @@ namespace FENVAVEL.Inputs
       _trackedFrameIndex = (_trackedFrameIndex + 1)%_frameTimestamps.Length;
 
       // At slow build, we don't have enough frames yet to track the values. Copy the last values and record the new ones.
-      if (_numFramesTracked++ < 38)
+      if (_numFramesTracked++ < NumFramesBeforeTracking)
         return;
 
       var deltaFromSendingFrames = newFrameTimestamp_ms - lastFrameTimestamp;

@@ -68,11 +68,11 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.API
         }
 
         [HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			// A_0 is true on the explicit Dispose path, and only then is the managed _converter
+			// disposing is true on the explicit Dispose path, and only then is the managed _converter
 			// disposed.
-			if (A_0)
+			if (disposing)
 			{
 				try
 				{

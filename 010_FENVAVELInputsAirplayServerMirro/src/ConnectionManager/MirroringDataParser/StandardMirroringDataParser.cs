@@ -22,12 +22,12 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.ConnectionManager.Mirrorin
         {
             try
             {
-                var ptr = rawData.RawData;
+                var data = rawData.RawData;
                 // Only codec records whose first byte is 1 are parsed; any other value gives empty
                 // codec data.
-                if (ptr[0] !=1)
+                if (data[0] !=1)
                 {
-                    Console.WriteLine("Given incorrect rawCodecData type: '{0:X2}'", ptr[0]);
+                    Console.WriteLine("Given incorrect rawCodecData type: '{0:X2}'", data[0]);
                     return EmptyCodecData();
                 }
 
@@ -36,16 +36,16 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.ConnectionManager.Mirrorin
                 // Layout from here: 2-byte big-endian SPS length, the SPS, a 1-byte PPS count,
                 // then each PPS with its own 2-byte length.
                 var pos = 6; // skip type(1 byte) + length (2 byte) + padding & flags (3 byte)
-                var spsLen = ReadUshort(ref pos, ptr);
+                var spsLen = ReadUshort(ref pos, data);
                 CopyStartCode(frameBuffer);
-                CopySomeSourceData(ptr, frameBuffer, ref pos, spsLen);
+                CopySomeSourceData(data, frameBuffer, ref pos, spsLen);
 
-                var ppsCount = ReadByte(ref pos, ptr);
+                var ppsCount = ReadByte(ref pos, data);
                 for (var i = 0; i < ppsCount; i++)
                 {
-                    var ppsLen = ReadUshort(ref pos, ptr);
+                    var ppsLen = ReadUshort(ref pos, data);
                     CopyStartCode(frameBuffer);
-                    CopySomeSourceData(ptr, frameBuffer, ref pos, ppsLen);
+                    CopySomeSourceData(data, frameBuffer, ref pos, ppsLen);
                 }
                 return new CodecData(frameBuffer.ToArray());
             }
@@ -65,23 +65,23 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.ConnectionManager.Mirrorin
         {
             try
             {
-                var ptr = rawMirrorData.RawData;
+                var data = rawMirrorData.RawData;
                 var frameBuffer = new MemoryStream();
 
                 var pos = 0;
                 // Each unit is a 4-byte big-endian length then that many bytes; a trailing
                 // fragment shorter than its length is dropped.
-                while (HasRemainingBytes(pos, ptr, 4))
+                while (HasRemainingBytes(pos, data, 4))
                 {
-                    var length = ReadInt(ref pos, ptr);
+                    var length = ReadInt(ref pos, data);
                     // A negative length from a set top bit passes this check and fails in the
                     // copy, falling to the catch.
-                    if (!HasRemainingBytes(pos, ptr, length))
+                    if (!HasRemainingBytes(pos, data, length))
                     {
                         break;
                     }
                     CopyStartCode(frameBuffer);
-                    CopySomeSourceData(ptr, frameBuffer, ref pos, length);
+                    CopySomeSourceData(data, frameBuffer, ref pos, length);
                 }
                 return new MirrorData(frameBuffer.ToArray(), rawMirrorData.TimestampMs);
             }

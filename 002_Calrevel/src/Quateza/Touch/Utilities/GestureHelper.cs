@@ -11,7 +11,7 @@ namespace Calrevel.Quateza.Touch.Utilities
         private Point _lastTapPosition;
 
         private Vector _maxFlickVelocity;
-        private int _doubleTapMinSpeed = 250;
+        private int _doubleTapMaxInterval = 250;
         private Size _doubleTapSize = new Size(50, 50);
         private double _horizontalFlickMinSpeed = 1.0;
         private double _verticalFlickMaxSpeed = 0.5;
@@ -85,8 +85,8 @@ namespace Calrevel.Quateza.Touch.Utilities
             // previous tap must lie within 50 units on each axis.
             Rect doubleTapRect = new Rect(curPoint, new Size(0, 0));
             doubleTapRect.Inflate(_doubleTapSize);
-            // Despite the name, 250 is the maximum gap in timestamp units between the two taps.
-            if (timeDiff < _doubleTapMinSpeed &&
+            // 250 is the maximum gap in timestamp units between the two taps.
+            if (timeDiff < _doubleTapMaxInterval &&
                 doubleTapRect.Contains(_lastTapPosition))
             {
                 doubleTapDetected = true;

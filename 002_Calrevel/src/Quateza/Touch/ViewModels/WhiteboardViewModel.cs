@@ -2391,7 +2391,7 @@ namespace Calrevel.Quateza.Touch.ViewModels
             bool isPrimary = App.Primary == PrimaryDisplay.APlaneRight;
             foreach (var input in inputs)
             {
-                bool deal = false;
+                bool okToAdd = false;
                 // With a 1920-wide output, a rectangle at x = 2000 lies on B and is drawn at x =
                 // 80. One at x = 1900 counts as A even if it extends into B.
                 int x = input.Item2.X; // need to adjust layer location based on output being displayed
@@ -2401,12 +2401,12 @@ namespace Calrevel.Quateza.Touch.ViewModels
                     if (input.Item2.X >= App.ScreenResolution.Width)
                     {
                         x -= (int) App.ScreenResolution.Width; // shift from full screen to B canvas relative
-                        deal = true;
+                        okToAdd = true;
                     }
                 }
-                deal |= isPrimary && input.Item2.X < App.ScreenResolution.Width;
+                okToAdd |= isPrimary && input.Item2.X < App.ScreenResolution.Width;
 
-                if (deal)
+                if (okToAdd)
                 {
                     SourceRectangles.Add(MakeSourceStatusVM(input.Item1, x, input.Item2.Y, input.Item2.Width, input.Item2.Height));
                 }

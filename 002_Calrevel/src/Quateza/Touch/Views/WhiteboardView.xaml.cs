@@ -172,9 +172,7 @@ namespace Calrevel.Quateza.Touch.Views
                 ImageSaveAnimationBorder.Visibility = Visibility.Collapsed;
                 ImageSaveAnimationBorder.Visibility = Visibility.Visible;
 
-               System.Drawing.Bitmap mybmp = ImageCapture.GetBitmapFromSource(bmp);
-
-                return mybmp;
+                return ImageCapture.GetBitmapFromSource(bmp);
             }
 
             // Null when no capture was produced, and the save animation is then not shown.

@@ -878,8 +878,8 @@ namespace IxrinixExternalApi
             List<object> responseParameters)
         {
             Log.Trace("Calling client.EndSecureSession.");
-            var sessionKey = userInstance.SystemClient.EndSecureSession();
-            if (sessionKey.Success)
+            var endResponse = userInstance.SystemClient.EndSecureSession();
+            if (endResponse.Success)
             {
                 return ExternalCommandResult.Success;
             }

@@ -53,11 +53,11 @@ namespace FENVAVEL.Inputs
 		/// <summary>
 		/// Adds the provider to the specified Multicast IPv4 or Multicast IPv6 group
 		/// </summary>
-		void AddMembershipIntoMGrp(IPAddress lp);
+		void AddMembershipIntoMGrp(IPAddress groupAddress);
 
 		/// <summary>
 		/// Removes the provider from the specified Multicast IPv4 or Multicast IPv6 group
 		/// </summary>
-		void DropMembershipFromMGrp(IPAddress lp);
+		void DropMembershipFromMGrp(IPAddress groupAddress);
 	}
 }

@@ -77,11 +77,11 @@ namespace FENVAVEL.Inputs.Airplay
             }
         }
 
-        public void AddMembershipIntoMGrp(System.Net.IPAddress lp)
+        public void AddMembershipIntoMGrp(System.Net.IPAddress groupAddress)
         {
         }
 
-        public void DropMembershipFromMGrp(System.Net.IPAddress lp)
+        public void DropMembershipFromMGrp(System.Net.IPAddress groupAddress)
         {
         }
 

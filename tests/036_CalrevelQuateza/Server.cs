@@ -218,7 +218,7 @@ namespace Tests.Quateza
         public bool Startup() => true;
         public void Shutdown() { }
         public void SetName(string name) { }
-        public void AddMembershipIntoMGrp(IPAddress lp) { }
-        public void DropMembershipFromMGrp(IPAddress lp) { }
+        public void AddMembershipIntoMGrp(IPAddress groupAddress) { }
+        public void DropMembershipFromMGrp(IPAddress groupAddress) { }
     }
 }

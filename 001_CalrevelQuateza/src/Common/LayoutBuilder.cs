@@ -467,9 +467,9 @@ namespace Calrevel.Quateza.Common
         /// Keeps only whiteboard-capable layouts, in their original order with their IDs unchanged,
         /// so the IDs may have gaps afterwards. The caller's variable is replaced with a new list.
         /// </summary>
-        private static void ConfigureOutputLayoutsForWhiteboardEnabledMode(ref List<Layout> dualOutputLayouts) 
+        private static void ConfigureOutputLayoutsForWhiteboardEnabledMode(ref List<Layout> layouts) 
         {
-            dualOutputLayouts = new List<Layout>(dualOutputLayouts.Where(l => l.SupportsWhiteBoard));    
+            layouts = new List<Layout>(layouts.Where(l => l.SupportsWhiteBoard));    
         }
     }
 }

@@ -21,7 +21,7 @@ namespace FENVAVEL.Inputs.Airplay.AirplayInput
             // subscribers never run on the thread that produced them. Disconnected names this
             // input, the one its users hold.
             WrappedInput.Disconnected += source => EnqueueEvent(() => Disconnected(this));
-            WrappedInput.VideoFrameAvailable += (source, dataComplete, data) => EnqueueEvent(() => VideoFrameAvailable(source, dataComplete, data));
+            WrappedInput.VideoFrameAvailable += (source, resetLayout, frame) => EnqueueEvent(() => VideoFrameAvailable(source, resetLayout, frame));
         }
 
         public bool ForceDisconnect()

@@ -14,7 +14,7 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.ConnectionManager
         int ObjectId { get; }
 
         void DoMirroringStarting();
-        void DoMirroringCodec(CodecData rawCodecData);
+        void DoMirroringCodec(CodecData codecData);
         void DoMirroringData(MirrorData mirrorData);
         void DoMirroringBlackFrame();
         void DoMirroringStopped();

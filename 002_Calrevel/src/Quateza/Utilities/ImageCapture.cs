@@ -117,13 +117,13 @@ namespace Calrevel.Quateza.Utilities
         private static void WaitForPriority(DispatcherPriority priority)
         {
             DispatcherFrame frame = new DispatcherFrame();
-            DispatcherOperation timer = Dispatcher.CurrentDispatcher.BeginInvoke(priority, new DispatcherOperationCallback(ExitFrameOperation), frame);
+            DispatcherOperation exitFrameOperation = Dispatcher.CurrentDispatcher.BeginInvoke(priority, new DispatcherOperationCallback(ExitFrameOperation), frame);
             Dispatcher.PushFrame(frame);
             // If the frame ended before the callback ran, the callback is dropped so it cannot end
             // some later frame.
-            if (timer.Status != DispatcherOperationStatus.Completed)
+            if (exitFrameOperation.Status != DispatcherOperationStatus.Completed)
             {
-                timer.Abort();
+                exitFrameOperation.Abort();
             }
         }
 

@@ -80,9 +80,9 @@ namespace FENVAVEL.Inputs.Airplay.Server.Mirroring360.ConnectionManager.External
             MirroringStarting(this);
         }
 
-        public void DoMirroringCodec(CodecData rawCodecData)
+        public void DoMirroringCodec(CodecData codecData)
         {
-            MirroringCodec(this, rawCodecData);
+            MirroringCodec(this, codecData);
         }
 
         public void DoMirroringData(MirrorData mirrorData)

@@ -94,7 +94,7 @@ namespace Calrevel.Quateza.Inputs.RemoteMeeting
         // password or multicast group of this unit applies.
         public void SetPassword(string password) { }
         public void SetName(string name) { }
-        public void AddMembershipIntoMGrp(IPAddress lp) { }
-        public void DropMembershipFromMGrp(IPAddress lp) { }
+        public void AddMembershipIntoMGrp(IPAddress groupAddress) { }
+        public void DropMembershipFromMGrp(IPAddress groupAddress) { }
     }
 }

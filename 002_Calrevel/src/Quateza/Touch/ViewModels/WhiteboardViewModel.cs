@@ -2099,7 +2099,7 @@ namespace Calrevel.Quateza.Touch.ViewModels
             _originalImages.Clear();
             Images.Clear();
 
-            List<ImageItem> tempImages = await Task.Run(() =>
+            _originalImages = await Task.Run(() =>
             {
                 var images = new List<ImageItem>();
                 var imageResponse = _jalveraClient.GetAllThumbnails();
@@ -2126,8 +2126,6 @@ namespace Calrevel.Quateza.Touch.ViewModels
                 }
                 return images;
             });
-
-            _originalImages = tempImages;
 
             // 15 images per page: 31 images give 3 pages, the last holding 1. No images give 0
             // pages.
@@ -2196,13 +2194,13 @@ namespace Calrevel.Quateza.Touch.ViewModels
                 foreach (var input in inputs)
                 {
                     // Rectangles are updated in place from the new status.
-                    var status = SourceRectangles.FirstOrDefault(sr => sr.Guid == input.InputID);
-                    if (status != null)
+                    var sourceRect = SourceRectangles.FirstOrDefault(sr => sr.Guid == input.InputID);
+                    if (sourceRect != null)
                     {
-                        status.Status = input.Status;
-                        status.ShowStatusDetail = _showSourceStatusDetail;
-                        status.SetStatusDetail(input.DiagInfo);
-                        Log.Trace("Update input status: {0} {1}", input.InputID, status.StatusDetail);
+                        sourceRect.Status = input.Status;
+                        sourceRect.ShowStatusDetail = _showSourceStatusDetail;
+                        sourceRect.SetStatusDetail(input.DiagInfo);
+                        Log.Trace("Update input sourceRect: {0} {1}", input.InputID, sourceRect.StatusDetail);
                     }
                 }
             }, null);
@@ -2891,11 +2889,11 @@ namespace Calrevel.Quateza.Touch.ViewModels
             {
                 // The session password comes back in the response and is shown on the primary
                 // output.
-                var ss = ExecuteAndCheckForError(_jalveraClient.StartSecureSession);
+                var startResponse = ExecuteAndCheckForError(_jalveraClient.StartSecureSession);
 
-                if (ss.Success)
+                if (startResponse.Success)
                 {
-                    InfoPaneVM.SecurePassword = ss.Response;
+                    InfoPaneVM.SecurePassword = startResponse.Response;
                     IsSecure = true;
                     InfoPaneVM.IsIxrinixInfoVisibleOnPrimary = true;
                 }

@@ -60,9 +60,9 @@ namespace Calrevel.Wifi.WFD
             m_AcceptPskKey                   = "00000000";
             // Group owner intent sent with every accepted session.
             m_GOIntent                       = 5;
-            // 128 is the display config method, per the trailing note. It also becomes the
-            // preferred method in HandleGroupNotification.
-            m_ConfigMethod                   = 128;// WFD_CONFIG_METHOD_DISPLAY;
+            // The display config method also becomes the preferred method in
+            // HandleGroupNotification.
+            m_ConfigMethod                   = (int)WFDConfigMethod.WFD_CONFIG_METHOD_DISPLAY;
             m_bPersisentGroup                = true;
             // The empty name is non-null, so a native copy is still allocated and passed.
             m_AcceptGroupName                = "";
@@ -285,12 +285,12 @@ namespace Calrevel.Wifi.WFD
                     return;
                 }
 
-                IntPtr tmpPtr = new IntPtr( pSessionHandle );
+                IntPtr sessionHandle = new IntPtr( pSessionHandle );
 
                 string macAddress = GetMacAddressString((byte*)pMacAddress);
                 
                 // A repeat accept from the same MAC stores the newest session handle.
-                m_pDeviceSessionTable[ macAddress ] = tmpPtr;
+                m_pDeviceSessionTable[ macAddress ] = sessionHandle;
 
                 Console.WriteLine( "Connected to MAC address: {0}", macAddress );
 
@@ -342,7 +342,7 @@ namespace Calrevel.Wifi.WFD
         {
             // Keys and values are lower-cased, so identifiers differing only in case collapse to
             // one entry and the first one wins.
-            Dictionary<string, string> tmpDict = new Dictionary<string,string>();
+            Dictionary<string, string> macAddressesByPeerId = new Dictionary<string,string>();
 
             // The cache is flushed first so stale peers do not appear in the results.
             m_WFDHelper.FlushDiscoveryCache(      );
@@ -364,8 +364,8 @@ namespace Calrevel.Wifi.WFD
                     // The identifier is a null-terminated UTF-16 string at offset 120 within each
                     // entry.
                     string peerIdentifier = new string((char*) (deviceDescPtr + 120));
-                    if( !tmpDict.ContainsKey( peerIdentifier.ToLower() ) )
-                        tmpDict.Add(peerIdentifier.ToLower(), macAddress.ToLower());
+                    if( !macAddressesByPeerId.ContainsKey( peerIdentifier.ToLower() ) )
+                        macAddressesByPeerId.Add(peerIdentifier.ToLower(), macAddress.ToLower());
                 }
             }
             else
@@ -373,7 +373,7 @@ namespace Calrevel.Wifi.WFD
 
             // If no list was returned, this prints the count from DiscoverDevices instead.
             Console.WriteLine("Discovered {0} devices.", count);
-            return tmpDict;
+            return macAddressesByPeerId;
         }
      }
 } // end Calrevel.Wifi.WFD namespace

@@ -340,7 +340,7 @@ namespace Calrevel.Diagnostics
                         //Lock the object and extract the pending event
                         lock (this.lockObject)
                         {
-                            ev = (TracingEvent)eventQueue[0];
+                            ev = eventQueue[0];
                             eventQueue.RemoveAt(0);
                         }
 

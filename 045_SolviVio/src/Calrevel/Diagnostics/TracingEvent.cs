@@ -193,8 +193,7 @@ namespace Calrevel.Diagnostics
         /// <returns></returns>
         public override string ToString()
         {
-            string sender = Source;
-            return this._level.ToString() + ":" + this._category + ":" + this._eventId + ":" + sender + ":" + this._message;
+            return this._level.ToString() + ":" + this._category + ":" + this._eventId + ":" + Source + ":" + this._message;
         }
 
         #endregion Formatting

@@ -48,14 +48,14 @@ namespace ValreTro.Net.CryptoContext.Ipp
 
         public string Sdp()
         {
-            byte[] b = new byte[masterKey.Length + masterSalt.Length];
-            Array.Copy(masterKey, 0, b, 0, masterKey.Length);
-            Array.Copy(masterSalt, 0, b, masterKey.Length, masterSalt.Length);
+            byte[] keyAndSalt = new byte[masterKey.Length + masterSalt.Length];
+            Array.Copy(masterKey, 0, keyAndSalt, 0, masterKey.Length);
+            Array.Copy(masterSalt, 0, keyAndSalt, masterKey.Length, masterSalt.Length);
 
             // With a 16-byte key and 14-byte salt the 30 combined bytes encode to 40 Base64
             // characters. The lifetime is written as the fixed 2^48, not from masterKeysLifetime.
             return string.Format("1 AES_CM_128_HMAC_SHA1_80 inline:{0}|2^{1}|0:0 KDR={2}",
-                Convert.ToBase64String(b), 48, sessionKeyDerivationRate);
+                Convert.ToBase64String(keyAndSalt), 48, sessionKeyDerivationRate);
         }
 
         public AESCM128HMACSHA80ContextCLI(TraceQueue traceQueueCpp, byte[] masterKey, byte[] masterSalt,

@@ -11,9 +11,9 @@ internal unsafe struct CalrevelMonitor
     /// <summary>
     /// Both pointers must refer to live CalrevelMonitor objects.
     /// </summary>
-    unsafe static public void CopyFrom(CalrevelMonitor* A_0, CalrevelMonitor* A_1)
+    unsafe static public void CopyFrom(CalrevelMonitor* destination, CalrevelMonitor* source)
     {
-        Module1.CalrevelMonitor_Assign(A_0, A_1);
+        Module1.CalrevelMonitor_Assign(destination, source);
     }
 
     unsafe static public void Destroy(CalrevelMonitor* p)

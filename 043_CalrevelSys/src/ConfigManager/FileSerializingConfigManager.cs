@@ -141,9 +141,9 @@ namespace Calrevel.Sys.ConfigManager
 
             try
             {
-                var serializedConfig = _fileSerializer.Load<T>(_filename);
+                var loadedConfig = _fileSerializer.Load<T>(_filename);
 
-                _config = OverrideLoadedValues(serializedConfig);
+                _config = OverrideLoadedValues(loadedConfig);
 
                 return _config;
             }

@@ -8,12 +8,12 @@ namespace Calrevel.Net.Simplex.NetworkCommunicationFactory.CompositeNetworkCommu
         public TimeoutCompositeNetworkCommunicationFactory(double timeout, ICompositeNetworkCommunicationFactory compositeFactory)
             : base(compositeFactory.Factories)
         {
-            var timeoutTimeout = timeout / Factories.Count();
+            var timeoutPerFactory = timeout / Factories.Count();
             var list = new List<INetworkCommunicationFactory>();
 
             foreach (var factory in Factories)
             {
-                list.Add(new TimeoutNetworkCommunicationFactory(timeoutTimeout, factory));
+                list.Add(new TimeoutNetworkCommunicationFactory(timeoutPerFactory, factory));
             }
 
             Factories = list;

@@ -30,15 +30,15 @@ namespace Calrevel.Net.Simplex.NetworkListener.ListeningStrategy
 
         private void SendDataAsItComes(NetworkStream clientStream, IPEndPoint endPoint, Action<DataEndPoint> dataRead)
         {
-            int i;
+            int bytesRead;
             int BufferSize = Buffer.Length;
 
             try
             {
-                while ((i = clientStream.Read(Buffer, 0, BufferSize)) > 0)
+                while ((bytesRead = clientStream.Read(Buffer, 0, BufferSize)) > 0)
                 {
-                    byte[] packet = new byte[i];
-                    Array.Copy(Buffer, packet, i);
+                    byte[] packet = new byte[bytesRead];
+                    Array.Copy(Buffer, packet, bytesRead);
 
                     dataRead(new DataEndPoint
                     {

@@ -400,7 +400,7 @@ namespace Calrevel.IO.PCIe.Updater
                 return;
             }
 
-            // [VI-8044] don't modify the fpga until we know that live channels are not available
+            // don't modify the fpga until we know that live channels are not available
             UbiPCIInterface pci = state.PciInterface;
             // Interrupts are shut down before any flash or FPGA access, so live channels cannot
             // run while the device is being modified.
@@ -570,7 +570,7 @@ namespace Calrevel.IO.PCIe.Updater
                     {
                         if (block.Type == FlashMapListingType.BackupFlash)
                         {
-                            // Verify before updating.  Verify will fail if no firmware is programmed.  MVIS-329
+                            // Verify before updating.  Verify will fail if no firmware is programmed.
                             if (!state.ForceUpdate && VerifyBlock(fileStream, block, pci))
                             {
                                 TraceQueue.TraceOld(string.Format("Skipping {0} because flash verify succeeded.", block.Name), TracingLevel.Verbose, this);

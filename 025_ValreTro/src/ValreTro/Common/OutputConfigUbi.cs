@@ -671,16 +671,16 @@ namespace ValreTro.Common
             // once we've resolved all of our inputs then just populate our fields
             // and fire OnPropertyChanged for each property.
 
-            destination.HActive = (int)detail.HActive;
-            destination.VActive = (int)detail.VActive;
+            destination.HActive = detail.HActive;
+            destination.VActive = detail.VActive;
             // Totals are active plus blanking. For example, 1920 active plus 280 blanking gives an
             // HTotal of 2200.
-            destination.HTotal = (int)(detail.HActive + detail.HBlanking);
-            destination.VTotal = (int)(detail.VActive + detail.VBlanking);
-            destination.VSyncWidth = (int)detail.VSyncPulseWidth;
-            destination.HFrontPorch = (int)detail.HSyncOffset;
-            destination.VFrontPorch = (int)detail.VSyncOffset;
-            destination.HSyncWidth = (int)detail.HSyncPulseWidth;
+            destination.HTotal = detail.HActive + detail.HBlanking;
+            destination.VTotal = detail.VActive + detail.VBlanking;
+            destination.VSyncWidth = detail.VSyncPulseWidth;
+            destination.HFrontPorch = detail.HSyncOffset;
+            destination.VFrontPorch = detail.VSyncOffset;
+            destination.HSyncWidth = detail.HSyncPulseWidth;
             // The sync type is always set to positive H and V, whatever the EDID block reports.
             destination.SyncType = OutputSyncType.posHV;
             // Refresh is pixel clock / HTotal / VTotal. For example, 148,500,000 / 2200 / 1125 =

@@ -438,14 +438,14 @@ namespace ValreTro.SystemCore
             var reason = string.Empty;
 
             //Check For Red
-            if (diagInfo.CpuTempature >= 195)
+            if (diagInfo.CpuTempature >= CPU_TEMP_CRITICAL)
             {
                 colorType = LedLightSeverities.Critical;
                 reason += " Critical CPU Temp: " + diagInfo.CpuTempature;
             }
             // RamUsed and TotalRam are both in MB. Example: 14,746 * 100 / 16,384 = 90, which is
             // critical.
-            if (diagInfo.RamUsed * 100 / diagInfo.TotalRam >= 90)
+            if (diagInfo.RamUsed * 100 / diagInfo.TotalRam >= RAM_USAGE_CRITICAL_PERCT)
             {
                 colorType = LedLightSeverities.Critical;
                 reason += " Critical RAM Usage: " + (diagInfo.RamUsed * 100 / diagInfo.TotalRam);
@@ -467,7 +467,7 @@ namespace ValreTro.SystemCore
                 colorType = LedLightSeverities.Critical;
                 reason += " Critical FPGA Temp: " + diagInfo.FpgaTempature;
             }
-            if (diagInfo.TotalCpuUsage >= 90)
+            if (diagInfo.TotalCpuUsage >= CPU_LOAD_CRITICAL_PERCT)
             {
                 colorType = LedLightSeverities.Critical;
                 reason += " Critical CPU Load: " + diagInfo.TotalCpuUsage;
@@ -491,12 +491,12 @@ namespace ValreTro.SystemCore
             }
             
             //Check For Yellow
-            if (diagInfo.CpuTempature >= 180)
+            if (diagInfo.CpuTempature >= CPU_TEMP_WARNING)
             {
                 colorType = LedLightSeverities.Warn;
                 reason += " CPU Temp: " + diagInfo.CpuTempature;
             }
-            if (diagInfo.RamUsed * 100 / diagInfo.TotalRam >= 75)
+            if (diagInfo.RamUsed * 100 / diagInfo.TotalRam >= RAM_USAGE_WARNING_PERCT)
             {
                 colorType = LedLightSeverities.Warn;
                 reason += " Ram Usage: " + (diagInfo.RamUsed * 100 / diagInfo.TotalRam);
@@ -516,7 +516,7 @@ namespace ValreTro.SystemCore
                 colorType = LedLightSeverities.Warn;
                 reason += "Use Fpga Temp: " + diagInfo.FpgaTempature;
             }
-            if (diagInfo.TotalCpuUsage >= 75)
+            if (diagInfo.TotalCpuUsage >= CPU_LOAD_WARNING_PERCT)
             {
                 colorType = LedLightSeverities.Warn;
                 reason += "Total Cpu Usage: " + diagInfo.TotalCpuUsage;
@@ -838,7 +838,7 @@ namespace ValreTro.SystemCore
 
                 if(items.Length > 2 && double.TryParse(items[2], out temp))
                 {
-                    diagInfo.TotalCpuUsage = (double)temp;
+                    diagInfo.TotalCpuUsage = temp;
                 }
                 else
                 {

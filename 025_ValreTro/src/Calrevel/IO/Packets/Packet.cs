@@ -38,7 +38,7 @@ namespace Calrevel.IO.Packets
         /// </summary>
         [RegularXmlSerializable(false)]
         public byte[] Raw = new byte[512];
-        public virtual int HEADERBYTES { get { return 8; } }
+        public virtual int HEADERBYTES { get { return HeaderByteCount; } }
         /// <summary>
         /// 8 header bytes plus 502 data bytes is 510; the last two bytes of the 512 are not part of
         /// the data words.

@@ -59,7 +59,7 @@ namespace ValreTro.Net.Rtp
                     return;
                 }
 
-                int headerSizeInBits = HostToNetworkOrderShort(BitConverter.ToUInt16(data, 12));
+                int headerSizeInBits = HostToNetworkOrderShort(BitConverter.ToUInt16(data, rtpHeaderLength));
                 parsingIndex += 2;
 
                 int auHeadersIndex = parsingIndex;
@@ -145,12 +145,12 @@ namespace ValreTro.Net.Rtp
             byte [] auHeaderBitsInBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)(auHeaderByte * bytesHeaders * 8)));
             byte [] auHeaderBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((data.Length - dataOffset) << rtpPacketMediaFormatParameters.IndexLength));
 
-            if((data.Length - dataOffset) < RtpPacket.rtpPacketLength - 12 - auHeaderByte  - auHeaderBitsInBytes.Length)
+            if((data.Length - dataOffset) < RtpPacket.rtpPacketLength - rtpHeaderLength - auHeaderByte  - auHeaderBitsInBytes.Length)
             {
                 // pouplate all bytes
                 marker = true;
                // copy all bytes
-                newOutBuffer = (data.Length - dataOffset) + 12 + auHeaderByte + auHeaderBitsInBytes.Length;
+                newOutBuffer = (data.Length - dataOffset) + rtpHeaderLength + auHeaderByte + auHeaderBitsInBytes.Length;
             }
 
             bufferLength = newOutBuffer;
@@ -159,7 +159,7 @@ namespace ValreTro.Net.Rtp
             GenerateHeader(); // generate rtp header section
 
             // additional headers
-            int index = 12;
+            int index = rtpHeaderLength;
   
             //------------------------------------------------
              // size in bytes
@@ -173,9 +173,9 @@ namespace ValreTro.Net.Rtp
             // Copy the media data
             Array.Copy(data, dataOffset, outputBuffer, index, Math.Min(data.Length - dataOffset, newOutBuffer - index));
 
-            encodeOctetCount += newOutBuffer - 12 - auHeaderByte - auHeaderBitsInBytes.Length;
+            encodeOctetCount += newOutBuffer - rtpHeaderLength - auHeaderByte - auHeaderBitsInBytes.Length;
 
-            return newOutBuffer - 12 - auHeaderByte - auHeaderBitsInBytes.Length;
+            return newOutBuffer - rtpHeaderLength - auHeaderByte - auHeaderBitsInBytes.Length;
         }
     }
 }

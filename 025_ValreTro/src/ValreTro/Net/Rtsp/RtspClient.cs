@@ -635,7 +635,7 @@ namespace ValreTro.Net.Rtsp
                             break;
                     }
                 }
-                return (int)rtspResponses.ResponseCode;
+                return rtspResponses.ResponseCode;
             }
             catch (Exception ex)
             {

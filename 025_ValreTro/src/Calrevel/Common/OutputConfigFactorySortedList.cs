@@ -448,8 +448,8 @@ namespace Calrevel.Common {
             CoreOutputConfigBase config = this[outputFormat];
             // Strips the "FR_" prefix first, then turns the remaining underscore into a decimal
             // point. Doing it in the other order would leave "FR.59.94".
-            string temp = config.RefreshRate.ToString().Replace("FR_", "").Replace('_', '.');
-            return string.Format("{0} x {1} @ {2}Hz", config.HActive, config.VActive, temp);
+            string refreshRateText = config.RefreshRate.ToString().Replace("FR_", "").Replace('_', '.');
+            return string.Format("{0} x {1} @ {2}Hz", config.HActive, config.VActive, refreshRateText);
         }
 
         /// <summary>
@@ -492,12 +492,12 @@ namespace Calrevel.Common {
             if (config == null)
                 return null;
 
-            var fvf = VesaFormats.GenerateVesaFormat(config.HActive, config.VActive, config.IsInterlaced, config.RefreshRate.ToFloat(), false);
+            var vesaFormat = VesaFormats.GenerateVesaFormat(config.HActive, config.VActive, config.IsInterlaced, config.RefreshRate.ToFloat(), false);
             // Switches to reduced blanking when the full-blanking timing would need dual-link
             // bandwidth, which lowers the pixel clock.
-            if (fvf.IsDualLinkBandwidth())
-                fvf.UseReducedBlanking = true;
-            var ret = fvf.ToOutputConfig();
+            if (vesaFormat.IsDualLinkBandwidth())
+                vesaFormat.UseReducedBlanking = true;
+            var ret = vesaFormat.ToOutputConfig();
             ret.Name = config.Name;
 
             return ret;

@@ -1443,11 +1443,11 @@ namespace Calrevel.IO.PCIe
 			{
 				bool isLocked;
 
-				var flashWriteLocked = GetIsFlashLocked(out isLocked);
+				var statusRead = GetIsFlashLocked(out isLocked);
 
 				// If the status read fails, this property reports "not locked" rather than
 				// throwing.
-				return flashWriteLocked ? isLocked : false;
+				return statusRead ? isLocked : false;
 			}
 
 			// The setter ignores whether locking or unlocking succeeded; use LockFlash or

@@ -227,10 +227,10 @@ namespace Calrevel.IO.Packets.Ubi
 			UbiFanSpeed? fanSpeed = null;
 			foreach (UbiFanSpeed speed in Enum.GetValues(typeof(UbiFanSpeed)))
 			{
-				int temp = Math.Abs((int)speed - value);
-				if (temp < closest)
+				int distance = Math.Abs((int)speed - value);
+				if (distance < closest)
 				{
-					closest = temp;
+					closest = distance;
 					fanSpeed = speed;
 				}
 			}

@@ -189,22 +189,22 @@ namespace ValreTro.Net.Rtsp.Response
                     DigestAuth = new RtspDigestAuth();
 
                 authString = authString.Replace("Digest", "").Trim();
-                string[] whatever = authString.Split(',');
-                foreach (var what in whatever)
+                string[] parameters = authString.Split(',');
+                foreach (var parameter in parameters)
                 {
-                    var tiff = what.Trim();
-                    if(tiff.StartsWith("realm="))
+                    var trimmedParameter = parameter.Trim();
+                    if(trimmedParameter.StartsWith("realm="))
                     {
-                        DigestAuth.Realm = tiff.Substring(tiff.IndexOf('=') + 1).Replace("\"", "");
+                        DigestAuth.Realm = trimmedParameter.Substring(trimmedParameter.IndexOf('=') + 1).Replace("\"", "");
                     }
-                    if(tiff.StartsWith("nonce="))
+                    if(trimmedParameter.StartsWith("nonce="))
                     {
-                        DigestAuth.Nonce = tiff.Substring(tiff.IndexOf('=') + 1).Replace("\"", "");   
+                        DigestAuth.Nonce = trimmedParameter.Substring(trimmedParameter.IndexOf('=') + 1).Replace("\"", "");   
                     }
-                    if(tiff.StartsWith("stale="))
+                    if(trimmedParameter.StartsWith("stale="))
                     {
                         // "TRUE" in any letter case counts as stale; any other text gives false.
-                        DigestAuth.Stale = (tiff.Split('=')[1].Replace("\"", "").ToUpper() == "TRUE") ? true : false;
+                        DigestAuth.Stale = (trimmedParameter.Split('=')[1].Replace("\"", "").ToUpper() == "TRUE") ? true : false;
                     }
                 }                
 	        }
@@ -213,13 +213,13 @@ namespace ValreTro.Net.Rtsp.Response
                 // The whole string is upper-cased, so the realm stored for basic login is
                 // upper-case too.
                 authString = authString.ToUpper().Replace("BASIC", "").Trim();
-                string[] what = authString.Split('=');
+                string[] realmParts = authString.Split('=');
 
-                if(what.Count() > 1)
+                if(realmParts.Count() > 1)
                 {
                     BasicAuth = new RtspBasicAuth()
                     {
-                        Realm = what[1].Replace("\"", "")
+                        Realm = realmParts[1].Replace("\"", "")
                     };
                 }
             }

@@ -199,8 +199,7 @@ namespace ConejoCore
                     serverResponse.Result = ServerResponseResult.UnknownCommand;
                     return serverResponse;
                 }
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<Tr>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<Tr>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -281,8 +280,7 @@ namespace ConejoCore
             {
                 // No body is sent.
                 var responseJson = SendMessage(MessageType.StartSecureSession.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<String>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<String>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -300,8 +298,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.EndSecureSession.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -318,8 +315,7 @@ namespace ConejoCore
             {
                 // A null list serializes to the JSON text null, which is sent as the body.
                 var responseJson = SendMessage(MessageType.StartMeeting.ToString(), JsonConvert.SerializeObject(remoteSites));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -336,8 +332,7 @@ namespace ConejoCore
                 args.response = response;
                 
                 var responseJson = SendMessage(MessageType.AnswerMeetingRequest.ToString(), JsonConvert.SerializeObject(args));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -351,8 +346,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.CancelSharing.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -365,8 +359,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.ConnectToWirelessNetwork.ToString(), JsonConvert.SerializeObject(wifiInfo));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -379,8 +372,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.DisableWhiteboard.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -393,8 +385,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.EnableWhiteboard.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -407,8 +398,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.SetAnnotationState.ToString(), JsonConvert.SerializeObject(state));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -421,8 +411,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.EndMeeting.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -435,8 +424,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.ForceDisconnect.ToString(), JsonConvert.SerializeObject(inputID));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -449,8 +437,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetApplicationStatus.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<ApplicationStatus>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<ApplicationStatus>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -466,8 +453,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetCurrentMeetingRequest.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<List<MeetingRequest>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<List<MeetingRequest>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -483,8 +469,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetCurrentMeetingRole.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<MeetingRole>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<MeetingRole>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -502,8 +487,7 @@ namespace ConejoCore
                 // The language is sent as raw text, not a JSON string, so the server receives it
                 // without quotes.
                 var responseJson = SendMessage(MessageType.GetHomeResource.ToString(), language);
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<Dictionary<String, String>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<Dictionary<String, String>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -519,8 +503,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetConnectResource.ToString(), language);
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<Dictionary<String, String>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<Dictionary<String, String>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -538,8 +521,7 @@ namespace ConejoCore
                 // The index is sent as its decimal text under the current culture, for example 3
                 // becomes "3".
                 var responseJson = SendMessage(MessageType.GetInputIDByIndex.ToString(), layerIndex.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<Guid>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<Guid>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -555,8 +537,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetInputs.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<List<QuatezaInputInfo>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<List<QuatezaInputInfo>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -572,8 +553,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetInputLocations.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<List<Tuple<Guid, Rectangle>>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<List<Tuple<Guid, Rectangle>>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -591,8 +571,7 @@ namespace ConejoCore
                 // The message-type name is used exactly as it is spelled here; renaming it changes
                 // the MessageId the server has to match.
                 var responseJson = SendMessage(MessageType.GetMeetingMemebers.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<List<MeetingMember>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<List<MeetingMember>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -608,8 +587,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetNodeSettings.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<NodeSettings>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<NodeSettings>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -625,8 +603,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetOutputInfo.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<QuatezaOutputInfo>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<QuatezaOutputInfo>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -642,8 +619,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetRemoteSites.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<List<RemoteSite>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<List<RemoteSite>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -659,8 +635,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetWhiteBoardStatus.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<WhiteBoardStatus>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<WhiteBoardStatus>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -676,8 +651,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.GetWirelessNetworks.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<List<CalrevelWifiInfo>>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<List<CalrevelWifiInfo>>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -693,8 +667,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.IsMeetingInProgress.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -707,8 +680,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.IsWhiteBoardEnabled.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -729,8 +701,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.ReplaceLocalAddressBook.ToString(), JsonConvert.SerializeObject(sites));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -743,8 +714,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.RequestHostPull.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -757,8 +727,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.RequestHostPush.ToString(), JsonConvert.SerializeObject(siteID));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -771,8 +740,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.RequestSystemRestart.ToString(), JsonConvert.SerializeObject(mode));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -789,8 +757,7 @@ namespace ConejoCore
                 args.Duration = duration;
 
                 var responseJson = SendMessage(MessageType.SetIxrinixPassword.ToString(), JsonConvert.SerializeObject(args));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -807,8 +774,7 @@ namespace ConejoCore
                 args.NewLayerPositionID = newLayerPosition;
 
                 var responseJson = SendMessage(MessageType.SetLayerIndex.ToString(), JsonConvert.SerializeObject(args));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -828,8 +794,7 @@ namespace ConejoCore
                 args.NewLayerPosition = newLayerPosition;
 
                 var responseJson = SendMessage(MessageType.SetLayerIndexByPosition.ToString(), JsonConvert.SerializeObject(args));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -848,8 +813,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.RotateLayers.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -862,8 +826,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.SetNodeSettings.ToString(), JsonConvert.SerializeObject(nodeSettings));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -876,8 +839,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.SetPrimaryDisplayOutput.ToString(), JsonConvert.SerializeObject(primaryDisplay));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -890,8 +852,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.SetRemoteSite.ToString(), JsonConvert.SerializeObject(remoteSite));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -904,8 +865,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.SetSingleSource.ToString(), JsonConvert.SerializeObject(singleSource));
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -931,8 +891,7 @@ namespace ConejoCore
                     args.IsAudioEnabled = !input.IsAudioEnabled;
 
                     var responseJson = SendMessage(MessageType.ToggleAudio.ToString(), JsonConvert.SerializeObject(args));
-                    var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                    return searchObject;
+                    return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
                 }
                 else
                 {
@@ -953,8 +912,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.ToggleForceDisplay.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -976,8 +934,7 @@ namespace ConejoCore
                     args.IsVisible = !input.IsVisible;
 
                     var responseJson = SendMessage(MessageType.ToggleInputVisibility.ToString(), JsonConvert.SerializeObject(args));
-                    var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                    return searchObject;
+                    return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
                 }
                 else
                 {
@@ -1010,8 +967,7 @@ namespace ConejoCore
                 // The method is named Change, but the message type it sends is
                 // SetFirstTouchScreenAssociation.
                 var responseJson = SendMessage(MessageType.SetFirstTouchScreenAssociation.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {
@@ -1024,8 +980,7 @@ namespace ConejoCore
             try
             {
                 var responseJson = SendMessage(MessageType.CheckIfTouchIsSetup.ToString());
-                var searchObject = JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
-                return searchObject;
+                return JsonConvert.DeserializeObject<ServerResponse<bool>>(responseJson);
             }
             catch (Exception ex)
             {

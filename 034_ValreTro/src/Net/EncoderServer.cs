@@ -135,7 +135,7 @@ namespace ValreTro.Net
             inputParams.bd3dAlloc = false;
             inputParams.bUseHWLib = false;
             inputParams.nBitRate = settings.VideoBitRate;
-            inputParams.ePipeLineType = 1;
+            inputParams.ePipeLineType = (int)EPipeLineType.PIPELINE_TYPE_STITCH;
             // The compositor pointer must be set through setCompositor before Startup, because it
             // is read only here and a later change does not reach an existing compressor.
             imageCompressor = new VelriTix.CEncodeSource(inputParams, new ThreadStart(imageCompressor_StatusMessage), Convert.ToInt32(inputImageFormat), compositorInterfacePointer);
@@ -311,7 +311,7 @@ namespace ValreTro.Net
                     return new EncodeData2Result { encodedVideoData = null, timestamp = 0 };
                 }
 
-                int length2 = 0;
+                int encodedLength = 0;
                 lock (imageCompressor)
                 {
                     // Checked inside the lock so the buffer is not read after Shutdown has stopped
@@ -320,10 +320,10 @@ namespace ValreTro.Net
                     {
                         return new EncodeData2Result { encodedVideoData = null, timestamp = 0 };  // the expected exception when shutting down
                     }
-                    length2 = imageCompressor.getEncodedFrame(compressedFramePtr, out timestamp);
+                    encodedLength = imageCompressor.getEncodedFrame(compressedFramePtr, out timestamp);
                 }
 
-                if (length2 <= 0)
+                if (encodedLength <= 0)
                 {
                     FENVAVEL.Logging.TraceQueue.TraceOld(string.Format("Unable to get encoded data for source {0}", 0), TracingLevel.HIGH, this, 0, 0);
                     return new EncodeData2Result { encodedVideoData = null, timestamp = 0 };
@@ -331,8 +331,8 @@ namespace ValreTro.Net
                 else
                 {
                     byte[] encodedVideoData = null;
-                    encodedVideoData = new byte[length2];
-                    System.Buffer.BlockCopy(compressedFrame, 0, encodedVideoData, 0, length2);
+                    encodedVideoData = new byte[encodedLength];
+                    System.Buffer.BlockCopy(compressedFrame, 0, encodedVideoData, 0, encodedLength);
                     return new EncodeData2Result { encodedVideoData = encodedVideoData, timestamp = (uint)timestamp };
                 }
                 }
@@ -382,24 +382,24 @@ namespace ValreTro.Net
                 }
 
 
-                int length2 = 0;
+                int encodedLength = 0;
                 lock (imageCompressor)
                 {
                     if (!IsRunning)
                     {
                         return false;  // the expected exception when shutting down
                     }
-                    length2 = imageCompressor.getEncodedFrame(compressedFramePtr, out timestamp);
+                    encodedLength = imageCompressor.getEncodedFrame(compressedFramePtr, out timestamp);
                 }
 
-                if (length2 <= 0)
+                if (encodedLength <= 0)
                 {
                     FENVAVEL.Logging.TraceQueue.TraceOld(string.Format("Unable to get encoded data for source {0}", 0), TracingLevel.HIGH, this, 0, 0);
                     return false;
                 }
                 // The copied frame is not returned; callers get only a success flag.
-                byte[] encodedVideoData = new byte[length2];
-                System.Buffer.BlockCopy(compressedFrame, 0, encodedVideoData, 0, length2);
+                byte[] encodedVideoData = new byte[encodedLength];
+                System.Buffer.BlockCopy(compressedFrame, 0, encodedVideoData, 0, encodedLength);
 
                 // only count good frames...
                 if (totalFramesEncoded++ >= 300)
@@ -420,13 +420,13 @@ namespace ValreTro.Net
         /// <summary>
         /// Scale the stream encoding bitrate by amount specified.
         /// </summary>
-        /// <param name="newPercentage">The new percentage.</param>
-        public void scaleBitrate(double newPercentage=0.90 )
+        /// <param name="factor">The factor the bitrate is multiplied by.</param>
+        public void scaleBitrate(double factor=0.90 )
         {
-            FENVAVEL.Logging.TraceQueue.TraceOld(string.Format("Scaling Encode BitRate to {0}% of current value.", newPercentage*100.0), TracingLevel.MEDIUM);
+            FENVAVEL.Logging.TraceQueue.TraceOld(string.Format("Scaling Encode BitRate to {0}% of current value.", factor*100.0), TracingLevel.MEDIUM);
             // This throws a NullReferenceException if it is called before Startup or after
             // Shutdown, because imageCompressor is null then.
-            imageCompressor.scaleBitrate(newPercentage);
+            imageCompressor.scaleBitrate(factor);
         }
 
         /// <summary>

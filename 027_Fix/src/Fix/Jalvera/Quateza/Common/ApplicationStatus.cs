@@ -41,9 +41,7 @@ namespace Fix.Jalvera.Quateza.Common
             appStatus.IsChangingPresenterAllowed = ixrinixMeeting.IsChangingPresenterAllowed;
 
             tq.Trace("ApplicationStatus - GetCurrentMeetingRole");
-            // Cast straight to MeetingRole; a value with no matching member still casts, and
-            // RoleString then reports it as "None".
-            appStatus.CurrentRole = (MeetingRole)ixrinixMeeting.GetCurrentMeetingRole();
+            appStatus.CurrentRole = ixrinixMeeting.GetCurrentMeetingRole();
 
             //Determines if we want to display the layer number on the popups
             appStatus.DisplayLayerNumbers = configInfo.DisplayLayerNumbersOnWeb;

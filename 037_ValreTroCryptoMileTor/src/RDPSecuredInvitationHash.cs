@@ -42,13 +42,13 @@ namespace ValreTro.Crypto.MileTor
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsSignatureValid(IntPtr ticketInnerXml, int ticketInnerXmlCount, IntPtr password, int passwordCount, IntPtr signature, int signatureCount)
         {
-            byte* byteTypePointer;
-            byte* byteTypePointer2;
-            byte* byteTypePointer1 = (byte*)ticketInnerXml.ToPointer();
-            byteTypePointer2 = (byte*)password.ToPointer();
-            byteTypePointer = (byte*)signature.ToPointer();
+            byte* pSignature;
+            byte* pPassword;
+            byte* pTicketInnerXml = (byte*)ticketInnerXml.ToPointer();
+            pPassword = (byte*)password.ToPointer();
+            pSignature = (byte*)signature.ToPointer();
             // Each pointer must stay valid for its count of bytes during this call.
-            return Module1.akh(this.m_pRDPSecuredInvitationHashImpl, byteTypePointer1, ticketInnerXmlCount, byteTypePointer2, passwordCount, byteTypePointer, signatureCount);
+            return Module1.akh(this.m_pRDPSecuredInvitationHashImpl, pTicketInnerXml, ticketInnerXmlCount, pPassword, passwordCount, pSignature, signatureCount);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace ConejoCore.ServerCommands
         /// Reports true no matter what happens, unless EndCurrentMeeting throws. Then HandleEx
         /// builds the response.
         /// </summary>
-        public static ServerResponse<bool> Execute(IIxrinixMeeting server, string message)
+        public static ServerResponse<bool> Execute(IIxrinixMeeting ixrinixMeeting, string message)
         {
             try
             {
@@ -20,7 +20,7 @@ namespace ConejoCore.ServerCommands
 
                 // using named pipes, so we don't need to make a return value
                 // we just need to disconnect
-                server.EndCurrentMeeting();
+                ixrinixMeeting.EndCurrentMeeting();
 
                 return serverResponse;
             }

@@ -9,7 +9,7 @@ namespace ConejoCore.ServerCommands
         /// Asks the host to start presenting. True is returned once the request is issued, not once
         /// the host complies.
         /// </summary>
-        public static ServerResponse<bool> Execute(IIxrinixMeeting server, String message)
+        public static ServerResponse<bool> Execute(IIxrinixMeeting ixrinixMeeting, String message)
         {
             try
             {
@@ -17,7 +17,7 @@ namespace ConejoCore.ServerCommands
                 response.Success = true;
                 response.Response = true;
 
-                server.RequestToHostToStartPresenting();
+                ixrinixMeeting.RequestToHostToStartPresenting();
 
                 return response;
             }

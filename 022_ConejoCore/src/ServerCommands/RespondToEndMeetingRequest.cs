@@ -9,7 +9,7 @@ namespace ConejoCore.ServerCommands
         /// The message is ignored. Ends the current meeting right away and replies true, unless
         /// ending it throws.
         /// </summary>
-        public static ServerResponse<bool> Execute(IIxrinixMeeting server, String message)
+        public static ServerResponse<bool> Execute(IIxrinixMeeting ixrinixMeeting, String message)
         {
             try
             {
@@ -17,7 +17,7 @@ namespace ConejoCore.ServerCommands
                 response.Success = true;
                 response.Response = true;
 
-                server.EndCurrentMeeting();
+                ixrinixMeeting.EndCurrentMeeting();
 
                 return response;
             }

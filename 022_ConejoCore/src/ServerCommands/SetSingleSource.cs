@@ -15,11 +15,11 @@ namespace ConejoCore.ServerCommands
 		{
 			try
 			{
-				bool properties = JsonConvert.DeserializeObject<Boolean>(message);
+				bool singleSource = JsonConvert.DeserializeObject<Boolean>(message);
 
 				ServerResponse<Boolean> response = new ServerResponse<Boolean>();
 				response.Success = true;
-				server.SetSingleSource(properties);
+				server.SetSingleSource(singleSource);
 				response.Response = true;
 				return response;
 			

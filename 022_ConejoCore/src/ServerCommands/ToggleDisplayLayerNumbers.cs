@@ -15,12 +15,12 @@ namespace ConejoCore.ServerCommands
 		{
 			try
 			{
-				bool properties = JsonConvert.DeserializeObject<Boolean>(message);
+				bool showNumbers = JsonConvert.DeserializeObject<Boolean>(message);
 
 				ServerResponse<Boolean> response = new ServerResponse<Boolean>();
 				response.Success = true;
 
-				Task<bool> task = server.SetDisplayLayerNumbers(properties);
+				Task<bool> task = server.SetDisplayLayerNumbers(showNumbers);
 				task.Wait();
 
 				response.Response = task.Result;

@@ -37,8 +37,8 @@ namespace ConejoCore.ServerCommands
 			{
 				var response = new ServerResponse<bool>();
 
-				var isLocked = updater.GetUpdateLock();
-				if (!isLocked)
+				var lockAcquired = updater.GetUpdateLock();
+				if (!lockAcquired)
 				{
 					response.Success = false;
 					response.ErrorMessage = "Update already in progress";

@@ -939,10 +939,10 @@ namespace ValreTro.Net
         /// <summary>
         /// Scale the bitrate by specified multiplier.
         /// </summary>
-        /// <param name="newPercentage"></param>
-        public void scaleBitrate(double newPercentage)
+        /// <param name="factor"></param>
+        public void scaleBitrate(double factor)
         {
-            int targetKbps = (int)(encodeBitRateKbs * newPercentage);
+            int targetKbps = (int)(encodeBitRateKbs * factor);
             setEncodeBitrate(targetKbps);
         }
 

@@ -165,8 +165,8 @@ namespace ValreTro.Roles.Encoder
                 {
                     // Slots are taken rounding up, so a request that is not a multiple of
                     // 5, such as 12, takes 3 slots while being granted 12.
-                    int framesAcquired = ((sourceFPS.RequestedFPS + minFPSPerNonUVIOSource - 1)/minFPSPerNonUVIOSource);
-                    availableFPS.RemoveRange(0, framesAcquired);
+                    int slotsAcquired = ((sourceFPS.RequestedFPS + minFPSPerNonUVIOSource - 1)/minFPSPerNonUVIOSource);
+                    availableFPS.RemoveRange(0, slotsAcquired);
 
                     sources.Add(sourceFPS);
                     sourceFPS.ActualFPS.fps = sourceFPS.RequestedFPS;
@@ -220,8 +220,8 @@ namespace ValreTro.Roles.Encoder
                 {
                     // All free slots are taken here; whatever is not handed out is returned as new
                     // slots at the end of the redistribution.
-                    int framesAcquired = (available/minFPSPerNonUVIOSource);
-                    availableFPS.RemoveRange(0, framesAcquired);
+                    int slotsAcquired = (available/minFPSPerNonUVIOSource);
+                    availableFPS.RemoveRange(0, slotsAcquired);
                 }
             }
 

@@ -135,7 +135,7 @@ namespace Calrevel.Updater.AppStart.ServerWatchdog.ServerRunner
             }
         }
 
-        private void StartProcess(string server, ref bool processAlreadyRunning, ref IProcess process)
+        private void StartProcess(string exePath, ref bool processAlreadyRunning, ref IProcess process)
         {
             if (process != null)
             {
@@ -143,16 +143,16 @@ namespace Calrevel.Updater.AppStart.ServerWatchdog.ServerRunner
 
                 Log(EventLogEntryType.Warning, "Server instance already running.  Waiting for instance to complete");
             }
-            else if (File.Exists(server))
+            else if (File.Exists(exePath))
             {
-                Log(EventLogEntryType.Information, "Launching Executable: {0}", server);
+                Log(EventLogEntryType.Information, "Launching Executable: {0}", exePath);
 
                 // Both stdout and stderr are routed to LogOutput.
-                process = _consoleRunner.RunAsync(server, null, null, LogOutput, LogOutput, null);
+                process = _consoleRunner.RunAsync(exePath, null, null, LogOutput, LogOutput, null);
             }
             else
             {
-                Log(EventLogEntryType.Warning, string.Format("Executable not found: {0}", server), server);
+                Log(EventLogEntryType.Warning, string.Format("Executable not found: {0}", exePath), exePath);
                 throw new Exception("Exe not found");
             }
         }

@@ -448,7 +448,7 @@ namespace ValreTro.Roles.Encoder.Source
             long total = 0;
             int count = 0;
 
-            ResolutionChangeEventArgs _sourceInfoPropagated = null;
+            ResolutionChangeEventArgs pendingResolutionChange = null;
 
             // Byte count the DMA buffers were sized for at Startup.
             int maxImageBytes = inputImageFormat.GetByteCount(detectedHActive * detectedVActive);
@@ -497,7 +497,7 @@ namespace ValreTro.Roles.Encoder.Source
                     {
                         // Starts a candidate at the new size with StabilizeCount at 150. A frame
                         // of a different size clears the candidate, and the check starts over.
-                        if (_sourceInfoPropagated == null)
+                        if (pendingResolutionChange == null)
                         {
                             //
                             // We have detected up a change in the input resolution. 
@@ -505,10 +505,10 @@ namespace ValreTro.Roles.Encoder.Source
                             //  wait until we see X number of consistent frame resolutions before we 
                             //  say that the resolution has actually switched.
                             //
-                            _sourceInfoPropagated = new ResolutionChangeEventArgs();
-                            _sourceInfoPropagated.SourceID = sourceID;
-                            _sourceInfoPropagated.DetectedHActive = result.DetectedHActive;
-                            _sourceInfoPropagated.DetectedVActive = result.DetectedVActive;
+                            pendingResolutionChange = new ResolutionChangeEventArgs();
+                            pendingResolutionChange.SourceID = sourceID;
+                            pendingResolutionChange.DetectedHActive = result.DetectedHActive;
+                            pendingResolutionChange.DetectedVActive = result.DetectedVActive;
                         }
                         else
                         {
@@ -516,12 +516,12 @@ namespace ValreTro.Roles.Encoder.Source
                             //  note that this is untested on devices that could flap resolution immediately.
                             //  In this case, we would probably want to switch down to a safe resolution and
                             //  continue to run until the point that the resolution stabilized.
-                            if (result.DetectedHActive == _sourceInfoPropagated.DetectedHActive && result.DetectedVActive == _sourceInfoPropagated.DetectedVActive)
+                            if (result.DetectedHActive == pendingResolutionChange.DetectedHActive && result.DetectedVActive == pendingResolutionChange.DetectedVActive)
                             {
                                 // The post-decrement compares the value from before the decrement,
                                 // so 151 more matching frames after the first one are needed
                                 // before the switch.
-                                if (_sourceInfoPropagated.StabilizeCount-- <= 0)
+                                if (pendingResolutionChange.StabilizeCount-- <= 0)
                                 {
                                     detectedHActive = result.DetectedHActive;
                                     detectedVActive = result.DetectedVActive;
@@ -530,9 +530,9 @@ namespace ValreTro.Roles.Encoder.Source
                                     {
                                         ResolutionChangeEvent(this, new ResolutionChangeEventArgs
                                         {
-                                            SourceID = _sourceInfoPropagated.SourceID,
-                                            DetectedHActive = _sourceInfoPropagated.DetectedHActive,
-                                            DetectedVActive = _sourceInfoPropagated.DetectedVActive
+                                            SourceID = pendingResolutionChange.SourceID,
+                                            DetectedHActive = pendingResolutionChange.DetectedHActive,
+                                            DetectedVActive = pendingResolutionChange.DetectedVActive
                                         });
          
                                         //
@@ -541,18 +541,18 @@ namespace ValreTro.Roles.Encoder.Source
                                         //  detected a new resolution. That controller will then tell all the other listeners
                                         //  that it is time to change. This results in a thread exit.
                                         // 
-                                        throw new Exception(string.Format("Resolution changed to {0}x{1}, exiting thread. New transcode job will be created shortly.", _sourceInfoPropagated.DetectedHActive, _sourceInfoPropagated.DetectedVActive));
+                                        throw new Exception(string.Format("Resolution changed to {0}x{1}, exiting thread. New transcode job will be created shortly.", pendingResolutionChange.DetectedHActive, pendingResolutionChange.DetectedVActive));
                                     }
 
                                     // Reached only when nobody subscribes to
                                     // ResolutionChangeEvent. The new size is then taken over
                                     // without exiting.
-                                    _sourceInfoPropagated = null;
+                                    pendingResolutionChange = null;
                                 }
                             }
                             else
                             {
-                                _sourceInfoPropagated = null;
+                                pendingResolutionChange = null;
                             }
                         }
                     }

@@ -136,9 +136,9 @@ namespace Calrevel.Updater.AppStart.ServerWatchdog.UpdateRunner.AppUpdater
         {
             try
             {
-                string initialBatPath = IO.Path.Combine(folder, String.Format("{0}.bat", filenameNoExt));
+                string batPath = IO.Path.Combine(folder, String.Format("{0}.bat", filenameNoExt));
                 DefaultAppStart.Log(EventLogEntryType.Information, "Running {0} batch file", filenameNoExt);
-                string output = _consoleRunner.Run(initialBatPath);
+                string output = _consoleRunner.Run(batPath);
                 DefaultAppStart.Log(EventLogEntryType.Information, output);
             }
             catch (Exception ex)

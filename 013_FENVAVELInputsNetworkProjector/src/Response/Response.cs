@@ -66,11 +66,11 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
         public Response() { }
         public bool IsSendDataIndication()
         {
-            return ((DomainMCSPDUChoice >> 2) == 26);
+            return ((DomainMCSPDUChoice >> 2) == (byte)PacketTypes.RDP_PDU_DATA);
         }
         public bool IsLicensePacket()
         {
-            return ((tsSecurityHeaderFlags & 0x0080) == 0x0080);
+            return ((tsSecurityHeaderFlags & (ushort)SecurityHeaderFlags.SEC_LICENSE_PKT) == (ushort)SecurityHeaderFlags.SEC_LICENSE_PKT);
         }
         public Response(Response r)
         {
@@ -220,7 +220,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
        
         public static Boolean ReadPDU(Response r, NetworkStream ns, ushort ioChannelId, RC4 rc4, byte[] clientDecryptKey128, byte[] macKey128, int clientDecryptCheckSumUseCount)
         {
-            if ((r.tsSecurityHeaderFlags & 0x0008) == 0x0008) // SEC_ENCRYPT
+            if ((r.tsSecurityHeaderFlags & (ushort)SecurityHeaderFlags.SEC_ENCRYPT) == (ushort)SecurityHeaderFlags.SEC_ENCRYPT)
             {
                 //RC4 Encrypted. Signature: HMAC_MD5. SignatureLength: 8
                 if (r.DomainMCSPDUUserDataLength < 4 + 8)
@@ -237,7 +237,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 byte[] encryptedStringLength = BitConverter.GetBytes(_encryptedString.Length);
                 byte[] clientDecryptCheckSumUseCountBytes = BitConverter.GetBytes(clientDecryptCheckSumUseCount);
                 byte[] computedSignature;
-                if ((r.tsSecurityHeaderFlags & 0x0800) == 0x0800) // SEC_SECURE_CHECKSUM
+                if ((r.tsSecurityHeaderFlags & (ushort)SecurityHeaderFlags.SEC_SECURE_CHECKSUM) == (ushort)SecurityHeaderFlags.SEC_SECURE_CHECKSUM)
                 {
                     computedSignature = NonFIPSHelpers.SaltedMAC(macKey128, encryptedStringLength, _encryptedString, clientDecryptCheckSumUseCountBytes);
                 }

@@ -60,7 +60,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                 ushort flagsHi = LittleEndian.ReadUInt16(ns);
 
                 MemoryStream pdu;
-                if ((flags & 0x0008) == 0x0008) // SEC_ENCRYPT
+                if ((flags & (ushort)SecurityHeaderFlags.SEC_ENCRYPT) == (ushort)SecurityHeaderFlags.SEC_ENCRYPT)
                 {
                     //RC4 Encrypted. Signature: HMAC_MD5. SignatureLength: 8
                     byte[] signature = new byte[8];
@@ -73,7 +73,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                     byte[] encryptedStringLength = BitConverter.GetBytes(encryptedString.Length);
                     byte[] clientDecryptCheckSumUseCountBytes = BitConverter.GetBytes(clientDecryptCheckSumUseCount);
                     byte[] computedSignature;
-                    if ((flags & 0x0800) == 0x0800) // SEC_SECURE_CHECKSUM
+                    if ((flags & (ushort)SecurityHeaderFlags.SEC_SECURE_CHECKSUM) == (ushort)SecurityHeaderFlags.SEC_SECURE_CHECKSUM)
                     {
                         computedSignature = NonFIPSHelpers.SaltedMAC(macKey128, encryptedStringLength, encryptedString, clientDecryptCheckSumUseCountBytes);
                     }

@@ -35,7 +35,7 @@ namespace FENVAVEL.Inputs.NetworkProjector
         {
             MemoryStream ms = pdu.PduMemoryStream;
 
-            UInt16 versionMajor = LittleEndian.ReadUInt16(ms);
+            UInt16 component = LittleEndian.ReadUInt16(ms);
             UInt16 packetTypeFlags = LittleEndian.ReadUInt16(ms);
 
             switch(packetTypeFlags)

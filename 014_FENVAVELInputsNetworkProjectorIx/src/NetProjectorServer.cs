@@ -206,29 +206,29 @@ namespace FENVAVEL.Inputs.NetworkProjector.Ixrinix
                     if (message.ToUpper() == "BRIOCAST")
                     {
                         //we have received a request from another Ixrinix to get is name
-                        var ixrinixName = string.Format("BRIOCAST|{0}|{1}", _brioname, Helper.GetFirstLocalIPAddress(e.Sender).ToString());
-                        var endPoint1 = new UnicastSender();
-                        endPoint1.Startup(e.Sender.ToString(), e.SenderPort);
+                        var nameReply = string.Format("BRIOCAST|{0}|{1}", _brioname, Helper.GetFirstLocalIPAddress(e.Sender).ToString());
+                        var nameReplySender = new UnicastSender();
+                        nameReplySender.Startup(e.Sender.ToString(), e.SenderPort);
                         // Each reply waits up to 5 seconds, blocking the receive loop for that
                         // long.
-                        endPoint1.SendDataAsync(Encoding.UTF8.GetBytes(ixrinixName)).Wait(5000);
-                        endPoint1.Shutdown();
+                        nameReplySender.SendDataAsync(Encoding.UTF8.GetBytes(nameReply)).Wait(5000);
+                        nameReplySender.Shutdown();
                         return;
                     }
                 }
                 // Non-XML datagrams throw here and are only traced.
                 XDocument xdocument = XDocument.Parse(message);
-                var d1 = (XNamespace)"http://schemas.xmlsoap.org/ws/2005/04/discovery";
-                var d2 = (XNamespace)"http://schemas.xmlsoap.org/ws/2004/08/addressing";
+                var discoveryNs = (XNamespace)"http://schemas.xmlsoap.org/ws/2005/04/discovery";
+                var addressingNs = (XNamespace)"http://schemas.xmlsoap.org/ws/2004/08/addressing";
                 // SingleOrDefault throws if a message holds more than one Types element, so such
                 // probes go unanswered.
-                var type = xdocument.Descendants(d1 + "Types").Select(x => x.Value).SingleOrDefault();
+                var type = xdocument.Descendants(discoveryNs + "Types").Select(x => x.Value).SingleOrDefault();
                 if (type != null)
                 {
                     if ((type == "wsdp:Device user:ProjectorPortType") ||
                         (type == "wsdp:Device pro:ProjectorPortType pro:ProjectorDevice"))
                     {
-                        var messageId = xdocument.Descendants(d2 + "MessageID").Select(x => x.Value).SingleOrDefault();
+                        var messageId = xdocument.Descendants(addressingNs + "MessageID").Select(x => x.Value).SingleOrDefault();
                         Log.Info("WS Discovery for MessageID {0}", messageId);
                         var endPoint = new UnicastSender();
                         endPoint.Startup(e.Sender.ToString(), e.SenderPort);

@@ -18,7 +18,7 @@ namespace FENVAVEL.Meeting
         void OnGuestRequestedToStartPresenting(IMeetingMember guestRequestingToPresent, Action<PresentingRequestResponse> response);
 
         void OnPresentingStarting(IPresentingInfo presentingInfo);
-        void OnViewingStarting(IViewingInfo presentingInfo);
+        void OnViewingStarting(IViewingInfo viewingInfo);
         void OnMeetingEnded(EndMeetingReason endMeetingReason);
         void OnWhiteboardChanged(WhiteboardSharingState args);
         void OnAnnotationChanged(AnnotationSharingState annotationSharingState);

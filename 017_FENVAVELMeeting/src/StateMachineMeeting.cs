@@ -163,9 +163,9 @@ namespace FENVAVEL.Meeting
             _scheduler.RaiseEvent(() => PresentingStarting(presentingInfo));
         }
 
-        public void OnViewingStarting(IViewingInfo presentingInfo)
+        public void OnViewingStarting(IViewingInfo viewingInfo)
         {
-            _scheduler.RaiseEvent(() => ViewingStarting(presentingInfo));
+            _scheduler.RaiseEvent(() => ViewingStarting(viewingInfo));
         }
 
         public void OnMeetingEnded(EndMeetingReason endMeetingReason)

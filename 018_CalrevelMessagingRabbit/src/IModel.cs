@@ -29,7 +29,7 @@ namespace Calrevel.Messaging.Rabbit
 
         void BasicPublish(string exchangeName, string routingKey, IMessageProperties basicProperties, byte[] body);
 
-        void BasicConsume(IQueue queue, bool b, IConsumer consumer);
+        void BasicConsume(IQueue queue, bool noAck, IConsumer consumer);
 
         /// <summary>
         /// With multiple set, every delivery up to and including deliveryTag is acknowledged.

@@ -99,8 +99,8 @@ namespace Calrevel.Quateza.Wifi
             {
                 // Entry i starts at base + 8 + i * size. For example, entry 3 starts at base + 8 +
                 // 3 * size.
-                IntPtr ppWlanAvailableNetwork = new IntPtr(ppThis.ToInt64() + (i * sizeOfWlanProfileInfo));
-                ProfileInfo[i] = (WLAN_PROFILE_INFO)Marshal.PtrToStructure(ppWlanAvailableNetwork, typeof(WLAN_PROFILE_INFO));
+                IntPtr pProfileInfo = new IntPtr(ppThis.ToInt64() + (i * sizeOfWlanProfileInfo));
+                ProfileInfo[i] = (WLAN_PROFILE_INFO)Marshal.PtrToStructure(pProfileInfo, typeof(WLAN_PROFILE_INFO));
             }
         }
     }

@@ -289,7 +289,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
                         crp.mcsNetChannelId = LittleEndian.ReadUInt16(ns);
 
                         ushort channelCount = LittleEndian.ReadUInt16(ns);
-                        ushort chans = channelCount;
+                        ushort channelIdCount = channelCount;
 
                         //Get all channel IDs assigned.
                         for (; channelCount > 0; channelCount--)
@@ -299,11 +299,11 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
 
                         //The rest (if any) is output as bytes UNREAD, 
                         //I prefer to maintain a 100% accurate lenght of Stream by reading all out.
-                        int badaptive = length - 8 - (chans * 2);
-                        if (badaptive > 0)
+                        int unreadLength = length - 8 - (channelIdCount * 2);
+                        if (unreadLength > 0)
                         {
-                            remainingBytes = new byte[badaptive];
-                            Utils.Read(remainingBytes, badaptive, ns);
+                            remainingBytes = new byte[unreadLength];
+                            Utils.Read(remainingBytes, unreadLength, ns);
                         }
                     }
                     else if (tag == 0x0C04)

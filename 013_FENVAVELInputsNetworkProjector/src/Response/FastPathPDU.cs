@@ -46,12 +46,12 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
 
         public MemoryStream FastPathUpdateStream() { return ms; }
 
-        public static FastPathPDU FromNetworkStream(byte version, NetworkStream ns, FastPathPDU previousFragment, RC4 rc4, byte[] clientDecryptKey128, byte[] macKey128, int clientDecryptCheckSumUseCount)
+        public static FastPathPDU FromNetworkStream(byte header, NetworkStream ns, FastPathPDU previousFragment, RC4 rc4, byte[] clientDecryptKey128, byte[] macKey128, int clientDecryptCheckSumUseCount)
         {
             FastPathPDU fpPDU = new FastPathPDU();
             try
             {
-                byte secFlags = (byte)((version & 0xc0) >> 6);
+                byte secFlags = (byte)((header & 0xc0) >> 6);
                 int headerLen = 1;
 
                 ushort length = 0;

@@ -208,17 +208,17 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response
             LittleEndian.WriteUInt16((ushort)ae.GetByteCount(hostname), licenseRequest);
             licenseRequest.Write(ae.GetBytes(hostname), 0, ae.GetByteCount(hostname));
 
-            int songsLength = licenseRequest.ToArray().Length;
+            int licenseRequestLength = licenseRequest.ToArray().Length;
 
-            var rdpp = new MemoryStream();
-            rdpp.WriteByte(0x13); // bMsgtype: New License request
-            rdpp.WriteByte(0x03); // wPreambleVersion
+            var preamble = new MemoryStream();
+            preamble.WriteByte(0x13); // bMsgtype: New License request
+            preamble.WriteByte(0x03); // wPreambleVersion
             // wMsgSize
-            LittleEndian.WriteUInt16((ushort)(songsLength + 4), rdpp);
-            int engths = rdpp.ToArray().Length;
-            byte[] finalPacket = new byte[engths + songsLength];
-            Array.Copy(rdpp.ToArray(), 0, finalPacket, 0, engths);
-            Array.Copy(licenseRequest.ToArray(), 0, finalPacket, engths, songsLength);
+            LittleEndian.WriteUInt16((ushort)(licenseRequestLength + 4), preamble);
+            int preambleLength = preamble.ToArray().Length;
+            byte[] finalPacket = new byte[preambleLength + licenseRequestLength];
+            Array.Copy(preamble.ToArray(), 0, finalPacket, 0, preambleLength);
+            Array.Copy(licenseRequest.ToArray(), 0, finalPacket, preambleLength, licenseRequestLength);
 
             return finalPacket;
         }

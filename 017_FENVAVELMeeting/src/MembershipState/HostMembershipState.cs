@@ -79,9 +79,9 @@ namespace FENVAVEL.Meeting.MembershipState
 
 			// ToList snapshots the keys because RemoveMember changes the dictionary while it is
 			// being iterated.
-			foreach (var remoteGuest in _remoteGuests.Keys.ToList())
+			foreach (var member in _remoteGuests.Keys.ToList())
 			{
-				RemoveMember(remoteGuest);
+				RemoveMember(member);
 			}
 		}
 

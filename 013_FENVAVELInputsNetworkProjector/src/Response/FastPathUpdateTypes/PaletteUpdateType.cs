@@ -24,7 +24,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response.FastPathUpdateTypes
         public static PaletteUpdateType Create(FastPathPDU fastPathPDU, RDPProtocol rdp)
         {
             TraceQueue.TraceOld(string.Format("Palette Update"), TracingLevel.DEBUG2);
-            var bitmapDataUpdateMsg = new PaletteUpdateType() { rdp = rdp };
+            var paletteUpdate = new PaletteUpdateType() { rdp = rdp };
             var fastPathUpdateData = fastPathPDU.FastPathUpdateStream();
             // These two words are read only to move the stream to the colour count and are not
             // used afterwards.
@@ -35,7 +35,7 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response.FastPathUpdateTypes
             // Clip number of colors at 256 (prevent Access Violation).
             if (numberColors > 256) numberColors = 256;
 
-            bitmapDataUpdateMsg.PaletteEntries = new List<PaletteEntry>();
+            paletteUpdate.PaletteEntries = new List<PaletteEntry>();
             // The count is capped at 256 above, so a ushort index cannot wrap before the loop
             // ends.
             for(ushort colorIndex = 0; colorIndex < numberColors; colorIndex++)
@@ -44,9 +44,9 @@ namespace FENVAVEL.Inputs.NetworkProjector.Response.FastPathUpdateTypes
                 paletteEntry.red = fastPathUpdateData.ReadByte();
                 paletteEntry.green = fastPathUpdateData.ReadByte();
                 paletteEntry.blue = fastPathUpdateData.ReadByte();
-                bitmapDataUpdateMsg.PaletteEntries.Add(paletteEntry);
+                paletteUpdate.PaletteEntries.Add(paletteEntry);
             }
-            return bitmapDataUpdateMsg;
+            return paletteUpdate;
         }
 
     }

@@ -72,21 +72,21 @@ namespace Calrevel.Quateza.Common
                 frame.VPosition = Drawing.Transforms.Velocity(t, cur.EaseOut, next.EaseIn, (float)cur.VPosition, (float)next.VPosition, cur.Duration);
                 frame.Width = Drawing.Transforms.Velocity(t, cur.EaseOut, next.EaseIn, (float)cur.Width, (float)next.Width, cur.Duration);
                 // Crop and aspect ratio stay linear even when the motion type is Velocity.
-                frame.CropTop = (float)Drawing.Transforms.Linear(t, (float)cur.CropTop, (float)next.CropTop);
-                frame.CropLeft = (float)Drawing.Transforms.Linear(t, (float)cur.CropLeft, (float)next.CropLeft);
-                frame.CropBottom = (float)Drawing.Transforms.Linear(t, (float)cur.CropBottom, (float)next.CropBottom);
-                frame.CropRight = (float)Drawing.Transforms.Linear(t, (float)cur.CropRight, (float)next.CropRight);
+                frame.CropTop = Drawing.Transforms.Linear(t, (float)cur.CropTop, (float)next.CropTop);
+                frame.CropLeft = Drawing.Transforms.Linear(t, (float)cur.CropLeft, (float)next.CropLeft);
+                frame.CropBottom = Drawing.Transforms.Linear(t, (float)cur.CropBottom, (float)next.CropBottom);
+                frame.CropRight = Drawing.Transforms.Linear(t, (float)cur.CropRight, (float)next.CropRight);
                 frame.AspectRatioOverride = Drawing.Transforms.Linear(t, currentAspectRatio, nextAspectRatio);
             }
             else
             {
-                frame.HPosition = (float)Drawing.Transforms.Linear(t, (float)cur.HPosition, (float)next.HPosition);
-                frame.VPosition = (float)Drawing.Transforms.Linear(t, (float)cur.VPosition, (float)next.VPosition);
-                frame.Width = (float)Drawing.Transforms.Linear(t, (float)cur.Width, (float)next.Width);
-                frame.CropTop = (float)Drawing.Transforms.Linear(t, (float)cur.CropTop, (float)next.CropTop);
-                frame.CropLeft = (float)Drawing.Transforms.Linear(t, (float)cur.CropLeft, (float)next.CropLeft);
-                frame.CropBottom = (float)Drawing.Transforms.Linear(t, (float)cur.CropBottom, (float)next.CropBottom);
-                frame.CropRight = (float)Drawing.Transforms.Linear(t, (float)cur.CropRight, (float)next.CropRight);
+                frame.HPosition = Drawing.Transforms.Linear(t, (float)cur.HPosition, (float)next.HPosition);
+                frame.VPosition = Drawing.Transforms.Linear(t, (float)cur.VPosition, (float)next.VPosition);
+                frame.Width = Drawing.Transforms.Linear(t, (float)cur.Width, (float)next.Width);
+                frame.CropTop = Drawing.Transforms.Linear(t, (float)cur.CropTop, (float)next.CropTop);
+                frame.CropLeft = Drawing.Transforms.Linear(t, (float)cur.CropLeft, (float)next.CropLeft);
+                frame.CropBottom = Drawing.Transforms.Linear(t, (float)cur.CropBottom, (float)next.CropBottom);
+                frame.CropRight = Drawing.Transforms.Linear(t, (float)cur.CropRight, (float)next.CropRight);
                 frame.AspectRatioOverride = Drawing.Transforms.Linear(t, currentAspectRatio, nextAspectRatio);
             }
 

@@ -9,7 +9,7 @@ namespace Calrevel.Quateza.Inputs.Video
 {
     public class UvioBoardInputProvider : IInputProvider
     {
-        public bool AllowNewInputs { get { return allowNewInputs; } set { if (!allowNewInputs && value) { allowNewInputs = value; while (allowNewInputs && pendingInputs.Any()) { var input = pendingInputs[0]; pendingInputs.Remove(input); OnInputAdded((UvioInput)input); } } else { allowNewInputs = value; } } }
+        public bool AllowNewInputs { get { return allowNewInputs; } set { if (!allowNewInputs && value) { allowNewInputs = value; while (allowNewInputs && pendingInputs.Any()) { var input = pendingInputs[0]; pendingInputs.Remove(input); OnInputAdded(input); } } else { allowNewInputs = value; } } }
 
         public event InputAddedHandler InputAdded;
 

@@ -42,7 +42,7 @@ namespace Calrevel.Quateza.Meeting
                 // Any Status outside these cases, including None, reads back as InvitationOpen.
                 switch (Status)
                 {
-                    // Read back as 017 sets them: an invited guest, one that declined or
+                    // Read back as FENVAVEL.Meeting sets them: an invited guest, one that declined or
                     // cannot take part, one the host lost.
                     case MeetingRequestResponse.Pending:
                         return MeetingMemberStatus.Inviting;

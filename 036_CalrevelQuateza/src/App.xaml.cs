@@ -242,9 +242,9 @@ namespace Calrevel.Quateza
 			var addressBookManagerMediator = new AddressBookManagerMediator(remoteSiteSource, ixrinixFanoutSender);
 
 			//Fin crypto context
-			var c1 = new Arc4ContextFactory();
-			var c2 = new AESCM128HMACSHA80CryptoContextCLIFactory();
-			var contextFinder = new ContextFinder(new IContextFactory[] { c1, c2 });
+			var arc4ContextFactory = new Arc4ContextFactory();
+			var aesContextFactory = new AESCM128HMACSHA80CryptoContextCLIFactory();
+			var contextFinder = new ContextFinder(new IContextFactory[] { arc4ContextFactory, aesContextFactory });
 			var rtpEncryptionOptions = new RtpEncryptionOptions(Settings.Default.EncryptMeetingTraffic, contextFinder);
 
 			var rtpOptions = new RtpOptions(rtpEncryptionOptions);

@@ -218,16 +218,16 @@ namespace Calrevel.Quateza
                 double vRef2 = vRef;
 
 
-                float horizWidth = (float)(kf.Width * ps.Size.Width);
+                float layerWidth = (float)(kf.Width * ps.Size.Width);
                 // A non-zero AspectRatioOverride takes precedence over the input's own aspect
                 // ratio.
                 float aspect = (kf.AspectRatioOverride != 0) ? kf.AspectRatioOverride : ((input == null) ? 1.0f : input.AspectRatio());
-                float vertWidth = horizWidth / aspect;
+                float layerHeight = layerWidth / aspect;
 
-                float cropTop = (float)(kf.CropTop * vertWidth);
-                float cropLeft = (float)(kf.CropLeft * horizWidth);
-                float cropBottom = (float)(kf.CropBottom * vertWidth);
-                float cropRight = (float)(kf.CropRight * horizWidth);
+                float cropTop = (float)(kf.CropTop * layerHeight);
+                float cropLeft = (float)(kf.CropLeft * layerWidth);
+                float cropBottom = (float)(kf.CropBottom * layerHeight);
+                float cropRight = (float)(kf.CropRight * layerWidth);
 
                 
 
@@ -236,19 +236,19 @@ namespace Calrevel.Quateza
 
                 // Crops that add up to more than the size give zero rather than a negative width
                 // or height.
-                float w = (float)(horizWidth - cropLeft - cropRight);
+                float w = layerWidth - cropLeft - cropRight;
                 if (w < 0)
                     w = 0;
 
-                float h = (float)(vertWidth - cropTop - cropBottom);
+                float h = layerHeight - cropTop - cropBottom;
                 if (h < 0)
                     h = 0;
 
 
                 // The origin moves by the left and top crop, so the rectangle covers only the
                 // visible part.
-                int x = (int)Math.Round(center_h - horizWidth / 2f + cropLeft);
-                int y = (int)Math.Round(center_v - vertWidth / 2f + cropTop);
+                int x = (int)Math.Round(center_h - layerWidth / 2f + cropLeft);
+                int y = (int)Math.Round(center_v - layerHeight / 2f + cropTop);
 
 
 

@@ -89,38 +89,38 @@ namespace Calrevel.Quateza
             var t = new Thread(() =>
             {
                 Log.Info("");
-                using (var ie = new SplashScreen())
+                using (var splashScreen = new SplashScreen())
                 {
                     try
                     {
-                        ie.NeedsActivation = _isSoftwareUpdateRequired;
-                        ie.Version = _applicationVersion;
-                        ie.SerialNumber = _serialNumber;
-                        ie.IxrinixName = _ixrinixName;
-                        ie.IxrinixPassword = _ixrinixPassword;
-                        ie.MessageTitle = _messageHeader;
-                        ie.MessageContent = _message;
+                        splashScreen.NeedsActivation = _isSoftwareUpdateRequired;
+                        splashScreen.Version = _applicationVersion;
+                        splashScreen.SerialNumber = _serialNumber;
+                        splashScreen.IxrinixName = _ixrinixName;
+                        splashScreen.IxrinixPassword = _ixrinixPassword;
+                        splashScreen.MessageTitle = _messageHeader;
+                        splashScreen.MessageContent = _message;
 
-                        ie.ShowDnsName = _useDomainName1 || _useDomainName2;
-                        ie.IxrinixDnsName = _displayNetworkAddress;
-                        ie.IxrinixIpAddress = _displayNetworkIpAddress;
+                        splashScreen.ShowDnsName = _useDomainName1 || _useDomainName2;
+                        splashScreen.IxrinixDnsName = _displayNetworkAddress;
+                        splashScreen.IxrinixIpAddress = _displayNetworkIpAddress;
 
-                        ie.UserLogoName = Path.Combine(_logoFolder, _userLogoName);
+                        splashScreen.UserLogoName = Path.Combine(_logoFolder, _userLogoName);
 
-                        ie.NetworkName = _displayWirelessSsid;
-                        ie.NetworkPassword = _displayWirelessPassword;
-                        ie.IsWireless = _displayWireless;
+                        splashScreen.NetworkName = _displayWirelessSsid;
+                        splashScreen.NetworkPassword = _displayWirelessPassword;
+                        splashScreen.IsWireless = _displayWireless;
 
                         // When the actual network differs from the configured one, a
                         // network-changed notice replaces the custom message.
                         if (_actualDisplayNetwork != _displayNetwork)
                         {
-                            ie.MessageTitle = SplashResources.NetworkChangedMsgTitle;
-                            ie.MessageContent = SplashResources.NetworkChangedMsgContent;
+                            splashScreen.MessageTitle = SplashResources.NetworkChangedMsgTitle;
+                            splashScreen.MessageContent = SplashResources.NetworkChangedMsgContent;
                         }
 
                         Log.Debug("Creating DefaultBackground {0}x{1}",_width,_height);
-                        bmp = ie.GetBitmap(_width, _height);
+                        bmp = splashScreen.GetBitmap(_width, _height);
 
                         if(bmp != null)
                             Log.Trace("Created DefaultBackground {0}x{1}", bmp.Width, bmp.Height);

@@ -101,11 +101,11 @@ namespace Calrevel.Quateza
                 _topContainer.Width = Width;
                 _topContainer.Height = Height;
                 var sz = new Size(Width, Height);
-                var stuff = new Rect(new Point(0, 0), sz);
+                var fullArea = new Rect(new Point(0, 0), sz);
                 // Measure and Arrange are called by hand because the control is not in a visible
                 // window, so layout would otherwise never run before rendering.
                 _topContainer.Measure(sz);
-                _topContainer.Arrange(stuff);
+                _topContainer.Arrange(fullArea);
                 var drawingVisual = new DrawingVisual();
                 using (DrawingContext drawingContext = drawingVisual.RenderOpen())
                 {
@@ -115,7 +115,7 @@ namespace Calrevel.Quateza
                                  {
                                      ViewboxUnits =
                                          BrushMappingMode.Absolute,
-                                     Viewbox = stuff,
+                                     Viewbox = fullArea,
                                      Stretch =
                                          Stretch.Uniform
                                  };

@@ -81,9 +81,9 @@ namespace Calrevel.Quateza.ConfigManager
         public Config EditConfig(Func<Config,bool> editConfigHere)
         {
             Log.Trace("Entering");
-            Config returnVal;
+            Config resultConfig;
 
-            bool retVal = false;
+            bool keepEdit = false;
             lock (_configLock)
             {
                 EnsureConfigLoaded();
@@ -94,10 +94,10 @@ namespace Calrevel.Quateza.ConfigManager
                 try
                 {
                     Log.Trace("Calling EditConfigHere");
-                    retVal = editConfigHere(_config);
+                    keepEdit = editConfigHere(_config);
                     Log.Trace("EditConfigHere Done");
 
-                    if (retVal)
+                    if (keepEdit)
                         Save();
                     else
                         _config = saveCopy;
@@ -110,17 +110,17 @@ namespace Calrevel.Quateza.ConfigManager
                     _config = saveCopy;
                 }
 
-                returnVal = _config.Copy();
+                resultConfig = _config.Copy();
             }
 
             // Listeners are notified outside the lock, so a handler that reads Config or edits
             // again does not run while the lock is held.
-            if (retVal)
-                ConfigChanged(returnVal);
+            if (keepEdit)
+                ConfigChanged(resultConfig);
 
             Log.Trace("Done.");
 
-            return returnVal;
+            return resultConfig;
         }
 
         /// <summary>

@@ -209,8 +209,8 @@ namespace Calrevel.Quateza.Encoding
 
                             BeginTranscodeOperationEventArgs beginSourceEncodingArgs = new BeginTranscodeOperationEventArgs(GetInputSource(), GetOutputSource(), GetEncodingSettings(), PixelFormat);
 
-                            var encStartTask = encoder.BeginTranscodeOperationSync(beginSourceEncodingArgs);
-                            EncoderSource = encStartTask as AVResource;
+                            var encoderResource = encoder.BeginTranscodeOperationSync(beginSourceEncodingArgs);
+                            EncoderSource = encoderResource as AVResource;
                             if (EncoderSource != null)
                                 TraceQueue.TraceOld(this, TracingLevel.Debug3, $"QuatezaEncoderInput: Encoder work thread. Initialized EncoderSource to {EncoderSource}, resolution: {HActive}x{VActive}");
                         }

@@ -90,14 +90,14 @@ namespace Calrevel.Quateza.Outputs
             Log.Info("NormalResolutionString: {0} OutputCountDesired: {1}", NormalResolutionString, NumberOfOutputsDesired );
             _isMeetingResolutionSet = false;
             OutputConfigUbi outputConfig = null;
-            bool forceResolutionFlag = true;
+            bool useAutoDetectedResolution = true;
             try
             {
                 FactoryOutputFormat outFormat;
                 if (Enum.TryParse(NormalResolutionString, true, out outFormat))
                 {
                     // TryParse also accepts numeric strings that name no member, so this check is
-                    // needed. When parsing or this check fails, forceResolutionFlag stays true and
+                    // needed. When parsing or this check fails, useAutoDetectedResolution stays true and
                     // the displays are read instead. Case is ignored.
                     if(Enum.IsDefined(typeof(FactoryOutputFormat),outFormat))
                     {
@@ -107,7 +107,7 @@ namespace Calrevel.Quateza.Outputs
                             IsOutput1Enabled = NumberOfOutputsDesired > 0,
                             IsOutput2Enabled = NumberOfOutputsDesired > 1,
                         };
-                        forceResolutionFlag = false;
+                        useAutoDetectedResolution = false;
                         Log.Info("Forcing resolution {2}. {0}x{1}", outputConfig.HActive, outputConfig.VActive, outFormat);
                     }
                 }
@@ -116,7 +116,7 @@ namespace Calrevel.Quateza.Outputs
                 Log.Warn(ex, "Failed to force resolution.");
             }
 
-            if (forceResolutionFlag)
+            if (useAutoDetectedResolution)
             {
                 if (_pciInterface != null)
                 {

@@ -25,12 +25,12 @@ namespace Calrevel.Quateza.ZipBuilder
             {
                 // Only the file name is kept, so parts added under the same name in different
                 // folders collide when the part is created.
-                Uri partUriDocument = PackUriHelper.CreatePartUri(new Uri(string.Format(".\\{0}", Path.GetFileName(name)), UriKind.Relative));
-                PackagePart packagePartCROdocument = _zip.CreatePart(partUriDocument, string.Empty, CompressionOption.Normal);
+                Uri partUri = PackUriHelper.CreatePartUri(new Uri(string.Format(".\\{0}", Path.GetFileName(name)), UriKind.Relative));
+                PackagePart part = _zip.CreatePart(partUri, string.Empty, CompressionOption.Normal);
 
-                using (Stream srcStream = packagePartCROdocument.GetStream())
+                using (Stream partStream = part.GetStream())
                 {
-                    srcStream.Write(data, 0, data.Length);
+                    partStream.Write(data, 0, data.Length);
                 }
 
                 return this;

@@ -14,7 +14,7 @@ namespace Calrevel.Quateza.Diagnostics.CurrentStatusBuilder.InputSource
         private static readonly TraceQueue Log = new TraceQueue(typeof(InputManagerInputSource));
         private static readonly TraceQueue StatisticsLog = new TraceQueue("Calrevel.Quateza.Statistics.MediaEvent");
         private readonly FENVAVEL.Inputs.IInputManager _inputManager;
-        private readonly int _seconds;
+        private readonly int _secondsToAverageOver;
         private readonly Dictionary<FENVAVEL.Inputs.IInput, List<InputMediaEvent>> _inputData;
         private readonly Timer _timer;
 
@@ -28,7 +28,7 @@ namespace Calrevel.Quateza.Diagnostics.CurrentStatusBuilder.InputSource
             _inputManager.InputRemoved += _inputManager_InputRemoved;
             _inputManager.MediaEvent += _inputManager_MediaEvent;
 
-            _seconds = secondsToAverageOver;
+            _secondsToAverageOver = secondsToAverageOver;
             _inputData = new Dictionary<FENVAVEL.Inputs.IInput, List<InputMediaEvent>>();
 
             // Interval is in milliseconds; the timer keeps running for the life of this object.
@@ -42,7 +42,7 @@ namespace Calrevel.Quateza.Diagnostics.CurrentStatusBuilder.InputSource
         {
             // Events older than one averaging window are dropped, so the figures only reflect the
             // last secondsToAverageOver seconds.
-            var expiredTime = DateTime.Now.AddSeconds(-1 * _seconds);
+            var expiredTime = DateTime.Now.AddSeconds(-1 * _secondsToAverageOver);
             // Iterates a snapshot so the map lock is not held while each event list is locked and
             // trimmed.
             foreach (var input in GetInputDataCopy())
@@ -74,7 +74,7 @@ namespace Calrevel.Quateza.Diagnostics.CurrentStatusBuilder.InputSource
 
         void _inputManager_MediaEvent(FENVAVEL.Inputs.MediaEventArgs args)
         {
-            List<InputMediaEvent> inputs = null;
+            List<InputMediaEvent> inputEvents = null;
 
             if (args.mediaData == null || args.mediaData.Media == null)
                 return;
@@ -85,15 +85,15 @@ namespace Calrevel.Quateza.Diagnostics.CurrentStatusBuilder.InputSource
             {
                 // Frames from an input that was never reported as added, or was already removed,
                 // are ignored.
-                if (!_inputData.TryGetValue(args.Input, out inputs))
+                if (!_inputData.TryGetValue(args.Input, out inputEvents))
                     return;
             }
 
             var e = new InputMediaEvent { Bytes = args.mediaData.Media.Length, Time = DateTime.Now };
 
-            lock(inputs)
+            lock(inputEvents)
             {
-                inputs.Add(e);
+                inputEvents.Add(e);
             }
         }
 

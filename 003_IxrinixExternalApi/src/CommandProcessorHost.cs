@@ -251,11 +251,19 @@ namespace IxrinixExternalApi
             {
                 Log.Warn(e, "Error occurred while beginning a receive operation for an external control client.");
                 // A failed receive ends this client, so its messaging is released here.
-                userInstance.WhiteBoardExchangeSender.Stop();
-                userInstance.CommandProcessor.ResponseCreated -= CommandProcessor_ResponseCreated;
-                userInstance.CommandProcessor.Shutdown();
-                userInstance.SystemClient.Dispose();
+                ReleaseClientMessaging(userInstance);
             }
+        }
+
+        /// <summary>
+        /// Stops the client's whiteboard sender and processor and disposes its JALVERA client.
+        /// </summary>
+        private void ReleaseClientMessaging(UserInstance userInstance)
+        {
+            userInstance.WhiteBoardExchangeSender.Stop();
+            userInstance.CommandProcessor.ResponseCreated -= CommandProcessor_ResponseCreated;
+            userInstance.CommandProcessor.Shutdown();
+            userInstance.SystemClient.Dispose();
         }
 
         /// <summary>
@@ -302,12 +310,8 @@ namespace IxrinixExternalApi
                 else
                 {
                     // Connected is false after a close or failed read, which ends the receive
-                    // loop; stopping the sender and processor and disposing the JALVERA client here
-                    // releases the client's messaging.
-                    userInstance.WhiteBoardExchangeSender.Stop();
-                    userInstance.CommandProcessor.ResponseCreated -= CommandProcessor_ResponseCreated;
-                    userInstance.CommandProcessor.Shutdown();
-                    userInstance.SystemClient.Dispose();
+                    // loop, so the client's messaging is released here.
+                    ReleaseClientMessaging(userInstance);
                 }
             }
         }

@@ -2200,7 +2200,7 @@ namespace Calrevel.Quateza.Touch.ViewModels
                         sourceRect.Status = input.Status;
                         sourceRect.ShowStatusDetail = _showSourceStatusDetail;
                         sourceRect.SetStatusDetail(input.DiagInfo);
-                        Log.Trace("Update input sourceRect: {0} {1}", input.InputID, sourceRect.StatusDetail);
+                        Log.Trace("Update input status: {0} {1}", input.InputID, sourceRect.StatusDetail);
                     }
                 }
             }, null);

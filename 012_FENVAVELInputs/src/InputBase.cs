@@ -49,22 +49,23 @@ namespace FENVAVEL.Inputs
     }
 
     /// <summary>
-    /// Does nothing unless timestamps are in use. The ring indexes and _lastFrameTimestamp reset,
-    /// but the staleness clock does not.
+    /// Unless timestamps are in use, only turns tracking back on. The ring indexes and
+    /// _lastFrameTimestamp reset, but the staleness clock does not.
     /// </summary>
     public void ResetNetworkMetricTracking()
     {
+      // Turns tracking back on after a non-increasing timestamp disabled it, with timestamps in
+      // use or not.
+      _lastFrameTimestamp = 0;
+      _ignoreNetworkMetrics = false;
       if (!IsUsingTimestamps)
         return;
 
       Array.Clear(_frameTimestamps, 0, _frameTimestamps.Length);
       Array.Clear(_frameTimesReceived, 0, _frameTimesReceived.Length);
       Array.Clear(_avgFrameTimingDeltas, 0, _avgFrameTimingDeltas.Length);
-      _lastFrameTimestamp = 0;
 
       _cumulativeDelayMs = 0;
-      // Turns tracking back on after a non-increasing timestamp disabled it.
-      _ignoreNetworkMetrics = false;
       CurrentStatus.ExperiencingPacketLoss = false;
       CurrentStatus.ExperiencingVolatility = false;
       CurrentStatus.ExperiencingDelay = false;
@@ -141,9 +142,9 @@ namespace FENVAVEL.Inputs
     }
     private int GetMillisecondsSinceFrameReceived()
     {
-      // The cast to int truncates large gaps. Before any frame the baseline is 0, so the gap is
-      // the whole clock value and the source shows stale at once.
-      return (int)(CurrentElapsedMilliseconds() - _millisecondsLastFrameWasReceived);
+      // Gaps past int's range are held at its maximum. Before any frame the baseline is 0, so the
+      // gap is the whole clock value and the source shows stale at once.
+      return (int)Math.Min(int.MaxValue, CurrentElapsedMilliseconds() - _millisecondsLastFrameWasReceived);
     }
 
     private string GetLongString(long[] data)

@@ -67,6 +67,27 @@ namespace Tests.Inputs
         }
 
         [Fact]
+        public void AGapPastIntsRangeAndFramesAfterARestartedStreamAreRead()
+        {
+            // Before any frame the gap is the whole clock (late 2024 in ms, 1000 past a multiple of
+            // 2^32): the source is stale.
+            long now = 14878L * 4294967296 + 1000;
+            var events = new List<string>();
+            var input = MakeInput(() => now, events);
+            input.CheckAndReportIfStale();
+            Assert.True(input.CurrentStatus.SourceStale);
+
+            // A stream that starts over sends lower timestamps; once reset, its frames count again.
+            input.TrackNetworkMetrics(2000000, 0);
+            input.TrackNetworkMetrics(1000000, 0);
+            input.ResetNetworkMetricTracking();
+            now += 2500;
+            input.TrackNetworkMetrics(33000, 0);
+            input.CheckAndReportIfStale();
+            Assert.False(input.CurrentStatus.SourceStale);
+        }
+
+        [Fact]
         public void ActiveObjectH264InputPassesCallsFramesAndStatusThrough()
         {
             var factory = new StandardActiveObjectFactory();

@@ -162,6 +162,24 @@ namespace Tests.Airplay
         }
 
         [Fact]
+        public void ASenderWhoseAudioIsOffIsMutedAgainWhenItsStreamStarts()
+        {
+            using (var receiver = new Receiver(() => new MediaFilePlayer()))
+            {
+                var id = new DeviceId("AA:BB");
+                var input = receiver.Connect(id);
+                var media = MediaOf(input);
+                input.EnableAudio(false);
+                AssertCommand(media, VideoControlCommand.SetAudioMute, 1);
+
+                var mirror = receiver.Sdk.Observer.OnMirrorStart(id);
+                receiver.Sdk.Observer.OnMirrorRawCodec(mirror, new RawCodecData(new byte[] { 1, 0x64, 0, 0x1F, 0xFF, 0xE1, 0, 2, 0x67, 0x64, 1, 0, 2, 0x68, 0xEE }));
+                Assert.True(Next(media).resetRequested);
+                AssertCommand(media, VideoControlCommand.SetAudioMute, 1);
+            }
+        }
+
+        [Fact]
         public void SharedPhotoBecomesAFrameOfItsSizeAndASecondSenderIsRefusedUntilTheFirstIsDropped()
         {
             using (var receiver = new Receiver(() => new MediaFilePlayer()))

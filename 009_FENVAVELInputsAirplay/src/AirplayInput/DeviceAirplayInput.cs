@@ -62,15 +62,11 @@ namespace FENVAVEL.Inputs.Airplay.AirplayInput
         }
 
         /// <summary>
-        /// Mute is only re-sent here when audio is enabled; a disabled state is sent from
-        /// EnableAudio.
+        /// The mute state is re-sent for each new audio stream, muted while audio is disabled.
         /// </summary>
         private void DeviceOnAudioStarting()
         {
-            if (IsAudioEnabled)
-            {
-                SendMuteOrUnmuteCommand();
-            }
+            SendMuteOrUnmuteCommand();
         }
 
         public bool ForceDisconnect()

@@ -232,5 +232,15 @@ namespace Tests.ValreTro
             Assert.All(packets, p => Assert.Equal(480000u, p.TimeStamp)); // 10 s at 48 kHz
             Assert.Equal(frame, packets.SelectMany(p => p.OutputBuffer).ToArray());
         }
+
+        [Fact]
+        public void AnAacPacketOfTwoAccessUnitsGivesBoth()
+        {
+            var receiving = RtpPacketFactory.GetPacketMediaFormatParameters(new RtpPacketMediaFormatParametersAACHbrAudio(5000).MediaDescription);
+            // RTP header, 32 bits of AU headers (sizes 3 and 2, shifted past the 3-bit index), the units
+            byte[] packet = { 0x80, 0xE1, 0, 1, 0, 0, 0, 0, 0, 0, 0, 1, 0, 32, 0, 3 << 3, 0, 2 << 3, 11, 12, 13, 21, 22 };
+            var received = RtpPacketFactory.CreateRtpPacket(RtpPacketType.AAC_HBR, packet, packet.Length, receiving);
+            Assert.Equal(new byte[] { 11, 12, 13, 21, 22 }, received.OutputBuffer);
+        }
     }
 }

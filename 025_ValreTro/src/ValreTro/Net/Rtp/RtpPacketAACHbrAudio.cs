@@ -97,7 +97,8 @@ namespace ValreTro.Net.Rtp
                             return;
                         }
 
-                        ParsingPayloadLength = ReadLeftMostBits(SizeLength, data, auHeadersIndex);
+                        // the access units follow one another, so the payload holds their sizes summed
+                        ParsingPayloadLength += ReadLeftMostBits(SizeLength, data, auHeadersIndex);
                         auHeadersIndex += 2;
 
                     }

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using Calrevel.Net.Simplex.ProtocolCommunicationFactory;
 using Calrevel.Messaging;
+using Calrevel.Quateza.Common;
 using Calrevel.Quateza.Inputs.RemoteMeeting;
 using Calrevel.Quateza.Meeting.ViewingInfo;
 using FENVAVEL.Inputs;
@@ -16,6 +17,7 @@ using ValreTro.Encode;
 using ValreTro.Net;
 using ValreTro.Net.CryptoContext;
 using ValreTro.Net.CryptoContext.Ipp;
+using ValreTro.Net.Decode;
 using ValreTro.Net.Encode;
 using ValreTro.Net.Rtcp;
 using ValreTro.Net.Rtp;
@@ -155,6 +157,24 @@ namespace Tests.Quateza
                 {
                     presenterRtcp.Shutdown();
                 }
+            });
+        }
+
+        [Fact]
+        public void AViewersTrackStartedAgainPlaysTheStreamItIsAskedFor()
+        {
+            WithPresenter((presenter, provider, viewingInfo, packetizer, frames) =>
+            {
+                Assert.Equal(ViewingStatus.Accepted, provider.View(viewingInfo));
+                var input = provider.GetCurrentInputs().Single();
+                var info = (RemoteMeetingInfo)typeof(RemoteMeetingInput).GetField("_remoteMeetingInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input);
+                var video = (RtpMediaDepacketizer)typeof(RemoteMeetingInput).GetField("_video", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input);
+
+                // output B again keeps playing; output A, which this presenter does not serve, is
+                // asked for anew and refused
+                Assert.Equal(200, video.Startup(info.CreateNetworkStreamInfo("1?U=1", true)));
+                Play(packetizer, frames, new[] { AccessUnit(0x65, 3000, 1), AccessUnit(0x41, 20, 2) });
+                Assert.Equal(400, video.Startup(info.CreateNetworkStreamInfo("0?U=1", true)));
             });
         }
 

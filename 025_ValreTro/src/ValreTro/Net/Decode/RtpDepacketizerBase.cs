@@ -342,7 +342,11 @@ namespace ValreTro.Net.Decode
         {
             if (_rtpClient != null)
             {
+                // The RTSP session just set up is kept: Shutdown would end it.
+                var rtspClient = _rtspClient;
+                _rtspClient = null;
                 Shutdown();
+                _rtspClient = rtspClient;
             }
 
             _isRunning = true;
@@ -386,8 +390,8 @@ namespace ValreTro.Net.Decode
             {
                 if (_rtspClient == null ||
                     !_rtspClient.IsConnected ||
-                    (_rtspClient.RequestVideoURL != streamInfo.RtspUrl &&
-                     _rtspClient.ServerHost != streamInfo.RtspServer &&
+                    (_rtspClient.VideoFileName != streamInfo.RtspUrl ||
+                     _rtspClient.ServerHost != streamInfo.RtspServer ||
                      _rtspClient.RtspServerPort != streamInfo.RtspPort))
                 {
                     if (_rtspClient != null)

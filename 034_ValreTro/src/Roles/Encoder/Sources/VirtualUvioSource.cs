@@ -36,6 +36,9 @@ namespace ValreTro.Roles.Encoder.Sources
 
         public bool Startup(UvioSource hostSource)
         {
+            // Shutdown must run before the new host is stored, because it unsubscribes from the
+            // earlier one.
+            Shutdown();
             // The host is stored before the null check, so a failed Startup still replaces any
             // earlier host.
             source = hostSource;
@@ -44,9 +47,6 @@ namespace ValreTro.Roles.Encoder.Sources
                 TraceQueue.TraceOld("Virtual Uvio host source null! Aborting Startup.", TracingLevel.VERBOSE, null);
                 return false;
             }
-            // Shutdown must run after the host is stored, because it unsubscribes from that
-            // source.
-            Shutdown();
 
             InitPerformanceCounters();
 

@@ -180,8 +180,16 @@ namespace Calrevel.Net.Simplex.NetworkSender
             catch (Exception ex)
             {
                 Log.Warn(ex, "Error in UDP send callback");
-                // If the callback throws, it is invoked again with 0.
-                callback(0);
+                // If the callback throws, it is invoked again with 0; a second throw is logged and
+                // not let out on the I/O thread.
+                try
+                {
+                    callback(0);
+                }
+                catch (Exception ex0)
+                {
+                    Log.Warn(ex0, "Error in UDP send callback");
+                }
             }
             finally
             {
